@@ -1,0 +1,9 @@
+namespace alsaNex
+{
+    public enum Msrmnt2dFigType
+    {
+        ftMain,
+        ftLeft,
+        ftRight
+    }
+}

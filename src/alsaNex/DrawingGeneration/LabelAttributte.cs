@@ -1,0 +1,10 @@
+namespace alsaNex
+{
+    public enum LabelAttributte
+    {
+        Description,
+        No,
+        Value,
+        Cntr
+    }
+}

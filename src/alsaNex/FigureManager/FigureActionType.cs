@@ -1,0 +1,10 @@
+namespace alsaNex
+{
+    public enum FigureActionType
+    {
+        fatMoveFigureSide,
+        fatMoveFigure,
+        fatCopyFigureSide,
+        fatCopyFigure
+    }
+}

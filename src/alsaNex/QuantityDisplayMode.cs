@@ -1,0 +1,9 @@
+namespace alsaNex
+{
+    public enum QuantityDisplayMode
+    {
+        qdmNoQuantity =1,
+        qdmQuantity = 2,
+        qdmQuantityWithUnit = 3
+    }
+}

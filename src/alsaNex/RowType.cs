@@ -1,0 +1,11 @@
+namespace alsaNex
+{
+    public enum RowType
+    {
+        rtEmpty,
+        rtMeasurementHeader,
+        rtMeasurementDetail,
+        rtMeasurementFooter,
+        rtFigureHeader
+    }
+}
