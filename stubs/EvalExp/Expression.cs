@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using NCalc;
+using NCalc.Handlers;
 
 namespace EvalExp
 {
@@ -10,12 +11,20 @@ namespace EvalExp
    public class Expression
    {
       static readonly Dictionary<string, object> s_Vars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+      // Excel's ROUND (half away from zero), RADIANS and PI; the other functions are NCalc's own
+      static readonly Dictionary<string, ExpressionFunction> s_Funcs = new Dictionary<string, ExpressionFunction>(StringComparer.OrdinalIgnoreCase)
+      {
+         { "ROUND", a => (double)Math.Round(Convert.ToDecimal(a.Evaluate(0)), Convert.ToInt32(a.Evaluate(1)), MidpointRounding.AwayFromZero) },
+         { "RADIANS", a => Convert.ToDouble(a.Evaluate(0)) * Math.PI / 180 },
+         { "PI", a => Math.PI }
+      };
 
       NCalc.Expression m_Expr;
       string m_Var;
 
       public List<string> Errors { get; } = new List<string>();
 
+      // first: forget the variables of the expressions before; ignoreCase: NCalc's functions in any letter case (COS, Cos)
       public Expression(string expr, bool first, bool ignoreCase = true)
       {
          if (first) s_Vars.Clear();
@@ -27,10 +36,7 @@ namespace EvalExp
          }
          var parse = new LogicalExpressionParserOptions { ArgumentSeparator = ArgumentSeparator.Semicolon };
          var eval = new ExpressionEvaluationOptions { IgnoreCaseAtBuiltInFunctions = ignoreCase };
-         m_Expr = new NCalc.Expression(expr.Replace("^", "**"), new ExpressionConfiguration(parse, eval, false), null, CultureInfo.InvariantCulture, null);
-         m_Expr.Functions["ROUND"] = a => (double)Math.Round(Convert.ToDecimal(a.Evaluate(0)), Convert.ToInt32(a.Evaluate(1)), MidpointRounding.AwayFromZero);
-         m_Expr.Functions["RADIANS"] = a => Convert.ToDouble(a.Evaluate(0)) * Math.PI / 180;
-         m_Expr.Functions["PI"] = a => Math.PI;
+         m_Expr = new NCalc.Expression(expr.Replace("^", "**"), new ExpressionConfiguration(parse, eval, false), new ExpressionContext { Functions = s_Funcs }, CultureInfo.InvariantCulture, null);
          m_Expr.EvaluateParameter += (name, a) => { object v; if (s_Vars.TryGetValue(name, out v)) a.Result = v; };
          if (m_Expr.HasErrors()) Errors.Add(m_Expr.Error.Message);
       }

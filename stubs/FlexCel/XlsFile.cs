@@ -113,7 +113,8 @@ namespace FlexCel.Core
       public void SetImageProperties(int objectIndex, TImageProperties props)
       {
          IXLPicture p = Picture(objectIndex);
-         p.Placement = (XLPicturePlacement)props.Anchor.AnchorType;
+         // ClosedXML places a picture that does not move with the cells by pixels, not at its cell: keep it at the cell
+         p.Placement = (XLPicturePlacement)System.Math.Min((int)props.Anchor.AnchorType, (int)XLPicturePlacement.Move);
          if (!string.IsNullOrEmpty(props.ShapeName)) p.Name = props.ShapeName;
       }
 
