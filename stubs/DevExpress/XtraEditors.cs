@@ -150,9 +150,15 @@ namespace DevExpress.XtraEditors.Repository
       internal override string GetDisplayText(object value, string text)
       {
          foreach (ImageComboBoxItem item in Items)
-            if (Equals(item.Value, value) || (value != null && Equals(Convert.ToString(item.Value), Convert.ToString(value))))
+            if (Key(item.Value) == Key(value))
                return base.GetDisplayText(value, item.Description);
          return base.GetDisplayText(value, text);
+      }
+
+      // Enum members and numbers match by number.
+      private static string Key(object v)
+      {
+         return Convert.ToString(v is Enum ? Convert.ToInt64(v) : v, System.Globalization.CultureInfo.InvariantCulture);
       }
    }
 }
