@@ -191,9 +191,17 @@ namespace DevExpress.XtraTreeList
 
       protected override bool ProcessDialogKey(Keys keyData)
       {
-         if ((keyData & Keys.KeyCode) == Keys.Enter && Owner.HandleEnter(keyData))
-            return true;
+         if ((keyData & Keys.KeyCode) == Keys.Enter)
+            return Owner.HandleEnter(keyData, true);
          return base.ProcessDialogKey(keyData);
+      }
+
+      // Reached after KeyDown was raised, when Enter came as an input key.
+      protected override bool ProcessDataGridViewKey(KeyEventArgs e)
+      {
+         if (e.KeyCode == Keys.Enter)
+            return Owner.HandleEnter(e.KeyData, false);
+         return base.ProcessDataGridViewKey(e);
       }
    }
 
@@ -783,10 +791,11 @@ namespace DevExpress.XtraTreeList
 
       // Enter: the form's KeyDown first; then, when editing, save and (EnterMovesNextColumn) go to the next
       // column, else open the editor.
-      internal bool HandleEnter(Keys keyData)
+      internal bool HandleEnter(Keys keyData, bool raiseKeyDown)
       {
          KeyEventArgs e = new KeyEventArgs(keyData);
-         OnKeyDown(e);
+         if (raiseKeyDown)
+            OnKeyDown(e);
          if (e.Handled)
             return true;
          if (!m_Grid.IsCurrentCellInEditMode)
