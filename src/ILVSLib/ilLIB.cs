@@ -13,7 +13,7 @@ using ILStandardLIB;
 namespace ILVSLib
 {
    // The program's base library.
-   // Token strings: "name=value;name=value" (the separator may be another string); names compare without case.
+   // Token strings: "name=value;name=value" (the separator may be another string).
    // Number and formula forms: the stored and calculation forms use '.' as decimal separator and ';' between function
    // arguments; the view forms use the current culture's decimal separator and list separator.
    public static class ilLIB
@@ -39,7 +39,7 @@ namespace ILVSLib
       static bool IsToken(string token, string name)
       {
          int eq = token.IndexOf('=');
-         return string.Equals((eq < 0 ? token : token.Substring(0, eq)).Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase);
+         return string.Equals((eq < 0 ? token : token.Substring(0, eq)).Trim(), name.Trim(), StringComparison.Ordinal);
       }
 
       // The value of the token, "" when there is none.
