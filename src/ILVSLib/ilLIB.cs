@@ -8,6 +8,8 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using DevExpress.XtraBars;
+using FlexCel.XlsAdapter;
 using ILStandardLIB;
 
 namespace ILVSLib
@@ -267,6 +269,42 @@ namespace ILVSLib
          {
             MsgBox(ex.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
          }
+      }
+
+      // Writes the form's caption, its bars and bar items and its named controls (kind, name, caption) to an xlsx file.
+      public static void ExportFormControls(string fileName, Form form, BarManager barManager)
+      {
+         XlsFile xls = new XlsFile(true);
+         xls.NewFile(1);
+         int row = 0;
+         Action<string, string, string> add = (kind, name, caption) =>
+         {
+            row++;
+            xls.SetCellValue(row, 1, kind);
+            xls.SetCellValue(row, 2, name ?? "");
+            xls.SetCellValue(row, 3, caption ?? "");
+         };
+         add("Kind", "Name", "Caption");
+         add("Form", form.Name, form.Text);
+         if (barManager != null)
+         {
+            foreach (Bar bar in barManager.Bars)
+               add("Bar", bar.BarName, bar.Text);
+            foreach (BarItem item in barManager.Items)
+               add("BarItem", item.Name, item.Caption);
+         }
+         Action<Control> addControls = null;
+         addControls = parent =>
+         {
+            foreach (Control c in parent.Controls)
+            {
+               if (c.Name != "")
+                  add(c.GetType().Name, c.Name, c.Text);
+               addControls(c);
+            }
+         };
+         addControls(form);
+         xls.Save(fileName);
       }
 
       #endregion Files
