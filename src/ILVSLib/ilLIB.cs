@@ -215,7 +215,7 @@ namespace ILVSLib
       }
 
       // True while a user interface runs; otherwise messages go to the error output.
-      public static bool UIRunning => Application.MessageLoop || (Application.OpenForms.Count > 0);
+      static bool UIRunning => Application.MessageLoop || (Application.OpenForms.Count > 0);
 
       public static DialogResult MsgBox(string text, MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.Information)
       {
