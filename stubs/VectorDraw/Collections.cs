@@ -21,10 +21,8 @@ namespace VectorDraw.Professional.vdCollections
       public virtual void Add(T item) { if (item != null) m_Items.Add(item); }
       public bool AddItem(T item) { if (item == null || m_Items.Contains(item)) return false; Add(item); return true; }
       public bool RemoveItem(T item) { return m_Items.Remove(item); }
-      public void RemoveAt(int index) { m_Items.RemoveAt(index); }
       public void RemoveAll() { m_Items.Clear(); }
       public bool FindItem(T item) { return m_Items.Contains(item); }
-      public int GetObjectRealPosition(T item) { return m_Items.IndexOf(item); }
       public void Reverse() { m_Items.Reverse(); }
       public IEnumerator<T> GetEnumerator() { return ((IEnumerable<T>)m_Items.ToArray()).GetEnumerator(); }
       IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
@@ -52,7 +50,6 @@ namespace VectorDraw.Professional.vdCollections
       /// <summary>Moves the figure to the back (drawn first) or to the front.</summary>
       public void ChangeOrder(vdFigure fig, bool toBack) { if (m_Items.Remove(fig)) { if (toBack) m_Items.Insert(0, fig); else m_Items.Add(fig); } }
       public vdFigure FindFromId(int id) { return m_Items.FirstOrDefault(f => f.Id == id); }
-      public vdFigure FindFromHandleId(ulong handle) { return m_Items.FirstOrDefault(f => f.HandleId == handle); }
       /// <summary>Box of the figures (of the visible ones only, when onlyVisible: not erased, not hidden, layer on and not frozen).</summary>
       public Box GetBoundingBox(bool onlyVisible, bool ignoreEmpty = true)
       {
@@ -70,7 +67,6 @@ namespace VectorDraw.Professional.vdCollections
 
    public class vdSelection : vdEntities
    {
-      public string Name { get; set; }
    }
 
    public class vdCurves : vdList<vdCurve>

@@ -19,8 +19,8 @@ namespace VectorDraw.Professional.vdObjects
    /// <code>
    /// &lt;vd handle="last handle given" active="active layer name"&gt;
    ///   &lt;xp n="name" t="System.Int32"&gt;value&lt;/xp&gt;                 XProperties (t = .NET type of the value), also inside every element below
-   ///   &lt;layer name="0" frozen="1" off="1" lock="1" color="" lw="" lt=""/&gt;
-   ///   &lt;style name="" font="Arial" height="" italic="1" bold="1"/&gt;
+   ///   &lt;layer name="0" frozen="1" off="1" color="" lw="" lt=""/&gt;
+   ///   &lt;style name="" font="Arial" italic="1" bold="1"/&gt;
    ///   &lt;block name="" origin="x,y,z"&gt; &lt;e …/&gt;… &lt;/block&gt;
    ///   &lt;e type="full .NET type name" h="handle" layer="" color="" lw="" lt="" vis="0" del="1" …geometry…/&gt;   model figures in drawing order
    /// &lt;/vd&gt;

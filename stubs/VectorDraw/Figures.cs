@@ -23,7 +23,6 @@ namespace VectorDraw.Professional.vdFigures
    {
       public vdPolyline() { }
       public vdPolyline(vdDocument doc) { SetUnRegisterDocument(doc); setDocumentDefaults(); }
-      public vdPolyline(vdDocument doc, Vertexes vertices) : this(doc) { VertexList.AddRange(vertices.Select(v => new Vertex(v))); }
 
       public Vertexes VertexList { get; set; } = new Vertexes();
       public VdConstPlineFlag Flag { get; set; }

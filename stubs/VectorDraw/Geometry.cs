@@ -82,7 +82,6 @@ namespace VectorDraw.Geometry
          return inside;
       }
       public Box GetBox() { Box b = new Box(); foreach (gPoint p in this) b.AddPoint(p); return b; }
-      public void RemoveEqualPoints(double eq) { for (int i = Count - 1; i > 0; i--) if (this[i].IsEqual(this[i - 1], eq)) RemoveAt(i); }
    }
 
    public class Vertexes : List<Vertex>
@@ -96,7 +95,6 @@ namespace VectorDraw.Geometry
    {
       public DoubleArray() { }
       public DoubleArray(int capacity) : base(capacity) { }
-      public void AddItem(double d) { Add(d); }
    }
 
    public class Int32Array : List<int>
@@ -110,7 +108,6 @@ namespace VectorDraw.Geometry
       public double A00 = 1, A01, A02, A03, A10, A11 = 1, A12, A13, A20, A21, A22 = 1, A23, A30, A31, A32, A33 = 1;
 
       public Matrix() { }
-      public Matrix(Matrix m) { Set(m.ToArray()); }
 
       double[] ToArray() { return new[] { A00, A01, A02, A03, A10, A11, A12, A13, A20, A21, A22, A23, A30, A31, A32, A33 }; }
       void Set(double[] a)
@@ -127,11 +124,8 @@ namespace VectorDraw.Geometry
                   r[i * 4 + j] += a[i * 4 + k] * b[k * 4 + j];
          return r;
       }
-      /// <summary>this = m * this: m is applied after the current transformation.</summary>
-      public void Multiply(Matrix m) { Set(Mul(m.ToArray(), ToArray())); }
       void Append(double[] m) { Set(Mul(m, ToArray())); }
 
-      public void IdentityMatrix() { Set(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 }); }
       public void TranslateMatrix(double dx, double dy, double dz) { Append(new double[] { 1, 0, 0, dx, 0, 1, 0, dy, 0, 0, 1, dz, 0, 0, 0, 1 }); }
       public void TranslateMatrix(gPoint p) { TranslateMatrix(p.x, p.y, p.z); }
       public void ScaleMatrix(double sx, double sy, double sz) { Append(new double[] { sx, 0, 0, 0, 0, sy, 0, 0, 0, 0, sz, 0, 0, 0, 0, 1 }); }
@@ -171,7 +165,6 @@ namespace VectorDraw.Geometry
       public void TransformPt(gPoint p) { p.CopyFrom(Transform(p)); }
       public void Transform(gPoints pts) { foreach (gPoint p in pts) TransformPt(p); }
       public double TransformLength(double len) { return len * Math.Sqrt(Math.Abs(A00 * A11 - A01 * A10)); }
-      public double TransformAngle(double rad) { return Math.Atan2(A10, A00) + (A00 * A11 - A01 * A10 < 0 ? -rad : rad); }
 
       public Matrix GetInvertion()
       {
@@ -234,14 +227,12 @@ namespace VectorDraw.Geometry
       public void AddBox(Box b) { if (b != null && !b.IsEmpty) { AddPoint(b.Min); AddPoint(b.Max); } }
       public bool PointInBox(gPoint p) { return !IsEmpty && p.x >= Left && p.x <= Right && p.y >= Bottom && p.y <= Top; }
       public gPoints Corners() { return new gPoints { LowerLeft, LowerRight, UpperRight, UpperLeft }; }
-      public void TransformBy(Matrix m) { if (IsEmpty) return; gPoints c = Corners(); m.Transform(c); m_Min = null; foreach (gPoint p in c) AddPoint(p); }
    }
 
    public static class Globals
    {
       public const double VD_ZERO5 = 1e-5;
       public static double DegreesToRadians(double deg) { return deg * Math.PI / 180; }
-      public static double RadiansToDegrees(double rad) { return rad * 180 / Math.PI; }
 
       /// <summary>The circle of the bulged segment p1-p2 (bulge of p1); angles in radians, counterclockwise from start to end. False for a straight segment.</summary>
       public static bool Bulge2Arc(Vertex p1, gPoint p2, out gPoint center, out double radius, out double startAngle, out double endAngle)

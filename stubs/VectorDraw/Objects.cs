@@ -69,7 +69,6 @@ namespace VectorDraw.Professional.vdObjects
    public class vdPalette
    {
       public Color Background { get; set; } = Color.White;
-      public Color Forground { get; set; } = Color.Black;
    }
 
    /// <summary>Commands on a document.</summary>
@@ -168,9 +167,6 @@ namespace VectorDraw
          /// <summary>A window message handed to action loop events.</summary>
          public class MSG
          {
-            public IntPtr hwnd;
-            public int message;
-            public IntPtr wParam, lParam;
          }
       }
    }

@@ -267,7 +267,6 @@ namespace VectorDraw.Professional.vdPrimaries
       public string Name { get; set; }
       public bool Frozen { get; set; }
       public bool _LayerOff { get; set; }
-      public bool Lock { get; set; }
       public vdColor PenColor { get { return m_PenColor; } set { m_PenColor = value ?? new vdColor(Color.Black); } }
       public VdConstLineWeight LineWeight { get; set; } = VdConstLineWeight.LW_DEFAULT;
       public string LineType { get; set; } = "CONTINUOUS";
@@ -288,7 +287,6 @@ namespace VectorDraw.Professional.vdPrimaries
          w.WriteAttributeString("name", Name);
          if (Frozen) w.WriteAttributeString("frozen", "1");
          if (_LayerOff) w.WriteAttributeString("off", "1");
-         if (Lock) w.WriteAttributeString("lock", "1");
          w.WriteAttributeString("color", PenColor.ToString());
          w.WriteAttributeString("lw", ((int)LineWeight).ToString(CultureInfo.InvariantCulture));
          w.WriteAttributeString("lt", LineType);
@@ -300,7 +298,6 @@ namespace VectorDraw.Professional.vdPrimaries
          Name = e.GetAttribute("name");
          Frozen = e.GetAttribute("frozen") == "1";
          _LayerOff = e.GetAttribute("off") == "1";
-         Lock = e.GetAttribute("lock") == "1";
          PenColor = vdColor.Parse(e.GetAttribute("color"));
          LineWeight = (VdConstLineWeight)I(e, "lw", -3);
          LineType = e.HasAttribute("lt") ? e.GetAttribute("lt") : "CONTINUOUS";
@@ -354,7 +351,6 @@ namespace VectorDraw.Professional.vdPrimaries
 
       public string Name { get; set; }
       public string FontFile { get; set; } = "Arial";
-      public double Height { get; set; }
       public bool IsItalic { get; set; }
       public TextstyleExtra Extra { get; } = new TextstyleExtra();
 
@@ -362,7 +358,6 @@ namespace VectorDraw.Professional.vdPrimaries
       {
          w.WriteAttributeString("name", Name);
          w.WriteAttributeString("font", FontFile);
-         w.WriteAttributeString("height", D(Height));
          if (IsItalic) w.WriteAttributeString("italic", "1");
          if (Extra.Bold) w.WriteAttributeString("bold", "1");
          base.WriteXml(w);
@@ -372,7 +367,6 @@ namespace VectorDraw.Professional.vdPrimaries
          base.ReadXml(e);
          Name = e.GetAttribute("name");
          FontFile = e.HasAttribute("font") ? e.GetAttribute("font") : "Arial";
-         Height = D(e, "height");
          IsItalic = e.GetAttribute("italic") == "1";
          Extra.Bold = e.GetAttribute("bold") == "1";
       }

@@ -22,6 +22,9 @@ namespace vdControls
          Controls.Add(BaseControl);
       }
       public vdBaseControl BaseControl { get; private set; }
+      /// <summary>A click on the view, at the world point under the mouse.</summary>
+      public event WorldClickEventHandler WorldClick { add { BaseControl.WorldClick += value; } remove { BaseControl.WorldClick -= value; } }
+      public vdFigure FigureAt(gPoint pt) { return BaseControl.FigureAt(pt); }
    }
 
    /// <summary>Paints the active document's figures (zoomed to the document's view box) and reports clicks in world coordinates.</summary>
