@@ -13,23 +13,20 @@ using VectorDraw.Professional.vdPrimaries;
 
 namespace VectorDraw.Professional.vdObjects
 {
-   /// <summary>
-   /// A drawing. It is saved as this XML text (numbers invariant, points "x,y,z", colours "flag,argb,alpha",
-   /// line weights in 1/100 mm with -1 = by layer):
-   /// <code>
-   /// &lt;vd handle="last handle given" active="active layer name"&gt;
-   ///   &lt;xp n="name" t="System.Int32"&gt;value&lt;/xp&gt;                 XProperties (t = .NET type of the value), also inside every element below
-   ///   &lt;layer name="0" frozen="1" off="1" color="" lw="" lt=""/&gt;
-   ///   &lt;style name="" font="Arial" italic="1" bold="1"/&gt;
-   ///   &lt;block name="" origin="x,y,z"&gt; &lt;e …/&gt;… &lt;/block&gt;
-   ///   &lt;e type="full .NET type name" h="handle" layer="" color="" lw="" lt="" vis="0" del="1" …geometry…/&gt;   model figures in drawing order
-   /// &lt;/vd&gt;
-   /// </code>
-   /// Geometry attributes: vdPolyline flag, spline, v="x,y,z,bulge;…", fill (solid hatch colour); vdLine/vdDimension p1 p2;
-   /// vdArc c r sa ea (radians); vdCircle c r; vdEllipse c a b ang; vdRect/vdImage ins w ht rot; vdText/vdAttribDef text ins ht rot hj style (tag);
-   /// vdInsert block ins rot scale="x,y,z" with &lt;att tag val/&gt; children; vdPolyface v="x,y,z;…" f="i,i,i,i,c,…".
-   /// Figure types are found by name in the loaded assemblies, so figures derived in other assemblies are saved and loaded too.
-   /// </summary>
+   // The document's XML text (numbers invariant, points "x,y,z", colours "flag,argb,alpha", line weights in 1/100 mm, -1 = by layer):
+   //   <vd handle="last handle given" active="active layer name">
+   //     <xp n="name" t="System.Int32">value</xp>      XProperties (t = .NET type of the value); also the last children of every element below
+   //     <layer name="0" frozen="1" off="1" color="" lw="" lt=""/>
+   //     <style name="" font="Arial" italic="1" bold="1"/>
+   //     <block name="" origin="x,y,z"> <e …/>… </block>
+   //     <e type="full .NET type name" h="handle" layer="" color="" lw="" lt="" vis="0" del="1" …geometry…/>   model figures in drawing order
+   //   </vd>
+   // Geometry: closed figures with a solid hatch fill="colour"; vdPolyline flag spline v="x,y,z,bulge;…"; vdLine, vdDimension p1 p2;
+   // vdArc c r sa ea (radians, counterclockwise); vdCircle c r; vdEllipse c a b ang; vdRect ins w ht rot; vdText, vdAttribDef text ins ht rot hj style (tag);
+   // vdInsert block ins rot scale="x,y,z" with <att tag val/> children; vdPolyface v="x,y,z;…" f="i,i,i,i,colour,…".
+   // Absent attributes take defaults (layer "0", by-layer colour, scale 1 …). Figure types are found by name in the loaded
+   // assemblies, so figures derived in other assemblies are saved and loaded through their WriteXml/ReadXml overrides.
+   /// <summary>A drawing: layers, text styles, blocks and the model's figures.</summary>
    public class vdDocument : vdPrimary
    {
       public delegate void IsValidOpenFormatEventHandler(object sender, string extension, ref bool success);
@@ -106,7 +103,8 @@ namespace VectorDraw.Professional.vdObjects
       public void ZoomExtents()
       {
          Box b = Model.Entities.GetBoundingBox(true);
-         ViewBox = b.IsEmpty ? new Box(new gPoint(0, 0), new gPoint(100, 100)) : b;
+         double m = Math.Max(b.Width, b.Height) * 0.03;
+         ViewBox = b.IsEmpty ? new Box(new gPoint(0, 0), new gPoint(100, 100)) : new Box(new gPoint(b.Left - m, b.Bottom - m), new gPoint(b.Right + m, b.Top + m));
          Redraw(true);
       }
 
@@ -206,11 +204,20 @@ namespace VectorDraw.Professional.vdObjects
          EnsureDefaults();
          ActiveLayer = Layers.FindName(e.GetAttribute("active")) ?? Layers.FindName("0");
       }
+      /// <summary>A type by its full name, searched in the loaded assemblies.</summary>
+      internal static Type FindType(string name)
+      {
+         Type t;
+         lock (s_Types)
+            if (!s_Types.TryGetValue(name, out t) || t == null)
+               s_Types[name] = t = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(x => x != null);
+         return t;
+      }
+      static readonly System.Collections.Generic.Dictionary<string, Type> s_Types = new System.Collections.Generic.Dictionary<string, Type>();
       /// <summary>Creates the figure of an &lt;e&gt; element (null for a type not loaded).</summary>
       internal static vdFigure ReadFigure(vdDocument doc, XmlElement e)
       {
-         string name = e.GetAttribute("type");
-         Type t = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(x => x != null);
+         Type t = FindType(e.GetAttribute("type"));
          if (t == null || !typeof(vdFigure).IsAssignableFrom(t)) return null;
          vdFigure f = (vdFigure)Activator.CreateInstance(t, true);
          f.SetUnRegisterDocument(doc);

@@ -160,21 +160,12 @@ namespace VectorDraw.Professional.vdFigures
          return pf;
       }
 
-      public override void Draw(Graphics g, Matrix toPixels, Color byBlock)
-      {
-         if (HatchProperties != null && IsClosed)
-            using (Brush b = new SolidBrush(HatchProperties.FillColor.ByLayer ? DrawColor(byBlock) : HatchProperties.FillColor.SystemColor))
-               g.FillPolygon(b, GetSamplePoints(0, 0).Select(p => Px(toPixels, p)).ToArray());
-         base.Draw(g, toPixels, byBlock);
-      }
-
       protected override void WriteXml(XmlWriter w)
       {
          base.WriteXml(w);
          w.WriteAttributeString("flag", ((int)Flag).ToString(CultureInfo.InvariantCulture));
          w.WriteAttributeString("spline", ((int)SPlineFlag).ToString(CultureInfo.InvariantCulture));
          w.WriteAttributeString("v", string.Join(";", VertexList.Select(v => P(v) + "," + D(v.Bulge))));
-         if (HatchProperties != null) w.WriteAttributeString("fill", HatchProperties.FillColor.ToString());
       }
       protected override void ReadXml(XmlElement e)
       {
@@ -187,7 +178,6 @@ namespace VectorDraw.Professional.vdFigures
             double[] a = s.Split(',').Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray();
             VertexList.Add(new Vertex(a[0], a[1], a.Length > 2 ? a[2] : 0, a.Length > 3 ? a[3] : 0));
          }
-         HatchProperties = e.HasAttribute("fill") ? new vdHatchProperties(VdConstFill.VdFillModeSolid) { FillColor = vdColor.Parse(e.GetAttribute("fill")) } : null;
       }
    }
 
@@ -460,7 +450,7 @@ namespace VectorDraw.Professional.vdFigures
          base.ReadXml(e);
          TextString = e.GetAttribute("text"); InsertionPoint = P(e, "ins"); Height = D(e, "ht", 1); Rotation = D(e, "rot");
          HorJustify = (VdConstHorJust)I(e, "hj");
-         Style = e.HasAttribute("style") && Document != null ? Document.TextStyles.FindName(e.GetAttribute("style")) : null;
+         Style = (e.HasAttribute("style") ? Document?.TextStyles.FindName(e.GetAttribute("style")) : null) ?? (m_CloneSource as vdText)?.Style;
       }
    }
 
@@ -610,7 +600,7 @@ namespace VectorDraw.Professional.vdFigures
       protected override void ReadXml(XmlElement e)
       {
          base.ReadXml(e);
-         Block = e.HasAttribute("block") && Document != null ? Document.Blocks.FindName(e.GetAttribute("block")) : null;
+         Block = (e.HasAttribute("block") ? Document?.Blocks.FindName(e.GetAttribute("block")) : null) ?? (m_CloneSource as vdInsert)?.Block;
          InsertionPoint = P(e, "ins"); Rotation = D(e, "rot");
          gPoint s = e.HasAttribute("scale") ? P(e, "scale") : new gPoint(1, 1, 1);
          Xscale = s.x; Yscale = s.y; Zscale = s.z;

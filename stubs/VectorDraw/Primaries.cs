@@ -57,13 +57,20 @@ namespace VectorDraw.Professional.vdPrimaries
          XProperties.Clear();
          foreach (XmlElement x in e.SelectNodes("xp"))
          {
-            Type t = x.HasAttribute("t") ? Type.GetType(x.GetAttribute("t")) : null;
-            object v = t == null ? null : t.IsEnum ? Enum.Parse(t, x.InnerText) : Convert.ChangeType(x.InnerText, t, CultureInfo.InvariantCulture);
-            XProperties.Add(x.GetAttribute("n")).PropValue = v;
+            XProperties.Add(x.GetAttribute("n")).PropValue = x.HasAttribute("t") ? FromText(x.GetAttribute("t"), x.InnerText) : null;
          }
          ReadXml(e);
       }
 
+      /// <summary>The value of type typeName written as text (the text itself when the type is not found or not convertible).</summary>
+      static object FromText(string typeName, string s)
+      {
+         Type t = vdDocument.FindType(typeName);
+         if (t == null) return s;
+         if (t.IsEnum) return Enum.Parse(t, s);
+         if (t == typeof(Guid)) return new Guid(s);
+         return typeof(IConvertible).IsAssignableFrom(t) ? Convert.ChangeType(s, t, CultureInfo.InvariantCulture) : s;
+      }
       internal static string D(double d) { return d.ToString("R", CultureInfo.InvariantCulture); }
       internal static double D(XmlElement e, string name, double def = 0)
       {
@@ -165,7 +172,7 @@ namespace VectorDraw.Professional.vdPrimaries
       {
          base.ReadXml(e);
          HandleId = e.HasAttribute("h") ? ulong.Parse(e.GetAttribute("h"), CultureInfo.InvariantCulture) : 0;
-         Layer = Document == null ? null : Document.Layers.FindOrAdd(e.HasAttribute("layer") ? e.GetAttribute("layer") : "0", m_CloneSource?.Layer);
+         Layer = Document == null ? m_CloneSource?.Layer : Document.Layers.FindOrAdd(e.HasAttribute("layer") ? e.GetAttribute("layer") : "0", m_CloneSource?.Layer);
          PenColor = vdColor.Parse(e.GetAttribute("color"));
          LineWeight = (VdConstLineWeight)I(e, "lw", -1);
          LineType = e.HasAttribute("lt") ? e.GetAttribute("lt") : "BYLAYER";
@@ -241,10 +248,26 @@ namespace VectorDraw.Professional.vdPrimaries
          return sel;
       }
 
+      protected override void WriteXml(XmlWriter w)
+      {
+         base.WriteXml(w);
+         vdHatchProperties h = (this as IvdHatchFigure)?.HatchProperties;
+         if (h != null) w.WriteAttributeString("fill", h.FillColor.ToString());
+      }
+      protected override void ReadXml(XmlElement e)
+      {
+         base.ReadXml(e);
+         if (this is IvdHatchFigure)
+            ((IvdHatchFigure)this).HatchProperties = e.HasAttribute("fill") ? new vdHatchProperties(VdConstFill.VdFillModeSolid) { FillColor = vdColor.Parse(e.GetAttribute("fill")) } : null;
+      }
       public override void Draw(Graphics g, Matrix toPixels, Color byBlock)
       {
          gPoints pts = GetSamplePoints(0, 0);
          if (pts.Count < 2) return;
+         vdHatchProperties h = (this as IvdHatchFigure)?.HatchProperties;
+         if (h != null && IsClosed)
+            using (Brush b = new SolidBrush(h.FillColor.ByLayer ? DrawColor(byBlock) : h.FillColor.SystemColor))
+               g.FillPolygon(b, pts.Select(p => Px(toPixels, p)).ToArray());
          using (Pen pen = MakePen(DrawColor(byBlock), toPixels))
             g.DrawLines(pen, pts.Select(p => Px(toPixels, p)).ToArray());
       }
