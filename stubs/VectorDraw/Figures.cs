@@ -646,7 +646,7 @@ namespace VectorDraw.Professional.vdFigures
       public override double DistanceTo(gPoint pt) { return Faces().Any(f => f.Count > 2 && f.IsInside(pt)) ? 0 : double.MaxValue; }
       public override void Draw(Graphics g, Matrix toPixels, Color byBlock)
       {
-         using (Pen pen = MakePen(DrawColor(byBlock), toPixels))
+         using (Pen pen = MakePen(DrawColor(byBlock)))
             foreach (gPoints f in Faces())
                if (f.Count > 1)
                   g.DrawPolygon(pen, f.Select(p => Px(toPixels, p)).ToArray());

@@ -179,8 +179,12 @@ namespace VectorDraw.Professional.vdPrimaries
          visibility = e.GetAttribute("vis") == "0" ? VisibilityEnum.Invisible : VisibilityEnum.Visible;
       }
 
-      internal static Point Px(Matrix toPixels, gPoint p) { gPoint q = toPixels.Transform(p); return new Point((int)Math.Round(q.x), (int)Math.Round(q.y)); }
-      internal Pen MakePen(Color c, Matrix toPixels)
+      internal static Point Px(Matrix toPixels, gPoint p)
+      {
+         gPoint q = toPixels.Transform(p);
+         return new Point((int)Math.Max(-1e6, Math.Min(1e6, q.x)), (int)Math.Max(-1e6, Math.Min(1e6, q.y)));
+      }
+      internal Pen MakePen(Color c)
       {
          int lw = (int)LineWeight;
          if (lw < 0 && Layer != null) lw = (int)Layer.LineWeight;
@@ -268,7 +272,7 @@ namespace VectorDraw.Professional.vdPrimaries
          if (h != null && IsClosed)
             using (Brush b = new SolidBrush(h.FillColor.ByLayer ? DrawColor(byBlock) : h.FillColor.SystemColor))
                g.FillPolygon(b, pts.Select(p => Px(toPixels, p)).ToArray());
-         using (Pen pen = MakePen(DrawColor(byBlock), toPixels))
+         using (Pen pen = MakePen(DrawColor(byBlock)))
             g.DrawLines(pen, pts.Select(p => Px(toPixels, p)).ToArray());
       }
       public override double DistanceTo(gPoint pt)
