@@ -57,13 +57,20 @@ namespace VectorDraw.Professional.vdPrimaries
          XProperties.Clear();
          foreach (XmlElement x in e.SelectNodes("xp"))
          {
-            Type t = x.HasAttribute("t") ? Type.GetType(x.GetAttribute("t")) : null;
-            object v = t == null ? null : t.IsEnum ? Enum.Parse(t, x.InnerText) : Convert.ChangeType(x.InnerText, t, CultureInfo.InvariantCulture);
-            XProperties.Add(x.GetAttribute("n")).PropValue = v;
+            XProperties.Add(x.GetAttribute("n")).PropValue = x.HasAttribute("t") ? FromText(x.GetAttribute("t"), x.InnerText) : null;
          }
          ReadXml(e);
       }
 
+      /// <summary>The value of type typeName written as text (the text itself when the type is not found or not convertible).</summary>
+      static object FromText(string typeName, string s)
+      {
+         Type t = vdDocument.FindType(typeName);
+         if (t == null) return s;
+         if (t.IsEnum) return Enum.Parse(t, s);
+         if (t == typeof(Guid)) return new Guid(s);
+         return typeof(IConvertible).IsAssignableFrom(t) ? Convert.ChangeType(s, t, CultureInfo.InvariantCulture) : s;
+      }
       internal static string D(double d) { return d.ToString("R", CultureInfo.InvariantCulture); }
       internal static double D(XmlElement e, string name, double def = 0)
       {
@@ -165,15 +172,19 @@ namespace VectorDraw.Professional.vdPrimaries
       {
          base.ReadXml(e);
          HandleId = e.HasAttribute("h") ? ulong.Parse(e.GetAttribute("h"), CultureInfo.InvariantCulture) : 0;
-         Layer = Document == null ? null : Document.Layers.FindOrAdd(e.HasAttribute("layer") ? e.GetAttribute("layer") : "0", m_CloneSource?.Layer);
+         Layer = Document == null ? m_CloneSource?.Layer : Document.Layers.FindOrAdd(e.HasAttribute("layer") ? e.GetAttribute("layer") : "0", m_CloneSource?.Layer);
          PenColor = vdColor.Parse(e.GetAttribute("color"));
          LineWeight = (VdConstLineWeight)I(e, "lw", -1);
          LineType = e.HasAttribute("lt") ? e.GetAttribute("lt") : "BYLAYER";
          visibility = e.GetAttribute("vis") == "0" ? VisibilityEnum.Invisible : VisibilityEnum.Visible;
       }
 
-      internal static Point Px(Matrix toPixels, gPoint p) { gPoint q = toPixels.Transform(p); return new Point((int)Math.Round(q.x), (int)Math.Round(q.y)); }
-      internal Pen MakePen(Color c, Matrix toPixels)
+      internal static Point Px(Matrix toPixels, gPoint p)
+      {
+         gPoint q = toPixels.Transform(p);
+         return new Point((int)Math.Max(-1e6, Math.Min(1e6, q.x)), (int)Math.Max(-1e6, Math.Min(1e6, q.y)));
+      }
+      internal Pen MakePen(Color c)
       {
          int lw = (int)LineWeight;
          if (lw < 0 && Layer != null) lw = (int)Layer.LineWeight;
@@ -241,11 +252,27 @@ namespace VectorDraw.Professional.vdPrimaries
          return sel;
       }
 
+      protected override void WriteXml(XmlWriter w)
+      {
+         base.WriteXml(w);
+         vdHatchProperties h = (this as IvdHatchFigure)?.HatchProperties;
+         if (h != null) w.WriteAttributeString("fill", h.FillColor.ToString());
+      }
+      protected override void ReadXml(XmlElement e)
+      {
+         base.ReadXml(e);
+         if (this is IvdHatchFigure)
+            ((IvdHatchFigure)this).HatchProperties = e.HasAttribute("fill") ? new vdHatchProperties(VdConstFill.VdFillModeSolid) { FillColor = vdColor.Parse(e.GetAttribute("fill")) } : null;
+      }
       public override void Draw(Graphics g, Matrix toPixels, Color byBlock)
       {
          gPoints pts = GetSamplePoints(0, 0);
          if (pts.Count < 2) return;
-         using (Pen pen = MakePen(DrawColor(byBlock), toPixels))
+         vdHatchProperties h = (this as IvdHatchFigure)?.HatchProperties;
+         if (h != null && IsClosed)
+            using (Brush b = new SolidBrush(h.FillColor.ByLayer ? DrawColor(byBlock) : h.FillColor.SystemColor))
+               g.FillPolygon(b, pts.Select(p => Px(toPixels, p)).ToArray());
+         using (Pen pen = MakePen(DrawColor(byBlock)))
             g.DrawLines(pen, pts.Select(p => Px(toPixels, p)).ToArray());
       }
       public override double DistanceTo(gPoint pt)
@@ -267,7 +294,6 @@ namespace VectorDraw.Professional.vdPrimaries
       public string Name { get; set; }
       public bool Frozen { get; set; }
       public bool _LayerOff { get; set; }
-      public bool Lock { get; set; }
       public vdColor PenColor { get { return m_PenColor; } set { m_PenColor = value ?? new vdColor(Color.Black); } }
       public VdConstLineWeight LineWeight { get; set; } = VdConstLineWeight.LW_DEFAULT;
       public string LineType { get; set; } = "CONTINUOUS";
@@ -288,7 +314,6 @@ namespace VectorDraw.Professional.vdPrimaries
          w.WriteAttributeString("name", Name);
          if (Frozen) w.WriteAttributeString("frozen", "1");
          if (_LayerOff) w.WriteAttributeString("off", "1");
-         if (Lock) w.WriteAttributeString("lock", "1");
          w.WriteAttributeString("color", PenColor.ToString());
          w.WriteAttributeString("lw", ((int)LineWeight).ToString(CultureInfo.InvariantCulture));
          w.WriteAttributeString("lt", LineType);
@@ -300,7 +325,6 @@ namespace VectorDraw.Professional.vdPrimaries
          Name = e.GetAttribute("name");
          Frozen = e.GetAttribute("frozen") == "1";
          _LayerOff = e.GetAttribute("off") == "1";
-         Lock = e.GetAttribute("lock") == "1";
          PenColor = vdColor.Parse(e.GetAttribute("color"));
          LineWeight = (VdConstLineWeight)I(e, "lw", -3);
          LineType = e.HasAttribute("lt") ? e.GetAttribute("lt") : "CONTINUOUS";
@@ -354,7 +378,6 @@ namespace VectorDraw.Professional.vdPrimaries
 
       public string Name { get; set; }
       public string FontFile { get; set; } = "Arial";
-      public double Height { get; set; }
       public bool IsItalic { get; set; }
       public TextstyleExtra Extra { get; } = new TextstyleExtra();
 
@@ -362,7 +385,6 @@ namespace VectorDraw.Professional.vdPrimaries
       {
          w.WriteAttributeString("name", Name);
          w.WriteAttributeString("font", FontFile);
-         w.WriteAttributeString("height", D(Height));
          if (IsItalic) w.WriteAttributeString("italic", "1");
          if (Extra.Bold) w.WriteAttributeString("bold", "1");
          base.WriteXml(w);
@@ -372,7 +394,6 @@ namespace VectorDraw.Professional.vdPrimaries
          base.ReadXml(e);
          Name = e.GetAttribute("name");
          FontFile = e.HasAttribute("font") ? e.GetAttribute("font") : "Arial";
-         Height = D(e, "height");
          IsItalic = e.GetAttribute("italic") == "1";
          Extra.Bold = e.GetAttribute("bold") == "1";
       }
