@@ -15,7 +15,7 @@ namespace bririzoProject
       private ProjectDomain(string fileName)
       {
          Services = new Services(fileName);
-         Mediator = new MediatorBase();
+         Mediator = new MediatorBase();   // a module interface registers itself: new XxxIntfc(Mediator, this)
          ProjectDrawingsManagement = new ProjectDrawingsManagement(this);
          NotificationsManager.Register(Mediator.HandleNotification);
       }
