@@ -148,6 +148,13 @@ namespace bririzoLib
 
       public static void SetLineWeight(this vdLayer lr, int lineWeight) { lr.LineWeight = (VdConstLineWeight)lineWeight; }
 
+      /// <summary>Erases the layer with its figures (both go at the document's ClearEraseItems).</summary>
+      public static void Delete(this vdLayer lr)
+      {
+         foreach (vdFigure fig in lr.GetReferenceObjects()) fig.Deleted = true;
+         lr.Deleted = true;
+      }
+
       /// <summary>Erases the layer's figures.</summary>
       public static void Clear(this vdLayer lr)
       {
