@@ -234,7 +234,7 @@ namespace bririzoLib
          using (FileDialog dlg = open ? (FileDialog)new OpenFileDialog() : new SaveFileDialog())
          {
             dlg.Title = title;
-            dlg.Filter = "Drawings (*.vdml)|*.vdml|All files (*.*)|*.*";
+            dlg.Filter = "Drawings (*.dwg)|*.dwg|All files (*.*)|*.*";
             dlg.CheckFileExists = mustExist;
             return dlg.ShowDialog(owner) == DialogResult.OK ? dlg.FileName : string.Empty;
          }
