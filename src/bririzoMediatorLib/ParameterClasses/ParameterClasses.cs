@@ -23,6 +23,10 @@ namespace bririzoMediatorLib.ParameterClasses
       public vdLayer SourceLayer { get; set; }
       public vdLayer NewLayer { get; set; }
       public bool ClearMsrmntFigures { get; set; }
+      /// <summary>The list the paste is recorded in.</summary>
+      public ActionsList ActionsList { get; set; }
+      /// <summary>The controller of the sheet pasted onto.</summary>
+      public IDocMsrmnts2dCtrl DocCtrl { get; set; }
    }
 
    /// <summary>CreateMeasurementObj: a new, empty measurement object of the project.</summary>
@@ -30,6 +34,7 @@ namespace bririzoMediatorLib.ParameterClasses
    {
       public Guid OperationId { get; set; }
       public IProjectDomainExt Proj { get; set; }
+      public bririzoMsrmntsBase.MsrmntBase.MsrmntCallbackFunc MsrmntCallBack { get; set; }
    }
 
    /// <summary>StoreMsrmntHyperlink: the hyperlink kept with a measurement.</summary>
