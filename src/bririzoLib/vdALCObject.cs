@@ -56,7 +56,7 @@ namespace bririzoLib
       public Color TextColor { get; set; } = Color.DarkBlue;
       public LinearUnits LengthTextsLinearUnits { get; } = new LinearUnits();
 
-      int Dec { get { return LengthTextsLinearUnits.Precision; } }
+      int Dec { get { return Math.Max(0, Math.Min(15, LengthTextsLinearUnits.Precision)); } }
       double TextH { get { return TextHeight / (HeightScale == 0 ? 1 : HeightScale); } }
 
       public vdFigure ReferenceFigure
@@ -263,7 +263,7 @@ namespace bririzoLib
       // "label=expression" per part, one a line; only the rounded area when the figure is not analysed.
       public string GetAreaString(int scale, bool calcForm = false)
       {
-         string s = !ShowAreaCalculation ? N(Math.Abs(SignedArea()) * scale * scale)
+         string s = m_Vs.Count < 2 ? "" : !ShowAreaCalculation ? N(Math.Abs(SignedArea()) * scale * scale)
             : string.Join("\n", Parts(AnalysisInTriangles, scale).Select(p => p.Label + "=" + p.Expr));
          return calcForm ? s : s.Func2View();
       }
@@ -272,7 +272,7 @@ namespace bririzoLib
       public string GetLengthString(bool calcForm = false)
       {
          IEnumerable<double> l = IsCircle ? new[] { SideLength(0) * 2 } : Enumerable.Range(0, SegCount).Select(SideLength);
-         if (!ShowAreaCalculation) l = new[] { l.Sum() };
+         if (!ShowAreaCalculation && m_Vs.Count > 1) l = new[] { l.Sum() };
          string s = string.Join("+", l.Select(v => N(v * ScaleLengths)));
          return calcForm ? s : s.Num2View();
       }
