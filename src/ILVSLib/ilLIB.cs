@@ -8,12 +8,14 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using DevExpress.XtraBars;
+using FlexCel.XlsAdapter;
 using ILStandardLIB;
 
 namespace ILVSLib
 {
    // The program's base library.
-   // Token strings: "name=value;name=value" (the separator may be another string); names compare without case.
+   // Token strings: "name=value;name=value" (the separator may be another string).
    // Number and formula forms: the stored and calculation forms use '.' as decimal separator and ';' between function
    // arguments; the view forms use the current culture's decimal separator and list separator.
    public static class ilLIB
@@ -39,7 +41,7 @@ namespace ILVSLib
       static bool IsToken(string token, string name)
       {
          int eq = token.IndexOf('=');
-         return string.Equals((eq < 0 ? token : token.Substring(0, eq)).Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase);
+         return string.Equals((eq < 0 ? token : token.Substring(0, eq)).Trim(), name.Trim(), StringComparison.Ordinal);
       }
 
       // The value of the token, "" when there is none.
@@ -213,7 +215,7 @@ namespace ILVSLib
       }
 
       // True while a user interface runs; otherwise messages go to the error output.
-      public static bool UIRunning => Application.MessageLoop || (Application.OpenForms.Count > 0);
+      static bool UIRunning => Application.MessageLoop || (Application.OpenForms.Count > 0);
 
       public static DialogResult MsgBox(string text, MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.Information)
       {
@@ -267,6 +269,42 @@ namespace ILVSLib
          {
             MsgBox(ex.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
          }
+      }
+
+      // Writes the form's caption, its bars and bar items and its named controls (kind, name, caption) to an xlsx file.
+      public static void ExportFormControls(string fileName, Form form, BarManager barManager)
+      {
+         XlsFile xls = new XlsFile(true);
+         xls.NewFile(1);
+         int row = 0;
+         Action<string, string, string> add = (kind, name, caption) =>
+         {
+            row++;
+            xls.SetCellValue(row, 1, kind);
+            xls.SetCellValue(row, 2, name ?? "");
+            xls.SetCellValue(row, 3, caption ?? "");
+         };
+         add("Kind", "Name", "Caption");
+         add("Form", form.Name, form.Text);
+         if (barManager != null)
+         {
+            foreach (Bar bar in barManager.Bars)
+               add("Bar", bar.BarName, bar.Text);
+            foreach (BarItem item in barManager.Items)
+               add("BarItem", item.Name, item.Caption);
+         }
+         Action<Control> addControls = null;
+         addControls = parent =>
+         {
+            foreach (Control c in parent.Controls)
+            {
+               if (c.Name != "")
+                  add(c.GetType().Name, c.Name, c.Text);
+               addControls(c);
+            }
+         };
+         addControls(form);
+         xls.Save(fileName);
       }
 
       #endregion Files
