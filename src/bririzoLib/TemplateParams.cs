@@ -94,21 +94,18 @@ namespace bririzoLib
          services.SaveData(Guid.Empty, t.DataSet, null);
       }
 
-      static string XProp(vdPrimary o, string name) { return Convert.ToString(o.XProperties.FindName(name)?.PropValue) ?? ""; }
-      static void SetXProp(vdPrimary o, string name, string value) { (o.XProperties.FindName(name) ?? o.XProperties.Add(name)).PropValue = value; }
-
       // Gives the layer or figure the colour (and the fill colour of a filled figure) and remembers them.
       public void DefineColor(vdPrimary obj, TemplateColors color, TemplateColors? fillColor = null)
       {
-         SetXProp(obj, ColorIdPropName, ((int)color).ToString());
+         obj.SetXProp(ColorIdPropName, (int)color);
          if (fillColor.HasValue)
-            SetXProp(obj, FillColorIdPropName, ((int)fillColor.Value).ToString());
+            obj.SetXProp(FillColorIdPropName, (int)fillColor.Value);
          SetColor(obj);
       }
 
       public void SetColor(vdPrimary obj)
       {
-         string id = XProp(obj, ColorIdPropName), fill = XProp(obj, FillColorIdPropName);
+         string id = obj.GetXPropStr(ColorIdPropName), fill = obj.GetXPropStr(FillColorIdPropName);
          if (id != "")
          {
             vdColor c = new vdColor(GetColor((TemplateColors)int.Parse(id)));
@@ -124,14 +121,14 @@ namespace bririzoLib
       public void DefineTextHeight(vdFigure fig, double scale)
       {
          if (scale == 0) scale = 1;
-         SetXProp(fig, TextHeightIdPropName, scale.ToString("R", CultureInfo.InvariantCulture));
+         fig.SetXProp(TextHeightIdPropName, scale);
          if (fig is vdText) (fig as vdText).Height = TextHeight / scale;
          else if (fig is vdALCObject) { (fig as vdALCObject).TextHeight = TextHeight; (fig as vdALCObject).HeightScale = scale; }
       }
 
       public void SetTextHeight(vdFigure fig)
       {
-         string s = XProp(fig, TextHeightIdPropName);
+         string s = fig.GetXPropStr(TextHeightIdPropName);
          if (s != "")
             DefineTextHeight(fig, double.Parse(s, CultureInfo.InvariantCulture));
       }

@@ -73,8 +73,8 @@ namespace bririzoLib
       void Capture()
       {
          if (m_Ref == null) return;
-         object t = m_Ref.XProperties.FindName("AnalysisInTriangles")?.PropValue;
-         AnalysisInTriangles = t != null && (t.ToString() == "1" || t.ToString().Equals("true", StringComparison.OrdinalIgnoreCase));
+         string t = m_Ref.GetXPropStr("AnalysisInTriangles");
+         AnalysisInTriangles = t == "1" || t.Equals("true", StringComparison.OrdinalIgnoreCase);
          vdCurve crv = m_Ref as vdCurve;
          vdPolyline pl = crv as vdPolyline;
          m_Analysable = crv != null && !(crv is vdEllipse) && (pl == null || pl.SPlineFlag == VdConstSplineFlag.SFlagSTANDARD);
@@ -108,7 +108,7 @@ namespace bririzoLib
       {
          if (m_RefId == "") return;
          foreach (vdFigure f in ents)
-            if (!f.Deleted && f != this && Convert.ToString(f.XProperties.FindName(RefIdPropName)?.PropValue) == m_RefId)
+            if (!f.Deleted && f != this && f.GetXPropStr(RefIdPropName) == m_RefId)
             {
                ReferenceFigure = f;
                return;
@@ -118,8 +118,7 @@ namespace bririzoLib
       internal void MarkReference(vdFigure fig)
       {
          m_RefId = Guid.NewGuid().ToString();
-         vdXProperty xp = fig.XProperties.FindName(RefIdPropName) ?? fig.XProperties.Add(RefIdPropName);
-         xp.PropValue = m_RefId;
+         fig.SetXProp(RefIdPropName, m_RefId);
          ReferenceFigure = fig;
       }
 
@@ -295,7 +294,7 @@ namespace bririzoLib
       {
          f.Layer = Layer;
          f.PenColor = new vdColor(c);
-         f.XProperties.Add(TemplateParams.ColorIdPropName).PropValue = ((int)id).ToString();
+         f.SetXProp(TemplateParams.ColorIdPropName, (int)id);
          return f;
       }
       void AddText(vdEntities ents, string text, gPoint at, double h)
@@ -315,7 +314,7 @@ namespace bririzoLib
          if (ShowArea && ShowAreaCalculation)
             foreach (ShapeParameters p in Parts(AnalysisInTriangles, ScaleLengths))
             {
-               var pl = new vdPolyline(Document, new Vertexes(p.Outline.Select(v => new Vertex(v))));
+               var pl = new vdPolyline(Document) { VertexList = new Vertexes(p.Outline.Select(v => new Vertex(v))) };
                pl.Flag = VdConstPlineFlag.PlFlagCLOSE;
                ents.Add(Colored(pl, LineColor, TemplateColors.Custom3));
                AddText(ents, p.Label, new gPoint(p.Outline.Average(q => q.x), p.Outline.Average(q => q.y)), h);

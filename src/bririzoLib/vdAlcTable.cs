@@ -48,7 +48,7 @@ namespace bririzoLib
          if (ColSpan == 0 || RowSpan == 0) return ents;
          double x = Table.ColumnX(Col), w = Table.ColumnX(Col + ColSpan) - x, h = RowSpan * Table.CellHeight, m = Table.CellMargin;
          double top = Table.InsertionPoint.y - Row * Table.CellHeight, bottom = top - h;
-         vdPolyline frame = new vdPolyline(doc, new Vertexes { new Vertex(x, top), new Vertex(x + w, top), new Vertex(x + w, bottom), new Vertex(x, bottom) });
+         vdPolyline frame = new vdPolyline(doc) { VertexList = new Vertexes { new Vertex(x, top), new Vertex(x + w, top), new Vertex(x + w, bottom), new Vertex(x, bottom) } };
          frame.Flag = VdConstPlineFlag.PlFlagCLOSE;
          if (Table.FillWithBkColor)
             frame.HatchProperties = new vdHatchProperties(VdConstFill.VdFillModeSolid) { FillColor = new vdColor(Table.BackGroundColor) };

@@ -46,7 +46,7 @@ namespace alsaNex
             Unit = r["MSRMNTUnit"].ToString();
             MsrmntLabel = r["MSRMNTLabel"].ToString();
             Value = r["MSRMNTValue"] is DBNull ? 0 : Convert.ToDouble(r["MSRMNTValue"]);
-            vdLayer lr = doc.Layers.FirstOrDefault(l => Convert.ToString(l.XProperties.FindName("MSRMNTGID")?.PropValue) == id.ToString());
+            vdLayer lr = doc.GetLayerOnXProp("MSRMNTGID", id.ToString());
             Color = lr != null ? lr.PenColor.SystemColor : Color.FromArgb(255, Color.FromArgb(Convert.ToInt32(r["MSRMNTColor"])));
             vdInsert ins = lr == null ? null : lr.GetReferenceObjects().OfType<vdInsert>().FirstOrDefault(i => i.Block != null);
             Block = type == 1 && ins != null ? ins.Block : LegendBlock(doc, type);
@@ -63,7 +63,7 @@ namespace alsaNex
             else if (type == 2) f = new vdLine(doc, new gPoint(0, 0.5), new gPoint(1, 0.5));
             else
             {
-                vdPolyline pl = new vdPolyline(doc, new Vertexes { new Vertex(0, 0.25), new Vertex(1, 0.25), new Vertex(1, 0.75), new Vertex(0, 0.75) });
+                vdPolyline pl = new vdPolyline(doc) { VertexList = new Vertexes { new Vertex(0, 0.25), new Vertex(1, 0.25), new Vertex(1, 0.75), new Vertex(0, 0.75) } };
                 pl.Flag = VdConstPlineFlag.PlFlagCLOSE;
                 pl.HatchProperties = new vdHatchProperties(VdConstFill.VdFillModeSolid);
                 f = pl;
