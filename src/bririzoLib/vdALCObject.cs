@@ -158,14 +158,13 @@ namespace bririzoLib
          return new gPoint((p.x + q.x) / 2 + (q.y - p.y) / c * s, (p.y + q.y) / 2 - (q.x - p.x) / c * s);
       }
 
-      ShapeParameters Part(List<ShapeParameters> l, int type, int sign, string expr, double value, double d1, double d2, double d3, gPoints outline)
+      void Part(List<ShapeParameters> l, int type, int sign, string expr, double value, double d1, double d2, double d3, gPoints outline)
       {
          var sp = new ShapeParameters { FigType = sign * type, Dim1 = d1, Dim2 = d2, Dim3 = d3, Outline = outline };
          sp.Label = "TRZCS"[type - 1].ToString() + (StartNo + l.Count);
          sp.Expr = sign < 0 ? "-" + expr : expr;
          sp.Value = sign * value;
          l.Add(sp);
-         return sp;
       }
 
       void AddPolygonPart(List<ShapeParameters> l, int sign, double k, double a, double b, double h, gPoints outline)
