@@ -94,7 +94,7 @@ namespace VectorDraw.Geometry
    public class DoubleArray : List<double>
    {
       public DoubleArray() { }
-      public DoubleArray(int capacity) : base(capacity) { }
+      public DoubleArray(int count) : base(new double[count]) { }
    }
 
    public class Int32Array : List<int>
