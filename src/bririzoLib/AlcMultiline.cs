@@ -1,3 +1,4 @@
+using bririzoMsrmntsBase;
 using VectorDraw.Professional.vdCollections;
 using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdObjects;
@@ -48,5 +49,15 @@ namespace bririzoLib
 
       public static void DeleteFig(vdFigure fig) { fig.DeleteFig(); }
 
+      /// <summary>Writes the measurement's line width to its layer (removes it when the measurement has no width).</summary>
+      public static void UpdateMsrmnt(MsrmntBase msrmnt)
+      {
+         vdLayer lr = msrmnt.MSRMNTLayer;
+         if (lr == null) return;
+         if (msrmnt.MSRMNTLineMode == LineMode.UserDefinedVariable && msrmnt.MSRMNTLineWidth > 0)
+            lr.SetMsrmntXProp(MsrmntXPropsEnum.ALW, msrmnt.MSRMNTLineWidth);
+         else
+            lr.DeleteMsrmntXProp(MsrmntXPropsEnum.ALW);
+      }
    }
 }

@@ -40,6 +40,13 @@ namespace bririzoLib
          return v;
       }
 
+      /// <summary>What the sheet was opened for (File when not said).</summary>
+      public static DrawingOperationMode OperationMode(this vdDocument doc)
+      {
+         DrawingOperationMode mode;
+         return Enum.TryParse(doc.GetXPropStr("OperationMode"), out mode) ? mode : DrawingOperationMode.File;
+      }
+
       /// <summary>The unit the sheet is drawn in ("m" when not set).</summary>
       public static string DrngUnit(this vdDocument doc, IProjectDomainExt proj)
       {
