@@ -20,7 +20,7 @@ namespace bririzoLib
    /// <summary>The drawing properties of a sheet.</summary>
    public class DrawingProps
    {
-      public int DecimalsNo { get; set; }
+      public short DecimalsNo { get; set; }
    }
 
    /// <summary>Sheets: their settings, layers, regions, blocks. A sheet loaded from the store carries its row's settings
@@ -62,8 +62,8 @@ namespace bririzoLib
 
       public static DrawingProps DrawingPropsOfSheet(this vdDocument doc, IProjectDomainExt proj)
       {
-         int dec;
-         return new DrawingProps { DecimalsNo = int.TryParse(SheetProp(doc, proj, "DRNGDecimals"), out dec) ? dec : 2 };
+         short dec;
+         return new DrawingProps { DecimalsNo = short.TryParse(SheetProp(doc, proj, "DRNGDecimals"), out dec) ? dec : (short)2 };
       }
 
       /// <summary>A value measured on the sheet, rounded to the sheet's decimals.</summary>

@@ -13,7 +13,8 @@
 //   MsrmntCntr and its label text in FigLabelStrs. A figure's id (LrFigId) is its handle, kept by the document file.
 // * Per-figure data: plain XProp "FigData" = "Name=value;Name=value", values of a polyline's vertices or sides joined
 //   by '/' (Height and ExtraLen per vertex, Length per side).
-// * Document XProps: "OperationMode" (DrawingOperationMode), "DrngUnit" (drawing unit), "DecimalsNo".
+// * Document XProps (written by the store when it loads a sheet, see ProjectDrawingsManagement): DRNGGID (the sheet),
+//   OperationMode (a DrawingOperationMode name), DRNGUnit (drawing unit), DRNGUnitType, DRNGDecimals (decimals).
 // * Special layers are named after the SpecialLayers member.
 using System;
 using System.Globalization;
