@@ -16,7 +16,6 @@
 // * Document XProps (written by the store when it loads a sheet, see ProjectDrawingsManagement): DRNGGID (the sheet),
 //   OperationMode (a DrawingOperationMode name), DRNGUnit (drawing unit), DRNGUnitType, DRNGDecimals (decimals).
 // * Special layers are named after the SpecialLayers member.
-using System;
 using System.Globalization;
 using VectorDraw.Professional.vdPrimaries;
 
