@@ -1,0 +1,290 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using bririzoLib;
+using bririzoMediatorLib.ParameterClasses;
+using bririzoMsrmntsBase;
+using bririzoMsrmntsBaseUI;
+using DevExpress.XtraTreeList;
+using DevExpress.XtraTreeList.Columns;
+using DevExpress.XtraTreeList.Nodes;
+using HostServices;
+using ILVSLib;
+using ILVSLib.Notifications;
+using vdControls;
+using VectorDraw.Geometry;
+using VectorDraw.Professional.vdObjects;
+using VectorDraw.Professional.vdPrimaries;
+
+namespace bririzoProject
+{
+   /// <summary>
+   /// The 2D project window, the program's main window: the project's tree of folders, sheets and measurements (several
+   /// nodes selectable), the sheet of the focused node in the view, and the menu commands. A click in the view selects the
+   /// figure under the point (ClickedFigure, ClickedPoint: what the commands act on) and, for a measured figure, its
+   /// measurement and instance. It answers the notifications: refresh the tree, show or hide a measurement's layer,
+   /// select a sheet, reload a sheet after a failed figure action.
+   /// </summary>
+   public class ProjectModule : ilForm, IProjectUI, IProjectModuleMsrmnts2dUI, IMainFrm
+   {
+      private readonly IProjectDomainExt m_Proj;
+      private readonly TreeList m_Tree = new TreeList { Dock = DockStyle.Fill };
+      private readonly vdFramedControl m_View = new vdFramedControl { Dock = DockStyle.Fill };
+      private readonly ToolStripStatusLabel m_Status = new ToolStripStatusLabel();
+      private BindingList<IMsrmnt2dTreeNode> m_Nodes;
+      private SheetCtrl m_DocCtrl;
+
+      public ProjectModule(IProjectDomainExt proj, lncModules module)
+         : base(proj.OperationId)
+      {
+         m_Proj = proj;
+         proj.ProjUI = this;
+         Text = proj.ProjectData.Rows[0]["ProjDescr"] + " - Measurements2d";
+         Size = new Size(1200, 760);
+
+         m_Tree.KeyFieldName = "Id";
+         m_Tree.ParentFieldName = "ParentId";
+         m_Tree.OptionsSelection.MultiSelect = true;
+         foreach (string[] c in new[] { new[] { "Descr", "Description" }, new[] { "Label", "Label" }, new[] { "Value", "Value" }, new[] { "Unit", "Unit" } })
+            m_Tree.Columns.Add(new TreeListColumn { FieldName = c[0], Caption = c[1], Visible = true });
+         m_Tree.Columns.Add(new TreeListColumn { FieldName = "Pos", SortOrder = SortOrder.Ascending });
+         m_Tree.NodeCellStyle += (s, e) =>
+         {
+            if (Item(e.Node).NodeType == (int)PageTreeNodeType.MsrmntRecord)
+               e.Appearance.ForeColor = Color.FromArgb(255, Color.FromArgb(Item(e.Node).Clr));
+         };
+         m_Tree.FocusedNodeChanged += (s, e) => ShowSheet(SheetOf(e.Node), false);
+         m_View.WorldClick += View_WorldClick;
+
+         SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Size = ClientSize, FixedPanel = FixedPanel.Panel1, SplitterDistance = 520 };
+         split.Panel1.Controls.Add(m_Tree);
+         split.Panel2.Controls.Add(m_View);
+         MenuStrip menu = new MenuStrip();
+         AddCommands(menu);
+         StatusStrip status = new StatusStrip();
+         status.Items.Add(m_Status);
+         Controls.AddRange(new Control[] { split, menu, status });
+         MainMenuStrip = menu;
+
+         NotificationsManager.Register(HandleNotification);
+         FormClosed += (s, e) => NotificationsManager.Unregister(HandleNotification);
+         Shown += (s, e) => RefreshTree();
+      }
+
+      #region What the code calls on the program's window
+      public object ActiveModule { get { return this; } }
+      public IDocMsrmnts2dCtrl CurDocCtrl { get { return m_DocCtrl; } }
+      public vdDocument CurDoc { get { return m_DocCtrl == null ? null : m_DocCtrl.Doc; } }
+      public AppearanceDefault DefAppearance { get; } = new AppearanceDefault();
+
+      /// <summary>The figure under the last click in the view (null: none) and the clicked point.</summary>
+      public vdFigure ClickedFigure { get; private set; }
+      public gPoint ClickedPoint { get; private set; }
+      #endregion
+
+      #region Commands
+      /// <summary>The menu commands, one line each: "menu/caption" and the handler.</summary>
+      private void AddCommands(MenuStrip menu)
+      {
+         Tuple<string, Action>[] commands =
+         {
+            Tuple.Create<string, Action>("Project/Open project...", OpenProject),
+            Tuple.Create<string, Action>("Project/Exit", Close),
+         };
+         foreach (Tuple<string, Action> c in commands)
+         {
+            string[] path = c.Item1.Split('/');
+            ToolStripMenuItem top = menu.Items.OfType<ToolStripMenuItem>().FirstOrDefault(i => i.Text == path[0]) ?? (ToolStripMenuItem)menu.Items.Add(path[0]);
+            top.DropDownItems.Add(path[1], null, (s, e) => c.Item2());
+         }
+      }
+
+      private void OpenProject()
+      {
+         string fileName = alsaNex.Program.AskProjectFile(this);
+         if (fileName != "")
+            alsaNex.Program.Open(fileName);
+      }
+      #endregion
+
+      #region Tree
+      private IMsrmnt2dTreeNode Item(TreeListNode node)
+      {
+         return node == null ? null : m_Nodes[node.Id];
+      }
+
+      /// <summary>
+      /// The tree's nodes: folders, sheets and measurements, built as Msrmnts2dTree.LoadTreeData builds them (once the core
+      /// files join, the body is Msrmnts2dIntfc.Msrmnts2dTree(m_Proj).MsrmntsTreeNodes and Node goes).
+      /// </summary>
+      private BindingList<IMsrmnt2dTreeNode> TreeNodes()
+      {
+         DataSet ds = m_Proj.Services.LoadData(m_Proj.OperationId, null, new[] { DataItem.Drawings, DataItem.Measurements }, null,
+            new object[] { new DrawingsLoadParams() { FieldsToLoad = "ObjType,ObjGID,ObjParentGID,ObjPos,FldrDescr,DRNGTitle" } }, ObjectUseMode.View);
+         string folder = CommonInfo.GetObjectTypeDesc(PageTreeNodeType.PageFolder), page = CommonInfo.GetDrawingTreeNodeTypeStr(DrawingTreeNodeType.Page);
+         IEnumerable<IMsrmnt2dTreeNode> sheets = ds.Tables[0].AsEnumerable()
+            .Where(r => new[] { folder, page, CommonInfo.GetDrawingTreeNodeTypeStr(DrawingTreeNodeType.Rebars) }.Contains(r.Field<string>("ObjType")))
+            .OrderBy(r => r.Field<string>("ObjType") == folder ? 0 : 1).Select(r => new Node
+            {
+               Id = r.Field<Guid>("ObjGID"),
+               ParentId = r.Field<Guid>("ObjParentGID"),
+               Code = "",
+               Descr = r.Field<string>(r.Field<string>("ObjType") == folder ? "FldrDescr" : "DRNGTitle"),
+               Pos = r.Field<int>("ObjPos"),
+               NodeType = (int)(r.Field<string>("ObjType") == folder ? PageTreeNodeType.PageFolder :
+                  r.Field<string>("ObjType") == page ? PageTreeNodeType.PageDrawing : PageTreeNodeType.RebarsDrawing)
+            });
+         IEnumerable<IMsrmnt2dTreeNode> msrmnts = ds.Tables[1].AsEnumerable().Select(r =>
+         {
+            Node n = new Node { Unit = r.Field<string>("MSRMNTUnit") };
+            n.UpdateNode(null, r);
+            return n;
+         });
+         return new BindingList<IMsrmnt2dTreeNode>(sheets.Concat(msrmnts).ToList());
+      }
+
+      /// <summary>A node of the tree until Msrmnts2dTree gives them.</summary>
+      private class Node : MsrmntTreeNode, IMsrmnt2dTreeNode
+      {
+         public string Unit { get; set; }
+      }
+
+      /// <summary>Loads the tree again; the sheet shown stays focused (else the first sheet).</summary>
+      private void RefreshTree()
+      {
+         m_Nodes = TreeNodes();
+         m_Tree.DataSource = m_Nodes;
+         m_Tree.ExpandAll();
+         if (m_DocCtrl != null)
+            SelectNode(n => n.Id.ToString() == m_DocCtrl.SheetGID);
+         else
+            SelectNode(n => SheetOf(n) != Guid.Empty);
+      }
+
+      private static TreeListNode FindNode(IEnumerable<TreeListNode> nodes, Func<TreeListNode, bool> match)
+      {
+         foreach (TreeListNode n in nodes)
+         {
+            TreeListNode res = match(n) ? n : FindNode(n.Nodes, match);
+            if (res != null)
+               return res;
+         }
+         return null;
+      }
+
+      /// <summary>Focuses and selects the first node that matches (its parents expanded), which shows its sheet.</summary>
+      private void SelectNode(Func<IMsrmnt2dTreeNode, bool> match)
+      {
+         TreeListNode node = FindNode(m_Tree.Nodes, n => match(Item(n)));
+         if (node != null)
+            m_Tree.FocusedNode = node;
+      }
+
+      /// <summary>The sheet a node shows: a sheet node's own, a measurement's (its parent); empty for a folder.</summary>
+      private static Guid SheetOf(IMsrmnt2dTreeNode node)
+      {
+         if (node == null)
+            return Guid.Empty;
+         switch ((PageTreeNodeType)node.NodeType)
+         {
+            case PageTreeNodeType.PageDrawing:
+            case PageTreeNodeType.RebarsDrawing:
+               return node.Id;
+            case PageTreeNodeType.MsrmntRecord:
+               return node.ParentId;
+         }
+         return Guid.Empty;
+      }
+
+      private Guid SheetOf(TreeListNode node)
+      {
+         return SheetOf(Item(node));
+      }
+      #endregion
+
+      #region Sheet
+      /// <summary>Shows the sheet (read again from the store when reload, else only when another one is shown).</summary>
+      private void ShowSheet(Guid sheetId, bool reload)
+      {
+         if ((sheetId == Guid.Empty) || (!reload && (m_DocCtrl != null) && (m_DocCtrl.SheetGID == sheetId.ToString())))
+            return;
+         vdDocument doc = new vdDocument();
+         if (!m_Proj.ProjectDrawingsManagement.SheetFromDB(doc, sheetId.ToString(), false, false))
+            return;
+         m_DocCtrl = new SheetCtrl(this, doc, sheetId.ToString());
+         ClickedFigure = null;
+         ClickedPoint = null;
+         doc.ZoomExtents();
+         m_View.BaseControl.ActiveDocument = doc;
+         m_Status.Text = doc.FileName;
+      }
+
+      /// <summary>Selects the figure under the point; a measured figure's measurement and instance become the edited ones.</summary>
+      private void View_WorldClick(object sender, gPoint point, MouseButtons button)
+      {
+         if (m_DocCtrl == null)
+            return;
+         ClickedPoint = point;
+         ClickedFigure = m_View.FigureAt(point);
+         string msrmntId = (ClickedFigure == null) || (ClickedFigure.Layer == null) ? "" : ClickedFigure.Layer.MeasurementGID();
+         m_Status.Text = string.Format("{0}  ({1:0.###}, {2:0.###})  {3}", CurDoc.FileName, point.x, point.y,
+            ClickedFigure == null ? "" : ClickedFigure.GetType().Name + " on " + ClickedFigure.Layer?.Name);
+         if (msrmntId != "")
+            m_DocCtrl.DrngOperations.EditMeasurement(string.Format("MeasurementGid={0};InstanceNo={1}", msrmntId, ClickedFigure.GetXPropStr(MsrmntBase.FigMINoPropName)), null);
+      }
+
+      /// <summary>The controller of the sheet shown: editing a measurement also selects it in the tree.</summary>
+      private class SheetCtrl : DocCtrl, IDrawingOperations
+      {
+         private readonly ProjectModule m_Owner;
+
+         public SheetCtrl(ProjectModule owner, vdDocument doc, string sheetGID)
+            : base(doc, sheetGID)
+         {
+            m_Owner = owner;
+         }
+
+         void IDrawingOperations.EditMeasurement(string prms, ActionsList actions)
+         {
+            EditMeasurement(prms, actions);
+            m_Owner.SelectNode(n => n.Id == EditedMsrmntId);
+            m_Owner.m_Status.Text += string.Format("  instance {0}", EditedInstanceNo);
+         }
+      }
+      #endregion
+
+      #region Notifications
+      private bool HandleNotification(INotificationMessage message)
+      {
+         ProjectViewNotificationMessage view = message as ProjectViewNotificationMessage;
+         SheetNotificationMessage sheet = message as SheetNotificationMessage;
+         if ((view != null) && (view.ProjId == m_Proj.ProjGID))
+         {
+            if (view.Code == ProjectViewNotificationCode.ProjectViewSetLayerVisibility)
+            {
+               string data = view.Data as string;
+               m_DocCtrl?.SetLayerVisibility(ilLIB.ReadToken("MSRMNTGID", data), ilLIB.ReadToken("IsVisible", data) == "1");
+            }
+            else
+               RefreshTree();
+            return true;
+         }
+         if ((sheet == null) || (sheet.ProjId != m_Proj.ProjGID))
+            return false;
+         vdDocument doc = sheet.SheetSpec == null ? null : sheet.SheetSpec.SheetDoc;
+         string sheetId = doc != null ? doc.GetXPropStr("DRNGGID") : m_DocCtrl == null ? "" : m_DocCtrl.SheetGID;
+         if (sheet.Code == DrawingNotificationCode.SelectSheet)
+            SelectNode(n => n.Id.ToString() == sheetId);
+         else if ((sheet.Code == DrawingNotificationCode.drfFigureActionFailed) && (m_DocCtrl != null) && (sheetId == m_DocCtrl.SheetGID))
+            ShowSheet(ilLIB.GetGuid(sheetId), true);
+         else
+            m_View.Invalidate(true);
+         return true;
+      }
+      #endregion
+   }
+}
