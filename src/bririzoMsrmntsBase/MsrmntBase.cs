@@ -86,7 +86,7 @@ namespace bririzoMsrmntsBase
    /// tables named by DataItem; on a sheet its figures are on its layer (MSRMNTLayer, XProp MSRMNTGID).
    /// The measurement objects are made by the module that owns them (mediator action CreateMeasurementObj).
    /// </summary>
-   public abstract class MsrmntBase : IMsrmntBase
+   public abstract class MsrmntBase : IMsrmntBase, IMeasurement
    {
       public delegate void MsrmntCallbackFunc(MsrmntBase msrmnt, MsrmntCallbackType callbackType);
 

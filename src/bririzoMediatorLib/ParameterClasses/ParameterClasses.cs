@@ -7,6 +7,7 @@ namespace bririzoMediatorLib.ParameterClasses
    /// <summary>GetMeasurementAnalysis: the measurement analysed against one WBS item.</summary>
    public class MsrmntAnalysisParams
    {
+      public HostServices.IMeasurement Msrmnt { get; set; }
       public Guid WBSItemId { get; set; }
    }
 
