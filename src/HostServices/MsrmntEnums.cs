@@ -39,11 +39,11 @@ namespace HostServices
    /// <summary>What a sheet document was opened for.</summary>
    public enum DrawingOperationMode
    {
-      /// <summary>Loaded from the project store for batch processing.</summary>
+      /// <summary>Loaded from the project store for batch work (document XProp OperationMode "File").</summary>
       File,
-      /// <summary>Opened in the sheet editor of the application.</summary>
+      /// <summary>Opened on behalf of another application.</summary>
       ExternalApplication,
-      /// <summary>Opened for taking measurements.</summary>
+      /// <summary>Opened in the sheet editor for measuring ("Measurement").</summary>
       Measurement
    }
 
