@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using bririzoLib;
 using bririzoMediatorLib.ParameterClasses;
 using bririzoProject;
 using ILVSLib;
@@ -26,7 +27,7 @@ namespace alsaNex
       internal static void Open(string fileName)
       {
          ProjectDomain proj = ProjectDomain.Open(fileName);
-         ProjectModule frm = new ProjectModule(proj, lncModules.UIProject2D);
+         ProjectModule frm = (ProjectModule)proj.MdtrExec(ProjMdtrActions.ViewProject2D, new CreateProjectModulePrms { Proj = proj });
          Form old = s_Context.MainForm;
          ilLIB.MainForm = s_Context.MainForm = frm;
          ilLIB.MainFrmIntfc = frm;

@@ -53,7 +53,7 @@ namespace alsaNex
 
         public void Calculate(bool notifyAfterSave, bool saveDoc, bool skipLabelling, bool doSave = true, IAction action = null)
         {
-            if (m_MeasurementLayer.Document.OperationMode() != DrawingOperationMode.ExternalApplication) return;
+            if (!m_MeasurementLayer.Document.CanCalculateMeasurements()) return;
             if (!m_MeasurementLayer.IsMeasurementLayer()) return;
 
             Cursor curCursor = Cursor.Current;
@@ -97,16 +97,16 @@ namespace alsaNex
 
         private void UpdateMsrmnt()
         {
-            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.res0, MsrmntFields.expr0, CalcRes.MsrmntResult[0], CalcRes.MsrmntExpr[0]);
-            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.res1, MsrmntFields.None, CalcRes.MsrmntResult[1], string.Empty);
-            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.res2, MsrmntFields.None, CalcRes.MsrmntResult[2], string.Empty);
-            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.No, MsrmntFields.None, CalcRes.MsrmntCount, string.Empty);
-            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.Length, MsrmntFields.None, CalcRes.MsrmntLength[0], string.Empty);
-            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.LengthU, MsrmntFields.None, CalcRes.MsrmntLength[1], string.Empty);
-            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.LengthD, MsrmntFields.None, CalcRes.MsrmntLength[2], string.Empty);
-            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.Area, MsrmntFields.None, CalcRes.MsrmntArea[0], string.Empty);
-            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.AreaU, MsrmntFields.None, CalcRes.MsrmntArea[1], string.Empty);
-            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.AreaD, MsrmntFields.None, CalcRes.MsrmntArea[2], string.Empty);
+            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.MSRMNTValue, MsrmntFields.MSRMNTExpr, CalcRes.MsrmntResult[0], CalcRes.MsrmntExpr[0]);
+            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.MSRMNTValueL, MsrmntFields.NA, CalcRes.MsrmntResult[1], string.Empty);
+            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.MSRMNTValueR, MsrmntFields.NA, CalcRes.MsrmntResult[2], string.Empty);
+            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.MSRMNTCount, MsrmntFields.NA, CalcRes.MsrmntCount, string.Empty);
+            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.MSRMNTLength, MsrmntFields.NA, CalcRes.MsrmntLength[0], string.Empty);
+            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.MSRMNTLengthL, MsrmntFields.NA, CalcRes.MsrmntLength[1], string.Empty);
+            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.MSRMNTLengthR, MsrmntFields.NA, CalcRes.MsrmntLength[2], string.Empty);
+            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.MSRMNTArea, MsrmntFields.NA, CalcRes.MsrmntArea[0], string.Empty);
+            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.MSRMNTAreaL, MsrmntFields.NA, CalcRes.MsrmntArea[1], string.Empty);
+            m_Msrmnt.SetMsrmntValueV2(MsrmntFields.MSRMNTAreaR, MsrmntFields.NA, CalcRes.MsrmntArea[2], string.Empty);
             m_MeasurementLayer.SetMsrmntXProp(MsrmntXPropsEnum.Measurement, m_Msrmnt.MSRMNTValue, null);
         }
 
@@ -177,9 +177,9 @@ namespace alsaNex
                         {
                             string idxStr = i.ToString();
 
-                            fig.DeleteMsrmntXProp(MsrmntXPropsEnum.Length, idxStr);
-                            fig.DeleteMsrmntXProp(MsrmntXPropsEnum.Area, idxStr);
-                            fig.DeleteMsrmntXProp(MsrmntXPropsEnum.Volume, idxStr);
+                            fig.DeleteMsrmntXProp(MsrmntXPropsEnum.ResultExpr, idxStr);
+                            fig.DeleteMsrmntXProp(MsrmntXPropsEnum.LengthExpr, idxStr);
+                            fig.DeleteMsrmntXProp(MsrmntXPropsEnum.AreaExpr, idxStr);
 
                             //SNH If fig doesn't exist then it was not set during GetFigs due to some reason
                             if (figs.Figs[i] == null || figs.Figs[i].Fig == null)
@@ -224,9 +224,9 @@ namespace alsaNex
                             res.InstncResult[i] += value;
                             res.InstncResultExpr[i] = AppendExpr(simpleCalc ? expr : value.ToString().Num2Calc(), 1, res.InstncResultExpr[i], false);
 
-                            fig.SetMsrmntXProp(MsrmntXPropsEnum.Length, !string.IsNullOrEmpty(expr) ? expr : figResultByCountExpr, idxStr);
-                            fig.SetMsrmntXProp(MsrmntXPropsEnum.Area, figLenExpr, idxStr);
-                            fig.SetMsrmntXProp(MsrmntXPropsEnum.Volume, figAreaExpr, idxStr);
+                            fig.SetMsrmntXProp(MsrmntXPropsEnum.ResultExpr, !string.IsNullOrEmpty(expr) ? expr : figResultByCountExpr, idxStr);
+                            fig.SetMsrmntXProp(MsrmntXPropsEnum.LengthExpr, figLenExpr, idxStr);
+                            fig.SetMsrmntXProp(MsrmntXPropsEnum.AreaExpr, figAreaExpr, idxStr);
                         }
                     }
                     else
@@ -245,16 +245,16 @@ namespace alsaNex
 
             CountAdjustment(res);
 
-            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.res0, MsrmntInstncFields.expr0, res.InstncResult[0], res.InstncResultExpr[0], miId);
-            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.res1, MsrmntInstncFields.expr1, res.InstncResult[1], res.InstncResultExpr[1], miId);
-            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.res2, MsrmntInstncFields.expr2, res.InstncResult[2], res.InstncResultExpr[2], miId);
-            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.No, MsrmntInstncFields.None, res.InstncCount, res.InstncCount.ToString(), miId);
-            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.Length, MsrmntInstncFields.LengthExpr, res.InstncLength[0], res.InstncLengthExpr[0], miId);
-            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.LengthU, MsrmntInstncFields.LengthUExpr, res.InstncLength[1], res.InstncLengthExpr[1], miId);
-            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.LengthD, MsrmntInstncFields.LengthDExpr, res.InstncLength[2], res.InstncLengthExpr[2], miId);
-            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.Area, MsrmntInstncFields.AreaExpr, res.InstncArea[0], res.InstncAreaExpr[0], miId);
-            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.AreaU, MsrmntInstncFields.AreaUExpr, res.InstncArea[1], res.InstncAreaExpr[1], miId);
-            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.AreaD, MsrmntInstncFields.AreaDExpr, res.InstncArea[2], res.InstncAreaExpr[2], miId);
+            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.MIValue, MsrmntInstncFields.MIExpr, res.InstncResult[0], res.InstncResultExpr[0], miId);
+            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.MIValueL, MsrmntInstncFields.MILExpr, res.InstncResult[1], res.InstncResultExpr[1], miId);
+            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.MIValueR, MsrmntInstncFields.MIRExpr, res.InstncResult[2], res.InstncResultExpr[2], miId);
+            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.MICount, MsrmntInstncFields.NA, res.InstncCount, res.InstncCount.ToString(), miId);
+            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.MILength, MsrmntInstncFields.MILengthExpr, res.InstncLength[0], res.InstncLengthExpr[0], miId);
+            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.MILengthL, MsrmntInstncFields.MILengthLExpr, res.InstncLength[1], res.InstncLengthExpr[1], miId);
+            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.MILengthR, MsrmntInstncFields.MILengthRExpr, res.InstncLength[2], res.InstncLengthExpr[2], miId);
+            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.MIArea, MsrmntInstncFields.MIAreaExpr, res.InstncArea[0], res.InstncAreaExpr[0], miId);
+            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.MIAreaL, MsrmntInstncFields.MIAreaLExpr, res.InstncArea[1], res.InstncAreaExpr[1], miId);
+            m_Msrmnt.SetInstanceValueV2(MsrmntInstncFields.MIAreaR, MsrmntInstncFields.MIAreaRExpr, res.InstncArea[2], res.InstncAreaExpr[2], miId);
 
             return res;
         }

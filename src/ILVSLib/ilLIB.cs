@@ -78,14 +78,14 @@ namespace ILVSLib
          return (o == null) || (o is DBNull);
       }
 
-      public static bool IsZero(this double d)
+      public static bool IsZero(this double d, double tolerance = Epsilon)
       {
-         return Math.Abs(d) < Epsilon;
+         return Math.Abs(d) < tolerance;
       }
 
-      public static bool IsZero(this decimal d)
+      public static bool IsZero(this decimal d, decimal tolerance = (decimal)Epsilon)
       {
-         return Math.Abs(d) < (decimal)Epsilon;
+         return Math.Abs(d) < tolerance;
       }
 
       // A number in stored or view form; 0 when it is not a number.

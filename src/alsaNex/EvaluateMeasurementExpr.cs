@@ -28,8 +28,8 @@ namespace alsaNex
 
             if (useParams)
             {
-                foreach (DataRow r in exnLib.exnServices.ExnAppServices.Lib.MeasurementsParams.Rows) AddAssignment(exprs, "P" + r["MPNo"].ToString(), Msrmnt2d.GetParamValue(r, projectParams).ToString());
-                DataTable t = exnLib.exnServices.ExnAppServices.Lib.CustomMeasurementTable(CustomMeasurementId, "MSRMNTParams", "");
+                foreach (DataRow r in bririzoLib.bririzoServices.BririzoAppServices.Lib.MeasurementsParams.Rows) AddAssignment(exprs, "P" + r["MPNo"].ToString(), Msrmnt2d.GetParamValue(r, projectParams).ToString());
+                DataTable t = bririzoLib.bririzoServices.BririzoAppServices.Lib.CustomMeasurementTable(CustomMeasurementId, "MSRMNTParams", "");
                 foreach (DataRow r in t.Rows) AddAssignment(exprs, r["Code"].ToString(), "1");
                 AddAssignment(exprs, Msrmnt2d.MsrmntFactor, "1");
                 if (MeasurementType > 0)
@@ -100,7 +100,7 @@ namespace alsaNex
                 double dval = Convert.ToDouble(val);
                 if (dval == Double.PositiveInfinity || dval == Double.NegativeInfinity) return EvaluateMeasurementExpr.errNAN;
                 decimal d = Convert.ToDecimal(val);
-                if (decimalsNo < 10) d = exnLib.numericExt.Rnd(d, decimalsNo);
+                if (decimalsNo < 10) d = bririzoLib.numericExt.Rnd(d, decimalsNo);
                 return d.ToString();
             }
             catch { }

@@ -47,6 +47,13 @@ namespace bririzoLib
          return Enum.TryParse(doc.GetXPropStr("OperationMode"), out mode) ? mode : DrawingOperationMode.File;
       }
 
+      /// <summary>The sheet's measurements may be calculated: in the sheet editor (Measurement) and in batch work (File).</summary>
+      public static bool CanCalculateMeasurements(this vdDocument doc)
+      {
+         DrawingOperationMode mode = doc.OperationMode();
+         return (mode == DrawingOperationMode.Measurement) || (mode == DrawingOperationMode.File);
+      }
+
       /// <summary>The unit the sheet is drawn in ("m" when not set).</summary>
       public static string DrngUnit(this vdDocument doc, IProjectDomainExt proj)
       {

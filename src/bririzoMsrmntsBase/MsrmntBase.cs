@@ -298,6 +298,8 @@ namespace bririzoMsrmntsBase
          msrmnt.m_Document = doc;
          if (doc != null)
             msrmnt.MSRMNTLayer = doc.GetLayerOnXProp("MSRMNTGID", msrmntId.ToString());
+         if ((msrmnt.MSRMNTLayer != null) && (msrmnt.TblMsrmnt.Rows.Count == 1))
+            AlcMultiline.UpdateMsrmnt(msrmnt);
          return msrmnt;
       }
 

@@ -15,7 +15,8 @@ namespace bririzoProject
       private ProjectDomain(string fileName)
       {
          Services = new Services(fileName);
-         Mediator = new MediatorBase();   // a module interface registers itself: new XxxIntfc(Mediator, this)
+         Mediator = new MediatorBase();
+         new alsaNex.Msrmnts2dIntfc(Mediator, this);
          ProjectDrawingsManagement = new ProjectDrawingsManagement(this);
          NotificationsManager.Register(Mediator.HandleNotification);
       }

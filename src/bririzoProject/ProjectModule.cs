@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using bririzoLib;
+using bririzoMediatorLib;
 using bririzoMediatorLib.ParameterClasses;
 using bririzoMsrmntsBase;
 using bririzoMsrmntsBaseUI;
@@ -94,6 +95,8 @@ namespace bririzoProject
          {
             Tuple.Create<string, Action>("Project/Open project...", OpenProject),
             Tuple.Create<string, Action>("Project/Exit", Close),
+            Tuple.Create<string, Action>("Measurements/Calculate measurement", CalculateMeasurement),
+            Tuple.Create<string, Action>("Measurements/Calculate project", CalculateProject),
          };
          foreach (Tuple<string, Action> c in commands)
          {
@@ -109,6 +112,30 @@ namespace bririzoProject
          if (fileName != "")
             alsaNex.Program.Open(fileName);
       }
+
+      /// <summary>Calculates the focused measurement on the sheet shown and saves it with the sheet.</summary>
+      private void CalculateMeasurement()
+      {
+         IMsrmnt2dTreeNode node = Item(m_Tree.FocusedNode);
+         MsrmntBase msrmnt = (node == null) || (node.NodeType != (int)PageTreeNodeType.MsrmntRecord) || (CurDoc == null) ? null :
+            MsrmntBase.LoadMeasurement(m_Proj.OperationId, m_Proj, node.Id, MsrmntClassType.Msrmnt2d, CurDoc);
+         if ((msrmnt == null) || (msrmnt.MSRMNTLayer == null))
+            return;
+         msrmnt.Calculate(true, true, false);
+         m_Status.Text = string.Format("{0} = {1} {2}", msrmnt.MSRMNTDescr, msrmnt.MSRMNTValue, msrmnt.MSRMNTUnit);
+         RefreshTree();
+         m_View.Invalidate(true);
+      }
+
+      /// <summary>Calculates every measurement of the project; the sheet shown is read again.</summary>
+      private void CalculateProject()
+      {
+         object count = m_Proj.MdtrExec(ProjMdtrActions.CalcMsrmnts, new CalcMsrmntsPrms());
+         RefreshTree();
+         if (m_DocCtrl != null)
+            ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
+         m_Status.Text = string.Format("{0} measurements calculated", count);
+      }
       #endregion
 
       #region Tree
@@ -117,40 +144,10 @@ namespace bririzoProject
          return node == null ? null : m_Nodes[node.Id];
       }
 
-      /// <summary>
-      /// The tree's nodes: folders, sheets and measurements, built as Msrmnts2dTree.LoadTreeData builds them (once the core
-      /// files join, the body is Msrmnts2dIntfc.Msrmnts2dTree(m_Proj).MsrmntsTreeNodes and Node goes).
-      /// </summary>
+      /// <summary>The tree's nodes: folders, sheets and measurements (the project's Msrmnts2dTree).</summary>
       private BindingList<IMsrmnt2dTreeNode> TreeNodes()
       {
-         DataSet ds = m_Proj.Services.LoadData(m_Proj.OperationId, null, new[] { DataItem.Drawings, DataItem.Measurements }, null,
-            new object[] { new DrawingsLoadParams() { FieldsToLoad = "ObjType,ObjGID,ObjParentGID,ObjPos,FldrDescr,DRNGTitle" } }, ObjectUseMode.View);
-         string folder = CommonInfo.GetObjectTypeDesc(PageTreeNodeType.PageFolder), page = CommonInfo.GetDrawingTreeNodeTypeStr(DrawingTreeNodeType.Page);
-         IEnumerable<IMsrmnt2dTreeNode> sheets = ds.Tables[0].AsEnumerable()
-            .Where(r => new[] { folder, page, CommonInfo.GetDrawingTreeNodeTypeStr(DrawingTreeNodeType.Rebars) }.Contains(r.Field<string>("ObjType")))
-            .OrderBy(r => r.Field<string>("ObjType") == folder ? 0 : 1).Select(r => new Node
-            {
-               Id = r.Field<Guid>("ObjGID"),
-               ParentId = r.Field<Guid>("ObjParentGID"),
-               Code = "",
-               Descr = r.Field<string>(r.Field<string>("ObjType") == folder ? "FldrDescr" : "DRNGTitle"),
-               Pos = r.Field<int>("ObjPos"),
-               NodeType = (int)(r.Field<string>("ObjType") == folder ? PageTreeNodeType.PageFolder :
-                  r.Field<string>("ObjType") == page ? PageTreeNodeType.PageDrawing : PageTreeNodeType.RebarsDrawing)
-            });
-         IEnumerable<IMsrmnt2dTreeNode> msrmnts = ds.Tables[1].AsEnumerable().Select(r =>
-         {
-            Node n = new Node { Unit = r.Field<string>("MSRMNTUnit") };
-            n.UpdateNode(null, r);
-            return n;
-         });
-         return new BindingList<IMsrmnt2dTreeNode>(sheets.Concat(msrmnts).ToList());
-      }
-
-      /// <summary>A node of the tree until Msrmnts2dTree gives them.</summary>
-      private class Node : MsrmntTreeNode, IMsrmnt2dTreeNode
-      {
-         public string Unit { get; set; }
+         return alsaNex.Msrmnts2dIntfc.Msrmnts2dTree(m_Proj).MsrmntsTreeNodes;
       }
 
       /// <summary>Loads the tree again; the sheet shown stays focused (else the first sheet).</summary>

@@ -1,10 +1,10 @@
 using System;
 using System.Data;
-using exnMsrmntsBase;
-using exnLib;
-using exnMediatorLib;
+using bririzoMsrmntsBase;
+using bririzoLib;
+using bririzoMediatorLib;
 using HostServices;
-using exnMediatorLib.ParameterClasses;
+using bririzoMediatorLib.ParameterClasses;
 using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdCollections;
@@ -46,7 +46,7 @@ namespace alsaNex
         }
         public static DataTable Msrmnts2d(IProjectDomainExt proj)
         {
-            return proj.MdtrExec(ProjMdtrActions.GetMsrmnts2d, null, false) as DataTable; 
+            return proj.MdtrExec(ProjMdtrActions.GetMeasurements2dTable, null, false) as DataTable; 
         }
         public static IMsrmnts2dTree Msrmnts2dTree(IProjectDomainExt proj)
         {
@@ -97,12 +97,12 @@ namespace alsaNex
                     break;
                 case ProjMdtrActions.ViewProject2D:
                     CreateProjectModulePrms cpmp = prms as CreateProjectModulePrms;
-                    return new exnProject.ProjectModule(cpmp.Proj, lncModules.UIProject2D) ;
+                    return new bririzoProject.ProjectModule(cpmp.Proj, lncModules.UIProject2D) ;
             }
             return null;
         }
 
-        public Msrmnts2dIntfc(exnMediatorLib.MediatorBase mediatorBase, IProjectDomainExt proj)
+        public Msrmnts2dIntfc(bririzoMediatorLib.MediatorBase mediatorBase, IProjectDomainExt proj)
             : base(mediatorBase, proj)
         {
         }
@@ -149,9 +149,9 @@ namespace alsaNex
         private void ClearTable(object prms)
         {            
             DataItem d = (DataItem)(int)prms;
-            if (d == DataItem.MSRMNTS2D)  m_Msrmnts2d = null;
-            else if (d == DataItem.MSRMNTS2DWPS) m_MeasurementWPs = null;
-            else if (d == DataItem.WBSMEASUREMENTSTREE) m_WbsMsrmnts2dTree = null;
+            if (d == DataItem.Measurements)  m_Msrmnts2d = null;
+            else if (d == DataItem.MeasurementWPs) m_MeasurementWPs = null;
+            else if (d == DataItem.WBSMeasurementsTree) m_WbsMsrmnts2dTree = null;
         }
 
         IMeasurementsAnalysis GetMeasurementAnalysis(MsrmntAnalysisParams prms)
@@ -165,9 +165,9 @@ namespace alsaNex
         {
             if (m_Msrmnts2d == null | reload)
             {
-                m_DataSet.FreeTable(DataItem.MSRMNTS2D); 
-                m_Proj.Services.LoadData(m_Proj.OperationId, m_DataSet, new DataItem[] { DataItem.MSRMNTS2D }, new string[] { m_Proj.ProjGID.ToString() }, new object[] { new MsrmntsLoadParams() }, ObjectUseMode.Normal, null);
-                m_Msrmnts2d = m_DataSet.Tables[DataItem.MSRMNTS2D.ToString()];
+                m_DataSet.FreeTable(DataItem.Measurements); 
+                m_Proj.Services.LoadData(m_Proj.OperationId, m_DataSet, new DataItem[] { DataItem.Measurements }, new string[] { m_Proj.ProjGID.ToString() }, new object[] { new MsrmntsLoadParams() }, ObjectUseMode.Normal, null);
+                m_Msrmnts2d = m_DataSet.Tables[DataItem.Measurements.ToString()];
             }
         }        
        
@@ -175,9 +175,9 @@ namespace alsaNex
         {
             if (m_WbsMsrmnts2dTree == null | reload)
             {
-                m_DataSet.FreeTable(DataItem.WBSMEASUREMENTSTREE);
-                m_Proj.Services.LoadData(m_Proj.OperationId, m_DataSet, new DataItem[] { DataItem.WBSMEASUREMENTSTREE }, new string[] { m_Proj.ProjGID.ToString() }, null, ObjectUseMode.Normal, null);
-                m_WbsMsrmnts2dTree = m_DataSet.Tables[DataItem.WBSMEASUREMENTSTREE.ToString()];
+                m_DataSet.FreeTable(DataItem.WBSMeasurementsTree);
+                m_Proj.Services.LoadData(m_Proj.OperationId, m_DataSet, new DataItem[] { DataItem.WBSMeasurementsTree }, new string[] { m_Proj.ProjGID.ToString() }, null, ObjectUseMode.Normal, null);
+                m_WbsMsrmnts2dTree = m_DataSet.Tables[DataItem.WBSMeasurementsTree.ToString()];
                 m_WbsMsrmnts2dTree.Columns.Add("Cost", typeof(double));
                 m_WbsMsrmnts2dTree.Columns["Cost"].Expression = "WPPrice * Qnt";
                 m_WbsMsrmnts2dTree.Columns.Add("Locked", typeof(bool));                    
@@ -202,9 +202,9 @@ namespace alsaNex
         {
             if (m_MeasurementWPs == null | reload)
             {
-                m_DataSet.FreeTable(DataItem.MSRMNTS2DWPS);
-                m_Proj.Services.LoadData(m_Proj.OperationId, m_DataSet, new DataItem[] { DataItem.MSRMNTS2DWPS }, new string[] { m_Proj.ProjGID.ToString() }, null, ObjectUseMode.Normal, null);
-                m_MeasurementWPs = m_DataSet.Tables[DataItem.MSRMNTS2DWPS.ToString()];                
+                m_DataSet.FreeTable(DataItem.MeasurementWPs);
+                m_Proj.Services.LoadData(m_Proj.OperationId, m_DataSet, new DataItem[] { DataItem.MeasurementWPs }, new string[] { m_Proj.ProjGID.ToString() }, null, ObjectUseMode.Normal, null);
+                m_MeasurementWPs = m_DataSet.Tables[DataItem.MeasurementWPs.ToString()];                
             }
         }
 

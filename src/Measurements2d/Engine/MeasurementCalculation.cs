@@ -50,7 +50,7 @@ namespace alsaNex
 
         public void Calculate(bool notifyAfterSave, bool saveDoc, bool skipLabelling, bool doSave = true, IAction action = null)
         {
-            if (m_MeasurementLayer.Document.OperationMode() != HostServices.DrawingOperationMode.Measurement)
+            if (!m_MeasurementLayer.Document.CanCalculateMeasurements())
                 return;
 
             if (!m_MeasurementLayer.IsMeasurementLayer())
@@ -136,16 +136,16 @@ namespace alsaNex
 
                 switch (fld)
                 {
-                    case HostServices.MsrmntInstncFields.MIValue4:
+                    case HostServices.MsrmntInstncFields.MICount:
                         if (fs==1)
                             value = value + 1;
                         break;
-                    case HostServices.MsrmntInstncFields.MIValue5:
+                    case HostServices.MsrmntInstncFields.MILength:
                         res = GetCurveLength(fig as vdCurve, ref locExpr);
                         value = value + (fs * res);
                         auxPls = CalcAuxLines(instanceNo, fig, areas, lengths, fs);
                         break;
-                    case HostServices.MsrmntInstncFields.MIValue8:
+                    case HostServices.MsrmntInstncFields.MIArea:
                         res = GetCurveArea(instanceNo, fig, false, ref locExpr);
                         value = value + (fs * res);
                         auxPls = CalcAuxLines(instanceNo, fig, areas, lengths, fs);
@@ -157,13 +157,13 @@ namespace alsaNex
 
             switch (fld)
             {
-                case HostServices.MsrmntInstncFields.MIValue5:
-                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIValue6, lengths[0].IsZero(0.000000001M) ? value : lengths[0], null, instanceNo);
-                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIValue7, lengths[1].IsZero(0.000000001M) ? value : lengths[1], null, instanceNo);
+                case HostServices.MsrmntInstncFields.MILength:
+                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MILengthL, lengths[0].IsZero(0.000000001M) ? value : lengths[0], null, instanceNo);
+                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MILengthR, lengths[1].IsZero(0.000000001M) ? value : lengths[1], null, instanceNo);
                     break;
-                case HostServices.MsrmntInstncFields.MIValue8:
-                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIValue9, areas[0].IsZero(0.000000001M) ? value : areas[0], null, instanceNo);
-                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIValue10, areas[1].IsZero(0.000000001M) ? value : areas[1], null, instanceNo);
+                case HostServices.MsrmntInstncFields.MIArea:
+                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIAreaL, areas[0].IsZero(0.000000001M) ? value : areas[0], null, instanceNo);
+                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIAreaR, areas[1].IsZero(0.000000001M) ? value : areas[1], null, instanceNo);
                     break;
             }
         }
@@ -173,9 +173,9 @@ namespace alsaNex
 
             if (msrmntType > 1)
             {
-                CalcExtraResult(HostServices.MsrmntInstncFields.MIValue4, instanceNo);
-                CalcExtraResult(HostServices.MsrmntInstncFields.MIValue5, instanceNo);
-                CalcExtraResult(HostServices.MsrmntInstncFields.MIValue8, instanceNo);
+                CalcExtraResult(HostServices.MsrmntInstncFields.MICount, instanceNo);
+                CalcExtraResult(HostServices.MsrmntInstncFields.MILength, instanceNo);
+                CalcExtraResult(HostServices.MsrmntInstncFields.MIArea, instanceNo);
             }
         }
 
@@ -211,13 +211,13 @@ namespace alsaNex
                             break;
                     }
 
-                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIValue1, miCalcRes.InstncValue[0], miCalcRes.InstncExpr[0], instanceId);
+                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIValue, miCalcRes.InstncValue[0], miCalcRes.InstncExpr[0], instanceId);
 
                     miCalcRes.InstncValue[1] = miCalcRes.InstncValue[1].IsZero(0.000000001M) ? miCalcRes.InstncValue[0] : miCalcRes.InstncValue[1];
-                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIValue2, miCalcRes.InstncValue[1], null, instanceId);
+                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIValueL, miCalcRes.InstncValue[1], null, instanceId);
 
                     miCalcRes.InstncValue[2] = miCalcRes.InstncValue[2].IsZero(0.000000001M) ? miCalcRes.InstncValue[0] : miCalcRes.InstncValue[2];
-                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIValue3, miCalcRes.InstncValue[2], null, instanceId);
+                    m_Msrmnt.SetInstanceValue(HostServices.MsrmntInstncFields.MIValueR, miCalcRes.InstncValue[2], null, instanceId);
 
                     for (int k =0; k<ValuesCount; k++)
                         ret.MsrmntValue[k] = ret.MsrmntValue[k] + miCalcRes.InstncValue[k];
@@ -275,11 +275,11 @@ namespace alsaNex
 
                 m_Msrmnt.MSRMNTExpr = ilLIB.Num2Calc(m2dCalcRes.MsrmntExpr[0]);
 
-                MsrmntXProps.SetMsrmntXProp(m_MeasurementLayer, MsrmntXPropsEnum.Value, m_Msrmnt.MSRMNTValue);
+                MsrmntXProps.SetMsrmntXProp(m_MeasurementLayer, MsrmntXPropsEnum.Measurement, m_Msrmnt.MSRMNTValue);
             }
             catch
             {
-                MsrmntXProps.SetMsrmntXProp(m_MeasurementLayer, MsrmntXPropsEnum.Value, 0);
+                MsrmntXProps.SetMsrmntXProp(m_MeasurementLayer, MsrmntXPropsEnum.Measurement, 0);
             }
         }
 #region Calc Lib
@@ -296,7 +296,7 @@ namespace alsaNex
         private int SidesNo(vdPolyline pl)
         {
             int ret = pl.VertexList.Count;
-            if (pl.Flag != Constants.VdConstPlineFlag.vdFlagPlineCLOSED)
+            if (pl.Flag != Constants.VdConstPlineFlag.PlFlagCLOSE)
                 ret--;
             return ret;
         }
@@ -365,7 +365,7 @@ namespace alsaNex
                     decimal h1 = (decimal)VertexData[i];
                     decimal h2 = 0;
 
-                    if ((i == (sidesN - 1)) && (pl.Flag == Constants.VdConstPlineFlag.vdFlagPlineCLOSED))
+                    if ((i == (sidesN - 1)) && (pl.Flag == Constants.VdConstPlineFlag.PlFlagCLOSE))
                         h2 = (decimal)VertexData[0];
                     else
                         h2 = (decimal)VertexData[i + 1];
@@ -375,7 +375,7 @@ namespace alsaNex
                         ret = ret + h1 + len;
                         PrepExpr(h1, ref aExpr);
                         PrepExpr(len, ref aExpr);
-                        if ((i == (sidesN - 1)) && (pl.Flag == Constants.VdConstPlineFlag.vdFlagPlineOPEN))
+                        if ((i == (sidesN - 1)) && (pl.Flag == Constants.VdConstPlineFlag.PlFlagOPEN))
                         {
                             ret = ret + h2;
                             PrepExpr(h2, ref aExpr);
@@ -630,7 +630,7 @@ namespace alsaNex
             else if (fig is vdPolyline)
             {
                 vertCount = (fig as vdPolyline).VertexList.Count;
-                if ((fig as vdPolyline).Flag == Constants.VdConstPlineFlag.vdFlagPlineOPEN)
+                if ((fig as vdPolyline).Flag == Constants.VdConstPlineFlag.PlFlagOPEN)
                     vertCount--;
             }
 

@@ -15,7 +15,6 @@ using VectorDraw.Professional.vdCollections;
 using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdPrimaries;
-using vdFramedControl;
 using bririzoLib;
 using bririzoLibrary;
 using bririzoMediatorLib;
@@ -135,7 +134,7 @@ namespace alsaNex
                 return "";
 
             msrmnt.MSRMNTLayer = fig.Layer;
-            if ((msrmnt.MSRMNTType == (Int32)MsrmntClassType.Msrmnt2d) || (msrmnt.MSRMNTType == (Int32)MsrmntClassType.MsrmntLength))
+            if ((msrmnt.MSRMNTType == (Int32)Msrmnt2dType.Count) || (msrmnt.MSRMNTType == (Int32)Msrmnt2dType.Length))
                 return "";
             if (!(fig is vdPolyline))
                 return "";
@@ -144,7 +143,7 @@ namespace alsaNex
             {
                 int instanceNo = ilLIB.ToInt(fig.GetXPropStr("FigMINo"), 0);
                 data = msrmnt.MIData(instanceNo);
-                if (msrmnt.MSRMNTType == (Int32)MsrmntClassType.Msrmnt3d)
+                if (msrmnt.MSRMNTType == (Int32)Msrmnt2dType.Volume)
                 {
                     int jobType = msrmnt.MIJobType(instanceNo);
                     if ((jobType == 1) || (jobType == 2) || (jobType == 8))
@@ -358,7 +357,7 @@ namespace alsaNex
             string measurementParams = prms;
             if (measurementParams == null)
             {
-                if (MSRMNTType == (Int32)MsrmntClassType.Msrmnt2d)
+                if (MSRMNTType == (Int32)Msrmnt2dType.Count)
                     instId = GetFirstInstance();
                 measurementParams = MIParams(instId);
             }
@@ -759,7 +758,7 @@ namespace alsaNex
                 return 0;
 
             double value = dr[fldName].ToString().ToDoubleV2();
-            if (convertToWPUnit && (MSRMNTType > (Int32)MsrmntClassType.Msrmnt2d) && (entryName != "C") && !string.IsNullOrEmpty(wpUnit))
+            if (convertToWPUnit && (MSRMNTType > (Int32)Msrmnt2dType.Count) && (entryName != "C") && !string.IsNullOrEmpty(wpUnit))
             {
                 if ((entryName != "R") || (MSRMNTType == UnitsLIB.UnitType(BririzoAppServices.Lib.UnitAliases, wpUnit)))
                 {
@@ -782,7 +781,7 @@ namespace alsaNex
                 double value = GetInstanceValue(pair.Key, instanceNo, wpUnit, convertToWPUnit);
                 msrmntFuncVars.Add(new MsrmntFuncVar(pair.Key.ToString(), value, true));
 
-                if ((pair.Key == Msrmnt2dRes.R) && (MSRMNTType == (Int32)MsrmntClassType.Msrmnt3d))
+                if ((pair.Key == Msrmnt2dRes.R) && (MSRMNTType == (Int32)Msrmnt2dType.Volume))
                 {
                     e = value;
                 }
@@ -850,7 +849,7 @@ namespace alsaNex
                     instanceValue = MISign(instanceNo) * GetInstanceValue(Msrmnt2dRes.R, instanceNo, wpUnit, convertToWPUnit);
                 else
                 {
-                    if (MIExpr(instanceNo) != "" || MSRMNTType == (Int32)MsrmntClassType.Undefined)
+                    if (MIExpr(instanceNo) != "" || MSRMNTType == (Int32)Msrmnt2dType.Composite)
                     {
                         string val = GetInstanceWPValue(instanceNo, (MISign(instanceNo) < 0), ref formula, ref instanceWPParams, wpUnit, convertToWPUnit);
                         if (val == "NAN")
@@ -903,7 +902,7 @@ namespace alsaNex
 
         private void UpdateWPQnts(DataRow[] drs, bool addQnt)
         {
-            DataTable tblWBSTree = this.Proj.MdtrExec(ProjMdtrActions.GetWBSMsrmntsTree, null, false) as DataTable;
+            DataTable tblWBSTree = this.Proj.MdtrExec(ProjMdtrActions.GetWBSMeasurementsTree, null, false) as DataTable;
             double sign = addQnt ? 1 : -1;
             foreach (DataRow dr in drs)
             {
@@ -921,8 +920,8 @@ namespace alsaNex
 
         public override void UpdateDBdata()
         {
-            DataTable tblWBSTree = this.Proj.MdtrExec(ProjMdtrActions.GetWBSMsrmntsTree, null, false) as DataTable;
-            DataTable tblMsrmnts = this.Proj.MdtrExec(ProjMdtrActions.GetMsrmntsTable, null, false) as DataTable;
+            DataTable tblWBSTree = this.Proj.MdtrExec(ProjMdtrActions.GetWBSMeasurementsTree, null, false) as DataTable;
+            DataTable tblMsrmnts = this.Proj.MdtrExec(ProjMdtrActions.GetMeasurements2dTable, null, false) as DataTable;
             m_Msrmnts2dTree.Update(this);
             this.Proj.UpdateTable(tblMsrmnts, tblMsrmnts.Select(string.Format("MSRMNTGID = '{0}'", this.MsrmntIdOriginal)), this.TblMsrmnt);
 
@@ -937,7 +936,7 @@ namespace alsaNex
             this.Proj.UpdateTable(tblWBSTree, drsOld, tblNew);
             UpdateWPQnts(tblNew.Select(), true);
 
-            this.Proj.MdtrExec(ProjMdtrActions.RefreshDataItem, DataItem.MeasurementWPs, false);
+            this.Proj.MdtrExec(ProjMdtrActions.ClearTable, DataItem.MeasurementWPs, false);
         }
 
         protected override string GetTables2Ignore()
@@ -1037,7 +1036,7 @@ namespace alsaNex
         {
             if (!m_MsrmntSaveParams.SkipMeasurementValuesCalculation && (MsrmntRowState != DataRowState.Deleted))
             {
-                if (MSRMNTType != (Int32)MsrmntClassType.Undefined)
+                if (MSRMNTType != (Int32)Msrmnt2dType.Composite)
                 {
                     CleanMsrmntInstances();
 
@@ -1169,7 +1168,7 @@ namespace alsaNex
 
             if (isNeasurementType)
             {
-                if (this.MSRMNTType == (Int32)MsrmntClassType.Msrmnt2d)
+                if (this.MSRMNTType == (Int32)Msrmnt2dType.Count)
                     this.MSRMNTUnit = ilStandardLIB.RsrcMngr.GetStrRsrc("Items");
                 else
                     this.MSRMNTUnit = UnitsLIB.StandardUnit(BririzoAppServices.Lib.UnitAliases, BririzoAppServices.Lib.BaseToDisplayUnit, (Int32)doc.UnitType(this.Proj), doc.DrngUnit(this.Proj), this.MSRMNTType);
@@ -1215,7 +1214,7 @@ namespace alsaNex
         #region 3D
         public override void Prepare3dObjects(vdLayer lr, List<vdPolyline> tempPolylines)
         {
-            if ((this.MSRMNTType == (Int32)MsrmntClassType.Msrmnt2d) || (this.MSRMNTType == (Int32)MsrmntClassType.MsrmntLength))
+            if ((this.MSRMNTType == (Int32)Msrmnt2dType.Count) || (this.MSRMNTType == (Int32)Msrmnt2dType.Length))
                 return;
 
             vdEntities ents = lr.GetReferenceObjects();
@@ -1252,7 +1251,7 @@ namespace alsaNex
 
                     if (modify3dNow)
                     {
-                        if (this.MSRMNTType == (int)MsrmntClassType.MsrmntArea)
+                        if (this.MSRMNTType == (int)Msrmnt2dType.Area)
                         {
                             string slopeStr = ilLIB.ReadToken("Slope", MIData(i));
                             double slope = numericExt.GetSlope(slopeStr);

@@ -179,7 +179,7 @@ namespace alsaNex
                            RowType = MeasurementsAnalysisRowType.InstanceNode,
                            Description = dr["MIDescr"].ToString(),
                            InstanceType = Convert.ToInt32(dr["MIJobType"].ToString()),
-                           InstanceNo = Convert.ToInt32(dr[MsrmntInstncFields.L4MsrmntJobNo.ToString()].ToString()),
+                           InstanceNo = Convert.ToInt32(dr[MsrmntInstncFields.MIId.ToString()].ToString()),
                            Value = ilLIB.IsNull(dr["MIValue"]) ? 0 : Convert.ToDouble(dr["MIValue"]),
                            R = ilLIB.IsNull(dr["MIValue"]) ? 0 : Convert.ToDouble(dr["MIValue"]),
                            C = ilLIB.IsNull(dr["MICount"]) ? 0 : Convert.ToDouble(dr["MICount"]),
@@ -198,7 +198,7 @@ namespace alsaNex
         {
             Msrmnt2d msrmnt2d = msrmnt as Msrmnt2d;
             Proj = msrmnt2d.Proj;
-            m_MsrmntWPs = Proj.MdtrExec(ProjMdtrActions.MeasurementWPsLst, null, false) as DataTable;
+            m_MsrmntWPs = Proj.MdtrExec(ProjMdtrActions.GetMeasurementWPs, null, false) as DataTable;
             DataSet dsWBS = Proj.Services.LoadData(m_OperationId, null, new DataItem[] { DataItem.WBS }, null, new object[] { 
                                               new WBSLoadParams()
                                                 { WPId = wpGID} }, ObjectUseMode.Update,

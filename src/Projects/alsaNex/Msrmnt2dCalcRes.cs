@@ -12,7 +12,7 @@ using VectorDraw.Professional.Constants;
 using bririzoSystemLib;
 using ILVSLib;
 using bririzoMsrmntsBase;
-using VectorDraw.Professional.Actions.ActionUtilities;
+using VectorDraw.Professional.ActionUtilities;
 using bririzoMsrmntsBaseUI;
 using VectorDraw.Professional.CmdObjects;
 using bririzoDrawings;

@@ -22,7 +22,7 @@ namespace alsaNex
 
         protected override int CalcSheet(Guid sheetId, vdDocument doc)
         {
-            if (doc.OperationMode() != HostServices.DrawingOperationMode.File)
+            if (!doc.CanCalculateMeasurements())
                 return 0;
             int retVal = 0;
             try
@@ -57,7 +57,7 @@ namespace alsaNex
             foreach (DataRow row in rows)
             {
                 Msrmnt2d measurement = MsrmntBase.LoadMeasurement(m_OperationId, m_Proj, new Guid(row["MSRMNTGID"].ToString()), 
-                  HostServices.MsrmntClassType.bririzoMeasurement, null, null, null) as Msrmnt2d;
+                  HostServices.MsrmntClassType.Msrmnt2d, null, null, null) as Msrmnt2d;
                 measurement.Save(new MsrmntSaveParams() { NotifyAfterSave = true });
             }
 

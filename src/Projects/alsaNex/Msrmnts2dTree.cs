@@ -63,7 +63,7 @@ namespace alsaNex
          List<IMsrmnt2dTreeNode> srchNodes = MsrmntsTreeNodes.ToList().FindAll(
             delegate(IMsrmnt2dTreeNode node)
             {
-               return (node.NodeType == 3) && (node.ParentId == sheetId);
+               return (node.NodeType == (int)PageTreeNodeType.MsrmntRecord) && (node.ParentId == sheetId);
             });
 
          return srchNodes.ToList();

@@ -1,5 +1,5 @@
-using exnLib;
-using exnMsrmntsBase;
+using bririzoLib;
+using bririzoMsrmntsBase;
 using HostServices;
 using ILStandardLIB;
 using ILVSLib;
@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Data.SqlTypes;
 using VectorDraw.Professional.ActionUtilities;
 using VectorDraw.Professional.Constants;
-using VectorDraw.Professional.dObjects;
+using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.Utilities;
 using VectorDraw.Professional.vdCollections;
 using VectorDraw.Professional.vdFigures;
@@ -49,7 +49,7 @@ namespace alsaNex
     {
       m_Fig = fig;
       m_Msrmnt = msrmnt;
-      int miNo = ilLIB.s2i(exnLib.vdPrimaryExt.GetXPropStr(fig, "FigMINo"), 0);
+      int miNo = ilLIB.s2i(bririzoLib.vdPrimaryExt.GetXPropStr(fig, "FigMINo"), 0);
       m_InstncJt = msrmnt.MIJobType(miNo);
 
       Items = new List<Msrmnt2dFigAnalysisV2>();
@@ -237,7 +237,7 @@ namespace alsaNex
 
     private void GetLabels()
     {
-      string[] lblLrFigs = MsrmntXProps.GetMsrmntXPropStr(m_Fig, MsrmntXPropsEnum.MultiholeTemplate, null).Trim().Split(new char[] { ';' });
+      string[] lblLrFigs = MsrmntXProps.GetMsrmntXPropStr(m_Fig, MsrmntXPropsEnum.FigLabelIds, null).Trim().Split(new char[] { ';' });
       if (lblLrFigs.Length == 0) return;
 
       foreach (string lblLrFig in lblLrFigs)
@@ -245,13 +245,13 @@ namespace alsaNex
         vdInsert lbl = m_Fig.Layer.GetFigByLrFigId(lblLrFig.ToULong(0)) as vdInsert;
 
         if (lbl != null)
-          if (MlLabelSheet.FigLabelType(lbl) == FigDtlType.lengthLabel)
+          if (MlLabelSheet.FigLabelType(lbl) == FigDtlType.length)
           {
             if (m_SideLabels == null)
               m_SideLabels = new List<vdInsert>();
             m_SideLabels.Add(lbl);
           }
-          else if (MlLabelSheet.FigLabelType(lbl) == FigDtlType.blockLabel)
+          else if (MlLabelSheet.FigLabelType(lbl) == FigDtlType.count)
             m_BlockLabel = lbl;
           else 
             m_AreaLabel = lbl;

@@ -1,8 +1,8 @@
 using EvaluateOnXls;
-using exnLib;
+using bririzoLib;
 using HostServices;
 using ILVSLib;
-using VectorDraw.Professional.dObjects;
+using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdFigures;
 
 namespace alsaNex
@@ -39,7 +39,7 @@ namespace alsaNex
           object res = evalOnXls.Calc(null);
           if (res is FlexCel.Core.TFormula) res = ((FlexCel.Core.TFormula)res).Result;
 
-          return exnLib.numericExt.Rnd(res.o2d(), m_DecimalsNo);
+          return bririzoLib.numericExt.Rnd(res.o2d(), m_DecimalsNo);
         }
         catch 
         {}

@@ -1,5 +1,5 @@
 using EvaluateOnXls;
-using exnLib;
+using bririzoLib;
 using HostServices;
 using ILStandardLIB;
 using System;

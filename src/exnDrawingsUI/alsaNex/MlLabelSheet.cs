@@ -5,8 +5,8 @@ using VectorDraw.Professional.vdCollections;
 using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdPrimaries;
 using VectorDraw.Professional.Constants;
-using exnMsrmntsBase;
-using exnLib;
+using bririzoMsrmntsBase;
+using bririzoLib;
 using VectorDraw.Geometry;
 using VectorDraw.Professional.vdObjects;
 using ILVSLib;
@@ -80,14 +80,14 @@ namespace alsaNex
 
         #region Variables
         MlProperties m_MIProperties = MlProperties.Load();
-        exnProject.ProjectDomain m_Proj = null;
+        bririzoProject.ProjectDomain m_Proj = null;
         ilWaitFrm m_WaitFrm = null;
         int m_FiguresNo = 0;
         vdSelection m_FigureSelection = null; 
         #endregion
 
         #region Constructors
-        public MlLabelSheet(exnProject.ProjectDomain proj)
+        public MlLabelSheet(bririzoProject.ProjectDomain proj)
         {
             m_Proj = proj;
         } // end constructor
@@ -97,8 +97,8 @@ namespace alsaNex
         private vdBlock LabelBlock(vdDocument doc, 
                 HostServices.FigDtlType lt)
         {
-            string path = ILStandardLIB.ilStandardLIB.ExecutingAssemblyFolder + 
-                @"\Images\Labels\";
+            string path = System.IO.Path.Combine(ILStandardLIB.ilStandardLIB.ExecutingAssemblyFolder,
+                "Images", "Labels") + System.IO.Path.DirectorySeparatorChar;
             string blkName = (
                     lt == HostServices.FigDtlType.area ?
                         m_MIProperties.AreaLabel :
@@ -394,7 +394,7 @@ namespace alsaNex
             double valLn = Math.Round(ln.Length(), msrmnt.DecimalsNo);
             Matrix invMatrix = ln.ECSMatrix.GetInvertion();
             gPoint insertionPoint =  null;
-            double labelAngle = exnLibExt.GetMidPosition(
+            double labelAngle = bririzoLibExt.GetMidPosition(
                 new Vertex(ln.StartPoint), new Vertex(ln.EndPoint), 
                 ref insertionPoint, true, true, invMatrix);
             ln.ClearFigureLabels(HostServices.FigDtlType.length);
@@ -415,7 +415,7 @@ namespace alsaNex
             double valLn = Math.Round(arc.Length(),msrmnt.DecimalsNo);
             Matrix invMatrix = arc.ECSMatrix.GetInvertion();
             gPoint insertionPoint = null;
-            double labelAngle = exnLibExt.GetMidPosition(
+            double labelAngle = bririzoLibExt.GetMidPosition(
                 arc.AsPolyline().VertexList[0], arc.AsPolyline().VertexList[1], 
                 ref insertionPoint, true, true, invMatrix);
             arc.ClearFigureLabels(HostServices.FigDtlType.length);
@@ -465,7 +465,7 @@ namespace alsaNex
             {
                 double valSide = Math.Round(rectPl.VertexList[cntr].Distance3D(rectPl.VertexList[cntr + 1])
                     , msrmnt.DecimalsNo);
-                double labelAngle=exnLibExt.GetMidPosition(rectPl.VertexList[cntr],
+                double labelAngle=bririzoLibExt.GetMidPosition(rectPl.VertexList[cntr],
                     rectPl.VertexList[cntr + 1], ref insertionPoint,
                     true, true, invMatrix);
                 ++sideCntr;
@@ -550,7 +550,7 @@ namespace alsaNex
                         pl1 = plCurve.VertexList[cntr + 1];
                     double valSide = Math.Round(plCurve.SideLength(pl0, pl1), msrmnt.DecimalsNo);
                     gPoint insertionPoint = null;
-                    double labelAngle = exnLibExt.GetMidPosition(pl0, pl1, 
+                    double labelAngle = bririzoLibExt.GetMidPosition(pl0, pl1, 
                         ref insertionPoint, true, 
                         plCurve.IsClockwise(), invMatrix);
                     sideCntr++;
@@ -562,7 +562,7 @@ namespace alsaNex
                     {
                         lblIns.Rotation = labelAngle;
                         MsrmntXProps.SetMsrmntXProp(lblIns,
-                            MsrmntXPropsEnum.LabelSide, sideCntr);
+                            MsrmntXPropsEnum.FigSide, sideCntr);
                         lblIns.Update();
                     }
                     else
@@ -618,7 +618,7 @@ namespace alsaNex
                                 figLab = val ?? "";
                             if (m_MIProperties.QuantitiesDisplayMode == 3)    
                                 figLab += ILStandardLIB.UnitsLIB.UnitOfType(
-                                    exnLib.exnServices.ExnAppServices.Lib.UnitAliases,
+                                    bririzoLib.bririzoServices.BririzoAppServices.Lib.UnitAliases,
                                      msrmnt.MSRMNTUnit,
                                     2);
                         } // end if
@@ -632,7 +632,7 @@ namespace alsaNex
                                 lbVal = val ?? "";
                                 if (m_MIProperties.QuantitiesDisplayMode == 3)    
                                     lbVal += ILStandardLIB.UnitsLIB.UnitOfType(
-                                        exnLib.exnServices.ExnAppServices.Lib.UnitAliases,
+                                        bririzoLib.bririzoServices.BririzoAppServices.Lib.UnitAliases,
                                          msrmnt.MSRMNTUnit, 
                                         3);
 

@@ -1,6 +1,9 @@
 using bririzoLib;
 using ILVSLib;
 using System;
+using System.Data;
+using HostServices;
+using bririzoMsrmntsBase;
 using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdPrimaries;
 
@@ -12,7 +15,7 @@ namespace alsaNex
         {
             int calcType = 0;
             bool lengthJob = (jobType == 5) || (jobType == 6) || (jobType == 7) || (jobType == 10);
-            bool areaJob = (jobType == 3) || (jobType == 4) || (jobType == 9);
+            bool areaJob = (jobType == 3) || (jobType == 4) || (jobType == 9) || (jobType == 12);
             bool jobDependentType = (msrmntType == 3) || (msrmntType == 4);
             if (msrmntType == 1 || (jobDependentType && lengthJob))
             {
@@ -48,6 +51,18 @@ namespace alsaNex
 
             int MINo2 = ilLIB.s2i(fig.GetXPropStr("FigMINo"));
             return MINo2 == MINo;
+        }
+
+        /// <summary>
+        /// A measurement object whose MsrmntDataset holds the project's instances, instance WPs, figure analysis and
+        /// measurement WPs (those of wpFilter, all when null), in this order.
+        /// </summary>
+        public static MsrmntBase SelectMsrmntsXWBSWPs(IProjectDomainExt proj, string wpFilter)
+        {
+            DataSet ds = proj.Services.LoadData(proj.OperationId, null, new[] { DataItem.MeasurementInstances, DataItem.MeasurementInstancesWPs,
+                DataItem.MeasurementFigureAnalysis }, null, null);
+            proj.Services.LoadData(proj.OperationId, ds, new[] { DataItem.MeasurementWPs }, null, null, ObjectUseMode.Normal, wpFilter);
+            return MsrmntBase.LoadMeasurement(proj.OperationId, proj, Guid.Empty, MsrmntClassType.Msrmnt2d, null, null, ds);
         }
     }
 }

@@ -242,10 +242,10 @@ namespace alsaNex
             string wbsFormulaParams = string.Empty;
             CalcFigWbsFormula(msrmntFuncVars, item, wbsFunc, msrmnt.DecimalsNo, ref itemExpression, ref itemValue, ref wbsFormulaParams);
             Msrmnts2dAnalysisNodeV2 measuredFigureNode = new Msrmnts2dAnalysisNodeV2() { Id = Guid.NewGuid(), ParentId = instanceId, NodeType = Msrmnts2dAnalysisNodeTypeV2.MFI,
-              L = MsrmntXProps.GetMsrmntXPropStr(prim, MsrmntXPropsEnum.Figure_L, "0"),
-              LL = MsrmntXProps.GetMsrmntXPropStr(prim, MsrmntXPropsEnum.Figure_L, "1"),
-              LR = MsrmntXProps.GetMsrmntXPropStr(prim, MsrmntXPropsEnum.Figure_L, "2"),
-              Label = item.Label == null ? MsrmntXProps.GetMsrmntXPropStr(prim, MsrmntXPropsEnum.FigHatch) : MsrmntXProps.GetMsrmntXPropStr(item.Label, MsrmntXPropsEnum.FigItemAnlsysis_LabelText),
+              L = MsrmntXProps.GetMsrmntXPropStr(prim, MsrmntXPropsEnum.LengthExpr, "0"),
+              LL = MsrmntXProps.GetMsrmntXPropStr(prim, MsrmntXPropsEnum.LengthExpr, "1"),
+              LR = MsrmntXProps.GetMsrmntXPropStr(prim, MsrmntXPropsEnum.LengthExpr, "2"),
+              Label = item.Label == null ? MsrmntXProps.GetMsrmntXPropStr(prim, MsrmntXPropsEnum.FigHatch) : MsrmntXProps.GetMsrmntXPropStr(item.Label, MsrmntXPropsEnum.LabelNo),
               MsrmnQnt = (sign == 1 ? item.ValueR : -1 * item.ValueR),
               MsrmntExpression = (sign == 1 ? item.ExprR : "-1*(" + item.ExprR + ")"),
               WbsQnt = sign * GetVal(itemValue , convertToWPUnitCoef , msrmnt.DecimalsNo , ref itemExpression),
@@ -294,7 +294,7 @@ namespace alsaNex
     Msrmnt2d PrepareMsrmnt(Guid msrmntId)
     {
       if (m_MsrmntDataset == null)
-        m_MsrmntDataset = MsrmntBase.LoadMeasurement(Guid.Empty, m_Proj, msrmntId, MsrmntClassType.MEASUREMENT, null).MsrmntDataset; // create dataset
+        m_MsrmntDataset = MsrmntBase.LoadMeasurement(Guid.Empty, m_Proj, msrmntId, MsrmntClassType.Msrmnt2d, null).MsrmntDataset; // create dataset
       
 
       DataTable[] dataTabs = { m_Msrmnts, m_MsrmntsWPs, m_Instncs, m_InstncsWPs, m_FigAnalysis };
@@ -308,11 +308,11 @@ namespace alsaNex
           dataTabDst.ImportRow(dr);
         dataTabDst.AcceptChanges();
       }
-      return MsrmntBase.LoadMeasurement(Guid.Empty, m_Proj, msrmntId, MsrmntClassType.MEASUREMENT, null, null, m_MsrmntDataset) as Msrmnt2d;
+      return MsrmntBase.LoadMeasurement(Guid.Empty, m_Proj, msrmntId, MsrmntClassType.Msrmnt2d, null, null, m_MsrmntDataset) as Msrmnt2d;
     }
     static TemplateParams m_TemplateParams = new TemplateParams();
 
-    public Msrmnt2dAnalysisV2(IProjectDomainExt proj)
+    public Msrmnts2dAnalysisV2(IProjectDomainExt proj)
     {
       m_Proj = proj;
       m_Sheets = new Dictionary<Guid, vdDocument>();
