@@ -78,7 +78,7 @@ namespace alsaNex
         public static List<string> GetTemplates()
         {
             List<string> l = null;
-            string fn = ilStandardLIB.ExecutingAssemblyFolder + @"\Templates\2d\";
+            string fn = Path.Combine(ilStandardLIB.ExecutingAssemblyFolder, "Templates", "2d") + Path.DirectorySeparatorChar;
             string fld = fn + ilLIB.LanguageTwoLetters;
             if (!Directory.Exists(fld))
                 fld = fn + "en";
@@ -103,8 +103,8 @@ namespace alsaNex
             this.Proj = Proj;
             this.RegionsPrinting = RegionsPrinting;
             fTemplateFilename = TemplateFilename;
-            m_MsrmntWPs = this.Proj.MdtrExec(ProjMdtrActions.MSRMNTWPS, null) as DataTable;
-            m_Msrmnts2d = this.Proj.MdtrExec(ProjMdtrActions.MSRMNTS2d, null) as DataTable;
+            m_MsrmntWPs = this.Proj.MdtrExec(ProjMdtrActions.GetMeasurementWPs, null) as DataTable;
+            m_Msrmnts2d = this.Proj.MdtrExec(ProjMdtrActions.GetMeasurements2dTable, null) as DataTable;
         }
 
         #region Preparation
@@ -113,7 +113,7 @@ namespace alsaNex
             get
             {
                 if (m_MeasurementInstances == null)
-                    m_MeasurementInstances = Proj.Services.LoadData(Proj.OperationId, null, new HostServices.DataItem[] { HostServices.DataItem.MEASUREMENT_INSTANCES }, null, null).Tables[0];
+                    m_MeasurementInstances = Proj.Services.LoadData(Proj.OperationId, null, new HostServices.DataItem[] { HostServices.DataItem.MeasurementInstances }, null, null).Tables[0];
                 return m_MeasurementInstances;
             }
         }
@@ -442,19 +442,19 @@ namespace alsaNex
                     vdTextstyle txtStyle = tbl.Document.alcTextDimStyle();
                     switch (Convert.ToInt32(rw["MSRMNTType"].ToString()))
                     {
-                        case (int)MsrmntTypes.COUNT:
+                        case (int)Msrmnt2dType.Count:
                             string flags = string.Format("Merge=1/1;{0}=3/{1}", CELLS_XTRA_INFO, (int)CellType.Figure);
                             AddMeasurementTableRow(tbl, string.Format("{0}   ({1}) ", rw["MSRMNTDescr"].ToString(), rw["MSRMNTUnit"].ToString()), string.Empty, ftbParams.MeasurementTotCount.ToString(), flags, txtStyle);
                             break;
-                        case (int)MsrmntTypes.LENGTH:
+                        case (int)Msrmnt2dType.Length:
                             if (ftbParams.MeasurementFigsCntr > 1)
                             {
                                 flags = string.Format("Align=1/L,2/R,3/R;{0}=3/{1}/{2}", CELLS_XTRA_INFO, (int)CellType.Row, ftbParams.PageMeasurementRowCount);
                                 AddMeasurementTableRow(tbl, string.Empty, ilStandardLIB.RsrcMngr.GetStrRsrc("Total"), Num2Str(ftbParams.MeasurementTotLength, ftbParams.prc), flags, txtStyle);
                             }
                             break;
-                        case (int)MsrmntTypes.AREA:
-                        case (int)MsrmntTypes.VOLUME:
+                        case (int)Msrmnt2dType.Area:
+                        case (int)Msrmnt2dType.Volume:
                             {
                                 flags = string.Format("Align=1/L,2/R,3/R;{0}=3/{1}/{2}", CELLS_XTRA_INFO, (int)CellType.Row, ftbParams.PageMeasurementRowCount);
                                 AddMeasurementTableRow(tbl, string.Empty, ilStandardLIB.RsrcMngr.GetStrRsrc("Total"), Num2Str(ftbParams.MeasurementTotArea, ftbParams.prc), flags, txtStyle);
@@ -469,10 +469,10 @@ namespace alsaNex
                     string title = string.Format("{0}   ({1})", rw["MSRMNTDescr"].ToString(), rw["MSRMNTUnit"].ToString());
                     switch (Convert.ToInt32(rw["MSRMNTType"].ToString()))
                     {
-                        case (int)MsrmntTypes.COUNT:
-                        case (int)MsrmntTypes.LENGTH:
-                        case (int)MsrmntTypes.AREA:
-                        case (int)MsrmntTypes.VOLUME:
+                        case (int)Msrmnt2dType.Count:
+                        case (int)Msrmnt2dType.Length:
+                        case (int)Msrmnt2dType.Area:
+                        case (int)Msrmnt2dType.Volume:
                             AddMeasurementTableRow(tbl, title, string.Empty, string.Empty, "Merge=1/2", tbl.Document.alcTextDimStyle());
                             break;
                     }
@@ -523,10 +523,10 @@ namespace alsaNex
                     bool isHole = fig.GetXPropStr(XPROP_FIG_IS_POSITIVE) != "1";
                     switch (Convert.ToInt32(fig.GetXPropStr(XPROP_FIG_MSRMNT_INSTANCE_TYPE)))
                     {
-                        case (int)MsrmntTypes.COUNT:
+                        case (int)Msrmnt2dType.Count:
                             ftbParams.MeasurementTotCount++;
                             break;
-                        case (int)MsrmntTypes.LENGTH:
+                        case (int)Msrmnt2dType.Length:
                             {
                                 Expression exp = new Expression(fig.GetXPropStr(XPROP_FIG_EXPR).Num2Calc(), true);
                                 double value = (double)exp.Eval();
@@ -535,7 +535,7 @@ namespace alsaNex
                                 AddMeasurementTableRow(tbl, string.Format("{0} {1} {2}",ilStandardLIB.RsrcMngr.GetStrRsrc("Figure"), fig.GetXPropStr(XPROP_FIG_LABEL), isHole ? "(-)" : string.Empty), string.Empty, value.ToString(), flags, txtStyle);
                             }
                             break;
-                        case (int)MsrmntTypes.AREA:
+                        case (int)Msrmnt2dType.Area:
                             AddMeasurementTableRow(tbl, string.Format("{0} {1} {2}",ilStandardLIB.RsrcMngr.GetStrRsrc("Figure"), fig.GetXPropStr(XPROP_FIG_LABEL), isHole ? "(-)" : string.Empty), string.Empty, string.Empty, "Merge=1/2", txtStyle);
                             string[] exprs = fig.GetXPropStr(XPROP_FIG_EXPR).Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                             for (int i = 0; i < exprs.Length; i++)
@@ -554,6 +554,7 @@ namespace alsaNex
                             break;
                     }
                 }
+                ftbParams.MeasurementFigsCntr++;
                 HandleHeaderFooterEx(tbl, null);
                 blkTexts.Entities.AddItem(tbl);
             }
@@ -900,7 +901,7 @@ namespace alsaNex
             GlobalDoc.ActiveLayOut.Entities.AddItem(newFig);
             newFig.Layer = GlobalDoc.ActiveLayer;
             newFig.LineWeight = VdConstLineWeight.LW_BYLAYER;
-            TemplateSetupParams.DefineColor(fig, TemplateColors.Black);
+            TemplateSetupParams.DefineColor(newFig, TemplateColors.Black);
 
             return newFig;
         }
@@ -1108,7 +1109,7 @@ namespace alsaNex
             int MeasType = Msrmnt2dUtils.MIPrimaryMeasurementType(MeasurementRow(msrmntGID)["MSRMNTType"].ToString().ToIntegerV2(),
                                                                   MeasurementInstanceRow(msrmntGID, fmi)["MIJobType"].ToString().ToIntegerV2());
 
-            bool IsArea = (MeasType == (int)MsrmntTypes.AREA);
+            bool IsArea = (MeasType == (int)Msrmnt2dType.Area);
             if (!FigIsValid(sourceFig, IsArea))
                 return;
 
@@ -1130,7 +1131,7 @@ namespace alsaNex
             }
 
             string expr = string.Empty;
-            if (MeasType == (int)MsrmntTypes.COUNT)
+            if (MeasType == (int)Msrmnt2dType.Count)
                 expr = "1";
             else
             {
@@ -1483,7 +1484,7 @@ namespace alsaNex
                 int mi = ilLIB.ToInt(row[MsrmntInstncFields.MIId.ToString()], 0);
                 bool fgOpened = false;
                 bool isArea = (Msrmnt2dUtils.MIPrimaryMeasurementType(msrmnt.MSRMNTType, msrmnt.MIJobType(mi)) ==
-                                        (int)MsrmntTypes.AREA);
+                                        (int)Msrmnt2dType.Area);
                 if ((PstvFigs && msrmnt.MISign(mi) > 0) || (!PstvFigs && msrmnt.MISign(mi) < 0)) //Is positive
                     foreach (vdFigure f in ents)
                         if (Msrmnt2dUtils.CalcFig(f, mi) && !FigExists(f))
@@ -1505,13 +1506,13 @@ namespace alsaNex
         {
             switch (MsrmntType)
             {
-                case (int)MsrmntTypes.COUNT:
+                case (int)Msrmnt2dType.Count:
                     return TemplateSetupParams.ShowCount;
-                case (int)MsrmntTypes.LENGTH:
+                case (int)Msrmnt2dType.Length:
                     return TemplateSetupParams.ShowLength;
-                case (int)MsrmntTypes.AREA:
+                case (int)Msrmnt2dType.Area:
                     return TemplateSetupParams.ShowArea;
-                case (int)MsrmntTypes.VOLUME:
+                case (int)Msrmnt2dType.Volume:
                     return TemplateSetupParams.ShowVolume;
             }
             return false;
@@ -1535,7 +1536,7 @@ namespace alsaNex
 
                 if (!ShowWaitMsg(string.Format(ilStandardLIB.RsrcMngr.GetStrRsrc("CollectingMeasurementsPages"), cntr++)))
                     return false;
-                Msrmnt2d msrmnt = Proj.MdtrExec(ProjMdtrActions.MSRMNT2D_HANDLE, lr) as Msrmnt2d;
+                Msrmnt2d msrmnt = bririzoMsrmntsBase.MsrmntBase.GetMeasurement(Proj, lr, Proj.OperationId) as Msrmnt2d;
                 PerformDocMeasurementsAnalysis(SourceDocGID, msrmnt, true);
                 PerformDocMeasurementsAnalysis(SourceDocGID, msrmnt, false);
             }

@@ -84,13 +84,16 @@ namespace bririzoLib
          return Math.Round(value, doc.DrawingPropsOfSheet(proj).DecimalsNo);
       }
 
-      public static vdLayer GetLayer(this vdDocument doc, string name, bool create = true)
+      /// <summary>The layer of that name (made when missing); it becomes the active layer when setActive.</summary>
+      public static vdLayer GetLayer(this vdDocument doc, string name, bool setActive = false)
       {
-         vdLayer lr = doc.Layers.FindName(name);
-         return lr == null && create ? doc.Layers.Add(name) : lr;
+         vdLayer lr = doc.Layers.Add(name);
+         if (setActive)
+            doc.ActiveLayer = lr;
+         return lr;
       }
 
-      public static vdLayer GetLayer(this vdDocument doc, SpecialLayers layer, bool create = true) { return doc.GetLayer(layer.ToString(), create); }
+      public static vdLayer GetLayer(this vdDocument doc, SpecialLayers layer, bool setActive = false) { return doc.GetLayer(layer.ToString(), setActive); }
 
       public static vdLayer GetLayerOnXProp(this vdDocument doc, string name, string value)
       {
@@ -133,7 +136,7 @@ namespace bririzoLib
       /// <summary>Copies a layer of another document (properties, XProps and figures) into this one.</summary>
       public static void CopyLayer(this vdDocument doc, vdLayer lr)
       {
-         vdLayer dest = doc.GetLayer(lr.Name, true);
+         vdLayer dest = doc.GetLayer(lr.Name);
          dest.PenColor = new vdColor(lr.PenColor);
          dest.LineWeight = lr.LineWeight;
          dest.LineType = lr.LineType;
@@ -158,14 +161,14 @@ namespace bririzoLib
          return res;
       }
 
-      /// <summary>The picture of the region box: block blkName of this document with copies of the shown figures of ents there.</summary>
+      /// <summary>The picture of the region box of ents' drawing (its layers as shown now): block blkName of this document with copies of the shown figures there.</summary>
       public static vdBlock GetRegionImageFromVector(this vdDocument doc, vdEntities ents, string blkName, Box box)
       {
          if (box == null || box.IsEmpty) return null;
          vdBlock blk = doc.Blocks.Add(blkName);
          blk.Entities.RemoveAll();
          blk.Origin = new gPoint(box.Left, box.Bottom);
-         foreach (vdFigure fig in ents)
+         foreach (vdFigure fig in ents.Document.ActiveLayOut.Entities)
             if (!fig.Deleted && fig.visibility == vdFigure.VisibilityEnum.Visible && (fig.Layer == null || !fig.Layer.Frozen && !fig.Layer._LayerOff) && Meets(fig.BoundingBox, box))
                blk.Entities.AddItem(fig.Clone(doc) as vdFigure);
          return blk;
@@ -177,7 +180,7 @@ namespace bririzoLib
       /// <summary>Puts every figure on layer lrName, drawn in that layer's gray.</summary>
       public static vdLayer AllEntitiesToGray(this vdDocument doc, string lrName)
       {
-         vdLayer lr = doc.GetLayer(lrName, true);
+         vdLayer lr = doc.GetLayer(lrName);
          lr.PenColor = new vdColor(Color.Gray);
          foreach (vdFigure fig in doc.ActiveLayOut.Entities)
          {

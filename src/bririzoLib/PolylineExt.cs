@@ -79,13 +79,12 @@ namespace bririzoLib
          return true;
       }
 
-      /// <summary>True when the closed polyline inner lies inside this closed polyline (a hole of it).</summary>
+      /// <summary>True when the closed polyline inner lies inside this closed polyline, touching its outline or not (a hole of it).</summary>
       public static bool ContainsClosedPolyline(this vdPolyline pl, vdPolyline inner)
       {
          if (inner == null || !pl.IsClosed || !inner.IsClosed) return false;
-         gPoints outline = pl.GetSamplePoints(0, 0);
          gPoints pts = inner.GetSamplePoints(0, 0);
-         return outline.Count > 2 && pts.Count > 0 && pts.All(outline.IsInside);
+         return pl.GetSamplePoints(0, 0).Count > 2 && pts.Count > 0 && pts.All(p => pl.DistanceTo(p) < Globals.VD_ZERO5);
       }
 
       /// <summary>A value of the figure's FigData ("Name=value;…"), empty when missing.</summary>

@@ -97,6 +97,9 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Project/Exit", Close),
             Tuple.Create<string, Action>("Measurements/Calculate measurement", CalculateMeasurement),
             Tuple.Create<string, Action>("Measurements/Calculate project", CalculateProject),
+            Tuple.Create<string, Action>("Reports/Measurement report pages", () => ReportPages(false, true)),
+            Tuple.Create<string, Action>("Reports/Measurement report pages without template", () => ReportPages(false, false)),
+            Tuple.Create<string, Action>("Reports/Region report pages", () => ReportPages(true, true)),
          };
          foreach (Tuple<string, Action> c in commands)
          {
@@ -135,6 +138,19 @@ namespace bririzoProject
          if (m_DocCtrl != null)
             ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
          m_Status.Text = string.Format("{0} measurements calculated", count);
+      }
+
+      /// <summary>
+      /// The report pages in the images window: of the selected measurements (all when none is selected) or of the regions
+      /// of the sheet shown; with the first template found, or none.
+      /// </summary>
+      private void ReportPages(bool regions, bool withTemplate)
+      {
+         string template = withTemplate ? alsaNex.MeasurementsToXLS.GetTemplates()[0] : "";
+         alsaNex.MeasurementsToXLS m2x = new alsaNex.MeasurementsToXLS(m_Proj, System.IO.File.Exists(template) ? template : "", regions);
+         List<string> ids = m_Tree.Selection.Select(Item).Where(n => n.NodeType == (int)PageTreeNodeType.MsrmntRecord).Select(n => n.Id.ToString()).ToList();
+         if (regions ? (m_DocCtrl != null) && m2x.AnalyzeRegions(m_DocCtrl.SheetGID, "") : m2x.AnalyzeMeasurements(ids.Count > 0 ? ids : null))
+            new alsaNex.MeasurementsImagesFrm(m_Proj, m2x).Show(this);
       }
       #endregion
 

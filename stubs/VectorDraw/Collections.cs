@@ -115,17 +115,23 @@ namespace VectorDraw.Professional.vdCollections
       public vdBlock Add(string name) { vdBlock b = FindName(name); if (b == null) Add(b = new vdBlock(m_Doc, name)); return b; }
       public override void Add(vdBlock b) { if (b != null && b.Document == null) b.SetUnRegisterDocument(m_Doc); if (b != null && !m_Items.Contains(b)) base.Add(b); }
 
-      /// <summary>Copies block blockName of source (with the blocks and layers it uses) into this document; replaces a block of that name when overwrite.</summary>
+      /// <summary>A block named blockName of the source document's model figures (with the blocks and layers they use); replaces a block of that name when overwrite.</summary>
       public vdBlock AddFromDocument(string blockName, vdDocument source, bool overwrite)
       {
-         vdBlock src = source == null ? null : source.Blocks.FindName(blockName), b = FindName(blockName);
-         if (src == null || src == b) return b;
-         if (b != null && !overwrite) return b;
+         vdBlock b = FindName(blockName);
+         if (source == null || source == m_Doc || b != null && !overwrite) return b;
+         return Copy(blockName, source.Model.Entities, new gPoint(), null);
+      }
+      /// <summary>The block of src's name, copied from src (with the blocks and layers it uses) when missing.</summary>
+      internal vdBlock AddCopy(vdBlock src) { return FindName(src.Name) ?? Copy(src.Name, src.Entities, src.Origin, src.XProperties); }
+      vdBlock Copy(string name, vdEntities ents, gPoint origin, vdXProperties xps)
+      {
+         vdBlock b = FindName(name);
          if (b != null) RemoveItem(b);
-         b = new vdBlock(m_Doc, src.Name) { Origin = new gPoint(src.Origin) };
-         foreach (vdXProperty xp in src.XProperties) b.XProperties.Add(xp.Name).PropValue = xp.PropValue;
+         b = new vdBlock(m_Doc, name) { Origin = new gPoint(origin) };
+         if (xps != null) foreach (vdXProperty xp in xps) b.XProperties.Add(xp.Name).PropValue = xp.PropValue;
          Add(b);
-         foreach (vdFigure f in src.Entities) b.Entities.AddItem((vdFigure)f.Clone(m_Doc));
+         foreach (vdFigure f in ents) if (!f.Deleted) b.Entities.AddItem((vdFigure)f.Clone(m_Doc));
          return b;
       }
       /// <summary>Reads a drawing file of the stand-in format as a block named after the file (its model figures, with its layers and blocks).</summary>

@@ -579,7 +579,7 @@ namespace VectorDraw.Professional.vdFigures
       public override object Clone(vdDocument doc)
       {
          if (doc != null && Block != null && doc != Document && doc.Blocks.FindName(Block.Name) == null)
-            doc.Blocks.AddFromDocument(Block.Name, Document, false);
+            doc.Blocks.AddCopy(Block);
          return base.Clone(doc);
       }
 

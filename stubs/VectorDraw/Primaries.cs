@@ -101,7 +101,9 @@ namespace VectorDraw.Professional.vdPrimaries
       public string LineType { get; set; } = "BYLAYER";
       public VisibilityEnum visibility { get; set; }
       public ulong HandleId { get; internal set; }
-      public int Id { get { return (int)HandleId; } }
+      /// <summary>The object's id in this run of the program, unique over all documents (not saved; a copy gets its own).</summary>
+      public int Id { get; } = System.Threading.Interlocked.Increment(ref s_LastId);
+      static int s_LastId;
 
       /// <summary>Takes the document's current layer and "by layer" colour, weight and line type.</summary>
       public virtual void setDocumentDefaults()
@@ -298,13 +300,13 @@ namespace VectorDraw.Professional.vdPrimaries
       public VdConstLineWeight LineWeight { get; set; } = VdConstLineWeight.LW_DEFAULT;
       public string LineType { get; set; } = "CONTINUOUS";
 
-      /// <summary>The figures of the document's layout that lie on this layer (erased ones left out).</summary>
+      /// <summary>The figures of the document's layout, then of its blocks, that lie on this layer (erased ones left out).</summary>
       public vdEntities GetReferenceObjects()
       {
          vdEntities ents = new vdEntities();
          ents.SetUnRegisterDocument(Document);
          if (Document != null)
-            foreach (vdFigure f in Document.ActiveLayOut.Entities)
+            foreach (vdFigure f in Document.ActiveLayOut.Entities.Concat(Document.Blocks.SelectMany(b => b.Entities)))
                if (f.Layer == this && !f.Deleted) ents.Add(f);
          return ents;
       }

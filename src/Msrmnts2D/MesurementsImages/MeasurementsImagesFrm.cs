@@ -299,10 +299,10 @@ namespace alsaNex
 				print.PrintWindow = new Box(b);
 
 				print.PrintOutPage();
-				if (isPortrait)
+				if (Ins != null)
 				{
-					Rect.Rotation = -Math.PI / 2;
-					Ins.Rotation = -Math.PI / 2;
+					Rect.Rotation = 0;
+					Ins.Rotation = 0;
 				}
 			}
 			m_Printdoc.PrintController.OnEndPrint(m_Printdoc, m);
