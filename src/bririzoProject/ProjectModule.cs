@@ -97,6 +97,10 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Project/Exit", Close),
             Tuple.Create<string, Action>("Measurements/Calculate measurement", CalculateMeasurement),
             Tuple.Create<string, Action>("Measurements/Calculate project", CalculateProject),
+            Tuple.Create<string, Action>("Figure/Move figure", () => MoveOrCopyFigure(alsaNex.FigureActionType.fatMoveFigure)),
+            Tuple.Create<string, Action>("Figure/Move figure side", () => MoveOrCopyFigure(alsaNex.FigureActionType.fatMoveFigureSide)),
+            Tuple.Create<string, Action>("Figure/Copy figure", () => MoveOrCopyFigure(alsaNex.FigureActionType.fatCopyFigure)),
+            Tuple.Create<string, Action>("Figure/Copy figure side", () => MoveOrCopyFigure(alsaNex.FigureActionType.fatCopyFigureSide)),
          };
          foreach (Tuple<string, Action> c in commands)
          {
@@ -135,6 +139,16 @@ namespace bririzoProject
          if (m_DocCtrl != null)
             ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
          m_Status.Text = string.Format("{0} measurements calculated", count);
+      }
+
+      /// <summary>Moves or copies the clicked figure, or its clicked side, to a measurement the user picks (the figure may be erased).</summary>
+      private void MoveOrCopyFigure(alsaNex.FigureActionType actionType)
+      {
+         if ((ClickedFigure == null) || (m_DocCtrl == null))
+            return;
+         alsaNex.FigureAction.DoAction(m_Proj, new alsaNex.FigureActionInfo { DocCtrl = m_DocCtrl, ActionType = actionType, SourceFig = ClickedFigure, Pt = ClickedPoint });
+         ClickedFigure = null;
+         m_View.Invalidate(true);
       }
       #endregion
 

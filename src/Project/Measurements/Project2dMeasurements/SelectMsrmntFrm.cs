@@ -12,7 +12,7 @@ namespace alsaNex
     using DevExpress.XtraBars.Docking;
     using DevExpress.XtraEditors;
     using DevExpress.XtraEditors.Controls;
-    using exnLib;
+    using bririzoLib;
     using ILStandardLIB;
     using ILVSLib;
 
@@ -78,7 +78,7 @@ namespace alsaNex
 
             m_SelMsrmnts = new List<SelMsrmnt>();
             m_SelMsrmnts.Add(new SelMsrmnt { Id = Guid.Empty, Descr = "<" + ilStandardLIB.RsrcMngr.GetStrRsrc("NewMsrmnt") + ">" });
-            DataTable tblMsrmnts = m_Proj.MdtrExec(ProjMdtrActions.pmaMsrmntsGet, null, false) as DataTable;
+            DataTable tblMsrmnts = m_Proj.MdtrExec(ProjMdtrActions.GetMeasurements2dTable, null, false) as DataTable;
             foreach (Guid id in m_Msrmnts)
             {
                 DataRow[] rows = tblMsrmnts.Select(string.Format("MSRMNTGID = '{0}'", id));

@@ -12,6 +12,8 @@ using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdPrimaries;
 using VectorDraw.Professional.vdFigures;
 using System.Data;
+using Constants = VectorDraw.Professional.Constants;
+using Notifications = ILVSLib.Notifications;
 
 
 namespace alsaNex
@@ -61,14 +63,14 @@ namespace alsaNex
                     if (vdFigureExt.HasSides(figureActionInfo.SourceFig))
                     {
                         bool isRect = figureActionInfo.SourceFig is vdRect;
-                        bool isMultiline = figureActionInfo.SourceFig is vdPolyline && (figureActionInfo.SourceFig as vdPolyline).Flag == Constants.VdConstPlineFlag.VdCONST_OPENPLINE;
+                        bool isMultiline = figureActionInfo.SourceFig is vdPolyline && (figureActionInfo.SourceFig as vdPolyline).Flag == Constants.VdConstPlineFlag.PlFlagOPEN;
 
                         if (isMultiline | isRect)
                         {
                             if (isMultiline && !((figureActionInfo.SourceFig as vdPolyline).VertexList.Count > 2))
                                 ilLIB.MsgBoxRsrc("CannotSplitOneSide");
-
-                            action = new MoveFigureSideAction(proj, figureActionInfo);
+                            else
+                                action = new MoveFigureSideAction(proj, figureActionInfo);
                         }
                         else
                             ilLIB.MsgBoxRsrc("CannotSplitClosedPolyline");
@@ -149,12 +151,12 @@ namespace alsaNex
         {
             Guid currentMsrmntId = new Guid(vdLayerExt.MeasurementGID(figureActionInfo.SourceFig.Layer));
 
-            DataTable tblMsrmnts = proj.MdtrExec(ProjMdtrActions.pmdaExec_GetTblMsrmnts, null, false /*readOnly*/) as DataTable;
+            DataTable tblMsrmnts = proj.MdtrExec(ProjMdtrActions.GetMeasurements2dTable, null, false /*readOnly*/) as DataTable;
             DataRow[] msrmnts = tblMsrmnts.Select(string.Format("MSRMNTGID = '{0}'", currentMsrmntId));
 
             figureActionInfo.SheetId = ilLIB.GetGuid(msrmnts[0]["MSRMNTDRNGGID"]);
 
-            figureActionInfo.DestinationMsrmntCompatibleWithSource = (((figureActionInfo.SourceFig is vdPolyline) && ((figureActionInfo.SourceFig as vdPolyline).Flag == Constants.VdConstPlineFlag.VdCONST_OPENPLINE)) || (figureActionInfo.ActionType == FigureActionType.fatCopyFigure)) || (figureActionInfo.ActionType == FigureActionType.fatMoveFigure);
+            figureActionInfo.DestinationMsrmntCompatibleWithSource = (((figureActionInfo.SourceFig is vdPolyline) && ((figureActionInfo.SourceFig as vdPolyline).Flag == Constants.VdConstPlineFlag.PlFlagOPEN)) || (figureActionInfo.ActionType == FigureActionType.fatCopyFigure)) || (figureActionInfo.ActionType == FigureActionType.fatMoveFigure);
 
             string sql = "";
 
@@ -236,7 +238,7 @@ namespace alsaNex
             plSelectedId = -1;
             vdPolyline plCurrent = null;
 
-            int count = plOriginal.Flag == Constants.VdConstPlineFlag.VdCONST_OPENPLINE 
+            int count = plOriginal.Flag == Constants.VdConstPlineFlag.PlFlagOPEN 
                       ? plOriginal.VertexList.Count - 1
                       : plOriginal.VertexList.Count;
 
@@ -244,7 +246,7 @@ namespace alsaNex
             {
                 int nextVertex;
 
-                if (plOriginal.Flag == Constants.VdConstPlineFlag.VdCONST_OPENPLINE)
+                if (plOriginal.Flag == Constants.VdConstPlineFlag.PlFlagOPEN)
                     nextVertex = i + 1;
                 else
                     if (i == count - 1)
@@ -390,7 +392,7 @@ namespace alsaNex
                 m_FigureActionInfo.DestinationMsrmnt = MsrmntBase.AddMeasurement(
                     m_Proj.OperationId, 
                     m_Proj, m_FigureActionInfo.SheetId, m_FigureActionInfo.SheetId, 
-                    ClassType.cltPolyline,
+                    MsrmntClassType.Msrmnt2d,
                     "B003",null,vdDoc, (int)IncrementJobType.ijtTask,
                     vdDocumentExt.GetLayerName(vdDoc, null)) as Msrmnt2d;
 
@@ -409,7 +411,7 @@ namespace alsaNex
             m_FigureActionInfo.DestinationMsrmnt = MsrmntBase.LoadMeasurement(m_Proj.OperationId,
                                                                                 m_Proj,
                                                                                 m_FigureActionInfo.DestinationMsrmntId,
-                                                                                ClassType.cltPolyline,
+                                                                                MsrmntClassType.Msrmnt2d,
                                                                                 vdDoc, null, null) as Msrmnt2d;
 
             m_FigureActionInfo.DestinationMsrmntAction = ActionsList.CreateAction(FigActionType, new MsrmntActionParams() { Info = m_FigureActionInfo.DestinationMsrmnt });
