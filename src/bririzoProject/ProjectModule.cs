@@ -141,12 +141,17 @@ namespace bririzoProject
          m_Status.Text = string.Format("{0} measurements calculated", count);
       }
 
-      /// <summary>Moves or copies the clicked figure, or its clicked side, to a measurement the user picks (the figure may be erased).</summary>
+      /// <summary>Moves or copies the clicked figure, or its clicked side, to a measurement the user picks; the tree shows the new values
+      /// with the target measurement selected (the clicked figure may be erased).</summary>
       private void MoveOrCopyFigure(alsaNex.FigureActionType actionType)
       {
          if ((ClickedFigure == null) || (m_DocCtrl == null))
             return;
-         alsaNex.FigureAction.DoAction(m_Proj, new alsaNex.FigureActionInfo { DocCtrl = m_DocCtrl, ActionType = actionType, SourceFig = ClickedFigure, Pt = ClickedPoint });
+         if (alsaNex.FigureAction.DoAction(m_Proj, new alsaNex.FigureActionInfo { DocCtrl = m_DocCtrl, ActionType = actionType, SourceFig = ClickedFigure, Pt = ClickedPoint }))
+         {
+            RefreshTree();
+            SelectNode(n => n.Id == m_DocCtrl.EditedMsrmntId);
+         }
          ClickedFigure = null;
          m_View.Invalidate(true);
       }
