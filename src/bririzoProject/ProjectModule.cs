@@ -97,6 +97,9 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Project/Exit", Close),
             Tuple.Create<string, Action>("Measurements/Calculate measurement", CalculateMeasurement),
             Tuple.Create<string, Action>("Measurements/Calculate project", CalculateProject),
+            Tuple.Create<string, Action>("Analysis/Measurement analysis", MeasurementAnalysis),
+            Tuple.Create<string, Action>("Analysis/WBS analysis", () => WBSAnalysis(false)),
+            Tuple.Create<string, Action>("Analysis/WBS analysis, check of sums", () => WBSAnalysis(true)),
          };
          foreach (Tuple<string, Action> c in commands)
          {
@@ -135,6 +138,43 @@ namespace bririzoProject
          if (m_DocCtrl != null)
             ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
          m_Status.Text = string.Format("{0} measurements calculated", count);
+      }
+
+      /// <summary>Analyses the focused measurement for the first WBS item it feeds: its rows and its figures in grids.</summary>
+      private void MeasurementAnalysis()
+      {
+         IMsrmnt2dTreeNode node = Item(m_Tree.FocusedNode);
+         MsrmntBase msrmnt = (node == null) || (node.NodeType != (int)PageTreeNodeType.MsrmntRecord) ? null :
+            MsrmntBase.LoadMeasurement(m_Proj.OperationId, m_Proj, node.Id, MsrmntClassType.Msrmnt2d, null);
+         DataRow wp = msrmnt?.MsrmntDataset.Tables[DataItem.MeasurementWPs.ToString()].AsEnumerable().FirstOrDefault();
+         if (wp == null)
+         {
+            m_Status.Text = "Select a measurement that feeds a WBS item";
+            return;
+         }
+         IMeasurementsAnalysis ma = m_Proj.MdtrExec(ProjMdtrActions.GetMeasurementAnalysis, new MsrmntAnalysisParams { Msrmnt = msrmnt, WBSItemId = (Guid)wp["WPGID"] }) as IMeasurementsAnalysis;
+         ShowRows("Measurement analysis - " + msrmnt.MSRMNTDescr, ma.WBSList.Concat(ma.MeasurementsList).Concat(ma.InstancesList).ToList(),
+            ma.FiguresList.Select(f => new { f.InstanceNo, f.Handle, f.IsNegative, Analysis = string.Join("; ", f.FigAnalysis.Calcs.Select(c => c.FigType + ": " + c.Expression + " = " + c.Value)) }).ToList());
+      }
+
+      /// <summary>The analysis tree of the WBS items fed by measurements (with the check of sums: ChildrenSumDiffers marks a
+      /// measurement whose figure items don't add up) in a grid.</summary>
+      private void WBSAnalysis(bool checkSums)
+      {
+         alsaNex.Msrmnts2dAnalysisV2 analysis = new alsaNex.Msrmnts2dAnalysisV2(m_Proj);
+         analysis.AnalyseWBSItems(checkSums);
+         ShowRows(checkSums ? "WBS analysis, check of sums" : "WBS analysis", analysis.AnalysisTree.Cast<alsaNex.Msrmnts2dAnalysisNodeV2>().ToList(), null);
+      }
+
+      /// <summary>A window with the rows in a grid, and the more rows, when given, in a grid below.</summary>
+      private void ShowRows(string title, object rows, object more)
+      {
+         Form frm = new Form { Text = title, Size = new Size(1100, 600) };
+         SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, Panel2Collapsed = more == null };
+         split.Panel1.Controls.Add(new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, DataSource = rows });
+         split.Panel2.Controls.Add(new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, DataSource = more });
+         frm.Controls.Add(split);
+         frm.Show(this);
       }
       #endregion
 

@@ -101,7 +101,7 @@ namespace alsaNex
                     colName = "Area";
                     break;
                 case (int)Msrmnt2dType.Volume:
-                    colName = "Volume";
+                    colName = "Value";
                     break;
                 default:
                     colName = "Value";

@@ -388,12 +388,13 @@ namespace alsaNex
         if (obj is FlexCel.Core.TFormula)
           obj = (obj as FlexCel.Core.TFormula).Result;
         value = numericExt.Rnd(ilLIB.o2d(obj), decimalsNo);	// accuracy
+        return obj is double;
       }
       catch
       {
         value = 0.0;
       }
-      return true;
+      return false;
     }
     string ReplaceVarsWithExpressions(string wbsFormula, string[] varsExprs, ref string prms)
     {
