@@ -170,9 +170,10 @@ namespace bririzoProject
       private void ShowRows(string title, object rows, object more)
       {
          Form frm = new Form { Text = title, Size = new Size(1100, 600) };
+         Func<object, DataGridView> grid = l => new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, DataSource = l, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells };
          SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, Panel2Collapsed = more == null };
-         split.Panel1.Controls.Add(new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, DataSource = rows });
-         split.Panel2.Controls.Add(new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, DataSource = more });
+         split.Panel1.Controls.Add(grid(rows));
+         split.Panel2.Controls.Add(grid(more));
          frm.Controls.Add(split);
          frm.Show(this);
       }
