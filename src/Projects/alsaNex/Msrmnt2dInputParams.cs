@@ -263,7 +263,7 @@ namespace alsaNex
                // take the line width over to the drawing unit
                Unit = drngUnit;
                LineWidth = System.Math.Round(
-                  ilAppSettings.AppSettings.LineWidth * UnitsLIB.UnitToUnitCoef(bririzoServices.BririzoAppServices.Lib.UnitAliases, "m", drngUnit), decimalsNo);
+                  ilAppSettings.AppSettings.LineWidth * UnitsLIB.UnitToUnitCoef(bririzoLib.bririzoServices.BririzoAppServices.Lib.UnitAliases, "m", drngUnit), decimalsNo);
             }
             return true;
          }
