@@ -420,11 +420,11 @@ namespace alsaNex
                 {
                     vdPolyline mpl = mainFig as vdPolyline;
                     vdPolyline pl = fig as vdPolyline;
-                    if (mpl == null || pl == null) return; //SNH
+                    if (mpl == null || pl == null) { expr = string.Empty; return; } //SNH
 
                     // Cases where heights are different - calculation should be parcial because there are rectangles as parts of area
                     auxHeights = mpl.GetVertexesData("Height");
-                    if (auxHeights == null || auxHeights.Length == 0) return; 
+                    if (auxHeights == null || auxHeights.Length == 0) { expr = string.Empty; return; }
                     if (mpl.VertexList.Count != pl.VertexList.Count)
                     {
                         double avgH = 0;

@@ -752,7 +752,7 @@ namespace alsaNex
                 return 0;
 
             string fldName = fld.ToString();
-            string entryName = entry.ToString();
+            string entryName = entry.ToString().Substring(0, 1);
             DataRow dr = MeasurementInstanceRow(miNo);
             if (dr[fldName] == DBNull.Value)
                 return 0;
