@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using alsaNex;
 using bririzoLib;
+using bririzoMediatorLib;
 using bririzoMsrmntsBase;
 using HostServices;
 using VectorDraw.Professional.vdObjects;
@@ -262,6 +263,37 @@ namespace Measurements2d.Tests
 
             Assert.Equal(-1.0, (double)tp.Stored(DataItem.MeasurementWPs, "WPGID = '" + wp + "'")["Value"]);
             Assert.Equal(15.0, (double)Msrmnt(tp, w)["MSRMNTValue"]);
+         }
+      }
+   
+      [Fact]
+      public void CalculatingTheProjectRecalculatesEverySheetAndTheMeasurementsWithoutDrawing()
+      {
+         using (TestProject tp = new TestProject())
+         {
+            Guid f = tp.Folder("F"), s1, s2, wp1 = tp.Wbs("WP1", "m"), wp2 = tp.Wbs("WP2", "m"), n = Guid.NewGuid();
+            tp.Sheet(f, "S1", out s1);
+            tp.Sheet(f, "S2", out s2);
+            TestProject.Msr l = Wide(tp, s1), v = Volume(tp, s1), c = tp.Msrmnt(s2, "Count", 1, "Items");
+            tp.Instance(c, 1, 1);
+            tp.Block(c, 1, 0, 0);
+            tp.Block(c, 1, 1, 0);
+            tp.WP(l, wp1, "R");
+            tp.Row(DataItem.Measurements, "MSRMNTGID", n, "MSRMNTProjGID", tp.ProjId, "ObjGID", n, "ObjParentGID", s2, "ObjPos", 2,
+               "MSRMNTDescr", "Lump", "MSRMNTType", 0, "MSRMNTUnit", "-", "MSRMNTNonDrngValue", 7.5, "MSRMNTValue", 1.0);
+            tp.Row(DataItem.MeasurementWPs, "MSRMNTGID", n, "WPGID", wp2, "ProjGID", tp.ProjId, "Func", "R*2", "Value", 0.0, "ConvertToWPUnit", 1);
+            foreach (TestProject.Msr m in new[] { l, v, c })
+               tp.Ds.Tables[DataItem.Measurements.ToString()].Rows.Find(m.Id)["MSRMNTValue"] = 1.0;
+            tp.Save();
+            DataTable tree = Msrmnts2dIntfc.WBSMeasurementsTree(tp.Proj);
+
+            Assert.Equal("4", tp.Proj.MdtrExec(ProjMdtrActions.CalcMsrmnts, new CalcMsrmntsPrms()));
+
+            Assert.Equal(new[] { 15, 69, 2, 7.5 }, new[] { l.Id, v.Id, c.Id, n }.Select(id => (double)tp.Stored(DataItem.Measurements, "MSRMNTGID = '" + id + "'")["MSRMNTValue"]));
+            Assert.Equal(new[] { 15.0, 15 }, new[] { wp1, wp2 }.Select(id => (double)tree.Select("WPGID = '" + id + "'")[0]["Qnt"]));
+            vdDocument doc = new vdDocument();
+            tp.Proj.ProjectDrawingsManagement.SheetFromDB(doc, s1.ToString(), true, true);
+            Assert.Equal(69, doc.Layers.FindName("Volume").GetMsrmntXPropDouble(MsrmntXPropsEnum.Measurement));
          }
       }
    }
