@@ -13,6 +13,7 @@ using bririzoMsrmntsBaseUI;
 using DevExpress.XtraTreeList;
 using DevExpress.XtraTreeList.Columns;
 using DevExpress.XtraTreeList.Nodes;
+using FlexCel.XlsAdapter;
 using HostServices;
 using ILVSLib;
 using ILVSLib.Notifications;
@@ -97,8 +98,9 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Project/Exit", Close),
             Tuple.Create<string, Action>("Measurements/Calculate measurement", CalculateMeasurement),
             Tuple.Create<string, Action>("Measurements/Calculate project", CalculateProject),
+            ilLIB.DevMode ? Tuple.Create<string, Action>("Measurements/Compare engines to .xlsx...", CompareEngines) : null,
          };
-         foreach (Tuple<string, Action> c in commands)
+         foreach (Tuple<string, Action> c in commands.Where(c => c != null))
          {
             string[] path = c.Item1.Split('/');
             ToolStripMenuItem top = menu.Items.OfType<ToolStripMenuItem>().FirstOrDefault(i => i.Text == path[0]) ?? (ToolStripMenuItem)menu.Items.Add(path[0]);
@@ -135,6 +137,21 @@ namespace bririzoProject
          if (m_DocCtrl != null)
             ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
          m_Status.Text = string.Format("{0} measurements calculated", count);
+      }
+
+      /// <summary>Engine V1 (sheet 1) and V2 (sheet 2) results of the selected measurements of the sheet shown, to a workbook.</summary>
+      private void CompareEngines()
+      {
+         List<Guid> ids = m_Tree.Selection.Cast<TreeListNode>().Select(Item)
+            .Where(n => (n.NodeType == (int)PageTreeNodeType.MsrmntRecord) && (n.ParentId.ToString() == m_DocCtrl?.SheetGID)).Select(n => n.Id).ToList();
+         string fileName = ids.Count == 0 ? "" : ilLIB.GetFileToSave(MsgsConsts.XLSFileFilter, "", null);
+         if (fileName == "")
+            return;
+         XlsFile xls = new XlsFile(true);
+         xls.NewFile(2);
+         alsaNex.Msrmnt2d.Test(xls, m_Proj, ids, CurDoc);
+         xls.Save(fileName);
+         m_Status.Text = fileName;
       }
       #endregion
 

@@ -60,7 +60,7 @@ namespace Measurements2d.Tests
       }
 
       // Drawn 1 m wide: the left line is 9.5 + 4.5, the right one 10.5 + 5.5
-      static TestProject.Msr Wide(TestProject tp, Guid s, double coef = 1)
+      internal static TestProject.Msr Wide(TestProject tp, Guid s, double coef = 1)
       {
          TestProject.Msr w = tp.Msrmnt(s, "Wide", 2, "m", 1, coef);
          tp.Instance(w, 1, 1);
@@ -86,7 +86,7 @@ namespace Measurements2d.Tests
       }
 
       // Volume (m3), coefficient 1.5: 4x5 by Height 2, a 10 m line by Height 3 by Width 0.2
-      static TestProject.Msr Volume(TestProject tp, Guid s)
+      internal static TestProject.Msr Volume(TestProject tp, Guid s)
       {
          TestProject.Msr v = tp.Msrmnt(s, "Volume", 4, "m3", 0, 1.5);
          tp.Instance(v, 1, 2, 1, "Height=2");
