@@ -43,6 +43,22 @@ namespace Measurements2d.Tests
          Assert.Equal(value, double.Parse(new EvaluateMeasurementExpr().Calculate(r[exprCol].ToString(), 2)), 6);
       }
 
+      /// <summary>The instances (by MIId) have these MIValues, their MIExprs evaluating to them.</summary>
+      static void CheckInstances(TestProject tp, TestProject.Msr m, params double[] values)
+      {
+         DataRow[] mi = Instances(tp, m);
+         Assert.Equal(values.Length, mi.Length);
+         for (int i = 0; i < mi.Length; i++)
+            Check(mi[i], "MIValue", "MIExpr", values[i]);
+      }
+
+      internal static Guid Sheet(TestProject tp)
+      {
+         Guid s;
+         tp.Sheet(tp.Folder("F"), "S", out s);
+         return s;
+      }
+
       // Length (m): an arc segment, vertex extra lengths, a manual length, length by count of blocks
       static TestProject.Msr Length(TestProject tp, Guid s)
       {
@@ -101,8 +117,7 @@ namespace Measurements2d.Tests
       {
          using (TestProject tp = new TestProject())
          {
-            Guid s;
-            tp.Sheet(tp.Folder("F"), "S", out s);
+            Guid s = Sheet(tp);
             TestProject.Msr c = tp.Msrmnt(s, "Count", 1, "Items");
             tp.Instance(c, 1, 1);
             tp.Instance(c, 2, 1, -1);
@@ -115,10 +130,7 @@ namespace Measurements2d.Tests
 
             Calc(tp, c);
 
-            DataRow[] mi = Instances(tp, c);
-            Assert.Equal(new[] { 1, 2 }, mi.Select(r => (int)r["MIId"]));
-            Check(mi[0], "MIValue", "MIExpr", 3);
-            Check(mi[1], "MIValue", "MIExpr", 1);
+            CheckInstances(tp, c, 3, 1);
             Assert.Equal(2.0, (double)Msrmnt(tp, c)["MSRMNTCount"]);
          }
       }
@@ -128,19 +140,14 @@ namespace Measurements2d.Tests
       {
          using (TestProject tp = new TestProject())
          {
-            Guid s;
-            tp.Sheet(tp.Folder("F"), "S", out s);
+            Guid s = Sheet(tp);
             TestProject.Msr l = Length(tp, s), w = Wide(tp, s);
             tp.Save();
 
             Calc(tp, l);
             Calc(tp, w);
 
-            DataRow[] mi = Instances(tp, l);
-            Check(mi[0], "MIValue", "MIExpr", 7.14);
-            Check(mi[1], "MIValue", "MIExpr", 8.75);
-            Check(mi[2], "MIValue", "MIExpr", 9);
-            Check(mi[3], "MIValue", "MIExpr", 3);
+            CheckInstances(tp, l, 7.14, 8.75, 9, 3);
             Check(Msrmnt(tp, l), "MSRMNTValue", "MSRMNTExpr", 27.89);
             DataRow mw = Msrmnt(tp, w), wi = Instances(tp, w)[0];
             Check(wi, "MILengthL", "MILengthLExpr", 14);
@@ -156,18 +163,13 @@ namespace Measurements2d.Tests
       {
          using (TestProject tp = new TestProject())
          {
-            Guid s;
-            tp.Sheet(tp.Folder("F"), "S", out s);
+            Guid s = Sheet(tp);
             TestProject.Msr a = Area(tp, s);
             tp.Save();
 
             Calc(tp, a);
 
-            DataRow[] mi = Instances(tp, a);
-            Check(mi[1], "MIValue", "MIExpr", 4);
-            Check(mi[2], "MIValue", "MIExpr", 13.86);
-            Check(mi[3], "MIValue", "MIExpr", 30);
-            Check(mi[4], "MIValue", "MIExpr", 0);
+            CheckInstances(tp, a, 50, 4, 13.86, 30, 0);
             Check(Msrmnt(tp, a), "MSRMNTValue", "MSRMNTExpr", 50 - 4 + 13.86 + 30);
          }
       }
@@ -177,16 +179,13 @@ namespace Measurements2d.Tests
       {
          using (TestProject tp = new TestProject())
          {
-            Guid s;
-            tp.Sheet(tp.Folder("F"), "S", out s);
+            Guid s = Sheet(tp);
             TestProject.Msr v = Volume(tp, s);
             tp.Save();
 
             Calc(tp, v);
 
-            DataRow[] mi = Instances(tp, v);
-            Check(mi[0], "MIValue", "MIExpr", 40);
-            Check(mi[1], "MIValue", "MIExpr", 6);
+            CheckInstances(tp, v, 40, 6);
             Check(Msrmnt(tp, v), "MSRMNTValue", "MSRMNTExpr", 1.5 * 46);
          }
       }
@@ -197,8 +196,7 @@ namespace Measurements2d.Tests
          string[] cols = { "MSRMNTValue", "MSRMNTValueL", "MSRMNTValueR", "MSRMNTLength", "MSRMNTLengthL", "MSRMNTLengthR", "MSRMNTArea", "MSRMNTAreaL", "MSRMNTAreaR" };
          using (TestProject tp = new TestProject())
          {
-            Guid s;
-            tp.Sheet(tp.Folder("F"), "S", out s);
+            Guid s = Sheet(tp);
             TestProject.Msr[] ms = { Length(tp, s), Wide(tp, s), Area(tp, s), Volume(tp, s) };
             tp.Save();
             foreach (TestProject.Msr m in ms)
@@ -222,8 +220,7 @@ namespace Measurements2d.Tests
          using (TestProject tp = new TestProject())
          {
             tp.Ds.Tables[DataItem.ProjectData.ToString()].Rows[0]["ProjParameters"] = "1=4;";
-            Guid s;
-            tp.Sheet(tp.Folder("F"), "S", out s);
+            Guid s = Sheet(tp);
             Guid wp1 = tp.Wbs("WP1", "m"), wp2 = tp.Wbs("WP2", "cm"), wp3 = tp.Wbs("WP3", "cm");
             TestProject.Msr w = Wide(tp, s, 2);
             tp.Instance(w, 2, 1, -1);
@@ -252,8 +249,7 @@ namespace Measurements2d.Tests
       {
          using (TestProject tp = new TestProject())
          {
-            Guid s;
-            tp.Sheet(tp.Folder("F"), "S", out s);
+            Guid s = Sheet(tp);
             Guid wp = tp.Wbs("WP", "m");
             TestProject.Msr w = Wide(tp, s);
             tp.WP(w, wp, "R*+");
@@ -265,7 +261,7 @@ namespace Measurements2d.Tests
             Assert.Equal(15.0, (double)Msrmnt(tp, w)["MSRMNTValue"]);
          }
       }
-   
+
       [Fact]
       public void CalculatingTheProjectRecalculatesEverySheetAndTheMeasurementsWithoutDrawing()
       {

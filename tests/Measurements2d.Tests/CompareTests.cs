@@ -17,8 +17,7 @@ namespace Measurements2d.Tests
       {
          using (TestProject tp = new TestProject())
          {
-            Guid s;
-            tp.Sheet(tp.Folder("F"), "S", out s);
+            Guid s = CalculateTests.Sheet(tp);
             TestProject.Msr w = CalculateTests.Wide(tp, s), v = CalculateTests.Volume(tp, s);
             tp.Save();
             vdDocument doc = new vdDocument();
