@@ -17,7 +17,7 @@ namespace alsaNex
     {
       InitializeComponent();
     }
-    public MsrmntsEditFrm(exnLib.IProjectDomainExt proj, Msrmnts2dEditTree msrmnts2dTree) : base(proj.OperationId)
+    public MsrmntsEditFrm(bririzoLib.IProjectDomainExt proj, Msrmnts2dEditTree msrmnts2dTree) : base(proj.OperationId)
     {
       InitializeComponent();
       m_Proj = proj;
@@ -38,7 +38,7 @@ namespace alsaNex
     {
       get 
       {
-                  return NodeType(tlMsrmntsEdit.FocusedNode) == (int)exnLib.ClsTreeNodeTyp.Measurement
+                  return NodeType(tlMsrmntsEdit.FocusedNode) == (int)HostServices.PageTreeNodeType.MsrmntRecord
                  && (tlMsrmntsEdit.FocusedColumn == tlcLineWeight || tlMsrmntsEdit.FocusedColumn == tlcClr);
       }
     }
@@ -48,7 +48,7 @@ namespace alsaNex
     int m_MeasurementImageId = -1;
     int m_MeasurementsSheetImageId = -1;
 
-    public exnLib.IProjectDomainExt m_Proj;
+    public bririzoLib.IProjectDomainExt m_Proj;
 
     public Msrmnts2dEditTree m_Msrmnts2dEditTree;
 
@@ -72,7 +72,7 @@ namespace alsaNex
     #endregion
     #region Implementation
 
-    public static bool EditMsrmnts(exnLib.IProjectDomainExt proj, Msrmnts2dEditTree msrmnts2dEditTree)
+    public static bool EditMsrmnts(bririzoLib.IProjectDomainExt proj, Msrmnts2dEditTree msrmnts2dEditTree)
     {
       using (MsrmntsEditFrm frm = new MsrmntsEditFrm(proj, msrmnts2dEditTree))
         return frm.ShowDialog(ILVSLib.ilLIB.MainForm) == DialogResult.OK;
@@ -93,7 +93,7 @@ namespace alsaNex
 
       tlMsrmntsEdit.KeyDown += TlMsrmntsEdit_KeyDown;
 
-      exnLib.MsrmntLines.BuildLineWeights(riLineWeights);
+      bririzoLib.MsrmntLines.BuildLineWeights(riLineWeights);
 
       SetupImages();
       SetupTree();
@@ -164,7 +164,7 @@ namespace alsaNex
     private bool CellIsReadOnly(TreeListNode nd) 
     {
       if (nd != null)
-        return NodeType(nd) != (int)exnLib.ClsTreeNodeTyp.Measurement;
+        return NodeType(nd) != (int)HostServices.PageTreeNodeType.MsrmntRecord;
       else
         return false;
     }
@@ -233,18 +233,18 @@ namespace alsaNex
       {
         switch (ILVSLib.ilLIB.ToInt(e.Node.GetValue(tlcNodeType), -1))
         {
-          case (int)exnLib.ClsTreeNodeTyp.Folder:
+          case (int)HostServices.PageTreeNodeType.PageFolder:
             e.NodeImageIndex = m_FolderImageId;
             break;
-          case (int)exnLib.ClsTreeNodeTyp.Drawing:
+          case (int)HostServices.PageTreeNodeType.PageDrawing:
             e.NodeImageIndex = m_DrawingImageId;
             break;
-          case (int)exnLib.ClsTreeNodeTyp.MeasurementsSheet:
+          case (int)HostServices.PageTreeNodeType.RebarsDrawing:
             e.NodeImageIndex = m_MeasurementsSheetImageId;
             break;
-          case (int)exnLib.ClsTreeNodeTyp.Measurement:
+          case (int)HostServices.PageTreeNodeType.MsrmntRecord:
             int msrmntType = ILVSLib.ilLIB.ToInt(e.Node.GetValue(tlcMsrmntType), 0);
-            if (msrmntType >= (int)exnLib.ClsMsrmntTyp.Polyline && msrmntType <= (int)exnLib.ClsMsrmntTyp.Arc)
+            if (msrmntType >= (int)HostServices.Msrmnt2dType.Count && msrmntType <= (int)HostServices.Msrmnt2dType.Volume)
               e.NodeImageIndex = m_MeasurementImageId;
             break;
           default:
@@ -270,7 +270,7 @@ namespace alsaNex
     {
       string sameDescr = String.Empty;
       var duplicateGroups =
-        from msrmnt in m_Msrmnts2dEditTree.MsrmntsTreeNodes.ToList().FindAll(msrmnt=>msrmnt.NodeType == (int)exnLib.ClsTreeNodeTyp.Measurement)
+        from msrmnt in m_Msrmnts2dEditTree.MsrmntsTreeNodes.ToList().FindAll(msrmnt=>msrmnt.NodeType == (int)HostServices.PageTreeNodeType.MsrmntRecord)
         group msrmnt by new { msrmnt.Descr, msrmnt.ParentId} into g
         select new { Descr = g.Key.Descr, ParentId = g.Key.ParentId, Count = g.Count() };
 

@@ -2,10 +2,10 @@ using DevExpress.Data.Extensions;
 using DevExpress.XtraTreeList;
 using DevExpress.XtraTreeList.Columns;
 using DevExpress.XtraTreeList.Nodes;
-using exnDrawings;
-using exnLib;
-using exnMsrmntsBase;
-using exnProject;
+using bririzoDrawings;
+using bririzoLib;
+using bririzoMsrmntsBase;
+using bririzoProject;
 using HostServices;
 using ILStandardLIB;
 using ILVSLib;
@@ -17,7 +17,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using VectorDraw.Professional.Constants;
-using VectorDraw.Professional.dObjects;
+using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdCollections;
 using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdObjects;
@@ -40,7 +40,7 @@ namespace alsaNex
     {
       List<Guid> res = new List<Guid>();
       foreach (TreeListNode nd in m_TreeList.Selection)
-        if (exnLibUtils.IsMeasurementRow(ObjType(nd, nodeTypeClmn)))
+        if (bririzoLibUtils.IsMeasurementRow(ObjType(nd, nodeTypeClmn)))
         {
           Guid id = new Guid(nd.GetValue(msrmntIdClmn).ToString());
           if (res.IndexOf(id) < 0) res.Add(id);
@@ -59,10 +59,10 @@ namespace alsaNex
 
     private void UpdateMsrmntsTrees(Msrmnts2dEditTree msrmnts2dEditTree)
     {
-      DataTable tblMea = m_Proj.MdtrExec(ProjMdtrActions.Mdt_MsrmntArea, null, false) as DataTable;
-      DataTable tblMsrmnts = m_Proj.MdtrExec(ProjMdtrActions.Mdt_SheetMeasurements, null, false) as DataTable;
+      DataTable tblMea = m_Proj.MdtrExec(ProjMdtrActions.GetMeasurements2dTable, null, false) as DataTable;
+      DataTable tblMsrmnts = m_Proj.MdtrExec(ProjMdtrActions.GetWBSMeasurementsTree, null, false) as DataTable;
 
-      IMsrmnts2dTree msrmnts2dTree = m_Proj.MdtrExec(ProjMdtrActions.Mdt_MsrmntsTree, null, false) as IMsrmnts2dTree;
+      IMsrmnts2dTree msrmnts2dTree = m_Proj.MdtrExec(ProjMdtrActions.GetMsrmnts2dTree, null, false) as IMsrmnts2dTree;
 
       foreach (IMsrmnt2dTreeNode msrMnt2dTreeNode in msrmnts2dEditTree.MsrmntsTreeNodes)
       {
@@ -168,7 +168,7 @@ namespace alsaNex
 
     private bool UpdateMsrmnts(Msrmnts2dEditTree msrmnts2dEditTree, SheetsOperations sheetsOperations)
     {
-      DataSet dsProjDrawings = m_Proj.Services.LoadData(Guid.Empty, null, new DataItem[] { DataItem.Drawings, DataItem.Msrmnts }, new string[] { m_Proj.ProjGID.ToString(), m_Proj.ProjGID.ToString() },
+      DataSet dsProjDrawings = m_Proj.Services.LoadData(Guid.Empty, null, new DataItem[] { DataItem.Drawings, DataItem.Measurements }, new string[] { m_Proj.ProjGID.ToString(), m_Proj.ProjGID.ToString() },
                                  new object[] { new DrawingsLoadParams() { SkipTreeEx = true, FieldsToLoad = "DRNGProjGID,DRNGGID,DRNGDoc", LoadEmpty = true }, new MsrmntsLoadParams() { FieldsToLoad = "MSRMNTProjGID,MSRMNTGID,MSRMNTDescr,MSRMNTLabel,MSRMNTColor", LoadEmpty = true } });
 
       DataTable tblMsrmnt = dsProjDrawings.Tables[1];

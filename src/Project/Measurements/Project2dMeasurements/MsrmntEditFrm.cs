@@ -14,9 +14,9 @@ namespace alsaNex
     using DevExpress.XtraTreeList;
     using DevExpress.XtraTreeList.Nodes;
     using DevExpress.XtraTreeList.Nodes.Operations;
-    using exnLib;
-    using exnLibrary;
-    using exnMsrmntsBase;
+    using bririzoLib;
+    using bririzoLibrary;
+    using bririzoMsrmntsBase;
     using ILStandardLIB;
     using ILVSLib;
 

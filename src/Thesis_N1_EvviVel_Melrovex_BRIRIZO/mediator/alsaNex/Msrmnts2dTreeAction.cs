@@ -59,11 +59,11 @@ namespace alsaNex
 
 		public override void Execute(TreeListNode node) 
 		{
-			if (m_MsrmntsEditFrm.NodeType(node) != (int) NodeTypes.ntMesrmnt) return;
+			if (m_MsrmntsEditFrm.NodeType(node) != (int) PageTreeNodeType.MsrmntRecord) return;
 			
 			m_Counter++;
 
-			DataTable msrmnts = m_MsrmntsEditFrm.m_Proj.MdtrExec(ProjMdtrActions.tsGetMsrmnts, null, false) as DataTable;
+			DataTable msrmnts = m_MsrmntsEditFrm.m_Proj.MdtrExec(ProjMdtrActions.GetMeasurements2dTable, null, false) as DataTable;
 
 			foreach (EvaluateOnXls.EvalOnXlsAppFld fld in m_MsrmntsEditFrm.Fields)
 			{
@@ -125,7 +125,7 @@ namespace alsaNex
             List<Msrmnt2dActionInfo> msrmnts = new List<Msrmnt2dActionInfo>();
             foreach (TreeListNode node in m_TreeList.Selection)
             {
-                if (ObjType(node, prms.NodeTypeClmn) == ((int)NodeTypes.ntMesrmnt).ToString())
+                if (ObjType(node, prms.NodeTypeClmn) == ((int)PageTreeNodeType.MsrmntRecord).ToString())
                 {
                     Guid msrmntId = new Guid(node.GetValue(prms.MsrmntIdClmn).ToString());
 
