@@ -53,6 +53,8 @@ namespace bririzoProject
          foreach (string[] c in new[] { new[] { "Descr", "Description" }, new[] { "Label", "Label" }, new[] { "Value", "Value" }, new[] { "Unit", "Unit" } })
             m_Tree.Columns.Add(new TreeListColumn { FieldName = c[0], Caption = c[1], Visible = true });
          m_Tree.Columns.Add(new TreeListColumn { FieldName = "Pos", SortOrder = SortOrder.Ascending });
+         foreach (string c in new[] { "Id", "SheetId", "MsrmntType", "NodeType" })
+            m_Tree.Columns.Add(new TreeListColumn { FieldName = c });
          m_Tree.NodeCellStyle += (s, e) =>
          {
             if (Item(e.Node).NodeType == (int)PageTreeNodeType.MsrmntRecord)
@@ -97,6 +99,7 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Project/Exit", Close),
             Tuple.Create<string, Action>("Measurements/Calculate measurement", CalculateMeasurement),
             Tuple.Create<string, Action>("Measurements/Calculate project", CalculateProject),
+            Tuple.Create<string, Action>("Measurements/Edit measurements...", EditMeasurements),
          };
          foreach (Tuple<string, Action> c in commands)
          {
@@ -135,6 +138,19 @@ namespace bririzoProject
          if (m_DocCtrl != null)
             ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
          m_Status.Text = string.Format("{0} measurements calculated", count);
+      }
+
+      /// <summary>Edits the selected measurements in the tree dialog; the tree and the sheet shown are read again.</summary>
+      private void EditMeasurements()
+      {
+         Func<string, TreeListColumn> clmn = f => m_Tree.Columns.First(c => c.FieldName == f);
+         alsaNex.Msrmnts2dEditAction act = new alsaNex.Msrmnts2dEditAction(m_Proj, m_Tree);
+         act.DoExecute(act.ConvertList(act.Select2dMsrmnts(new alsaNex.SelectMsrmntsParams { MsrmntIdClmn = clmn("Id"),
+            MsrmntTypeClmn = clmn("MsrmntType"), SheetIdClmn = clmn("SheetId"), DescrClmn = clmn("Descr"), LabelClmn = clmn("Label"),
+            NodeTypeClmn = clmn("NodeType") })));
+         RefreshTree();
+         if (m_DocCtrl != null)
+            ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
       }
       #endregion
 

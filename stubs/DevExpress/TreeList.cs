@@ -570,6 +570,8 @@ namespace DevExpress.XtraTreeList
             return type.IsValueType && t == type ? Activator.CreateInstance(type) : null;
          if (t.IsInstanceOfType(value))
             return value;
+         if (t == typeof(string))
+            return Convert.ToString(value, CultureInfo.CurrentCulture);
          if (t.IsEnum && !(value is string))
             return Enum.ToObject(t, value);
          TypeConverter conv = TypeDescriptor.GetConverter(t);
