@@ -13,6 +13,7 @@ using bririzoMsrmntsBaseUI;
 using DevExpress.XtraTreeList;
 using DevExpress.XtraTreeList.Columns;
 using DevExpress.XtraTreeList.Nodes;
+using FlexCel.XlsAdapter;
 using HostServices;
 using ILVSLib;
 using ILVSLib.Notifications;
@@ -53,6 +54,8 @@ namespace bririzoProject
          foreach (string[] c in new[] { new[] { "Descr", "Description" }, new[] { "Label", "Label" }, new[] { "Value", "Value" }, new[] { "Unit", "Unit" } })
             m_Tree.Columns.Add(new TreeListColumn { FieldName = c[0], Caption = c[1], Visible = true });
          m_Tree.Columns.Add(new TreeListColumn { FieldName = "Pos", SortOrder = SortOrder.Ascending });
+         foreach (string c in new[] { "Id", "SheetId", "MsrmntType", "NodeType" })
+            m_Tree.Columns.Add(new TreeListColumn { FieldName = c });
          m_Tree.NodeCellStyle += (s, e) =>
          {
             if (Item(e.Node).NodeType == (int)PageTreeNodeType.MsrmntRecord)
@@ -97,11 +100,13 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Project/Exit", Close),
             Tuple.Create<string, Action>("Measurements/Calculate measurement", CalculateMeasurement),
             Tuple.Create<string, Action>("Measurements/Calculate project", CalculateProject),
+            ilLIB.DevMode ? Tuple.Create<string, Action>("Measurements/Compare engines to .xlsx...", CompareEngines) : null,
+            Tuple.Create<string, Action>("Measurements/Edit measurements...", EditMeasurements),
             Tuple.Create<string, Action>("Analysis/Measurement analysis", MeasurementAnalysis),
             Tuple.Create<string, Action>("Analysis/WBS analysis", () => WBSAnalysis(false)),
             Tuple.Create<string, Action>("Analysis/WBS analysis, check of sums", () => WBSAnalysis(true)),
          };
-         foreach (Tuple<string, Action> c in commands)
+         foreach (Tuple<string, Action> c in commands.Where(c => c != null))
          {
             string[] path = c.Item1.Split('/');
             ToolStripMenuItem top = menu.Items.OfType<ToolStripMenuItem>().FirstOrDefault(i => i.Text == path[0]) ?? (ToolStripMenuItem)menu.Items.Add(path[0]);
@@ -138,6 +143,34 @@ namespace bririzoProject
          if (m_DocCtrl != null)
             ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
          m_Status.Text = string.Format("{0} measurements calculated", count);
+      }
+
+      /// <summary>Engine V1 (sheet 1) and V2 (sheet 2) results of the selected measurements of the sheet shown, to a workbook.</summary>
+      private void CompareEngines()
+      {
+         List<Guid> ids = m_Tree.Selection.Cast<TreeListNode>().Select(Item)
+            .Where(n => (n.NodeType == (int)PageTreeNodeType.MsrmntRecord) && (n.ParentId.ToString() == m_DocCtrl?.SheetGID)).Select(n => n.Id).ToList();
+         string fileName = ids.Count == 0 ? "" : ilLIB.GetFileToSave(MsgsConsts.XLSFileFilter, "", null);
+         if (fileName == "")
+            return;
+         XlsFile xls = new XlsFile(true);
+         xls.NewFile(2);
+         alsaNex.Msrmnt2d.Test(xls, m_Proj, ids, CurDoc);
+         xls.Save(fileName);
+         m_Status.Text = fileName;
+      }
+
+      /// <summary>Edits the selected measurements in the tree dialog; the tree and the sheet shown are read again.</summary>
+      private void EditMeasurements()
+      {
+         Func<string, TreeListColumn> clmn = f => m_Tree.Columns.First(c => c.FieldName == f);
+         alsaNex.Msrmnts2dEditAction act = new alsaNex.Msrmnts2dEditAction(m_Proj, m_Tree);
+         act.DoExecute(act.ConvertList(act.Select2dMsrmnts(new alsaNex.SelectMsrmntsParams { MsrmntIdClmn = clmn("Id"),
+            MsrmntTypeClmn = clmn("MsrmntType"), SheetIdClmn = clmn("SheetId"), DescrClmn = clmn("Descr"), LabelClmn = clmn("Label"),
+            NodeTypeClmn = clmn("NodeType") })));
+         RefreshTree();
+         if (m_DocCtrl != null)
+            ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
       }
 
       /// <summary>Analyses the focused measurement for the first WBS item it feeds: its rows and its figures in grids.</summary>
