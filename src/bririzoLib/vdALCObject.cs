@@ -272,6 +272,9 @@ namespace bririzoLib
          IEnumerable<double> l = IsCircle ? new[] { SideLength(0) * 2 } : Enumerable.Range(0, SegCount).Select(SideLength);
          if (!ShowAreaCalculation && m_Vs.Count > 1) l = new[] { l.Sum() };
          string s = string.Join("+", l.Select(v => N(v * ScaleLengths)));
+         // a rectangle's length is written 2*(w+l), as the rectangle analysis reads it back
+         if (ShowAreaCalculation && (ReferenceFigure is vdRect || (ReferenceFigure as vdPolyline)?.IsRect() == true))
+            s = "2*(" + N(SideLength(0) * ScaleLengths) + "+" + N(SideLength(1) * ScaleLengths) + ")";
          return calcForm ? s : s.Num2View();
       }
 
