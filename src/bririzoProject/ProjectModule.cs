@@ -18,6 +18,7 @@ using ILVSLib;
 using ILVSLib.Notifications;
 using vdControls;
 using VectorDraw.Geometry;
+using VectorDraw.Professional.vdCollections;
 using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdPrimaries;
 
@@ -97,6 +98,9 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Project/Exit", Close),
             Tuple.Create<string, Action>("Measurements/Calculate measurement", CalculateMeasurement),
             Tuple.Create<string, Action>("Measurements/Calculate project", CalculateProject),
+            Tuple.Create<string, Action>("Labels/Set labels", () => Labels((l, sel) => l.SetDocLabels(CurDoc, sel))),
+            Tuple.Create<string, Action>("Labels/Clear labels", () => Labels((l, sel) => l.ClearDocLabels(CurDoc))),
+            Tuple.Create<string, Action>("Labels/Modify labels", () => Labels((l, sel) => l.ModifySelectionLabels(sel))),
          };
          foreach (Tuple<string, Action> c in commands)
          {
@@ -135,6 +139,25 @@ namespace bririzoProject
          if (m_DocCtrl != null)
             ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
          m_Status.Text = string.Format("{0} measurements calculated", count);
+      }
+
+      /// <summary>The figures selected in the view: the clicked figure, else every figure of the sheet shown.</summary>
+      private vdSelection SelectedFigures()
+      {
+         vdSelection sel = new vdSelection();
+         foreach (vdFigure fig in ClickedFigure != null ? new[] { ClickedFigure } : CurDoc.ActiveLayOut.Entities.ToArray())
+            sel.AddItem(fig);
+         return sel;
+      }
+
+      /// <summary>Runs a label job on the sheet shown with the selected figures, writes the sheet back and repaints.</summary>
+      private void Labels(Action<alsaNex.MlLabelSheet, vdSelection> job)
+      {
+         if (CurDoc == null)
+            return;
+         job(new alsaNex.MlLabelSheet((ProjectDomain)m_Proj), SelectedFigures());
+         m_Proj.ProjectDrawingsManagement.DocToDB(new Guid(m_DocCtrl.SheetGID), CurDoc);
+         m_View.Invalidate(true);
       }
       #endregion
 

@@ -363,7 +363,7 @@ namespace alsaNex
                 }
                 MsrmntXProps.SetMsrmntXProp(fig, MsrmntXPropsEnum.FigLabelStrs,
                        GetFigLabel(msrmnt, fig, 
-                            (isModify ? 0 : figNo)));
+                            figNo));
             } // end if
             return ok;
         } // end function SetFigLabels
