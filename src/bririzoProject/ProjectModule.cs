@@ -98,9 +98,15 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Project/Exit", Close),
             Tuple.Create<string, Action>("Measurements/Calculate measurement", CalculateMeasurement),
             Tuple.Create<string, Action>("Measurements/Calculate project", CalculateProject),
-            Tuple.Create<string, Action>("Labels/Set labels", () => Labels((l, sel) => l.SetDocLabels(CurDoc, sel))),
-            Tuple.Create<string, Action>("Labels/Clear labels", () => Labels((l, sel) => l.ClearDocLabels(CurDoc))),
-            Tuple.Create<string, Action>("Labels/Modify labels", () => Labels((l, sel) => l.ModifySelectionLabels(sel))),
+            Tuple.Create<string, Action>("Labels/Set labels", () => SheetJob(() => Labels().SetDocLabels(CurDoc, SelectedFigures()))),
+            Tuple.Create<string, Action>("Labels/Clear labels", () => SheetJob(() => Labels().ClearDocLabels(CurDoc))),
+            Tuple.Create<string, Action>("Labels/Modify labels", () => SheetJob(() => Labels().ModifySelectionLabels(SelectedFigures()))),
+            Tuple.Create<string, Action>("Tables/Build legend table: measurements", () => BuildTable("MSRMNTS")),
+            Tuple.Create<string, Action>("Tables/Build legend table: measurement labels", () => BuildTable("LABELS")),
+            Tuple.Create<string, Action>("Tables/Build legend table: items with measurements", () => BuildTable("ITEMMSRMNTS")),
+            Tuple.Create<string, Action>("Tables/Build legend table: items", () => BuildTable("ITEMS")),
+            Tuple.Create<string, Action>("Tables/Rebuild table", () => SelectedTable(alsaNex.Msrmnts2dTables.RebuildTable)),
+            Tuple.Create<string, Action>("Tables/Split table", () => SelectedTable(alsaNex.Msrmnts2dTables.SplitTable)),
          };
          foreach (Tuple<string, Action> c in commands)
          {
@@ -150,13 +156,34 @@ namespace bririzoProject
          return sel;
       }
 
-      /// <summary>Runs a label job on the sheet shown with the selected figures, writes the sheet back and repaints.</summary>
-      private void Labels(Action<alsaNex.MlLabelSheet, vdSelection> job)
+      private alsaNex.MlLabelSheet Labels()
+      {
+         return new alsaNex.MlLabelSheet((ProjectDomain)m_Proj);
+      }
+
+      /// <summary>Builds a legend table on the sheet shown from the table specification specCode.</summary>
+      private void BuildTable(string specCode)
+      {
+         SheetJob(() => alsaNex.Msrmnts2dTables.BuildTables(m_Proj, new List<vdDocument> { CurDoc }, specCode, null));
+      }
+
+      /// <summary>Rebuilds or splits the table selected in the view (the clicked figure, when a table).</summary>
+      private void SelectedTable(Action<IProjectDomainExt, vdDocument, vdAlcTable> job)
+      {
+         vdAlcTable tbl = ClickedFigure as vdAlcTable;
+         if (tbl != null)
+            SheetJob(() => job(m_Proj, CurDoc, tbl));
+      }
+
+      /// <summary>Runs a job on the sheet shown, writes the sheet back and repaints.</summary>
+      private void SheetJob(Action job)
       {
          if (CurDoc == null)
             return;
-         job(new alsaNex.MlLabelSheet((ProjectDomain)m_Proj), SelectedFigures());
+         job();
          m_Proj.ProjectDrawingsManagement.DocToDB(new Guid(m_DocCtrl.SheetGID), CurDoc);
+         if ((ClickedFigure != null) && ClickedFigure.Deleted)
+            ClickedFigure = null;
          m_View.Invalidate(true);
       }
       #endregion

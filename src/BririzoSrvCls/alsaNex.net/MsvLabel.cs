@@ -27,9 +27,9 @@ namespace alsaNex {
             LabelId = m_Label.LrFigId();
             Description = m_Label.ReadAttribute(LabelAttributte.Description.ToString());
 
-            FigCntr = lbl.GetMsrmntXPropInt(MsrmntXPropsEnum.MEASUREMENT_ID);
-            LabelValue = val == null ? lbl.GetMsrmntXPropStr(MsrmntXPropsEnum.MEASUREMENT_VALUE) : val;
-            Caption = lbl.GetMsrmntXPropStr(MsrmntXPropsEnum.MEASUREMENT_CAPTION);
+            FigCntr = lbl.GetMsrmntXPropInt(MsrmntXPropsEnum.LabelCntr);
+            LabelValue = val == null ? lbl.GetMsrmntXPropStr(MsrmntXPropsEnum.FigValue) : val;
+            Caption = lbl.GetMsrmntXPropStr(MsrmntXPropsEnum.LabelNo);
         }
     }
 }

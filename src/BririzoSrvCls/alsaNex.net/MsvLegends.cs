@@ -58,10 +58,10 @@ namespace alsaNex {
         }
 
         private void PrepareMeasurementLabels(vdDocument doc, Msrmnts2dTableSpec mts) {
-            DataTable iDt = Proj.Services.LoadData(Guid.Empty, null, new DataItem[] { DataItem.SheetMsrmntIntfc }, null, new object[1], ObjectUseMode.View, null).Tables[0];
+            DataTable iDt = Proj.Services.LoadData(Guid.Empty, null, new DataItem[] { DataItem.MeasurementInstances }, null, new object[1], ObjectUseMode.View, null).Tables[0];
 
 
-            DataTable mDt = (Proj.MdtrExec(ProjMdtrActions.GetMsrmntsInfo, null, false)) as DataTable;
+            DataTable mDt = (Proj.MdtrExec(ProjMdtrActions.GetMeasurements2dTable, null, false)) as DataTable;
             foreach(Guid msrmntId in Measurements) {
                 vdLayer msLr = doc.GetLayerOnXProp("MSRMNTGID", msrmntId.ToString());
                 if(msLr == null) {
@@ -82,33 +82,33 @@ namespace alsaNex {
                                                   tagType == (int)MlItemTag.Measurement || tagType == (int)MlItemTag.MeasurementValue;
                     bool isTag2ForItm = tagType == (int)MlItemTag.ItemMeasurement2 || tagType == (int)MlItemTag.ItemMeasurementValue2 ||
                                         tagType == (int)MlItemTag.ItemMeasurementS || tagType == (int)MlItemTag.ItemMeasurementValueS;
-                    bool isTextRect = (msrmntTp == (int)MlValueType.PerimArea || msrmntTp == (int)MlValueType.Volume) && isTag2ForItm;
+                    bool isTextRect = (msrmntTp == (int)Msrmnt2dType.Area || msrmntTp == (int)Msrmnt2dType.Volume) && isTag2ForItm;
                     foreach(vdFigure ent in ents) {
                         if(!Msrmnt2dUtils.CalcFig(ent, tagId))
                             continue;
-                        string tags = ent.GetMsrmntXPropStr(MsrmntXPropsEnum.MEASUREMENT_VALUES_ID).Trim();
+                        string tags = ent.GetMsrmntXPropStr(MsrmntXPropsEnum.FigLabelIds).Trim();
                         string[] tagsArr = tags.Split(';');
                         List<vdInsert> tagsSet = new List<vdInsert>();
                         foreach(string tag in tagsArr) {
                             tagsSet.Add(ent.Layer.GetFigByLrFigId(ilLIB.ToULong(tag, 0ul)) as vdInsert);
                         }
 
-                        if(msrmntTp == (int)MlValueType.Text || isTextRect) {
+                        if(msrmntTp == (int)Msrmnt2dType.Composite || isTextRect) {
                             for(int ii = 0; ii < tagsSet.Count; ii++) {
-                                if(MlLabelSheet.FigLabelType(tagsSet[ii]) != FigDtlType.Desc)
+                                if(MlLabelSheet.FigLabelType(tagsSet[ii]) != FigDtlType.area)
                                     continue;
                                 if(ent is vdRect) {
                                     MsvLabel msvLbl = new MsvLabel(Proj, doc, msrmntId, msrmt, ent, tagsSet[ii],
-                                        tagsSet[ii].GetMsrmntXPropStr(MsrmntXPropsEnum.MEASUREMENT_VALUE) + "/" +
-                                        tagsSet[ii + 1].GetMsrmntXPropStr(MsrmntXPropsEnum.MEASUREMENT_VALUE));
+                                        tagsSet[ii].GetMsrmntXPropStr(MsrmntXPropsEnum.FigValue) + "/" +
+                                        tagsSet[ii + 1].GetMsrmntXPropStr(MsrmntXPropsEnum.FigValue));
                                     break;
                                 } else {
                                     MsvLabel msvLbl = new MsvLabel(Proj, doc, msrmntId, msrmt, ent, tagsSet[ii]);
                                 }
                             }
-                        } else if(msrmntTp == (int)MlValueType.PerimArea || msrmntTp == (int)MlValueType.Volume) {
+                        } else if(msrmntTp == (int)Msrmnt2dType.Area || msrmntTp == (int)Msrmnt2dType.Volume) {
                             for(int ii = 0; ii < tagsSet.Count; ii++) {
-                                if(isTagMsrmntTextOrValue && MlLabelSheet.FigLabelType(tagsSet[ii]) == FigDtlType.GeomMsrmnt) {
+                                if(isTagMsrmntTextOrValue && MlLabelSheet.FigLabelType(tagsSet[ii]) == FigDtlType.length) {
                                     MsvLabel msvLbl = new MsvLabel(Proj, doc, msrmntId, msrmt, ent, tagsSet[ii]);
                                 }
                             }

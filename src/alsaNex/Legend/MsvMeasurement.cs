@@ -108,13 +108,13 @@ namespace alsaNex
         }
     }
 
-    // Labels of a measurement by their figure counter.
+    // Labels of a measurement by their figure counter, then by their caption (the side's number).
     public class OrderMsrmntLabels : IComparer<MsvLegendNode>
     {
         public int Compare(MsvLegendNode x, MsvLegendNode y)
         {
             int r = x.FigCntr.CompareTo(y.FigCntr);
-            return r != 0 ? r : LegendOrder.Compare(x.Description, y.Description);
+            return r != 0 ? r : LegendOrder.Compare((x as MsvLabel)?.Caption, (y as MsvLabel)?.Caption);
         }
     }
 
