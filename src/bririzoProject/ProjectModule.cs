@@ -19,6 +19,7 @@ using ILVSLib;
 using ILVSLib.Notifications;
 using vdControls;
 using VectorDraw.Geometry;
+using VectorDraw.Professional.vdCollections;
 using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdPrimaries;
 
@@ -105,6 +106,15 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Analysis/Measurement analysis", MeasurementAnalysis),
             Tuple.Create<string, Action>("Analysis/WBS analysis", () => WBSAnalysis(false)),
             Tuple.Create<string, Action>("Analysis/WBS analysis, check of sums", () => WBSAnalysis(true)),
+            Tuple.Create<string, Action>("Labels/Set labels", () => SheetJob(() => Labels().SetDocLabels(CurDoc, SelectedFigures()))),
+            Tuple.Create<string, Action>("Labels/Clear labels", () => SheetJob(() => Labels().ClearDocLabels(CurDoc))),
+            Tuple.Create<string, Action>("Labels/Modify labels", () => SheetJob(() => Labels().ModifySelectionLabels(SelectedFigures()))),
+            Tuple.Create<string, Action>("Tables/Build legend table: measurements", () => BuildTable("MSRMNTS")),
+            Tuple.Create<string, Action>("Tables/Build legend table: measurement labels", () => BuildTable("LABELS")),
+            Tuple.Create<string, Action>("Tables/Build legend table: items with measurements", () => BuildTable("ITEMMSRMNTS")),
+            Tuple.Create<string, Action>("Tables/Build legend table: items", () => BuildTable("ITEMS")),
+            Tuple.Create<string, Action>("Tables/Rebuild table", () => SelectedTable(alsaNex.Msrmnts2dTables.RebuildTable)),
+            Tuple.Create<string, Action>("Tables/Split table", () => SelectedTable(alsaNex.Msrmnts2dTables.SplitTable)),
          };
          foreach (Tuple<string, Action> c in commands.Where(c => c != null))
          {
@@ -209,6 +219,46 @@ namespace bririzoProject
          split.Panel2.Controls.Add(grid(more));
          frm.Controls.Add(split);
          frm.Show(this);
+      }
+
+      /// <summary>The figures selected in the view: the clicked figure, else every figure of the sheet shown.</summary>
+      private vdSelection SelectedFigures()
+      {
+         vdSelection sel = new vdSelection();
+         foreach (vdFigure fig in ClickedFigure != null ? new[] { ClickedFigure } : CurDoc.ActiveLayOut.Entities.ToArray())
+            sel.AddItem(fig);
+         return sel;
+      }
+
+      private alsaNex.MlLabelSheet Labels()
+      {
+         return new alsaNex.MlLabelSheet((ProjectDomain)m_Proj);
+      }
+
+      /// <summary>Builds a legend table on the sheet shown from the table specification specCode.</summary>
+      private void BuildTable(string specCode)
+      {
+         SheetJob(() => alsaNex.Msrmnts2dTables.BuildTables(m_Proj, new List<vdDocument> { CurDoc }, specCode, null));
+      }
+
+      /// <summary>Rebuilds or splits the table selected in the view (the clicked figure, when a table).</summary>
+      private void SelectedTable(Action<IProjectDomainExt, vdDocument, vdAlcTable> job)
+      {
+         vdAlcTable tbl = ClickedFigure as vdAlcTable;
+         if (tbl != null)
+            SheetJob(() => job(m_Proj, CurDoc, tbl));
+      }
+
+      /// <summary>Runs a job on the sheet shown, writes the sheet back and repaints.</summary>
+      private void SheetJob(Action job)
+      {
+         if (CurDoc == null)
+            return;
+         job();
+         m_Proj.ProjectDrawingsManagement.DocToDB(new Guid(m_DocCtrl.SheetGID), CurDoc);
+         if ((ClickedFigure != null) && ClickedFigure.Deleted)
+            ClickedFigure = null;
+         m_View.Invalidate(true);
       }
       #endregion
 
