@@ -18,6 +18,7 @@ using ILVSLib;
 using ILVSLib.Notifications;
 using vdControls;
 using VectorDraw.Geometry;
+using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdPrimaries;
 
@@ -97,6 +98,9 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Project/Exit", Close),
             Tuple.Create<string, Action>("Measurements/Calculate measurement", CalculateMeasurement),
             Tuple.Create<string, Action>("Measurements/Calculate project", CalculateProject),
+            Tuple.Create<string, Action>("Measurements/Duplicate measurement to sheet", () => DuplicateMeasurement(false)),
+            Tuple.Create<string, Action>("Measurements/Duplicate measurement to sheet without figures", () => DuplicateMeasurement(true)),
+            Tuple.Create<string, Action>("Measurements/Split measurement into figures", SplitMeasurement),
          };
          foreach (Tuple<string, Action> c in commands)
          {
@@ -135,6 +139,47 @@ namespace bririzoProject
          if (m_DocCtrl != null)
             ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
          m_Status.Text = string.Format("{0} measurements calculated", count);
+      }
+
+      /// <summary>
+      /// Pastes the selected measurement onto the sheet shown (select it, then the target sheet): its figures are copied onto a
+      /// new layer there (the measurement then loses them when withoutFigures), the measurement duplicated onto it, the sheet saved.
+      /// </summary>
+      private void DuplicateMeasurement(bool withoutFigures)
+      {
+         IMsrmnt2dTreeNode node = m_Tree.Selection.Select(Item).FirstOrDefault(n => n.NodeType == (int)PageTreeNodeType.MsrmntRecord);
+         vdDocument src = CurDoc;
+         if ((node == null) || (src == null))
+            return;
+         if (node.ParentId.ToString() != m_DocCtrl.SheetGID)
+            m_Proj.ProjectDrawingsManagement.SheetFromDB(src = new vdDocument(), node.ParentId.ToString(), false, true);
+         vdLayer srcLr = src.GetLayerOnXProp("MSRMNTGID", node.Id.ToString());
+         if (srcLr == null)
+            return;
+         vdLayer lr = CurDoc.Layers.Add(CurDoc.GetLayerName(srcLr.Name + " "));
+         lr.PenColor = new vdColor(srcLr.PenColor);
+         foreach (vdFigure fig in srcLr.GetReferenceObjects())
+         {
+            vdFigure copy = (vdFigure)fig.Clone(CurDoc);
+            copy.Layer = lr;
+            CurDoc.ActiveLayOut.Entities.AddItem(copy);
+            if ((copy is vdInsert) && (CurDoc.Blocks.FindName((copy as vdInsert).Block.Name) == null))
+               CurDoc.Blocks.Add((copy as vdInsert).Block);
+         }
+         m_Proj.MdtrExec(ProjMdtrActions.DuplicateMsrmnts, new PasteMsrmntsPrms { SourceLayer = srcLr, NewLayer = lr, ClearMsrmntFigures = withoutFigures,
+            ActionsList = m_DocCtrl.m_ActionsList, DocCtrl = m_DocCtrl });
+         m_Proj.ProjectDrawingsManagement.DocToDB(new Guid(m_DocCtrl.SheetGID), CurDoc);
+         RefreshTree();
+         m_View.Invalidate(true);
+      }
+
+      /// <summary>Splits the focused measurement (on the sheet shown) into one measurement per figure.</summary>
+      private void SplitMeasurement()
+      {
+         IMsrmnt2dTreeNode node = Item(m_Tree.FocusedNode);
+         if ((node != null) && (node.NodeType == (int)PageTreeNodeType.MsrmntRecord) && (m_DocCtrl != null) && new alsaNex.SplitMsrmntFigures(m_Proj, m_DocCtrl, node.Id).Execute())
+            RefreshTree();
+         m_View.Invalidate(true);
       }
       #endregion
 

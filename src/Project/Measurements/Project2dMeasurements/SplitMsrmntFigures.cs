@@ -2,10 +2,11 @@ namespace alsaNex
 {
     using System;
     using HostServices;
-    using exnLib;
-    using exnMsrmntsBase;
+    using bririzoLib;
+    using bririzoMsrmntsBase;
     using ILStandardLIB;
     using ILVSLib;
+    using Notifications = ILVSLib.Notifications;
     using VectorDraw.Professional.vdCollections;
     using VectorDraw.Professional.vdObjects;
     using VectorDraw.Professional.vdPrimaries;
@@ -16,9 +17,9 @@ namespace alsaNex
     public class SplitMsrmntFigures: DocAction
     {
         private Guid m_MsrmntId;
-        private exnMsrmntsBaseUI.DocCtrl m_DocCtrl;
+        private bririzoMsrmntsBaseUI.DocCtrl m_DocCtrl;
 
-        public SplitMsrmntFigures(IProjectDomainExt proj, exnMsrmntsBaseUI.DocCtrl docCtrl, Guid msrmntId)
+        public SplitMsrmntFigures(IProjectDomainExt proj, bririzoMsrmntsBaseUI.DocCtrl docCtrl, Guid msrmntId)
             : base(proj)
         {
             m_DocCtrl = docCtrl;
@@ -30,7 +31,7 @@ namespace alsaNex
         {
             ActionsList al = ActionsList.CreateActionList(typeof(SplitMsrmntFiguresActionsList), m_DocCtrl.m_ActionsList);
             MsrmntSaveParams saveParams = new MsrmntSaveParams();
-            Msrmnt2d sourceMsrmnt = MsrmntBase.LoadMeasurement(m_Proj.OperationId, m_Proj, m_MsrmntId, MsrmntClassType.mctComplex, vdDoc) as Msrmnt2d;
+            Msrmnt2d sourceMsrmnt = MsrmntBase.LoadMeasurement(m_Proj.OperationId, m_Proj, m_MsrmntId, MsrmntClassType.Msrmnt2d, vdDoc) as Msrmnt2d;
             IAction deleteAction = ActionsList.CreateAction(typeof(MsrmntDeleteAction), new MsrmntActionParams { Info = sourceMsrmnt, ParentActionsList = al });
             saveParams.MsrmntsExx.Add(new MsrmntActionSet(sourceMsrmnt, deleteAction));
 
@@ -71,13 +72,13 @@ namespace alsaNex
             {
                 SheetNotificationMessage msg = new SheetNotificationMessage
                 {
-                    Code = DrawingNotificationCode.mmRenumber,
+                    Code = DrawingNotificationCode.drfFigureActionFailed,
                     ProjId = m_Proj.ProjGID,
                     SheetSpec = new SheetSpecNtfMsg { SheetDoc = sourceMsrmnt.Document },
                     Data = null
                 };
                 Notifications.NotificationsManager.SendNotification(msg);
-                Notifications.NotificationsManager.SendNotification(new ProjectViewNotificationMessage(ProjectViewNotificationCode.pvSwitchMsrmntVisible,
+                Notifications.NotificationsManager.SendNotification(new ProjectViewNotificationMessage(ProjectViewNotificationCode.ProjectViewSetLayerVisibility,
                     m_Proj.ProjGID, string.Format("MSRMNTGID={0};IsVisible=1", sourceMsrmnt.MsrmntIdOriginal)));
                 (m_Proj.ProjUI.ActiveModule as IProjectModuleMsrmnts2dUI).CurDocCtrl.SetLayerVisibility(sourceMsrmnt.MsrmntIdOriginal.ToString(), true);
                 throw;
@@ -86,7 +87,7 @@ namespace alsaNex
                 msrmnt.Msrmnt.UpdateAux(Guid.Empty, null);
             foreach (MsrmntActionSet msrmnt in saveParams.MsrmntsExx)
                 if (msrmnt.Msrmnt.TblMsrmnt.Rows.Count > 0)
-                    Notifications.NotificationsManager.SendNotification(new ProjectViewNotificationMessage(ProjectViewNotificationCode.pvSwitchMsrmntVisible,
+                    Notifications.NotificationsManager.SendNotification(new ProjectViewNotificationMessage(ProjectViewNotificationCode.ProjectViewSetLayerVisibility,
                         m_Proj.ProjGID, string.Format("MSRMNTGID={0};IsVisible=1", msrmnt.Msrmnt.MSRMNTGID)));
             if (al.Items.Count > 0)
                 al.ParentActionsList.Add(al, null, false);
