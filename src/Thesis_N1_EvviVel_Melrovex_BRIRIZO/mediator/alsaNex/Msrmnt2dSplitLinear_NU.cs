@@ -60,7 +60,7 @@ namespace alsaNex
 			vdDocument doc = curve.Document;
 
 			Msrmnt2d msrmnt = MsrmntBase.AddMeasurement(m_Proj.OperationId, m_Proj, 
-					sheetId, sheetId, HostServices.MsrmntClassType.mctMsrmnt, "B003", null, null, 999, null) as Msrmnt2d;
+					sheetId, sheetId, HostServices.MsrmntClassType.Msrmnt2d, "B003", null, null, 999, null) as Msrmnt2d;
 
 			msrmnt.MSRMNTLayer = bririzoLib.vdLayerExt.Duplicate(curve.Layer);
 			msrmnt.MSRMNTDescr = msrmnt.MSRMNTLayer.Name;
