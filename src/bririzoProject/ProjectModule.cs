@@ -101,6 +101,7 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Measurements/Duplicate measurement to sheet", () => DuplicateMeasurement(false)),
             Tuple.Create<string, Action>("Measurements/Duplicate measurement to sheet without figures", () => DuplicateMeasurement(true)),
             Tuple.Create<string, Action>("Measurements/Split measurement into figures", SplitMeasurement),
+            Tuple.Create<string, Action>("Measurements/3D objects", Show3dObjects),
          };
          foreach (Tuple<string, Action> c in commands)
          {
@@ -171,6 +172,28 @@ namespace bririzoProject
          m_Proj.ProjectDrawingsManagement.DocToDB(new Guid(m_DocCtrl.SheetGID), CurDoc);
          RefreshTree();
          m_View.Invalidate(true);
+      }
+
+      /// <summary>
+      /// Shows the 3D objects of the focused measurement: its faces, worked out on a read-only copy of its sheet, in the view
+      /// (count and area in the status bar) until a node is focused again.
+      /// </summary>
+      private void Show3dObjects()
+      {
+         IMsrmnt2dTreeNode node = Item(m_Tree.FocusedNode);
+         vdDocument doc = new vdDocument();
+         MsrmntBase msrmnt = (node == null) || (node.NodeType != (int)PageTreeNodeType.MsrmntRecord) ||
+            !m_Proj.ProjectDrawingsManagement.SheetFromDB(doc, node.ParentId.ToString(), false, true) ? null :
+            MsrmntBase.LoadMeasurement(m_Proj.OperationId, m_Proj, node.Id, MsrmntClassType.Msrmnt2d, doc);
+         if ((msrmnt == null) || (msrmnt.MSRMNTLayer == null))
+            return;
+         msrmnt.Prepare3dObjects(msrmnt.MSRMNTLayer, new List<vdPolyline>());
+         vdLayer faces = doc.Layers.FindName("FacesLayer_" + msrmnt.MSRMNTLayer.Name);
+         List<vdPolyface> pfs = faces == null ? new List<vdPolyface>() : faces.GetReferenceObjects().OfType<vdPolyface>().ToList();
+         m_DocCtrl = null;
+         m_View.BaseControl.ActiveDocument = doc;
+         doc.ZoomExtents();
+         m_Status.Text = string.Format("{0}: {1} faces, area {2:0.##}", msrmnt.MSRMNTDescr, pfs.Count, pfs.Sum(f => f.Area()));
       }
 
       /// <summary>Splits the focused measurement (on the sheet shown) into one measurement per figure.</summary>
