@@ -43,6 +43,12 @@ namespace Measurements2d.Tests
          return m;
       }
 
+      private static DataRow[] Rows(TestProject p, DataItem item, string column, DataRow msrmnt)
+      {
+         return p.Proj.Services.LoadData(p.Proj.OperationId, null, new[] { item }, null, null).Tables[0]
+            .Select(string.Format("{0} = '{1}'", column, msrmnt["MSRMNTGID"]), item == DataItem.MeasurementInstances ? "MIId" : null);
+      }
+
       [Fact]
       public void DuplicateGoesOntoTheSheetWithOrWithoutFigures()
       {
@@ -87,12 +93,10 @@ namespace Measurements2d.Tests
             Assert.All(rows, r => Assert.Equal(target, (Guid)r["MSRMNTDRNGGID"]));
             Assert.Equal(new[] { 21.0, 0 }, rows.Select(r => Convert.ToDouble(r["MSRMNTValue"])));
             Assert.Equal(new[] { 42.0, 0 }, rows.Select(r => Convert.ToDouble(p.Stored(DataItem.MeasurementWPs, string.Format("MSRMNTGID = '{0}'", r["MSRMNTGID"]))["Value"])));
-            Func<DataItem, string, Guid, string> rowsOf = (item, col, id) => string.Join(";", p.Proj.Services.LoadData(p.Proj.OperationId, null, new[] { item }, null, null)
-               .Tables[0].Select(string.Format("{0} = '{1}'", col, id), "MIId").Select(r => r["MIId"] + "," + r["MISign"] + "," + r["MIValue"]));
-            Assert.Equal("1,1,22;2,-1,1", rowsOf(DataItem.MeasurementInstances, "MIMeasurementGID", (Guid)rows[0]["MSRMNTGID"]));
-            Assert.Equal("1,1,0", rowsOf(DataItem.MeasurementInstances, "MIMeasurementGID", (Guid)rows[1]["MSRMNTGID"]));
-            DataTable instWPs = p.Proj.Services.LoadData(p.Proj.OperationId, null, new[] { DataItem.MeasurementInstancesWPs }, null, null).Tables[0];
-            Assert.Equal(2, instWPs.Select(string.Format("MSRMNTGID = '{0}'", rows[0]["MSRMNTGID"])).Length);
+            // without figures the calculation keeps the first instance only
+            Assert.Equal(new[] { "1,1,22;2,-1,1", "1,1,0" }, rows.Select(r => string.Join(";", Rows(p, DataItem.MeasurementInstances, "MIMeasurementGID", r)
+               .Select(i => i["MIId"] + "," + i["MISign"] + "," + i["MIValue"]))));
+            Assert.Equal(2, Rows(p, DataItem.MeasurementInstancesWPs, "MSRMNTGID", rows[0]).Length);
             Assert.Equal(21.0, Convert.ToDouble(p.Stored(DataItem.Measurements, string.Format("MSRMNTGID = '{0}'", m.Id))["MSRMNTValue"]));
 
             vdDocument doc = new vdDocument();
