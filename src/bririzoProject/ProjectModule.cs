@@ -13,6 +13,7 @@ using bririzoMsrmntsBaseUI;
 using DevExpress.XtraTreeList;
 using DevExpress.XtraTreeList.Columns;
 using DevExpress.XtraTreeList.Nodes;
+using FlexCel.XlsAdapter;
 using HostServices;
 using ILVSLib;
 using ILVSLib.Notifications;
@@ -54,6 +55,8 @@ namespace bririzoProject
          foreach (string[] c in new[] { new[] { "Descr", "Description" }, new[] { "Label", "Label" }, new[] { "Value", "Value" }, new[] { "Unit", "Unit" } })
             m_Tree.Columns.Add(new TreeListColumn { FieldName = c[0], Caption = c[1], Visible = true });
          m_Tree.Columns.Add(new TreeListColumn { FieldName = "Pos", SortOrder = SortOrder.Ascending });
+         foreach (string c in new[] { "Id", "SheetId", "MsrmntType", "NodeType" })
+            m_Tree.Columns.Add(new TreeListColumn { FieldName = c });
          m_Tree.NodeCellStyle += (s, e) =>
          {
             if (Item(e.Node).NodeType == (int)PageTreeNodeType.MsrmntRecord)
@@ -102,8 +105,13 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Measurements/Duplicate measurement to sheet without figures", () => DuplicateMeasurement(true)),
             Tuple.Create<string, Action>("Measurements/Split measurement into figures", SplitMeasurement),
             Tuple.Create<string, Action>("Measurements/3D objects", Show3dObjects),
+            ilLIB.DevMode ? Tuple.Create<string, Action>("Measurements/Compare engines to .xlsx...", CompareEngines) : null,
+            Tuple.Create<string, Action>("Measurements/Edit measurements...", EditMeasurements),
+            Tuple.Create<string, Action>("Analysis/Measurement analysis", MeasurementAnalysis),
+            Tuple.Create<string, Action>("Analysis/WBS analysis", () => WBSAnalysis(false)),
+            Tuple.Create<string, Action>("Analysis/WBS analysis, check of sums", () => WBSAnalysis(true)),
          };
-         foreach (Tuple<string, Action> c in commands)
+         foreach (Tuple<string, Action> c in commands.Where(c => c != null))
          {
             string[] path = c.Item1.Split('/');
             ToolStripMenuItem top = menu.Items.OfType<ToolStripMenuItem>().FirstOrDefault(i => i.Text == path[0]) ?? (ToolStripMenuItem)menu.Items.Add(path[0]);
@@ -203,6 +211,72 @@ namespace bririzoProject
          if ((node != null) && (node.NodeType == (int)PageTreeNodeType.MsrmntRecord) && (m_DocCtrl != null) && new alsaNex.SplitMsrmntFigures(m_Proj, m_DocCtrl, node.Id).Execute())
             RefreshTree();
          m_View.Invalidate(true);
+      }
+
+      /// <summary>Engine V1 (sheet 1) and V2 (sheet 2) results of the selected measurements of the sheet shown, to a workbook.</summary>
+      private void CompareEngines()
+      {
+         List<Guid> ids = m_Tree.Selection.Cast<TreeListNode>().Select(Item)
+            .Where(n => (n.NodeType == (int)PageTreeNodeType.MsrmntRecord) && (n.ParentId.ToString() == m_DocCtrl?.SheetGID)).Select(n => n.Id).ToList();
+         string fileName = ids.Count == 0 ? "" : ilLIB.GetFileToSave(MsgsConsts.XLSFileFilter, "", null);
+         if (fileName == "")
+            return;
+         XlsFile xls = new XlsFile(true);
+         xls.NewFile(2);
+         alsaNex.Msrmnt2d.Test(xls, m_Proj, ids, CurDoc);
+         xls.Save(fileName);
+         m_Status.Text = fileName;
+      }
+
+      /// <summary>Edits the selected measurements in the tree dialog; the tree and the sheet shown are read again.</summary>
+      private void EditMeasurements()
+      {
+         Func<string, TreeListColumn> clmn = f => m_Tree.Columns.First(c => c.FieldName == f);
+         alsaNex.Msrmnts2dEditAction act = new alsaNex.Msrmnts2dEditAction(m_Proj, m_Tree);
+         act.DoExecute(act.ConvertList(act.Select2dMsrmnts(new alsaNex.SelectMsrmntsParams { MsrmntIdClmn = clmn("Id"),
+            MsrmntTypeClmn = clmn("MsrmntType"), SheetIdClmn = clmn("SheetId"), DescrClmn = clmn("Descr"), LabelClmn = clmn("Label"),
+            NodeTypeClmn = clmn("NodeType") })));
+         RefreshTree();
+         if (m_DocCtrl != null)
+            ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
+      }
+
+      /// <summary>Analyses the focused measurement for the first WBS item it feeds: its rows and its figures in grids.</summary>
+      private void MeasurementAnalysis()
+      {
+         IMsrmnt2dTreeNode node = Item(m_Tree.FocusedNode);
+         MsrmntBase msrmnt = (node == null) || (node.NodeType != (int)PageTreeNodeType.MsrmntRecord) ? null :
+            MsrmntBase.LoadMeasurement(m_Proj.OperationId, m_Proj, node.Id, MsrmntClassType.Msrmnt2d, null);
+         DataRow wp = msrmnt?.MsrmntDataset.Tables[DataItem.MeasurementWPs.ToString()].AsEnumerable().FirstOrDefault();
+         if (wp == null)
+         {
+            m_Status.Text = "Select a measurement that feeds a WBS item";
+            return;
+         }
+         IMeasurementsAnalysis ma = m_Proj.MdtrExec(ProjMdtrActions.GetMeasurementAnalysis, new MsrmntAnalysisParams { Msrmnt = msrmnt, WBSItemId = (Guid)wp["WPGID"] }) as IMeasurementsAnalysis;
+         ShowRows("Measurement analysis - " + msrmnt.MSRMNTDescr, ma.WBSList.Concat(ma.MeasurementsList).Concat(ma.InstancesList).ToList(),
+            ma.FiguresList.Select(f => new { f.InstanceNo, f.Handle, f.IsNegative, Analysis = string.Join("; ", f.FigAnalysis.Calcs.Select(c => c.FigType + ": " + c.Expression + " = " + c.Value)) }).ToList());
+      }
+
+      /// <summary>The analysis tree of the WBS items fed by measurements (with the check of sums: ChildrenSumDiffers marks a
+      /// measurement whose figure items don't add up) in a grid.</summary>
+      private void WBSAnalysis(bool checkSums)
+      {
+         alsaNex.Msrmnts2dAnalysisV2 analysis = new alsaNex.Msrmnts2dAnalysisV2(m_Proj);
+         analysis.AnalyseWBSItems(checkSums);
+         ShowRows(checkSums ? "WBS analysis, check of sums" : "WBS analysis", analysis.AnalysisTree.Cast<alsaNex.Msrmnts2dAnalysisNodeV2>().ToList(), null);
+      }
+
+      /// <summary>A window with the rows in a grid, and the more rows, when given, in a grid below.</summary>
+      private void ShowRows(string title, object rows, object more)
+      {
+         Form frm = new Form { Text = title, Size = new Size(1100, 600) };
+         Func<object, DataGridView> grid = l => new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, DataSource = l, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells };
+         SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, Panel2Collapsed = more == null };
+         split.Panel1.Controls.Add(grid(rows));
+         split.Panel2.Controls.Add(grid(more));
+         frm.Controls.Add(split);
+         frm.Show(this);
       }
       #endregion
 
