@@ -20,6 +20,7 @@ using ILVSLib.Notifications;
 using vdControls;
 using VectorDraw.Geometry;
 using VectorDraw.Professional.vdCollections;
+using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdPrimaries;
 
@@ -101,6 +102,10 @@ namespace bririzoProject
             Tuple.Create<string, Action>("Project/Exit", Close),
             Tuple.Create<string, Action>("Measurements/Calculate measurement", CalculateMeasurement),
             Tuple.Create<string, Action>("Measurements/Calculate project", CalculateProject),
+            Tuple.Create<string, Action>("Measurements/Duplicate measurement to sheet", () => DuplicateMeasurement(false)),
+            Tuple.Create<string, Action>("Measurements/Duplicate measurement to sheet without figures", () => DuplicateMeasurement(true)),
+            Tuple.Create<string, Action>("Measurements/Split measurement into figures", SplitMeasurement),
+            Tuple.Create<string, Action>("Measurements/3D objects", Show3dObjects),
             ilLIB.DevMode ? Tuple.Create<string, Action>("Measurements/Compare engines to .xlsx...", CompareEngines) : null,
             Tuple.Create<string, Action>("Measurements/Edit measurements...", EditMeasurements),
             Tuple.Create<string, Action>("Analysis/Measurement analysis", MeasurementAnalysis),
@@ -153,6 +158,69 @@ namespace bririzoProject
          if (m_DocCtrl != null)
             ShowSheet(new Guid(m_DocCtrl.SheetGID), true);
          m_Status.Text = string.Format("{0} measurements calculated", count);
+      }
+
+      /// <summary>
+      /// Pastes the selected measurement onto the sheet shown (select it, then the target sheet): its figures are copied onto a
+      /// new layer there (the measurement then loses them when withoutFigures), the measurement duplicated onto it, the sheet saved.
+      /// </summary>
+      private void DuplicateMeasurement(bool withoutFigures)
+      {
+         IMsrmnt2dTreeNode node = m_Tree.Selection.Select(Item).FirstOrDefault(n => n.NodeType == (int)PageTreeNodeType.MsrmntRecord);
+         vdDocument src = CurDoc;
+         if ((node == null) || (src == null))
+            return;
+         if (node.ParentId.ToString() != m_DocCtrl.SheetGID)
+            m_Proj.ProjectDrawingsManagement.SheetFromDB(src = new vdDocument(), node.ParentId.ToString(), false, true);
+         vdLayer srcLr = src.GetLayerOnXProp("MSRMNTGID", node.Id.ToString());
+         if (srcLr == null)
+            return;
+         vdLayer lr = CurDoc.Layers.Add(CurDoc.GetLayerName(srcLr.Name + " "));
+         lr.PenColor = new vdColor(srcLr.PenColor);
+         foreach (vdFigure fig in srcLr.GetReferenceObjects())
+         {
+            vdFigure copy = (vdFigure)fig.Clone(CurDoc);
+            copy.Layer = lr;
+            CurDoc.ActiveLayOut.Entities.AddItem(copy);
+            if ((copy is vdInsert) && (CurDoc.Blocks.FindName((copy as vdInsert).Block.Name) == null))
+               CurDoc.Blocks.Add((copy as vdInsert).Block);
+         }
+         m_Proj.MdtrExec(ProjMdtrActions.DuplicateMsrmnts, new PasteMsrmntsPrms { SourceLayer = srcLr, NewLayer = lr, ClearMsrmntFigures = withoutFigures,
+            ActionsList = m_DocCtrl.m_ActionsList, DocCtrl = m_DocCtrl });
+         m_Proj.ProjectDrawingsManagement.DocToDB(new Guid(m_DocCtrl.SheetGID), CurDoc);
+         RefreshTree();
+         m_View.Invalidate(true);
+      }
+
+      /// <summary>
+      /// Shows the 3D objects of the focused measurement: its faces, worked out on a read-only copy of its sheet, in the view
+      /// (count and area in the status bar) until a node is focused again.
+      /// </summary>
+      private void Show3dObjects()
+      {
+         IMsrmnt2dTreeNode node = Item(m_Tree.FocusedNode);
+         vdDocument doc = new vdDocument();
+         MsrmntBase msrmnt = (node == null) || (node.NodeType != (int)PageTreeNodeType.MsrmntRecord) ||
+            !m_Proj.ProjectDrawingsManagement.SheetFromDB(doc, node.ParentId.ToString(), false, true) ? null :
+            MsrmntBase.LoadMeasurement(m_Proj.OperationId, m_Proj, node.Id, MsrmntClassType.Msrmnt2d, doc);
+         if ((msrmnt == null) || (msrmnt.MSRMNTLayer == null))
+            return;
+         msrmnt.Prepare3dObjects(msrmnt.MSRMNTLayer, new List<vdPolyline>());
+         vdLayer faces = doc.Layers.FindName("FacesLayer_" + msrmnt.MSRMNTLayer.Name);
+         List<vdPolyface> pfs = faces == null ? new List<vdPolyface>() : faces.GetReferenceObjects().OfType<vdPolyface>().ToList();
+         m_DocCtrl = null;
+         m_View.BaseControl.ActiveDocument = doc;
+         doc.ZoomExtents();
+         m_Status.Text = string.Format("{0}: {1} faces, area {2:0.##}", msrmnt.MSRMNTDescr, pfs.Count, pfs.Sum(f => f.Area()));
+      }
+
+      /// <summary>Splits the focused measurement (on the sheet shown) into one measurement per figure.</summary>
+      private void SplitMeasurement()
+      {
+         IMsrmnt2dTreeNode node = Item(m_Tree.FocusedNode);
+         if ((node != null) && (node.NodeType == (int)PageTreeNodeType.MsrmntRecord) && (m_DocCtrl != null) && new alsaNex.SplitMsrmntFigures(m_Proj, m_DocCtrl, node.Id).Execute())
+            RefreshTree();
+         m_View.Invalidate(true);
       }
 
       /// <summary>Engine V1 (sheet 1) and V2 (sheet 2) results of the selected measurements of the sheet shown, to a workbook.</summary>
