@@ -210,9 +210,9 @@ namespace Measurements2d.Tests
          {
             IXLWorksheet ws = wb.Worksheet(1);
             Assert.Equal(new[] { "Doors   (pcs)|||", "Doors   (pcs) ||2|" }, Rows(ws, "Doors   (pcs)", 2));
-            string[] skirting = Rows(ws, "Skirting   (m)", 4);
             int h = ws.Column(1).CellsUsed().Single(c => c.GetString() == "Skirting   (m)").Address.RowNumber;
-            Assert.Equal(new[] { "Skirting   (m)|||", "Figure 1 ||3|", "Figure 2 ||4|", string.Format("|Total|7|Round(SUM(C{0}:C{1}),2)", h + 1, h + 2) }, skirting);
+            Assert.Equal(new[] { "Skirting   (m)|||", "Figure 1 ||3|", "Figure 2 ||4|", string.Format("|Total|7|Round(SUM(C{0}:C{1}),2)", h + 1, h + 2) },
+               Rows(ws, "Skirting   (m)", 4));
             h = ws.Column(1).CellsUsed().Single(c => c.GetString() == "Floor   (m2)").Address.RowNumber;
             Assert.Equal(new[] { "Floor   (m2)|||", "Figure 1 |||", "R1|5*4|20|Round(5*4,2)", "Figure 2 (-)|||", "R2|1*1|-1|-Round(1*1,2)",
                string.Format("|Total|19|Round(SUM(C{0}:C{1}),2)", h + 1, h + 4) }, Rows(ws, "Floor   (m2)", 6));
