@@ -137,17 +137,8 @@ namespace bririzoLib
       public static void CopyLayer(this vdDocument doc, vdLayer lr)
       {
          vdLayer dest = doc.GetLayer(lr.Name);
-         dest.PenColor = new vdColor(lr.PenColor);
-         dest.LineWeight = lr.LineWeight;
-         dest.LineType = lr.LineType;
+         dest.CopyFrom(lr);
          dest.Frozen = lr.Frozen;
-         dest.CopyXProps(lr, true);
-         foreach (vdFigure fig in lr.GetReferenceObjects())
-         {
-            vdFigure copy = fig.Clone(doc) as vdFigure;
-            copy.Layer = dest;
-            doc.ActiveLayOut.Entities.AddItem(copy);
-         }
       }
 
       static bool Meets(Box a, Box b) { return !a.IsEmpty && !b.IsEmpty && a.Left <= b.Right && a.Right >= b.Left && a.Bottom <= b.Top && a.Top >= b.Bottom; }

@@ -170,17 +170,24 @@ namespace bririzoLib
          int n = 1;
          while (doc.Layers.FindName(name = lr.Name + "_" + n) != null) n++;
          vdLayer res = doc.Layers.Add(name);
-         res.PenColor = new vdColor(lr.PenColor);
-         res.LineWeight = lr.LineWeight;
-         res.LineType = lr.LineType;
-         res.CopyXProps(lr, true);
+         res.CopyFrom(lr);
+         return res;
+      }
+
+      /// <summary>Gives the layer the other layer's properties and XProps and copies of its figures (the other may be of another document).</summary>
+      public static void CopyFrom(this vdLayer dest, vdLayer lr)
+      {
+         vdDocument doc = dest.Document;
+         dest.PenColor = new vdColor(lr.PenColor);
+         dest.LineWeight = lr.LineWeight;
+         dest.LineType = lr.LineType;
+         dest.CopyXProps(lr, true);
          foreach (vdFigure fig in lr.GetReferenceObjects())
          {
             vdFigure copy = fig.Clone(doc) as vdFigure;
-            copy.Layer = res;
+            copy.Layer = dest;
             doc.ActiveLayOut.Entities.AddItem(copy);
          }
-         return res;
       }
 
       public static vdFigure GetFigByLrFigId(this vdLayer lr, ulong id)
