@@ -76,8 +76,7 @@ namespace Measurements2d.Tests
          m_P.WP(m_Edge, m_Skirting, "R/3");
          m_P.Save();
 
-         vdDocument doc = new vdDocument();
-         m_P.Proj.ProjectDrawingsManagement.SheetFromDB(doc, sheet.ToString(), false, false);
+         vdDocument doc = m_P.OpenSheet(sheet);
          foreach (TestProject.Msr m in m_All)
             MsrmntBase.LoadMeasurement(m_P.Proj.OperationId, m_P.Proj, m.Id, MsrmntClassType.Msrmnt2d, doc).Calculate(true, true, false);
          m_Proj = m_P.Reopen();

@@ -17,8 +17,7 @@ namespace Measurements2d.Tests
       /// <summary>The sheet read from the store, the measurement loaded on it, calculated and saved with the sheet.</summary>
       public static Msrmnt2d Calc(TestProject tp, TestProject.Msr m, bool v1 = false)
       {
-         vdDocument doc = new vdDocument();
-         tp.Proj.ProjectDrawingsManagement.SheetFromDB(doc, m.Sheet.ToString(), false, false);
+         vdDocument doc = tp.OpenSheet(m.Sheet);
          Msrmnt2d msrmnt = (Msrmnt2d)MsrmntBase.LoadMeasurement(tp.Proj.OperationId, tp.Proj, m.Id, MsrmntClassType.Msrmnt2d, doc);
          msrmnt.UseCalcV1 = v1;
          msrmnt.Calculate(true, true, false);
@@ -287,8 +286,7 @@ namespace Measurements2d.Tests
 
             Assert.Equal(new[] { 15, 69, 2, 7.5 }, new[] { l.Id, v.Id, c.Id, n }.Select(id => (double)tp.Stored(DataItem.Measurements, "MSRMNTGID = '" + id + "'")["MSRMNTValue"]));
             Assert.Equal(new[] { 15.0, 15 }, new[] { wp1, wp2 }.Select(id => (double)tree.Select("WPGID = '" + id + "'")[0]["Qnt"]));
-            vdDocument doc = new vdDocument();
-            tp.Proj.ProjectDrawingsManagement.SheetFromDB(doc, s1.ToString(), true, true);
+            vdDocument doc = tp.OpenSheet(s1, true, true);
             Assert.Equal(69, doc.Layers.FindName("Volume").GetMsrmntXPropDouble(MsrmntXPropsEnum.Measurement));
          }
       }

@@ -20,8 +20,7 @@ namespace Measurements2d.Tests
             Guid s = CalculateTests.Sheet(tp);
             TestProject.Msr w = CalculateTests.Wide(tp, s), v = CalculateTests.Volume(tp, s);
             tp.Save();
-            vdDocument doc = new vdDocument();
-            tp.Proj.ProjectDrawingsManagement.SheetFromDB(doc, s.ToString(), false, false);
+            vdDocument doc = tp.OpenSheet(s);
             string file = Path.Combine(Path.GetDirectoryName(tp.FileName), "compare.xlsx");
             XlsFile xls = new XlsFile(true);
             xls.NewFile(2);

@@ -29,8 +29,7 @@ namespace Measurements2d.Tests
 
       private static Window Show(TestProject p, Guid sheet)
       {
-         vdDocument doc = new vdDocument();
-         Assert.True(p.Proj.ProjectDrawingsManagement.SheetFromDB(doc, sheet.ToString(), false, false));
+         vdDocument doc = p.OpenSheet(sheet);
          Window w = new Window { Ctrl = new DocCtrl(doc, sheet.ToString()) };
          p.Proj.ProjUI = w;
          return w;
@@ -99,8 +98,7 @@ namespace Measurements2d.Tests
             Assert.Equal(2, Rows(p, DataItem.MeasurementInstancesWPs, "MSRMNTGID", rows[0]).Length);
             Assert.Equal(21.0, Convert.ToDouble(p.Stored(DataItem.Measurements, string.Format("MSRMNTGID = '{0}'", m.Id))["MSRMNTValue"]));
 
-            vdDocument doc = new vdDocument();
-            p.Proj.ProjectDrawingsManagement.SheetFromDB(doc, target.ToString(), false, false);
+            vdDocument doc = p.OpenSheet(target);
             Assert.Equal(new[] { 3, 0 }, rows.Select(r => doc.GetLayerOnXProp("MSRMNTGID", r["MSRMNTGID"].ToString()).GetReferenceObjects().Count(f => f.GetXPropStr("FigMINo") != "")));
          }
       }
@@ -165,8 +163,7 @@ namespace Measurements2d.Tests
             DataRow inst = p.Stored(DataItem.MeasurementInstances, string.Format("MIMeasurementGID = '{0}'", ids[2]));
             Assert.Equal("1,1,1,BaseOffset=0.5,H=2", string.Join(",", new[] { "MIId", "MIJobType", "MISign", "MIData", "MIParams" }.Select(c => inst[c])));
 
-            vdDocument doc = new vdDocument();
-            p.Proj.ProjectDrawingsManagement.SheetFromDB(doc, sheet.ToString(), false, false);
+            vdDocument doc = p.OpenSheet(sheet);
             vdLayer lr = doc.GetLayerOnXProp("MSRMNTGID", ids[2].ToString());
             Assert.Equal("H_1", lr.GetReferenceObjects().OfType<vdDimension>().Single().GetXPropStr("ParamFig"));
             Assert.Equal("1", lr.GetReferenceObjects().OfType<vdPolyline>().Single().GetXPropStr("FigMINo"));

@@ -22,8 +22,7 @@ namespace Measurements2d.Tests
 
       static vdDocument OpenSheet(TestProject tp, Guid sheet)
       {
-         vdDocument doc = new vdDocument();
-         tp.Proj.ProjectDrawingsManagement.SheetFromDB(doc, sheet.ToString(), false, false);
+         vdDocument doc = tp.OpenSheet(sheet);
          return doc;
       }
 

@@ -94,8 +94,7 @@ namespace Measurements2d.Tests
 
       private vdDocument SheetDoc()
       {
-         vdDocument doc = new vdDocument();
-         m_Tp.Proj.ProjectDrawingsManagement.SheetFromDB(doc, m_Sheet.ToString(), false, false);
+         vdDocument doc = m_Tp.OpenSheet(m_Sheet);
          return doc;
       }
 

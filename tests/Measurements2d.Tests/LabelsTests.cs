@@ -19,8 +19,8 @@ namespace Measurements2d.Tests
    {
       static vdDocument Load(TestProject p, Guid sheet)
       {
-         vdDocument doc = new vdDocument();
-         p.Reopen().ProjectDrawingsManagement.SheetFromDB(doc, sheet.ToString(), false, false);
+         p.Reopen();
+         vdDocument doc = p.OpenSheet(sheet);
          return doc;
       }
 

@@ -16,8 +16,7 @@ namespace Measurements2d.Tests
       private static List<vdPolyface> Faces(TestProject p, TestProject.Msr m, out Msrmnt2d msrmnt)
       {
          p.Save();
-         vdDocument doc = new vdDocument();
-         p.Proj.ProjectDrawingsManagement.SheetFromDB(doc, m.Sheet.ToString(), false, true);
+         vdDocument doc = p.OpenSheet(m.Sheet, false, true);
          msrmnt = MsrmntBase.LoadMeasurement(p.Proj.OperationId, p.Proj, m.Id, MsrmntClassType.Msrmnt2d, doc) as Msrmnt2d;
          msrmnt.Calculate(false, false, true, false);
          msrmnt.Prepare3dObjects(msrmnt.MSRMNTLayer, new List<vdPolyline>());

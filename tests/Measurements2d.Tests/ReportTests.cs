@@ -171,8 +171,7 @@ namespace Measurements2d.Tests
       public void RegionPages()
       {
          // a region around the floor and one around the doors and the skirting; the slab lies in none
-         vdDocument sheet = new vdDocument();
-         m_Tp.Proj.ProjectDrawingsManagement.SheetFromDB(sheet, m_Sheet.ToString(), false, false);
+         vdDocument sheet = m_Tp.OpenSheet(m_Sheet);
          vdLayer regions = sheet.Layers.Add(SpecialLayers.REGIONS_LAYER.ToString());
          sheet.ActiveLayOut.Entities.AddItem(new vdRect(sheet, new VectorDraw.Geometry.gPoint(9, -1), 7, 6, 0) { Layer = regions });
          sheet.ActiveLayOut.Entities.AddItem(new vdRect(sheet, new VectorDraw.Geometry.gPoint(-1, -1), 6, 13, 0) { Layer = regions });

@@ -43,8 +43,7 @@ namespace Measurements2d.Tests
 
       static vdDocument Load(TestProject p, Guid sheet)
       {
-         vdDocument doc = new vdDocument();
-         p.Proj.ProjectDrawingsManagement.SheetFromDB(doc, sheet.ToString(), false, false);
+         vdDocument doc = p.OpenSheet(sheet);
          return doc;
       }
 

@@ -11,6 +11,7 @@ using VectorDraw.Professional.Constants;
 using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdPrimaries;
+using Xunit;
 
 namespace Measurements2d.Tests
 {
@@ -157,6 +158,14 @@ namespace Measurements2d.Tests
          Ds.AcceptChanges();
          foreach (KeyValuePair<Guid, vdDocument> d in m_Docs)
             Proj.ProjectDrawingsManagement.DocToDB(d.Key, d.Value);
+      }
+
+      /// <summary>The stored drawing of a sheet, loaded through SheetFromDB (as the window does with the defaults).</summary>
+      public vdDocument OpenSheet(Guid sheet, bool fileMode = false, bool readOnly = false)
+      {
+         vdDocument doc = new vdDocument();
+         Assert.True(Proj.ProjectDrawingsManagement.SheetFromDB(doc, sheet.ToString(), fileMode, readOnly));
+         return doc;
       }
 
       /// <summary>The project file opened anew.</summary>

@@ -50,8 +50,7 @@ namespace Measurements2d.Tests
 
       static vdDocument Sheet(TestProject tp, Guid id)
       {
-         vdDocument doc = new vdDocument();
-         tp.Proj.ProjectDrawingsManagement.SheetFromDB(doc, id.ToString(), false, false);
+         vdDocument doc = tp.OpenSheet(id);
          return doc;
       }
 
