@@ -143,6 +143,8 @@ namespace Measurements2d.Tests
             Dim(tp, a, "H_1", 5, 0, 5, 1.3);
             Dim(tp, a, "H_2", 2, 2, 2, 4);
             Dim(tp, a, "H_1", 9, 0, 9, 1).Deleted = true;
+            Dim(tp, a, "H_11", 7, 0, 7, 1);
+            Dim(tp, a, "WH_1", 8, 0, 8, 1);
             Guid wp = tp.Wbs("Plaster", "m2");
             tp.Save();
             Msrmnt2d m = Load(tp, a.Id, OpenSheet(tp, sheet));

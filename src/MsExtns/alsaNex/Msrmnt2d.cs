@@ -389,7 +389,7 @@ namespace alsaNex
             foreach (vdFigure fig in ents)
             {
                 string data = fig.GetXPropStr("ParamFig");
-                if (fig.Deleted || !(fig is vdDimension) || (data.IndexOf(paramFigPart, StringComparison.OrdinalIgnoreCase) < 0))
+                if (fig.Deleted || !(fig is vdDimension) || !string.Equals(data, paramFigPart, StringComparison.OrdinalIgnoreCase))
                     continue;
                 res += lr.Document.AdjustMeasurement(((vdDimension)fig).DimLength, this.Proj);
             }
