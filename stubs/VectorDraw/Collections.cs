@@ -43,6 +43,7 @@ namespace VectorDraw.Professional.vdCollections
          {
             Document.Register(fig);
             if (fig.Layer == null) fig.Layer = Document.ActiveLayer;
+            else if (fig.Layer.Document != Document) fig.Layer = Document.Layers.FindOrAdd(fig.Layer.Name, fig.Layer);
          }
          base.Add(fig);
       }

@@ -120,7 +120,8 @@ namespace VectorDraw.Professional.vdPrimaries
       public virtual void Transformby(Matrix m) { }
       public virtual Box BoundingBox { get { Box b = new Box(); vdEntities ents = Explode(); if (ents.Count != 1 || ents[0] != this) foreach (vdFigure f in ents) b.AddBox(f.BoundingBox); return b; } }
 
-      /// <summary>A deep copy registered to doc (layers and blocks are matched by name there); it gets a new handle when added.</summary>
+      /// <summary>A deep copy registered to doc (layers and blocks are matched by name there); it gets a new handle when added,
+      /// and a layer that doc lacks is added to doc only when the copy is added on it.</summary>
       public virtual object Clone(vdDocument doc)
       {
          XmlDocument x = new XmlDocument();
@@ -174,7 +175,8 @@ namespace VectorDraw.Professional.vdPrimaries
       {
          base.ReadXml(e);
          HandleId = e.HasAttribute("h") ? ulong.Parse(e.GetAttribute("h"), CultureInfo.InvariantCulture) : 0;
-         Layer = Document == null ? m_CloneSource?.Layer : Document.Layers.FindOrAdd(e.HasAttribute("layer") ? e.GetAttribute("layer") : "0", m_CloneSource?.Layer);
+         string layer = e.HasAttribute("layer") ? e.GetAttribute("layer") : "0";
+         Layer = Document == null ? m_CloneSource?.Layer : m_CloneSource != null ? Document.Layers.FindName(layer) ?? m_CloneSource.Layer : Document.Layers.FindOrAdd(layer, null);
          PenColor = vdColor.Parse(e.GetAttribute("color"));
          LineWeight = (VdConstLineWeight)I(e, "lw", -1);
          LineType = e.HasAttribute("lt") ? e.GetAttribute("lt") : "BYLAYER";

@@ -99,6 +99,7 @@ namespace Measurements2d.Tests
             Assert.Equal(21.0, Convert.ToDouble(p.Stored(DataItem.Measurements, string.Format("MSRMNTGID = '{0}'", m.Id))["MSRMNTValue"]));
 
             vdDocument doc = p.OpenSheet(target);
+            Assert.Null(doc.GetLayerOnXProp("MSRMNTGID", m.Id.ToString()));
             Assert.Equal(new[] { 3, 0 }, rows.Select(r => doc.GetLayerOnXProp("MSRMNTGID", r["MSRMNTGID"].ToString()).GetReferenceObjects().Count(f => f.GetXPropStr("FigMINo") != "")));
          }
       }
