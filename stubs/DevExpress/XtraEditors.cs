@@ -29,6 +29,14 @@ namespace DevExpress.XtraEditors
 
    public class ListBoxControl : ListBox, ISupportInitialize
    {
+      /// <summary>A bound list opens with its first row selected (WinForms on Mono drops the row when the shown member is set).</summary>
+      protected override void OnDisplayMemberChanged(EventArgs e)
+      {
+         base.OnDisplayMemberChanged(e);
+         if ((Items.Count > 0) && (SelectedIndex < 0))
+            SelectedIndex = 0;
+      }
+
       public void BeginInit()
       {
       }

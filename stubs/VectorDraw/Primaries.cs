@@ -210,11 +210,12 @@ namespace VectorDraw.Professional.vdPrimaries
       public virtual double Area() { gPoints p = GetSamplePoints(0, 0); return p.Count < 3 ? 0 : Math.Abs(p.SignedArea()); }
       public override Box BoundingBox { get { return GetSamplePoints(0, 0).GetBox(); } }
 
-      /// <summary>The curve as a polyline (arcs as bulges).</summary>
+      /// <summary>The curve as a polyline (arcs as bulges) with the curve's XProperties.</summary>
       public virtual vdPolyline AsPolyline()
       {
          vdPolyline pl = new vdPolyline(Document);
          CopyStyle(pl);
+         foreach (vdXProperty xp in XProperties) pl.XProperties.Add(xp.Name).PropValue = xp.PropValue;
          foreach (gPoint p in GetSamplePoints(0, 0)) pl.VertexList.Add(new Vertex(p));
          if (IsClosed) { pl.VertexList.RemoveAt(pl.VertexList.Count - 1); pl.Flag = VdConstPlineFlag.PlFlagCLOSE; }
          return pl;

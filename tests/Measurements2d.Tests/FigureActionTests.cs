@@ -61,7 +61,8 @@ namespace Measurements2d.Tests
 
       /// <summary>
       /// Runs the action on the layer's figure nearest to (x, y) and answers the SelectMsrmntFrm it shows with the entry
-      /// pick (the entries offered go to m_Offered). With window, the sheet is the one the project window shows.
+      /// pick, or with the row it opens with when pick is null (the entries offered go to m_Offered). With window, the sheet is
+      /// the one the project window shows.
       /// </summary>
       private bool Act(FigureActionType type, string layer, double x, double y, string pick, bool window = true)
       {
@@ -84,7 +85,8 @@ namespace Measurements2d.Tests
                   return;
                timer.Stop();
                m_Offered = list.Items.Cast<SelMsrmnt>().Select(i => i.Descr).OrderBy(d => d, StringComparer.Ordinal).ToList();
-               list.SelectedIndex = list.Items.Cast<SelMsrmnt>().ToList().FindIndex(i => i.Descr == pick);
+               if (pick != null)
+                  list.SelectedIndex = list.Items.Cast<SelMsrmnt>().ToList().FindIndex(i => i.Descr == pick);
                ((Button)frm.AcceptButton).PerformClick();
             };
             timer.Start();
@@ -136,9 +138,20 @@ namespace Measurements2d.Tests
       }
 
       [Fact]
+      public void MoveSide_OfARectangleLeavesTheOtherSidesInItsInstance()
+      {
+         m_Tp.Fig(m_A1, new vdRect(m_A1.Doc, new gPoint(40, 0), 4, 2, 0) { Layer = m_A1.Layer }, 1);
+         m_Tp.Save();
+         Assert.True(Act(FigureActionType.fatMoveFigureSide, "A1", 44, 1, "L1"));
+         m_Tp.Reopen();
+         Assert.Equal(54.0, (double)Stored(m_A1.Id)["MSRMNTValue"], 6);
+         Assert.Equal(15.0, (double)Stored(m_L1.Id)["MSRMNTValue"], 6);
+      }
+
+      [Fact]
       public void MoveFigure_ToANewMeasurementWithTheSourceSettings()
       {
-         Assert.True(Act(FigureActionType.fatMoveFigure, "L1", 4, 1.5, NewMsrmnt));
+         Assert.True(Act(FigureActionType.fatMoveFigure, "L1", 4, 1.5, null));
          m_Tp.Reopen();
          DataRow added = StoredNew();
          Assert.Equal(added["MSRMNTGID"], Edited());
