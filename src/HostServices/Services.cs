@@ -90,7 +90,7 @@ namespace HostServices
          LoadParams lp = prm as LoadParams;
          DataTable t = src.Clone();
          if ((lp == null) || !lp.LoadEmpty)
-            foreach (DataRow dr in src.Select(string.Join(" AND ", where)))
+            foreach (DataRow dr in src.Select(string.Join(" AND ", where), src.Columns.Contains("ObjPos") ? "ObjPos" : ""))
                t.ImportRow(dr);
          if ((lp != null) && !string.IsNullOrEmpty(lp.FieldsToLoad))
          {

@@ -271,8 +271,8 @@ namespace alsaNex
       string sameDescr = String.Empty;
       var duplicateGroups =
         from msrmnt in m_Msrmnts2dEditTree.MsrmntsTreeNodes.ToList().FindAll(msrmnt=>msrmnt.NodeType == (int)HostServices.PageTreeNodeType.MsrmntRecord)
-        group msrmnt by new { msrmnt.Descr, msrmnt.ParentId} into g
-        select new { Descr = g.Key.Descr, ParentId = g.Key.ParentId, Count = g.Count() };
+        group msrmnt by new { Descr = msrmnt.Descr?.ToUpper(), msrmnt.ParentId} into g
+        select new { Descr = g.First().Descr, ParentId = g.Key.ParentId, Count = g.Count() };
 
       foreach (var duplicate in duplicateGroups)
         if (duplicate.Count > 1)

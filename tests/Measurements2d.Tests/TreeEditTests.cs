@@ -208,9 +208,13 @@ namespace Measurements2d.Tests
                Node(frm.tlMsrmntsEdit, "Wall").SetValue("Descr", "A");
                Node(frm.tlMsrmntsEdit, "C").SetValue("Descr", "x");
                msgs.Add(SaveRefused(frm));
+               // two edited ones of S1 that differ in letter case only
+               Node(frm.tlMsrmntsEdit, "x").SetValue("Descr", "C");
+               Node(frm.tlMsrmntsEdit, "Wall").SetValue("Descr", "a");
+               msgs.Add(SaveRefused(frm));
             });
             Assert.Equal(new[] { "Measurements with the same description in the same sheet (Wall)",
-               "Measurements with the same description in the same sheet (x)" }, msgs);
+               "Measurements with the same description in the same sheet (x)", "Measurements with the same description in the same sheet (A)" }, msgs);
             tp.Reopen();
             Assert.Equal(new object[] { "A", "B", "C" }, ABC.Select(d => Row(tp, ms[d])["MSRMNTDescr"]));
             Assert.Equal("A", Layer(tp, ms["A"]).Name);
@@ -250,9 +254,17 @@ namespace Measurements2d.Tests
          Dictionary<string, TestProject.Msr> ms;
          using (TestProject tp = Make(out ms))
          {
+            // B is shown before A when its key is the smaller one, so the order of the keys is not the order shown
+            Guid a = ms["A"].Id, b = ms["B"].Id;
+            DataTable t = tp.Ds.Tables[DataItem.Measurements.ToString()];
+            t.Rows.Find(a)["ObjPos"] = a.CompareTo(b) < 0 ? 2 : 1;
+            t.Rows.Find(b)["ObjPos"] = a.CompareTo(b) < 0 ? 1 : 2;
+            tp.Save();
             List<Guid> order = null;
             Edit(tp, ABC, frm =>
             {
+               // counted in the order the dialog shows
+               order = All(frm.tlMsrmntsEdit.Nodes).Where(n => frm.NodeType(n) == 3).Select(n => (Guid)n.GetValue("Id")).ToList();
                using (When(f => f is EvalOnXlsFrm, f =>
                {
                   Controls(f).OfType<TextBox>().Single().Text = "Project code&\"/\"&Drawing description&\"/\"&Sheet description&\"-\"&Counter&" +
@@ -260,8 +272,6 @@ namespace Measurements2d.Tests
                   f.DialogResult = DialogResult.OK;
                }))
                   Click(frm, "Renumber");
-               // counted in the order the renumbering went through the tree
-               order = All(frm.tlMsrmntsEdit.Nodes).Where(n => frm.NodeType(n) == 3).Select(n => (Guid)n.GetValue("Id")).ToList();
                Click(frm, "Save and close");
             });
             tp.Reopen();
