@@ -50,7 +50,7 @@ namespace bririzoLib
       public int StartNo { get; set; } = 1;                  // number of the first part
       public double TextHeight { get; set; } = 0.25;        // on the page
       public double HeightScale { get; set; } = 1;          // page / drawing: texts are TextHeight / HeightScale high
-      public int ScaleLengths { get; set; } = 1;
+      public double ScaleLengths { get; set; } = 1;         // measured / drawn: lengths and areas are given as measured
       public bool AdjustTextPosition { get; set; }          // side lengths outside the figure, else on the sides
       public Color LineColor { get; set; } = Color.DimGray;
       public Color TextColor { get; set; } = Color.DarkBlue;
@@ -346,7 +346,7 @@ namespace bririzoLib
          bool mirror = m.A00 * m.A11 - m.A01 * m.A10 < 0;
          foreach (Vertex v in m_Vs) { v.CopyFrom(m.Transform(v)); if (mirror) v.Bulge = -v.Bulge; }
          double f = m.TransformLength(1);
-         if (f > 0) HeightScale /= f;
+         if (f > 0) { HeightScale /= f; ScaleLengths /= f; }
       }
 
       protected override void WriteXml(XmlWriter w)
@@ -355,7 +355,7 @@ namespace bririzoLib
          w.WriteAttributeString("ref", m_RefId);
          w.WriteAttributeString("v", string.Join(";", m_Vs.Select(v => string.Format(Inv, "{0:R},{1:R},{2:R}", v.x, v.y, v.Bulge))));
          w.WriteAttributeString("opt", string.Join(";", m_Closed, m_Analysable, ShowArea, AnalysisInTriangles, AdjustTextPosition));
-         w.WriteAttributeString("nums", string.Format(Inv, "{0:R};{1:R};{2};{3};{4}", TextHeight, HeightScale, ScaleLengths, StartNo, Dec));
+         w.WriteAttributeString("nums", string.Format(Inv, "{0:R};{1:R};{2:R};{3};{4}", TextHeight, HeightScale, ScaleLengths, StartNo, Dec));
          w.WriteAttributeString("colors", LineColor.ToArgb() + ";" + TextColor.ToArgb());
          w.WriteAttributeString("label", Label);
       }
@@ -368,7 +368,7 @@ namespace bririzoLib
          bool[] o = e.GetAttribute("opt").Split(';').Select(bool.Parse).ToArray();
          m_Closed = o[0]; m_Analysable = o[1]; ShowArea = o[2]; AnalysisInTriangles = o[3]; AdjustTextPosition = o[4];
          double[] n = e.GetAttribute("nums").Split(';').Select(t => double.Parse(t, Inv)).ToArray();
-         TextHeight = n[0]; HeightScale = n[1]; ScaleLengths = (int)n[2]; StartNo = (int)n[3]; LengthTextsLinearUnits.Precision = (int)n[4];
+         TextHeight = n[0]; HeightScale = n[1]; ScaleLengths = n[2]; StartNo = (int)n[3]; LengthTextsLinearUnits.Precision = (int)n[4];
          int[] c = e.GetAttribute("colors").Split(';').Select(int.Parse).ToArray();
          LineColor = Color.FromArgb(c[0]); TextColor = Color.FromArgb(c[1]);
          Label = e.GetAttribute("label");

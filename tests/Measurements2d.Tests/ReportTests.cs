@@ -131,6 +131,13 @@ namespace Measurements2d.Tests
             .Select(p => Math.Round(p.Flag == VectorDraw.Professional.Constants.VdConstPlineFlag.PlFlagCLOSE ? p.Area() : p.Length(), 2)).OrderBy(v => v).ToArray();
       }
 
+      /// <summary>The texts of a page's analysis objects (the side lengths and labels) as the page's insert draws them.</summary>
+      private string[] AnalysisTexts(vdDocument doc, int page)
+      {
+         return m_M2x.GetPageObject(doc, page, "").Explode().OfType<vdALCObject>().SelectMany(a => a.Explode().OfType<vdText>())
+            .Select(t => t.TextString).OrderBy(s => s, StringComparer.Ordinal).ToArray();
+      }
+
       [Fact]
       public void MeasurementPagesWithTemplate()
       {
@@ -159,6 +166,8 @@ namespace Measurements2d.Tests
          Dictionary<int, vdRect> pages = m_M2x.GetVisiblePages(doc);
          // no page for the count, no calculations: the figures alone on A4 pages
          Assert.Equal(new[] { "1,1,20", "20", "3,4" }, pages.Keys.Select(p => string.Join(",", Figures(doc, p))).OrderBy(f => f));
+         // the skirting's side lengths as measured, whatever the page's scale
+         Assert.Equal(new[] { "3", "4" }, AnalysisTexts(doc, pages.Keys.Single(p => Figures(doc, p).Contains(3))));
          foreach (KeyValuePair<int, vdRect> pg in pages)
          {
             Assert.Null(m_M2x.GetPageObject(doc, pg.Key, "TEXTS"));
