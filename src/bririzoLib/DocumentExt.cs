@@ -189,11 +189,12 @@ namespace bririzoLib
          return st;
       }
 
-      /// <summary>Erases the row blocks of split legend tables (named "M2dTblRowBlock…") and their inserts.</summary>
+      /// <summary>Removes the row blocks of split legend tables (named "M2dTblRowBlock…") that no insert shows any more.</summary>
       public static void ClearRowBlocks(this vdDocument doc)
       {
          foreach (vdBlock blk in doc.Blocks.Where(b => b.Name.StartsWith("M2dTblRowBlock", StringComparison.OrdinalIgnoreCase)).ToList())
-            blk.DeleteBlock(true);
+            if (!doc.ActiveLayOut.Entities.OfType<vdInsert>().Any(i => !i.Deleted && i.Block == blk))
+               blk.DeleteBlock(false);
          doc.ClearEraseItems();
       }
 

@@ -158,7 +158,7 @@ namespace bririzoMsrmntsBase
       }
    }
 
-   /// <summary>Base of the tables drawn on sheets: sizes given in paper centimetres, placing.</summary>
+   /// <summary>Base of the tables drawn on sheets: sizes given in centimetres, placing.</summary>
    public class MsrmntsTable
    {
       public IProjectDomainExt Proj { get; private set; }
@@ -174,11 +174,11 @@ namespace bririzoMsrmntsBase
          return cm * UnitsLIB.UnitToUnitCoef(BririzoAppServices.Lib.UnitAliases, "cm", doc.DrngUnit(Proj));
       }
 
-      /// <summary>Where a new table goes: 1 cm right of the top right corner of the drawing (of the layer's figures only, when layerOnly).</summary>
+      /// <summary>Where a new table goes: 1 m right of the top right corner of the drawing (of the layer's figures only, when layerOnly).</summary>
       public gPoint GetInsPoint(vdDocument doc, vdLayer lr, bool layerOnly)
       {
          Box box = layerOnly ? lr.GetReferenceObjects().GetBoundingBox(true) : doc.Model.Entities.GetBoundingBox(true);
-         return box.IsEmpty ? new gPoint() : new gPoint(box.Right + cmTodu(doc, 1), box.Top);
+         return box.IsEmpty ? new gPoint() : new gPoint(box.Right + cmTodu(doc, 100), box.Top);
       }
    }
 }

@@ -110,7 +110,7 @@ namespace Measurements2d.Tests
       }
 
       [Fact]
-      public void SplitLeavesOneBlockInsertPerRowAndNoTable()
+      public void SplitLeavesOneBlockInsertPerRowWhereTheTableWasAndALaterBuildKeepsThem()
       {
          using (TestProject p = new TestProject())
          {
@@ -118,12 +118,18 @@ namespace Measurements2d.Tests
             TestProject.Msr floor;
             vdDocument doc = SmallSheet(p, out sheet, out floor);
             Build(p, doc, "MSRMNTS");
-            Msrmnts2dTables.SplitTable(p.Proj, doc, Tables(doc).Single());
+            vdAlcTable tbl = Tables(doc).Single();
+            Msrmnts2dTables.SplitTable(p.Proj, doc, tbl);
             Assert.Empty(doc.ActiveLayOut.Entities.OfType<vdAlcTable>());
-            string[] rows = doc.ActiveLayOut.Entities.OfType<vdInsert>().Where(i => i.Block.Name.StartsWith(Msrmnts2dTables.Msrmnts2dTableRowBlock))
-               .Select(i => i.Layer.Name + ":" + i.Block.Name.Split('_')[1] + ":" + string.Join("|", i.Block.Entities.OfType<vdText>().Select(x => x.TextString))).ToArray();
+            Build(p, doc, "ITEMS");
+            vdInsert[] ins = doc.ActiveLayOut.Entities.OfType<vdInsert>().Where(i => !i.Deleted && i.Block.Name.StartsWith(Msrmnts2dTables.Msrmnts2dTableRowBlock)).ToArray();
+            string[] rows = ins.Select(i => i.Layer.Name + ":" + i.Block.Name.Split('_')[1] + ":" + string.Join("|", i.Block.Entities.OfType<vdText>().Select(x => x.TextString))).ToArray();
             Assert.Equal(new[] { "BririZoEtOuTblMsrmnts2d:1:D|Doors|2.00|pcs", "BririZoEtOuTblMsrmnts2d:2:F|Floor|22.00|m2",
                "BririZoEtOuTblMsrmnts2d:3:S|Skirting|7.00|m", "BririZoEtOuTblMsrmnts2d:4:W|Walls|17.50|m2" }, rows);
+            // one under the other from the table's corner, each no higher than a row (its legend block inside its cell)
+            Assert.Equal(tbl.InsertionPoint.y, ins[0].BoundingBox.Top, 6);
+            Assert.All(ins, i => Assert.Equal(tbl.InsertionPoint.x, i.BoundingBox.Left, 6));
+            Assert.All(ins, i => Assert.InRange(i.BoundingBox.Height, tbl.CellHeight - 1e-6, tbl.CellHeight + 1e-6));
          }
       }
 
