@@ -79,6 +79,8 @@ namespace VectorDraw.Professional.vdCollections
       public vdXProperty Add(string name) { vdXProperty xp = new vdXProperty { Name = name }; Add(xp); return xp; }
       public vdXProperty FindName(string name) { return m_Items.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)); }
       public void Clear() { RemoveAll(); }
+      /// <summary>Adds a copy of each of source's XProperties.</summary>
+      internal void AddCopies(vdXProperties source) { foreach (vdXProperty xp in source) Add(xp.Name).PropValue = xp.PropValue; }
    }
 
    public class vdLayers : vdList<vdLayer>
@@ -130,7 +132,7 @@ namespace VectorDraw.Professional.vdCollections
          vdBlock b = FindName(name);
          if (b != null) RemoveItem(b);
          b = new vdBlock(m_Doc, name) { Origin = new gPoint(origin) };
-         if (xps != null) foreach (vdXProperty xp in xps) b.XProperties.Add(xp.Name).PropValue = xp.PropValue;
+         if (xps != null) b.XProperties.AddCopies(xps);
          Add(b);
          foreach (vdFigure f in ents) if (!f.Deleted) b.Entities.AddItem((vdFigure)f.Clone(m_Doc));
          return b;

@@ -215,7 +215,7 @@ namespace VectorDraw.Professional.vdPrimaries
       {
          vdPolyline pl = new vdPolyline(Document);
          CopyStyle(pl);
-         foreach (vdXProperty xp in XProperties) pl.XProperties.Add(xp.Name).PropValue = xp.PropValue;
+         pl.XProperties.AddCopies(XProperties);
          foreach (gPoint p in GetSamplePoints(0, 0)) pl.VertexList.Add(new Vertex(p));
          if (IsClosed) { pl.VertexList.RemoveAt(pl.VertexList.Count - 1); pl.Flag = VdConstPlineFlag.PlFlagCLOSE; }
          return pl;
@@ -337,7 +337,7 @@ namespace VectorDraw.Professional.vdPrimaries
       internal void CopyProps(vdLayer l)
       {
          Frozen = l.Frozen; _LayerOff = l._LayerOff; PenColor = new vdColor(l.PenColor); LineWeight = l.LineWeight; LineType = l.LineType;
-         foreach (vdXProperty xp in l.XProperties) XProperties.Add(xp.Name).PropValue = xp.PropValue;
+         XProperties.AddCopies(l.XProperties);
       }
    }
 
