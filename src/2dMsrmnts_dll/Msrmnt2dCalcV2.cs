@@ -81,7 +81,7 @@ namespace alsaNex
                 if (m_Msrmnt.TblMeasurementInstances.Rows.Count == 0)
                     return;
 
-                foreach (DataRow analFig in m_Msrmnt.TblMeasurementFigureAnalysis.Rows)
+                foreach (DataRow analFig in m_Msrmnt.TblMeasurementFigureAnalysis.Select())
                     analFig.Delete();
 
                 CalcRes = DoCalc();
@@ -425,7 +425,7 @@ namespace alsaNex
                     // Cases where heights are different - calculation should be parcial because there are rectangles as parts of area
                     auxHeights = mpl.GetVertexesData("Height");
                     if (auxHeights == null || auxHeights.Length == 0) { expr = string.Empty; return; }
-                    if (mpl.VertexList.Count != pl.VertexList.Count)
+                    if (mpl.VertexList.Count != pl.VertexList.Count || mpl.IsRect())
                     {
                         double avgH = 0;
                         foreach (double auxH in auxHeights) avgH += auxH;

@@ -164,12 +164,15 @@ namespace Measurements2d.Tests
          {
             Guid s = Sheet(tp);
             TestProject.Msr a = Area(tp, s);
+            // a 4x2 rectangle's perimeter by heights at its corners: 4*1.5 + 2*2.5 + 4*2.5 + 2*1.5
+            tp.Instance(a, 6, 3);
+            TestProject.SetXProp(tp.Rect(a, 6, 50, 0, 54, 2), "FigData", "Height=1/2/3/2");
             tp.Save();
 
             Calc(tp, a);
 
-            CheckInstances(tp, a, 50, 4, 13.86, 30, 0);
-            Check(Msrmnt(tp, a), "MSRMNTValue", "MSRMNTExpr", 50 - 4 + 13.86 + 30);
+            CheckInstances(tp, a, 50, 4, 13.86, 30, 0, 24);
+            Check(Msrmnt(tp, a), "MSRMNTValue", "MSRMNTExpr", 50 - 4 + 13.86 + 30 + 24);
          }
       }
 
@@ -187,6 +190,28 @@ namespace Measurements2d.Tests
             CheckInstances(tp, v, 40, 6);
             Check(Msrmnt(tp, v), "MSRMNTValue", "MSRMNTExpr", 1.5 * 46);
          }
+      }
+
+      [Fact]
+      public void RecalculationDropsTheFigureAnalysisRowsNotYetSavedInBothEngines()
+      {
+         foreach (bool v1 in new[] { false, true })
+            using (TestProject tp = new TestProject())
+            {
+               TestProject.Msr v = Volume(tp, Sheet(tp));
+               tp.Save();
+               Msrmnt2d msrmnt = (Msrmnt2d)MsrmntBase.LoadMeasurement(tp.Proj.OperationId, tp.Proj, v.Id, MsrmntClassType.Msrmnt2d, tp.OpenSheet(v.Sheet));
+               DataRow mfa = msrmnt.TblMeasurementFigureAnalysis.NewRow();
+               mfa["MFAMeasurementGID"] = v.Id;
+               mfa["MFADrawingHandle"] = 1;
+               mfa["MFAFigureId"] = 1;
+               msrmnt.TblMeasurementFigureAnalysis.Rows.Add(mfa);
+               msrmnt.UseCalcV1 = v1;
+
+               msrmnt.Calculate(true, true, false);
+
+               Assert.Equal(1.5 * 46, (double)Msrmnt(tp, v)["MSRMNTValue"]);
+            }
       }
 
       /// <summary>Length, wide, area and volume measurements on a new project, calculated by one engine: their stored values.</summary>

@@ -252,7 +252,7 @@ namespace alsaNex
             {
                 if (m_Msrmnt.TblMeasurementInstances.Rows.Count == 0) return;
                 // Calculate measurement
-                foreach (DataRow mfa in m_Msrmnt.TblMeasurementFigureAnalysis.Rows)
+                foreach (DataRow mfa in m_Msrmnt.TblMeasurementFigureAnalysis.Select())
                     mfa.Delete();
 
                 Msrmnt2dCalcRes m2dCalcRes = CalcInstances();
@@ -280,6 +280,7 @@ namespace alsaNex
             catch
             {
                 MsrmntXProps.SetMsrmntXProp(m_MeasurementLayer, MsrmntXPropsEnum.Measurement, 0);
+                throw;
             }
         }
 #region Calc Lib
