@@ -775,7 +775,7 @@ namespace alsaNex
 
         private void GetInstanceValues(List<MsrmntFuncVar> msrmntFuncVars, int instanceNo, string wpUnit, bool convertToWPUnit)
         {
-            double e = 0;
+            double e = 0, eL = 0, eR = 0;
             foreach (KeyValuePair<Msrmnt2dRes, MsrmntInstncFields> pair in InstanceValues)
             {
                 double value = GetInstanceValue(pair.Key, instanceNo, wpUnit, convertToWPUnit);
@@ -785,11 +785,15 @@ namespace alsaNex
                 {
                     e = value;
                 }
+                if ((pair.Key == Msrmnt2dRes.RL) && (MSRMNTType == (Int32)Msrmnt2dType.Volume))
+                    eL = value;
+                if ((pair.Key == Msrmnt2dRes.RR) && (MSRMNTType == (Int32)Msrmnt2dType.Volume))
+                    eR = value;
             }
 
             msrmntFuncVars.Add(new MsrmntFuncVar(Msrmnt2dRes.V.ToString(), e, true));
-            msrmntFuncVars.Add(new MsrmntFuncVar(Msrmnt2dRes.VL.ToString(), e, true));
-            msrmntFuncVars.Add(new MsrmntFuncVar(Msrmnt2dRes.VR.ToString(), e, true));
+            msrmntFuncVars.Add(new MsrmntFuncVar(Msrmnt2dRes.VL.ToString(), eL, true));
+            msrmntFuncVars.Add(new MsrmntFuncVar(Msrmnt2dRes.VR.ToString(), eR, true));
         }
 
         private string GetInstanceWPValue(int instanceNo, bool instanceIsMinus, ref string formula, ref string instanceWPParams, string wpUnit, bool convertToWPUnit)

@@ -237,7 +237,7 @@ namespace alsaNex
 
     private void GetLabels()
     {
-      string[] lblLrFigs = MsrmntXProps.GetMsrmntXPropStr(m_Fig, MsrmntXPropsEnum.FigLabelIds, null).Trim().Split(new char[] { ';' });
+      string[] lblLrFigs = MsrmntXProps.GetMsrmntXPropStr(m_Fig, MsrmntXPropsEnum.FigLabelIds, null).Trim().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
       if (lblLrFigs.Length == 0) return;
 
       foreach (string lblLrFig in lblLrFigs)

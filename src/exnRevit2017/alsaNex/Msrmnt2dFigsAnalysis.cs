@@ -49,6 +49,7 @@ namespace alsaNex
         {                     
             var doc = fig.Document;
             HostServices.FigureAnalysis res = null;
+            vdLayer activeLayer = doc.ActiveLayer;
             try
             {
                 doc.FreezeModifyEvents.Push(true);
@@ -89,6 +90,7 @@ namespace alsaNex
             }
             finally
             {
+                doc.ActiveLayer = activeLayer;
                 doc.FreezeModifyEvents.Pop();
             }
 
