@@ -86,6 +86,25 @@ namespace Measurements2d.Tests
       }
 
       [Fact]
+      public void LabelsTableListsARectangleWhoseOnlyLabelIsItsArea()
+      {
+         using (TestProject p = new TestProject())
+         {
+            Guid sheet;
+            p.Sheet(p.Folder("F"), "S1", out sheet);
+            TestProject.Msr r = p.Msrmnt(sheet, "Rooms", 3, "m2");
+            p.Instance(r, 1, (int)MlItemTag.ItemMeasurementValueS);
+            p.Fig(r, new vdRect(r.Doc, new VectorDraw.Geometry.gPoint(0, 0), 2, 5, 0) { Layer = r.Layer }, 1);
+            p.Save();
+            p.Proj.MdtrExec(ProjMdtrActions.CalcMsrmnts, new CalcMsrmntsPrms());
+            vdDocument doc = Load(p, sheet);
+            new MlLabelSheet(p.Proj).SetDocLabels(doc, null);
+            Build(p, doc, "LABELS");
+            Assert.Equal("R|Rooms|10.00|m2; |R1 : 10||", string.Join("; ", Rows(Tables(doc).Single())));
+         }
+      }
+
+      [Fact]
       public void RebuildAfterRecalculationShowsTheNewQuantities()
       {
          using (TestProject p = new TestProject())

@@ -97,7 +97,7 @@ namespace alsaNex {
                             for(int ii = 0; ii < tagsSet.Count; ii++) {
                                 if(MlLabelSheet.FigLabelType(tagsSet[ii]) != FigDtlType.area)
                                     continue;
-                                if(ent is vdRect) {
+                                if(ent is vdRect && ii + 1 < tagsSet.Count) {
                                     MsvLabel msvLbl = new MsvLabel(Proj, doc, msrmntId, msrmt, ent, tagsSet[ii],
                                         tagsSet[ii].GetMsrmntXPropStr(MsrmntXPropsEnum.FigValue) + "/" +
                                         tagsSet[ii + 1].GetMsrmntXPropStr(MsrmntXPropsEnum.FigValue));
