@@ -107,6 +107,44 @@ namespace Measurements2d.Tests
       }
 
       [Fact]
+      public void EachLabelLeadsBackToItsFigureAndSide()
+      {
+         using (TestProject p = new TestProject())
+         {
+            Guid sheet;
+            p.Sheet(p.Folder("F"), "S1", out sheet);
+            TestProject.Msr w = p.Msrmnt(sheet, "Walls", 2, "m", 0.2), c = p.Msrmnt(sheet, "Count", 1, "Items");
+            vdPolyline wall = p.Pl(w, 1, false, 0, 0, 0, 3, 0, 0, 3, 4, 0);
+            vdLine line = p.Fig(w, new vdLine(w.Doc, new gPoint(0, 20), new gPoint(6, 20)) { Layer = w.Layer }, 1);
+            vdInsert door = p.Block(c, 1, 10, 10);
+            p.Save();
+            vdDocument doc = Load(p, sheet);
+            string shipped = File.ReadAllText(PropsFile);
+            try
+            {
+               Props("LabelsForExtraResults='true'");
+               new MlLabelSheet(p.Proj).SetDocLabels(doc, null);
+            }
+            finally
+            {
+               File.WriteAllText(PropsFile, shipped);
+            }
+            Func<vdFigure, vdInsert[]> labels = f => doc.ActiveLayOut.Entities.First(x => x.HandleId == f.HandleId).GetFigureLabels().ToArray();
+            Assert.Equal(line.HandleId, MlLabelSheet.GetLabelFigure(labels(line).Single(), false).HandleId);
+            Assert.Equal(door.HandleId, MlLabelSheet.GetLabelFigure(labels(door).Single(), true).HandleId);
+            // the sides of the wall give their own two points; those of its left and right lines the wall itself
+            Assert.Equal(new[] { "1:0,0 3,0", "2:3,0 3,4", "3:" + wall.HandleId, "4:" + wall.HandleId, "5:" + wall.HandleId, "6:" + wall.HandleId },
+               labels(wall).Select(l => l.GetMsrmntXPropStr(MsrmntXPropsEnum.FigSide) + ":" + Side(MlLabelSheet.GetLabelFigure(l, true))));
+         }
+      }
+
+      static string Side(vdFigure f)
+      {
+         vdPolyline pl = (vdPolyline)f;
+         return pl.HandleId != 0 ? pl.HandleId.ToString() : string.Join(" ", pl.VertexList.Select(v => v.x + "," + v.y));
+      }
+
+      [Fact]
       public void ModifyRenumbersTheMeasurementAfterItsLabelChanged()
       {
          using (TestProject p = new TestProject())

@@ -36,7 +36,7 @@ namespace alsaNex
             ulong lrFrfId = MsrmntXProps.GetMsrmntXPropLong(label, MsrmntXPropsEnum.FigLrFigId);
             if (lrFrfId != 0)
             {
-                fig = label.Layer.GetFigByLrFigId(lrFrfId) as vdPolyline;
+                fig = label.Layer.GetFigByLrFigId(lrFrfId);
                 vdPolyline plFig = fig as vdPolyline;
                 if (getLabelSide && plFig != null)
                 {
@@ -50,6 +50,8 @@ namespace alsaNex
                                 VdConstPlineFlag.PlFlagOPEN ?
                                 plFig.VertexList.Count - 1 :
                                 plFig.VertexList.Count);
+                        if (labelSide > linesNo)
+                            return fig;
                         int labelSide0=labelSide - 1;
                         int labelSide2 = 
                             (plFig.Flag == VdConstPlineFlag.PlFlagOPEN ?
@@ -201,7 +203,8 @@ namespace alsaNex
                     if (fig.Deleted || FigLabelType(fig as vdInsert) !=
                             HostServices.FigDtlType.nothing)
                         continue;
-                    if ((fig is vdPolyline) || (fig is vdInsert))
+                    if (LabelFigure(fig) && ((fig is vdPolyline) || (fig is vdInsert) || (fig is vdLine) ||
+                            (fig is vdArc) || (fig is vdRect) || (fig is vdCircle) || (fig is vdEllipse)))
                         ++figNo;
                 } // end foreach
             } // end foreach
