@@ -1682,7 +1682,7 @@ namespace alsaNex
             rect.InsertionPoint = new gPoint(ins.InsertionPoint);
             rect.Layer = ins.Layer;
             doc.ActiveLayOut.Entities.AddItem(rect);
-            Bitmap bmp = doc.GetBMPOfRect(rect.BoundingBox, TemplateSetupParams.XLSImageHeight, Color.White);
+            using Bitmap bmp = doc.GetBMPOfRect(rect.BoundingBox, TemplateSetupParams.XLSImageHeight, Color.White);
             rect.Deleted = true;
 
             Xls.AddImage(row, 5, bmp);
@@ -1822,7 +1822,7 @@ namespace alsaNex
                         }
 
                     int rows = AddMeasurementImage(Xls, startRow, GetPageObject(dc, pageNo, string.Empty));
-                    cRow = Math.Max(cRow, startRow + (int)(rows / rowHeight) + 1);
+                    cRow = Math.Max(cRow + 1, startRow + (int)(rows / rowHeight) + 1);
                 } //end foreach
 
                 dc.ClearEraseItems();

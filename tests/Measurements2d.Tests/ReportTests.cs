@@ -233,6 +233,30 @@ namespace Measurements2d.Tests
       }
 
       [Fact]
+      public void XlsxPageLongerThanItsImageKeepsItsTotalRow()
+      {
+         // 30 kerbs of 1 m: a table of 32 rows beside an image of 400 pixels, then the page of the posts
+         TestProject.Msr kerbs = m_Tp.Msrmnt(m_Sheet, "Kerbs", 2, "m");
+         m_Tp.Instance(kerbs, 1, 1);
+         for (int i = 0; i < 30; i++)
+            m_Tp.Pl(kerbs, 1, false, 40, i, 0, 41, i, 0);
+         TestProject.Msr posts = m_Tp.Msrmnt(m_Sheet, "Posts", 1, "pcs");
+         m_Tp.Instance(posts, 1, 1);
+         m_Tp.Block(posts, 1, 50, 0);
+         m_Tp.Save();
+         Open(true);
+         string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+         ClickWithDialogs("bbiXLS", file);
+         using (XLWorkbook wb = new XLWorkbook(file))
+         {
+            IXLWorksheet ws = wb.Worksheet(1);
+            int h = ws.Column(1).CellsUsed().Single(c => c.GetString() == "Kerbs   (m)").Address.RowNumber;
+            Assert.Equal(new[] { string.Format("|Total|30|Round(SUM(C{0}:C{1}),2)", h + 1, h + 30), "Posts   (pcs)|||" }, Rows(ws, "Kerbs   (m)", 33).Skip(31));
+         }
+         File.Delete(file);
+      }
+
+      [Fact]
       public void OpenFileRefused()
       {
          Open(true);
