@@ -26,7 +26,7 @@ namespace alsaNex
 
         public void NewLine(double hIncrement, RowType rt, string figIds)
         {
-            string row = $";{RowNo}/{(int)rt}/[{figIds}]";
+            string row = $"{RowNo}/{(int)rt}/[{figIds}]";
             Rows = Rows == string.Empty ? row : Rows + ";" + row;
             h += hIncrement;
             ++RowNo;
