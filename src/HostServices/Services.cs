@@ -142,20 +142,29 @@ namespace HostServices
       /// <summary>
       /// Merges the changed rows of ds into the store by primary key (added and modified rows are written with the columns
       /// ds holds, over the stored row of the original key or as a new row; deleted rows are removed) and writes the file.
-      /// Derived tables and the tables named in tablesToIgnore (';' or ',' separated) are skipped. ds itself is left as it is.
+      /// Derived tables and the tables named in tablesToIgnore (';' or ',' separated) are skipped. ds itself is left as it is;
+      /// when a row cannot be merged, the store is left as it was and the exception is passed on.
       /// </summary>
       public void SaveData(Guid operationId, DataSet ds, string tablesToIgnore)
       {
          string[] ignore = (tablesToIgnore ?? "").Split(';', ',');
          bool wbsChanged = false;
-         foreach (DataTable t in ds.Tables)
+         try
          {
-            DataTable st = m_Data.Tables[t.TableName];
-            if ((st == null) || ignore.Contains(t.TableName) || (t.GetChanges() == null))
-               continue;
-            foreach (DataRow dr in t.Rows)
-               Merge(st, dr);
-            wbsChanged |= st == Table(DataItem.WBS);
+            foreach (DataTable t in ds.Tables)
+            {
+               DataTable st = m_Data.Tables[t.TableName];
+               if ((st == null) || ignore.Contains(t.TableName) || (t.GetChanges() == null))
+                  continue;
+               foreach (DataRow dr in t.Rows)
+                  Merge(st, dr);
+               wbsChanged |= st == Table(DataItem.WBS);
+            }
+         }
+         catch
+         {
+            m_Data.RejectChanges();
+            throw;
          }
          m_Data.AcceptChanges();
          if (m_SaveDepth == 0)

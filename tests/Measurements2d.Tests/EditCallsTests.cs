@@ -220,5 +220,30 @@ namespace Measurements2d.Tests
             Assert.Equal("http://example.com/d1", tp.Reopen().MdtrExec(ProjMdtrActions.GetMsrmntHyperlink, a.Id));
          }
       }
+
+      [Fact]
+      public void AFailedSaveLeavesTheStoreAsItWas()
+      {
+         using (TestProject tp = new TestProject())
+         {
+            Guid sheet;
+            tp.Sheet(tp.Folder("F"), "S1", out sheet);
+            TestProject.Msr a = tp.Msrmnt(sheet, "Doors", 1, "pcs");
+            tp.Instance(a, 1, 5);
+            tp.Instance(a, 2, 5);
+            tp.Save();
+
+            // the description merged, then the second instance renumbered onto the first
+            DataSet ds = tp.Proj.Services.LoadData(tp.Proj.OperationId, null, new[] { DataItem.Measurements }, null, null);
+            tp.Proj.Services.LoadData(tp.Proj.OperationId, ds, new[] { DataItem.MeasurementInstances }, null, null, ObjectUseMode.Normal, "MIId = 2");
+            ds.Tables[0].Rows[0]["MSRMNTDescr"] = "Doors 2";
+            ds.Tables[1].Rows[0]["MIId"] = 1;
+            Assert.Throws<ConstraintException>(() => tp.Proj.Services.SaveData(tp.Proj.OperationId, ds, null));
+            tp.Proj.MdtrExec(ProjMdtrActions.StoreMsrmntHyperlink, new HyperlinkPrms { MsrmntId = a.Id, Hyperlink = "http://example.com/d1" });
+            tp.Reopen();
+            Assert.Equal("Doors", tp.Stored(DataItem.Measurements, "")["MSRMNTDescr"]);
+            Assert.Equal(2, StoredRows(tp, DataItem.MeasurementInstances, "").Length);
+         }
+      }
    }
 }
