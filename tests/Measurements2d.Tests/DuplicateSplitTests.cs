@@ -105,7 +105,7 @@ namespace Measurements2d.Tests
       }
 
       [Fact]
-      public void SplitRefusesASingleFigure()
+      public void SplitRefusesASingleFigureOrNone()
       {
          using (TestProject p = new TestProject())
          {
@@ -114,16 +114,22 @@ namespace Measurements2d.Tests
             TestProject.Msr m = p.Msrmnt(sheet, "Floor", 3, "m2");
             p.Instance(m, 1, 1);
             p.Rect(m, 1, 0, 0, 4, 3);
+            TestProject.Msr none = p.Msrmnt(sheet, "Walls", 3, "m2");
+            p.Instance(none, 1, 1);
             p.Save();
             Window w = Show(p, sheet);
-            StringWriter err = new StringWriter();
-            TextWriter old = Console.Error;
-            Console.SetError(err);
-            try { Assert.False(new SplitMsrmntFigures(p.Proj, w.Ctrl, m.Id).Execute()); }
-            finally { Console.SetError(old); }
-            Assert.Contains("single figure cannot be split", err.ToString());
+            foreach (TestProject.Msr x in new[] { m, none })
+            {
+               StringWriter err = new StringWriter();
+               TextWriter old = Console.Error;
+               Console.SetError(err);
+               try { Assert.False(new SplitMsrmntFigures(p.Proj, w.Ctrl, x.Id).Execute()); }
+               finally { Console.SetError(old); }
+               Assert.Contains("single figure cannot be split", err.ToString());
+            }
             p.Reopen();
             Assert.NotNull(p.Stored(DataItem.Measurements, string.Format("MSRMNTGID = '{0}'", m.Id)));
+            Assert.NotNull(p.Stored(DataItem.Measurements, string.Format("MSRMNTGID = '{0}'", none.Id)));
          }
       }
 

@@ -1,6 +1,7 @@
 namespace alsaNex
 {
     using System;
+    using System.Linq;
     using HostServices;
     using bririzoLib;
     using bririzoMsrmntsBase;
@@ -39,7 +40,7 @@ namespace alsaNex
             vdEntities figs = null;
             vdEntities paramFigs = null;
             GetMsrmntFigures(sourceMsrmnt, out figs, out paramFigs);
-            if (figs.Count == 1)
+            if (figs.Count(f => !f.Deleted) < 2)
             {
                 ilLIB.MsgBoxRsrc("CannotSplitSingleFigure", false);
                 return false;
