@@ -381,11 +381,12 @@ namespace bririzoProject
       /// <summary>Loads the tree again; the sheet shown stays focused (else the first sheet).</summary>
       private void RefreshTree()
       {
+         string sheetGID = m_DocCtrl == null ? null : m_DocCtrl.SheetGID;
          m_Nodes = TreeNodes();
          m_Tree.DataSource = m_Nodes;
          m_Tree.ExpandAll();
-         if (m_DocCtrl != null)
-            SelectNode(n => n.Id.ToString() == m_DocCtrl.SheetGID);
+         if (sheetGID != null)
+            SelectNode(n => n.Id.ToString() == sheetGID);
          else
             SelectNode(n => SheetOf(n) != Guid.Empty);
       }

@@ -444,7 +444,7 @@ namespace DevExpress.XtraTreeList
          return (m_KeyFieldName.Length > 0 ? n.GetValue(m_KeyFieldName) : null) ?? n.Id;
       }
 
-      // Rebuilds the nodes from the data source, keeping expanded, focused and selected nodes by key.
+      // Rebuilds the nodes from the data source, keeping expanded, focused and selected nodes by key (a focused node gone: its parent).
       private void EnsureNodes()
       {
          if (!m_Dirty)
@@ -456,6 +456,7 @@ namespace DevExpress.XtraTreeList
             else
                m_ExpandedKeys.Remove(KeyOf(n));
          object focusKey = m_Focused == null ? null : KeyOf(m_Focused);
+         object parentKey = m_Focused == null || m_Focused.ParentNode == null ? null : KeyOf(m_Focused.ParentNode);
          List<object> selKeys = m_Selection.Select(KeyOf).ToList();
 
          IEnumerable list = m_DataSource is IListSource ? ((IListSource)m_DataSource).GetList() : m_DataSource as IEnumerable;
@@ -484,7 +485,7 @@ namespace DevExpress.XtraTreeList
             n.m_Expanded = m_ExpandedKeys.Contains(KeyOf(n));
 
          m_Selection.Set(m_ById.Where(n => selKeys.Contains(KeyOf(n))));
-         TreeListNode focus = m_ById.FirstOrDefault(n => Equals(KeyOf(n), focusKey)) ?? m_Nodes.FirstOrDefault();
+         TreeListNode focus = m_ById.FirstOrDefault(n => Equals(KeyOf(n), focusKey)) ?? m_ById.FirstOrDefault(n => Equals(KeyOf(n), parentKey)) ?? m_Nodes.FirstOrDefault();
          SetFocus(focus, m_FocusedColumn ?? VisibleColumns.FirstOrDefault(), m_Selection.Count == 0, false);
       }
 

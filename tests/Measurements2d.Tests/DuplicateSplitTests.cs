@@ -1,12 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using alsaNex;
 using bririzoLib;
 using bririzoMediatorLib.ParameterClasses;
 using bririzoMsrmntsBase;
 using bririzoMsrmntsBaseUI;
+using bririzoProject;
+using DevExpress.XtraTreeList;
+using DevExpress.XtraTreeList.Nodes;
 using HostServices;
 using VectorDraw.Geometry;
 using VectorDraw.Professional.vdFigures;
@@ -176,6 +181,43 @@ namespace Measurements2d.Tests
             Assert.Equal("1", lr.GetReferenceObjects().OfType<vdPolyline>().Single().GetXPropStr("FigMINo"));
             Assert.Null(doc.GetLayerOnXProp("MSRMNTGID", m.Id.ToString()));
             Assert.Equal(3, Msrmnts2dIntfc.Msrmnts2dTree(p.Proj).MsrmntsTreeNodes.Count(n => ids.Contains(n.Id) && n.ParentId == sheet));
+         }
+      }
+
+      [Fact]
+      public void SplitInTheWindowKeepsTheSheetShown()
+      {
+         using (TestProject p = new TestProject())
+         {
+            Guid cover, sheet;
+            p.Sheet(p.ProjId, "Cover", out cover);
+            p.Ds.Tables[DataItem.Drawings.ToString()].Rows.Find(cover)["ObjPos"] = 0;
+            p.Sheet(p.Folder("Plans"), "Ground floor", out sheet);
+            TestProject.Msr m = p.Msrmnt(sheet, "Floor", 3, "m2");
+            p.Instance(m, 1, 1);
+            p.Rect(m, 1, 0, 0, 4, 3);
+            p.Rect(m, 1, 5, 0, 7, 5);
+            p.Save();
+            ProjectModule win = (ProjectModule)p.Proj.MdtrExec(ProjMdtrActions.ViewProject2D, new CreateProjectModulePrms { Proj = p.Proj });
+            try
+            {
+               win.Show();
+               Application.DoEvents();
+               TreeList tree = win.Controls.OfType<SplitContainer>().First().Panel1.Controls.OfType<TreeList>().First();
+               ToolStripMenuItem menu = win.MainMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Measurements");
+               menu.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "Calculate project").PerformClick();
+               IEnumerable<TreeListNode> all(IEnumerable<TreeListNode> ns) => ns.SelectMany(n => new[] { n }.Concat(all(n.Nodes)));
+               tree.FocusedNode = all(tree.Nodes).First(n => (string)n.GetValue("Descr") == "Floor");
+               Assert.Equal(sheet.ToString(), ((DocCtrl)win.CurDocCtrl).SheetGID);
+               menu.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "Split measurement into figures").PerformClick();
+               Assert.Null(p.Stored(DataItem.Measurements, string.Format("MSRMNTGID = '{0}'", m.Id)));
+               Assert.Equal(sheet.ToString(), ((DocCtrl)win.CurDocCtrl).SheetGID);
+               Assert.Equal(sheet, (Guid)tree.FocusedNode.GetValue("Id"));
+            }
+            finally
+            {
+               win.Close();
+            }
          }
       }
    }
