@@ -45,6 +45,7 @@ namespace bririzoMsrmntsBase
          if (prms == null)
             return;
          Info = prms.Info;
+         Data = prms.Data;
          if (prms.ParentActionsList != null)
             Actions = prms.ParentActionsList;
       }
