@@ -17,7 +17,7 @@ namespace VectorDraw.Professional.vdObjects
    //   <vd handle="last handle given" active="active layer name">
    //     <xp n="name" t="System.Int32">value</xp>      XProperties (t = .NET type of the value); also the last children of every element below
    //     <layer name="0" frozen="1" off="1" color="" lw="" lt=""/>
-   //     <style name="" font="Arial" italic="1" bold="1"/>
+   //     <style name="" font="Arial" italic="1" bold="1" underline="1" strikeout="1"/>
    //     <block name="" origin="x,y,z"> <e …/>… </block>
    //     <e type="full .NET type name" h="handle" layer="" color="" lw="" lt="" vis="0" del="1" …geometry…/>   model figures in drawing order
    //   </vd>

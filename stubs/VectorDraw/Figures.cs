@@ -428,7 +428,8 @@ namespace VectorDraw.Professional.vdFigures
          Point p = Px(toPixels, Origin), top = Px(toPixels, Origin.Polar(Rotation + Math.PI / 2, Height));
          float h = (float)Math.Sqrt((p.X - top.X) * (p.X - top.X) + (p.Y - top.Y) * (p.Y - top.Y));
          if (h < 2) return;
-         FontStyle fs = (Style != null && Style.IsItalic ? FontStyle.Italic : 0) | (Style != null && Style.Extra.Bold ? FontStyle.Bold : 0);
+         FontStyle fs = (Style != null && Style.IsItalic ? FontStyle.Italic : 0) | (Style != null && Style.Extra.Bold ? FontStyle.Bold : 0)
+            | (Style != null && Style.IsUnderLine ? FontStyle.Underline : 0) | (Style != null && Style.IsStrikeOut ? FontStyle.Strikeout : 0);
          var state = g.Save();
          g.TranslateTransform(p.X, p.Y);
          g.RotateTransform((float)(Math.Atan2(top.X - p.X, p.Y - top.Y) * 180 / Math.PI));

@@ -384,6 +384,8 @@ namespace VectorDraw.Professional.vdPrimaries
       public string Name { get; set; }
       public string FontFile { get; set; } = "Arial";
       public bool IsItalic { get; set; }
+      public bool IsUnderLine { get; set; }
+      public bool IsStrikeOut { get; set; }
       public TextstyleExtra Extra { get; } = new TextstyleExtra();
 
       protected override void WriteXml(XmlWriter w)
@@ -392,6 +394,8 @@ namespace VectorDraw.Professional.vdPrimaries
          w.WriteAttributeString("font", FontFile);
          if (IsItalic) w.WriteAttributeString("italic", "1");
          if (Extra.Bold) w.WriteAttributeString("bold", "1");
+         if (IsUnderLine) w.WriteAttributeString("underline", "1");
+         if (IsStrikeOut) w.WriteAttributeString("strikeout", "1");
          base.WriteXml(w);
       }
       protected override void ReadXml(XmlElement e)
@@ -401,6 +405,8 @@ namespace VectorDraw.Professional.vdPrimaries
          FontFile = e.HasAttribute("font") ? e.GetAttribute("font") : "Arial";
          IsItalic = e.GetAttribute("italic") == "1";
          Extra.Bold = e.GetAttribute("bold") == "1";
+         IsUnderLine = e.GetAttribute("underline") == "1";
+         IsStrikeOut = e.GetAttribute("strikeout") == "1";
       }
    }
 }

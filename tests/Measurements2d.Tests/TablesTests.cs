@@ -6,8 +6,10 @@ using alsaNex;
 using bririzoLib;
 using bririzoMediatorLib;
 using HostServices;
+using ILVSLib.TextStyles;
 using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdObjects;
+using VectorDraw.Professional.vdPrimaries;
 using Xunit;
 
 namespace Measurements2d.Tests
@@ -158,5 +160,21 @@ namespace Measurements2d.Tests
             Assert.Equal(layers, doc.Layers.Count);
          }
       }
+
+      [Fact]
+      public void SpecTextStyleIsSavedWithItsUnderlineAndStrikeOut()
+      {
+         using (TestProject p = new TestProject())
+         {
+            Guid sheet;
+            vdDocument doc = p.Sheet(p.Folder("F"), "S1", out sheet);
+            string name = new TextStyle { FontName = "Arial", IsBold = true, IsUnderline = true, IsStrikeOut = true }.GetVdTextStyle(doc, "Legend");
+            p.Save();
+            vdTextstyle ts = Load(p, sheet).TextStyles.FindName(name);
+            Assert.Equal("Legend_Arial_B_U_S", name);
+            Assert.Equal(new[] { true, false, true, true }, new[] { ts.Extra.Bold, ts.IsItalic, ts.IsUnderLine, ts.IsStrikeOut });
+         }
+      }
+
    }
 }

@@ -23,6 +23,8 @@ namespace ILVSLib.TextStyles
             ts.FontFile = FontName;
             ts.Extra.Bold = IsBold;
             ts.IsItalic = IsItalic;
+            ts.IsUnderLine = IsUnderline;
+            ts.IsStrikeOut = IsStrikeOut;
          }
          return name;
       }
