@@ -24,7 +24,7 @@ namespace bririzoLib
    {
       internal vdAlcTable Table;
       internal int Row, Col, ColSpan = 1, RowSpan = 1;
-      double m_BlockScale;
+      internal double m_BlockScale;
       Color m_BlockColor = Color.Black;
 
       public string TextString { get; set; } = "";
@@ -189,6 +189,7 @@ namespace bririzoLib
          InsertionPoint = m.Transform(InsertionPoint);
          CellHeight *= f; CellMargin *= f; TextHeight *= f;
          for (int i = 0; i < CellWidthsArray.Count; i++) CellWidthsArray[i] *= f;
+         foreach (vdAlcCell c in m_Rows.SelectMany(r => r)) c.m_BlockScale *= f;
       }
 
       protected override void WriteXml(XmlWriter w)

@@ -7,6 +7,7 @@ using bririzoLib;
 using bririzoMediatorLib;
 using HostServices;
 using ILVSLib.TextStyles;
+using VectorDraw.Geometry;
 using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdPrimaries;
@@ -176,5 +177,21 @@ namespace Measurements2d.Tests
          }
       }
 
+      [Fact]
+      public void ScaledTableScalesItsFixedScaleBlocks()
+      {
+         vdDocument doc = new vdDocument();
+         doc.New();
+         vdBlock blk = doc.Blocks.Add("MARK");
+         blk.Entities.AddItem(new vdLine(doc, new gPoint(0, 0), new gPoint(1, 0)));
+         vdAlcTable tbl = new vdAlcTable(doc);
+         tbl.AddRow(new StringArray { "" });
+         tbl.GetCell(0, 0).CustomBlock = blk;
+         tbl.GetCell(0, 0).SetBlockProperties(0.2, System.Drawing.Color.Black);
+         Matrix m = new Matrix();
+         m.ScaleMatrix(2, 2, 1);
+         tbl.Transformby(m);
+         Assert.Equal(0.4, tbl.GetCell(0, 0).Explode().OfType<vdInsert>().Single().Xscale, 9);
+      }
    }
 }
