@@ -247,9 +247,11 @@ namespace ILVSLib
       // True when another process holds the file open.
       public static bool IsFileOpen(string fileName)
       {
+         if (!File.Exists(fileName))
+            return false;
          try
          {
-            using (new FileStream(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            using (new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.None))
                return false;
          }
          catch (IOException)
