@@ -355,8 +355,14 @@ namespace alsaNex
         tlMsrmntsEdit.ClearSorting();
         var op = new MsrmntEditRenumber(this, tlcDescr, formula);
         tlMsrmntsEdit.BeginUpdate();
-        tlMsrmntsEdit.NodesIterator.DoOperation(op);
-        tlMsrmntsEdit.EndUpdate();
+        try
+        {
+          tlMsrmntsEdit.NodesIterator.DoOperation(op);
+        }
+        finally
+        {
+          tlMsrmntsEdit.EndUpdate();
+        }
       }
     }
 
