@@ -6,8 +6,11 @@ using alsaNex;
 using bririzoLib;
 using bririzoMediatorLib;
 using HostServices;
+using ILVSLib.TextStyles;
+using VectorDraw.Geometry;
 using VectorDraw.Professional.vdFigures;
 using VectorDraw.Professional.vdObjects;
+using VectorDraw.Professional.vdPrimaries;
 using Xunit;
 
 namespace Measurements2d.Tests
@@ -176,6 +179,38 @@ namespace Measurements2d.Tests
             Assert.Equal(figures, doc.ActiveLayOut.Entities.Count);
             Assert.Equal(layers, doc.Layers.Count);
          }
+      }
+
+      [Fact]
+      public void SpecTextStyleIsSavedWithItsUnderlineAndStrikeOut()
+      {
+         using (TestProject p = new TestProject())
+         {
+            Guid sheet;
+            vdDocument doc = p.Sheet(p.Folder("F"), "S1", out sheet);
+            string name = new TextStyle { FontName = "Arial", IsBold = true, IsUnderline = true, IsStrikeOut = true }.GetVdTextStyle(doc, "Legend");
+            p.Save();
+            vdTextstyle ts = Load(p, sheet).TextStyles.FindName(name);
+            Assert.Equal("Legend_Arial_B_U_S", name);
+            Assert.Equal(new[] { true, false, true, true }, new[] { ts.Extra.Bold, ts.IsItalic, ts.IsUnderLine, ts.IsStrikeOut });
+         }
+      }
+
+      [Fact]
+      public void ScaledTableScalesItsFixedScaleBlocks()
+      {
+         vdDocument doc = new vdDocument();
+         doc.New();
+         vdBlock blk = doc.Blocks.Add("MARK");
+         blk.Entities.AddItem(new vdLine(doc, new gPoint(0, 0), new gPoint(1, 0)));
+         vdAlcTable tbl = new vdAlcTable(doc);
+         tbl.AddRow(new StringArray { "" });
+         tbl.GetCell(0, 0).CustomBlock = blk;
+         tbl.GetCell(0, 0).SetBlockProperties(0.2, System.Drawing.Color.Black);
+         Matrix m = new Matrix();
+         m.ScaleMatrix(2, 2, 1);
+         tbl.Transformby(m);
+         Assert.Equal(0.4, tbl.GetCell(0, 0).Explode().OfType<vdInsert>().Single().Xscale, 9);
       }
    }
 }
