@@ -1,4 +1,5 @@
 using bririzoLib;
+using Extensions;
 using alsaNex;
 using bririzoMsrmntsBase;
 using HostServices;
@@ -81,8 +82,7 @@ namespace alsaNex
                 if (m_Msrmnt.TblMeasurementInstances.Rows.Count == 0)
                     return;
 
-                foreach (DataRow analFig in m_Msrmnt.TblMeasurementFigureAnalysis.Select())
-                    analFig.Delete();
+                m_Msrmnt.TblMeasurementFigureAnalysis.DeleteRows();
 
                 CalcRes = DoCalc();
                 ApplyCoef(CalcRes);

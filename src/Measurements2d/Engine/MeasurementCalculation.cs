@@ -19,6 +19,7 @@ using ILVSLib;
 using ILStandardLIB;
 
 using bririzoLib;
+using Extensions;
 using bririzoMsrmntsBase;
 
 namespace alsaNex
@@ -252,8 +253,7 @@ namespace alsaNex
             {
                 if (m_Msrmnt.TblMeasurementInstances.Rows.Count == 0) return;
                 // Calculate measurement
-                foreach (DataRow mfa in m_Msrmnt.TblMeasurementFigureAnalysis.Select())
-                    mfa.Delete();
+                m_Msrmnt.TblMeasurementFigureAnalysis.DeleteRows();
 
                 Msrmnt2dCalcRes m2dCalcRes = CalcInstances();
 
