@@ -124,7 +124,7 @@ namespace alsaNex
                         var instncCalcRes = CalcInstance(instncId, ents);
                         res.MsrmntInstncs.Add(instncCalcRes);
 
-                        if (m_Msrmnt.MSRMNTType == 1)
+                        if (m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Count)
                         {
                             for (int i = 0; i < ValuesCount; i++)
                             {
@@ -167,7 +167,7 @@ namespace alsaNex
                 {
                     res.InstncCount++;
 
-                    if (m_Msrmnt.MSRMNTType != 1)
+                    if (m_Msrmnt.MSRMNTType != (int)Msrmnt2dType.Count)
                     {
                         Msrmnt2dFigSet figs = GetFigs(fig);
                         AdjustFigs(figs);
@@ -218,7 +218,7 @@ namespace alsaNex
                             string expr = string.Empty;
                             string figResultByCountExpr = string.Empty;
 
-                            if (m_Msrmnt.MSRMNTType == 2) CalcLength(res, fig, figs.Figs[i].Fig, figLenExpr, ref value, ref expr, ref figResultByCountExpr);
+                            if (m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Length) CalcLength(res, fig, figs.Figs[i].Fig, figLenExpr, ref value, ref expr, ref figResultByCountExpr);
                             else CalcAreaVolume(res, fig, figs.Figs[i].Fig, figLenExpr, figAreaExpr, ref value, ref expr, ref figResultByCountExpr);
 
                             res.InstncResult[i] += value;
@@ -261,27 +261,27 @@ namespace alsaNex
 
         private void CalcLength(Msrmnt2dInstncCalcResV2 res, vdFigure mainFig, vdFigure fig, string figLenExpr, ref double value, ref string expr, ref string figResultByCountExpr)
         {
-            switch (res.InstncJt)
+            switch ((lenMeasuremenstTypes)res.InstncJt)
             {
-                case 1:
-                case 2:
-                case 3:
-                case 4:
-                case 7:
+                case lenMeasuremenstTypes.lmtSelectPoints:
+                case lenMeasuremenstTypes.lmtSelectObjects:
+                case lenMeasuremenstTypes.lmtPolylineFromPoint:
+                case lenMeasuremenstTypes.lmtSelectPointsAndExtraLength:
+                case lenMeasuremenstTypes.lmtPolylineFromRectangle:
                     {
                         CalcFigureLength(mainFig, fig, figLenExpr, ref value, ref expr);
                         break;
                     }
-                case 5:
-                case 6:
+                case lenMeasuremenstTypes.lmtSelectPointsAndManualLengthInput:
+                case lenMeasuremenstTypes.lmtSelectObjectsAndManualLengthInput:
                     {
                         CalcUserInputLength(mainFig, ref value, ref expr);
                         break;
                     }
-                case 8:
-                case 9:
-                case 10:
-                case 11:
+                case lenMeasuremenstTypes.coByMarking:
+                case lenMeasuremenstTypes.coBySelectingObjectsVD:
+                case lenMeasuremenstTypes.coByBlock:
+                case lenMeasuremenstTypes.coByLocatingObjectsInImage:
                     {
                         CalcFigureByCount(res, mainFig, ref value, ref expr, ref figResultByCountExpr);
                         break;
@@ -293,37 +293,37 @@ namespace alsaNex
 
         private void CalcAreaVolume(Msrmnt2dInstncCalcResV2 res, vdFigure mainFig, vdFigure fig, string figLenExpr, string figAreaExpr, ref double value, ref string expr, ref string figResultByCountExpr)
         {
-            switch (res.InstncJt)
+            switch ((avMeasurementTypes)res.InstncJt)
             {
-                case 1:
-                case 2:
-                case 8:
-                case 11:
+                case avMeasurementTypes.dsSelectPoints:
+                case avMeasurementTypes.dsSelectObjectsVD:
+                case avMeasurementTypes.dsPolylineFromPointVD:
+                case avMeasurementTypes.dsPolylineFromRectangle:
                     {
                         expr = figAreaExpr;
                         value = Eval(expr);
 
-                        if (m_Msrmnt.MSRMNTType == 4) CalcFigureVolume("Height", mainFig, ref value, ref expr);
+                        if (m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Volume) CalcFigureVolume("Height", mainFig, ref value, ref expr);
                         else CalcFigureSlope(res.InstncId, ref value, ref expr);
 
                         break;
                     }
-                case 3:
-                case 4:
-                case 9:
-                case 12:
+                case avMeasurementTypes.vdsSelectPoints:
+                case avMeasurementTypes.vdsSelectObjectsVD:
+                case avMeasurementTypes.vdsPolylineFromPointVD:
+                case avMeasurementTypes.vdsPolylineFromRectangle:
                     {
                         expr = figLenExpr;
                         CalcFigureVerticalArea(res, mainFig, fig, ref value, ref expr);
                         
-                        if (m_Msrmnt.MSRMNTType == 4) CalcFigureVolume("Width", mainFig, ref value, ref expr);
+                        if (m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Volume) CalcFigureVolume("Width", mainFig, ref value, ref expr);
 
                         break;
                     }
-                case 5:
-                case 6:
-                case 7:
-                case 10:
+                case avMeasurementTypes.coByMarking:
+                case avMeasurementTypes.coBySelectingObjectsVD:
+                case avMeasurementTypes.coByBlock:
+                case avMeasurementTypes.coByLocatingObjectsInImage:
                     {
                         CalcFigureByCount(res, mainFig, ref value, ref expr, ref figResultByCountExpr);
                         break;
@@ -337,7 +337,7 @@ namespace alsaNex
         {
             if (mainFig is vdInsert)
             {
-                string paramName = (m_Msrmnt.MSRMNTType == 2) ? "Length" : (m_Msrmnt.MSRMNTType == 3) ? "Area" : "Volume";
+                string paramName = (m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Length) ? "Length" : (m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Area) ? "Area" : "Volume";
 
                 //All figs have the same FigData values so we can use a single value instead of summing up for every figs
                 if (!res.InstncSameParam)
@@ -382,7 +382,7 @@ namespace alsaNex
                             for (int i = 0; i < len; i++)
                                 expr += (string.IsNullOrEmpty(expr) ? string.Empty : "+") + string.Format("({0}+{1})", extraLen[i], fle[i]);
 
-                            if (mpl.Flag == 0) //not closed
+                            if (mpl.Flag == VdConstPlineFlag.PlFlagOPEN) //not closed
                             {
                                 expr = expr.Remove(expr.Length - 1, 1);
                                 expr += string.Format("+{0})", extraLen[len]);
@@ -450,7 +450,7 @@ namespace alsaNex
                         else
                         {
                             int heightIdx = i + 1;
-                            if (heightIdx == areaExpr.Length + ((mainFig as vdPolyline).Flag == 0 ? 1 : 0)) heightIdx = 0;  // Polyline is opened and this is last part of dividing
+                            if (heightIdx == areaExpr.Length + ((mainFig as vdPolyline).Flag == VdConstPlineFlag.PlFlagOPEN ? 1 : 0)) heightIdx = 0;  // Polyline is opened and this is last part of dividing
 
                             if (auxHeights[i].IsEqual(auxHeights[heightIdx])) expr1Area = string.Format("{0}*{1}", auxHeights[i], areaExpr[i]);
                             else expr1Area = string.Format("1/2*({0}+{1})*{2}", auxHeights[i], auxHeights[heightIdx], areaExpr[i]);
@@ -476,7 +476,7 @@ namespace alsaNex
             else if (mainFig is vdPolyline)
             {
                 count = (mainFig as vdPolyline).VertexList.Count;
-                if ((mainFig as vdPolyline).Flag == 0) count--;
+                if ((mainFig as vdPolyline).Flag == VdConstPlineFlag.PlFlagOPEN) count--;
             }
 
             string[] tks = lenStr.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);

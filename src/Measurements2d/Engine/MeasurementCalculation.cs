@@ -21,6 +21,7 @@ using ILStandardLIB;
 using bririzoLib;
 using Extensions;
 using bririzoMsrmntsBase;
+using HostServices;
 
 namespace alsaNex
 {
@@ -56,8 +57,6 @@ namespace alsaNex
 
             if (!m_MeasurementLayer.IsMeasurementLayer())
                 return;
-
-            XlsForDebug = XlsForDebug;
 
             Cursor currentCursor = Cursor.Current;
 
@@ -172,7 +171,7 @@ namespace alsaNex
         {
             int msrmntType = m_Msrmnt.MSRMNTType;
 
-            if (msrmntType > 1)
+            if (msrmntType > (int)Msrmnt2dType.Count)
             {
                 CalcExtraResult(HostServices.MsrmntInstncFields.MICount, instanceNo);
                 CalcExtraResult(HostServices.MsrmntInstncFields.MILength, instanceNo);
@@ -200,14 +199,14 @@ namespace alsaNex
 
                     switch (m_Msrmnt.MSRMNTType)
                     {
-                        case 1:
+                        case (int)Msrmnt2dType.Count:
                             miCalcRes = new MsrmntInstncCalcRes();
-                            miCalcRes.InstncValue[0] = Calc1(instanceId, ents);
+                            miCalcRes.InstncValue[0] = CalcCount(instanceId, ents);
                             miCalcRes.InstncExpr[0] = miCalcRes.InstncValue[0].ToString();
                             break;
-                        case 2:
-                        case 3:
-                        case 4:
+                        case (int)Msrmnt2dType.Length:
+                        case (int)Msrmnt2dType.Area:
+                        case (int)Msrmnt2dType.Volume:
                             miCalcRes = DoCalc(instanceId, ents, ret);
                             break;
                     }
@@ -230,15 +229,15 @@ namespace alsaNex
             }
             switch (m_Msrmnt.MSRMNTType)
             {
-                case 1:
+                case (int)Msrmnt2dType.Count:
                     if (ret.MsrmntValue[0] > 0.000M)
                         ret.MsrmntExpr[0] = ret.MsrmntValue[0].ToString();
                     break;
-                case 2:
+                case (int)Msrmnt2dType.Length:
                     break;
-                case 3:
+                case (int)Msrmnt2dType.Area:
                     break;
-                case 4:
+                case (int)Msrmnt2dType.Volume:
                     break;
             }
             return ret;
@@ -262,7 +261,7 @@ namespace alsaNex
                 if (msrmntCoef != 1)
                 {
                     for (int i = 0; i < ValuesCount; i++)
-                        m2dCalcRes.MsrmntValue[i] = (m2dCalcRes.MsrmntValue[i] * msrmntCoef).Rnd((int)DecimalPlaces);
+                        m2dCalcRes.MsrmntValue[i] = (m2dCalcRes.MsrmntValue[i] * msrmntCoef).Rnd(DecimalPlaces);
                     decimal dummy;
                     if (!decimal.TryParse(m2dCalcRes.MsrmntExpr[0], out dummy))
                         m2dCalcRes.MsrmntExpr[0] = string.Format("({0})", m2dCalcRes.MsrmntExpr[0]);
@@ -388,7 +387,7 @@ namespace alsaNex
                         string tmpExpr = "";
                         if ((h1 - h2).IsZero(0.000000001M))
                         {
-                            tmp = (h1 * len).Rnd((int)DecimalPlaces);
+                            tmp = (h1 * len).Rnd(DecimalPlaces);
                             tmpExpr = string.Format("{0}*{1}", ilLIB.d2s((double)h1),
                                             ilLIB.d2s(
                                             (double)len));
@@ -402,7 +401,7 @@ namespace alsaNex
                             }
                             else
                             {
-                                tmp = ((h1 + h2) * len / 2).Rnd((int)DecimalPlaces);
+                                tmp = ((h1 + h2) * len / 2).Rnd(DecimalPlaces);
                                 tmpExpr = ilLIB.Func2Store(string.Format("ROUND(({0}+{1})*{2}/2;{3})",
                                     Val2Expr(h1, ""), Val2Expr(h2, ""), len.ToString(), DecimalPlaces)
                                     );
@@ -542,7 +541,7 @@ namespace alsaNex
             if (ret > 0)
             {
                 aExpr = ilLIB.Func2Store(string.Format("ROUND(({0})*(1/COS(RADIANS({1})));{2})", aExpr, slope, DecimalPlaces));
-                ret = (ret * 1 / (decimal)Math.Cos(Globals.DegreesToRadians(slope))).Rnd((int)DecimalPlaces);
+                ret = (ret * 1 / (decimal)Math.Cos(Globals.DegreesToRadians(slope))).Rnd(DecimalPlaces);
             }
             else
                 aExpr = "";
@@ -555,7 +554,7 @@ namespace alsaNex
             if (fig == null) return 0;
 
             decimal ret = 0;
-            string figSlope = figSlope = ilLIB.ReadToken("Slope", m_Msrmnt.MIData(instanceNo), ";");
+            string figSlope = ilLIB.ReadToken("Slope", m_Msrmnt.MIData(instanceNo), ";");
             double slope = calcR ? figSlope.GetSlope() : 0;
             if (!ilLIB.IsZero(slope))
                 ret = CalcAreaInSlope(instanceNo , fig, slope, calcR, ref aExpr);
@@ -591,7 +590,7 @@ namespace alsaNex
             return (decimal)sVal.s2d();
         }
 
-        private decimal Calc1(int instanceId, vdEntities ents)
+        private decimal CalcCount(int instanceId, vdEntities ents)
         {
             decimal ret = 0;
             foreach (vdFigure fig in ents)
@@ -653,26 +652,26 @@ namespace alsaNex
 
             return (decimal)len;
         }
-        private void Calc2Fig(Msrmnt2dCalcRes msrmnt2DCalcRes, MsrmntInstncCalcRes msrmntInstncCalcRes,  vdFigure fig, int valueId)
+        private void CalcLengthFig(Msrmnt2dCalcRes msrmnt2DCalcRes, MsrmntInstncCalcRes msrmntInstncCalcRes,  vdFigure fig, int valueId)
         {
             if (fig == null) return;
             string locExpr = "";
             decimal calcRes = 0;
 
-            switch (msrmntInstncCalcRes.InstncJt)
+            switch ((lenMeasuremenstTypes)msrmntInstncCalcRes.InstncJt)
             {
-                case 1:
-                case 4:
+                case lenMeasuremenstTypes.lmtSelectPoints:
+                case lenMeasuremenstTypes.lmtSelectPointsAndExtraLength:
                     calcRes = GetPolylineMeasurement(fig as vdPolyline, "ExtraLen", ref locExpr);
                     break;
-                case 5:
-                case 6:
+                case lenMeasuremenstTypes.lmtSelectPointsAndManualLengthInput:
+                case lenMeasuremenstTypes.lmtSelectObjectsAndManualLengthInput:
                     calcRes = GetManualFigureLength(fig, ref locExpr);
                     break;
-                case 8:
-                case 9:
-                case 10:
-                case 11:
+                case lenMeasuremenstTypes.coByMarking:
+                case lenMeasuremenstTypes.coBySelectingObjectsVD:
+                case lenMeasuremenstTypes.coByBlock:
+                case lenMeasuremenstTypes.coByLocatingObjectsInImage:
                     if (fig is vdInsert)
                         if (!msrmntInstncCalcRes.InstncSameParam)
                         {
@@ -727,10 +726,10 @@ namespace alsaNex
                 }
                 for (int j = 0; j < figs.Length; j++)
                 {
-                    if (m_Msrmnt.MSRMNTType == 2)
-                        Calc2Fig(msrmnt2DCalcRes, miCalcRes, figs[j], j);
+                    if (m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Length)
+                        CalcLengthFig(msrmnt2DCalcRes, miCalcRes, figs[j], j);
                     else
-                        Calc34Fig(msrmnt2DCalcRes, miCalcRes, instanceId, figs[j], j);
+                        CalcAreaVolumeFig(msrmnt2DCalcRes, miCalcRes, instanceId, figs[j], j);
                 }
             }
             CountAdjustment(msrmnt2DCalcRes, miCalcRes);
@@ -753,11 +752,11 @@ namespace alsaNex
             }
         }
 
-        private void Calc34Fig(Msrmnt2dCalcRes msrmnt2DCalcRes, MsrmntInstncCalcRes msrmntInstncCalcRes, int instanceId, vdFigure fig, int valueId)
+        private void CalcAreaVolumeFig(Msrmnt2dCalcRes msrmnt2DCalcRes, MsrmntInstncCalcRes msrmntInstncCalcRes, int instanceId, vdFigure fig, int valueId)
         {
             if (fig == null) return;
 
-            string paramName = m_Msrmnt.MSRMNTType == 4 ? "Volume" : "Area";
+            string paramName = m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Volume ? "Volume" : "Area";
             string expr = "";
             decimal calcResult;
             bool found = true;
@@ -766,19 +765,19 @@ namespace alsaNex
             decimal h, w;
 
 
-            switch (msrmntInstncCalcRes.InstncJt)
+            switch ((avMeasurementTypes)msrmntInstncCalcRes.InstncJt)
             {
-                case 1: // Area In Slope
-                case 2: // Area In Horizontal
-                case 8:
-                case 11:
+                case avMeasurementTypes.dsSelectPoints: // Area In Slope
+                case avMeasurementTypes.dsSelectObjectsVD: // Area In Horizontal
+                case avMeasurementTypes.dsPolylineFromPointVD:
+                case avMeasurementTypes.dsPolylineFromRectangle:
                     {
                         calcResult = GetCurveArea(instanceId , fig as vdCurve, true, ref expr);
-                        if (m_Msrmnt.MSRMNTType == 4)
+                        if (m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Volume)
                         {
                             h = GetFigVal(fig, "Height", ref found);
                             expr = string.Format("{0}*{1}", ilLIB.d2s((double)h), expr);
-                            valueToStore = msrmntInstncCalcRes.InstncFs * (calcResult * h).Rnd((int)DecimalPlaces);
+                            valueToStore = msrmntInstncCalcRes.InstncFs * (calcResult * h).Rnd(DecimalPlaces);
                             msrmntInstncCalcRes.InstncValue[valueId] = msrmntInstncCalcRes.InstncValue[valueId] + valueToStore;
                         }
                         else
@@ -788,10 +787,10 @@ namespace alsaNex
                         }
                     }
                     break;
-                case 3: // Perimeter
-                case 4: // Linear In Direction 
-                case 9:
-                case 12:
+                case avMeasurementTypes.vdsSelectPoints: // Perimeter
+                case avMeasurementTypes.vdsSelectObjectsVD: // Linear In Direction 
+                case avMeasurementTypes.vdsPolylineFromPointVD:
+                case avMeasurementTypes.vdsPolylineFromRectangle:
                     {
                         bool sameHeightInArea = true;
 
@@ -815,14 +814,14 @@ namespace alsaNex
                             }
 
                             expr = string.Format("{0}*{1}", ilLIB.d2s((double)h), expr);
-                            calcResult = (calcResult * h).Rnd((int)DecimalPlaces);
+                            calcResult = (calcResult * h).Rnd(DecimalPlaces);
                         }
 
-                        if (m_Msrmnt.MSRMNTType == 4)
+                        if (m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Volume)
                         {
                             w = GetFigVal(fig, "Width", ref found);
                             expr = string.Format("{0}*{1}", ilLIB.d2s((double)w), expr);
-                            valueToStore = msrmntInstncCalcRes.InstncFs * (calcResult * w).Rnd((int)DecimalPlaces);
+                            valueToStore = msrmntInstncCalcRes.InstncFs * (calcResult * w).Rnd(DecimalPlaces);
                             msrmntInstncCalcRes.InstncValue[valueId] = msrmntInstncCalcRes.InstncValue[valueId] + valueToStore;
                         }
                         else
@@ -832,10 +831,10 @@ namespace alsaNex
                         }
                     }
                     break;
-                case 5:
-                case 6:
-                case 7:
-                case 10:
+                case avMeasurementTypes.coByMarking:
+                case avMeasurementTypes.coBySelectingObjectsVD:
+                case avMeasurementTypes.coByBlock:
+                case avMeasurementTypes.coByLocatingObjectsInImage:
                     if (fig is vdInsert)
                         if (!msrmntInstncCalcRes.InstncSameParam)
                         {
@@ -849,7 +848,7 @@ namespace alsaNex
                         {
                             msrmntInstncCalcRes.InstncCount++;
                             if (msrmntInstncCalcRes.InstncCount == 1)
-                                msrmntInstncCalcRes.InstncParamVal = GetFigVal(fig, paramName, ref found); ;
+                                msrmntInstncCalcRes.InstncParamVal = GetFigVal(fig, paramName, ref found);
                         }
                     break;
             }

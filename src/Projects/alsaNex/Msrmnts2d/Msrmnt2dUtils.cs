@@ -14,22 +14,24 @@ namespace alsaNex
         public static int MIPrimaryMeasurementType(int msrmntType, int jobType)
         {
             int calcType = 0;
-            bool lengthJob = (jobType == 5) || (jobType == 6) || (jobType == 7) || (jobType == 10);
-            bool areaJob = (jobType == 3) || (jobType == 4) || (jobType == 9) || (jobType == 12);
-            bool jobDependentType = (msrmntType == 3) || (msrmntType == 4);
-            if (msrmntType == 1 || (jobDependentType && lengthJob))
+            bool countJob = (jobType == (int)avMeasurementTypes.coByMarking) || (jobType == (int)avMeasurementTypes.coBySelectingObjectsVD) ||
+                (jobType == (int)avMeasurementTypes.coByBlock) || (jobType == (int)avMeasurementTypes.coByLocatingObjectsInImage);
+            bool lengthJob = (jobType == (int)avMeasurementTypes.vdsSelectPoints) || (jobType == (int)avMeasurementTypes.vdsSelectObjectsVD) ||
+                (jobType == (int)avMeasurementTypes.vdsPolylineFromPointVD) || (jobType == (int)avMeasurementTypes.vdsPolylineFromRectangle);
+            bool jobDependentType = (msrmntType == (int)Msrmnt2dType.Area) || (msrmntType == (int)Msrmnt2dType.Volume);
+            if (msrmntType == (int)Msrmnt2dType.Count || (jobDependentType && countJob))
             {
-                calcType = 1;
+                calcType = (int)Msrmnt2dType.Count;
             }
             else
             {
-                if (msrmntType == 2 || (jobDependentType && areaJob))
+                if (msrmntType == (int)Msrmnt2dType.Length || (jobDependentType && lengthJob))
                 {
-                    calcType = 2;
+                    calcType = (int)Msrmnt2dType.Length;
                 }
                 else
                 {
-                    calcType = 3;
+                    calcType = (int)Msrmnt2dType.Area;
                 }
             }
             return calcType;
