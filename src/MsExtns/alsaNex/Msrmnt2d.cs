@@ -146,7 +146,7 @@ namespace alsaNex
                 if (msrmnt.MSRMNTType == (Int32)Msrmnt2dType.Volume)
                 {
                     int jobType = msrmnt.MIJobType(instanceNo);
-                    if ((jobType == 1) || (jobType == 2) || (jobType == 8))
+                    if ((jobType == (int)avMeasurementTypes.dsSelectPoints) || (jobType == (int)avMeasurementTypes.dsSelectObjectsVD) || (jobType == (int)avMeasurementTypes.dsPolylineFromPointVD))
                         return "";
                     if (StringExtensions.ReadToken(data, "Height", ";") != "")
                         return "";
@@ -189,7 +189,7 @@ namespace alsaNex
 
         public int MSRMNTAnalysisInTriangles
         {
-            get { return (int)MsrmntRow["MSRMNTAnalysisInTriangles"].ToString().ToIntegerV2(); }
+            get { return MsrmntRow["MSRMNTAnalysisInTriangles"].ToString().ToIntegerV2(); }
             set { MsrmntRow["MSRMNTAnalysisInTriangles"] = value; }
         }
 
@@ -662,7 +662,7 @@ namespace alsaNex
                     }
                 }
                 else
-                    if ((this.MSRMNTType > 0) &&  useCoef && (ilAppSettingsGlobal.AppSettingsGlobal.UseMFactor == 1)) 
+                    if ((this.MSRMNTType > (int)Msrmnt2dType.Composite) &&  useCoef && (ilAppSettingsGlobal.AppSettingsGlobal.UseMFactor == 1)) 
                         function = string.Format("{0}*R",Msrmnt2d.MsrmntFactor);
             }
             dr["Func"] = function;
@@ -765,7 +765,7 @@ namespace alsaNex
                     double coef = UnitsLIB.UnitToUnitCoef(BririzoAppServices.Lib.UnitAliases, MSRMNTUnit, wpUnit);
                     if (!ilLIB.IsZero(coef - 1))
                     {
-                        int dimension = (entryName == "R") ? MSRMNTType : (entryName == "L") ? 2 : (entryName == "A") ? 3 : 4;
+                        int dimension = (entryName == "R") ? MSRMNTType : (entryName == "L") ? (int)Msrmnt2dType.Length : (entryName == "A") ? (int)Msrmnt2dType.Area : (int)Msrmnt2dType.Volume;
                         value = numericExt.Rnd(value * Math.Pow(coef, dimension - 1), DecimalsNo);
                     }
                 }
@@ -775,7 +775,7 @@ namespace alsaNex
 
         private void GetInstanceValues(List<MsrmntFuncVar> msrmntFuncVars, int instanceNo, string wpUnit, bool convertToWPUnit)
         {
-            double e = 0, eL = 0, eR = 0;
+            double volume = 0, volumeL = 0, volumeR = 0;
             foreach (KeyValuePair<Msrmnt2dRes, MsrmntInstncFields> pair in InstanceValues)
             {
                 double value = GetInstanceValue(pair.Key, instanceNo, wpUnit, convertToWPUnit);
@@ -783,17 +783,17 @@ namespace alsaNex
 
                 if ((pair.Key == Msrmnt2dRes.R) && (MSRMNTType == (Int32)Msrmnt2dType.Volume))
                 {
-                    e = value;
+                    volume = value;
                 }
                 if ((pair.Key == Msrmnt2dRes.RL) && (MSRMNTType == (Int32)Msrmnt2dType.Volume))
-                    eL = value;
+                    volumeL = value;
                 if ((pair.Key == Msrmnt2dRes.RR) && (MSRMNTType == (Int32)Msrmnt2dType.Volume))
-                    eR = value;
+                    volumeR = value;
             }
 
-            msrmntFuncVars.Add(new MsrmntFuncVar(Msrmnt2dRes.V.ToString(), e, true));
-            msrmntFuncVars.Add(new MsrmntFuncVar(Msrmnt2dRes.VL.ToString(), eL, true));
-            msrmntFuncVars.Add(new MsrmntFuncVar(Msrmnt2dRes.VR.ToString(), eR, true));
+            msrmntFuncVars.Add(new MsrmntFuncVar(Msrmnt2dRes.V.ToString(), volume, true));
+            msrmntFuncVars.Add(new MsrmntFuncVar(Msrmnt2dRes.VL.ToString(), volumeL, true));
+            msrmntFuncVars.Add(new MsrmntFuncVar(Msrmnt2dRes.VR.ToString(), volumeR, true));
         }
 
         private string GetInstanceWPValue(int instanceNo, bool instanceIsMinus, ref string formula, ref string instanceWPParams, string wpUnit, bool convertToWPUnit)
@@ -1154,8 +1154,8 @@ namespace alsaNex
 
         public override void InitNewMsrmnt(vdDocument doc, int msrmntType)
         {
-            bool isNeasurementType = msrmntType > 0;
-            if (isNeasurementType && (doc == null))
+            bool isMeasurementType = msrmntType > (int)Msrmnt2dType.Composite;
+            if (isMeasurementType && (doc == null))
                 ilLIB.ThrowExceptionSNH("InitNewMsrmnt Document is null");
 
             this.MSRMNTType = msrmntType;
@@ -1170,7 +1170,7 @@ namespace alsaNex
             else
                 this.MSRMNTMCGID = Guid.Empty;
 
-            if (isNeasurementType)
+            if (isMeasurementType)
             {
                 if (this.MSRMNTType == (Int32)Msrmnt2dType.Count)
                     this.MSRMNTUnit = ilStandardLIB.RsrcMngr.GetStrRsrc("Items");
@@ -1233,11 +1233,11 @@ namespace alsaNex
 
                 int jobType = MIJobType(i);
                 int sign = MISign(i);
-                if ((jobType == 5) || (jobType == 6) || (jobType == 7) || (jobType == 10))
+                if ((jobType == (int)avMeasurementTypes.coByMarking) || (jobType == (int)avMeasurementTypes.coBySelectingObjectsVD) || (jobType == (int)avMeasurementTypes.coByBlock) || (jobType == (int)avMeasurementTypes.coByLocatingObjectsInImage))
                     continue;
 
                 double baseOffset = StringExtensions.ReadToken(MIData(i), "BaseOffset", ";").ToDoubleV2();
-                bool modify3dNow = (jobType == 1) || (jobType == 2) || (jobType == 8) || (jobType == 11);
+                bool modify3dNow = (jobType == (int)avMeasurementTypes.dsSelectPoints) || (jobType == (int)avMeasurementTypes.dsSelectObjectsVD) || (jobType == (int)avMeasurementTypes.dsPolylineFromPointVD) || (jobType == (int)avMeasurementTypes.dsPolylineFromRectangle);
                 foreach (vdFigure fig in ents)
                 {
                     if (!Msrmnt2dUtils.CalcFig(fig, i))
