@@ -31,7 +31,7 @@ namespace alsaNex
       
         double GetExpressionValue(string s, short decimalsNo)
         {
-            s = new EvaluateMeasurementExpr().Calculate(ilLIB.Num2Calc(s), (int)decimalsNo);
+            s = new EvaluateMeasurementExpr().Calculate(ilLIB.Num2Calc(s), decimalsNo);
             if (s == EvaluateMeasurementExpr.errNAN) return -1; else return Convert.ToDouble(s);
         }
         vdFigure CopyFigure(vdFigure fig)

@@ -51,7 +51,7 @@ namespace alsaNex
       {
         Cursor.Current = Cursors.WaitCursor;
         object cbData = null;
-        ilWaitFrm.ShowProgress(cbStoreDrawings, ref cbData);
+        ilWaitFrm.ShowProgress(cbAnalyseWBSItems, ref cbData);
       }
       finally
       {
@@ -60,14 +60,14 @@ namespace alsaNex
     }
 
 
-    public int cbStoreDrawings(ilWaitFrm sender, ref object cbData)
+    public int cbAnalyseWBSItems(ilWaitFrm sender, ref object cbData)
     {
       string wait_msg = ilStandardLIB.RsrcMngr.rsrcGetMessage("PleaseWait");
       int rowN = 0;
       foreach (DataRow dr in m_MsrmntsWPs.Rows)
       {
         rowN++;
-        sender.Msg = wait_msg + string.Format(string.Format("  {0}/{1}", rowN, m_MsrmntsWPs.Rows.Count), new object[0]);
+        sender.Msg = wait_msg + string.Format("  {0}/{1}", rowN, m_MsrmntsWPs.Rows.Count);
 
         Guid wbsItemId = new Guid(dr["WPGID"].ToString());
 
@@ -93,7 +93,7 @@ namespace alsaNex
       Guid msrmntId = new Guid(wbsMsrmntDr["MSRMNTGID"].ToString());
       Msrmnt2d msrmnt = GetMsrmnt(msrmntId);
 
-      if (msrmnt.MSRMNTType == 0) // custom measurement
+      if (msrmnt.MSRMNTType == (int)Msrmnt2dType.Composite) // custom measurement
       {
         Msrmnts2dAnalysisNodeV2 n = new Msrmnts2dAnalysisNodeV2() { Id = Guid.NewGuid(), ParentId = new Guid(wbsMsrmntDr["WPGID"].ToString()), NodeId = msrmnt.MSRMNTGID, NodeType = Msrmnts2dAnalysisNodeTypeV2.MSRMNTT, Sign = 1 };
         msrmnt.MSRMNTExpr = ilLIB.Num2Calc(msrmnt.MSRMNTValue.ToString());
@@ -106,16 +106,16 @@ namespace alsaNex
         DoAnalyseMsrmnt(msrmntAnalysisTree, msrmnt, wbsMsrmntDr, wpUnit, false);
         if (checkSums)
         {
-          List<IMsrmnts2dAnalysisNodeV2> msrmntAnalysisTreeV2 = new List<IMsrmnts2dAnalysisNodeV2>();
-          DoAnalyseMsrmnt(msrmntAnalysisTreeV2, msrmnt, wbsMsrmntDr, wpUnit, true);
-          if (msrmntAnalysisTree.Count != msrmntAnalysisTreeV2.Count)
+          List<IMsrmnts2dAnalysisNodeV2> checkSumsTree = new List<IMsrmnts2dAnalysisNodeV2>();
+          DoAnalyseMsrmnt(checkSumsTree, msrmnt, wbsMsrmntDr, wpUnit, true);
+          if (msrmntAnalysisTree.Count != checkSumsTree.Count)
             ilLIB.ThrowExceptionSNH("DoCheckSums-1");
           double dSum = 0.0;
           for (int i2 = 0; i2 < msrmntAnalysisTree.Count; i2++)
-            if (msrmntAnalysisTreeV2[i2].NodeType == Msrmnts2dAnalysisNodeTypeV2.MFI)
-              if (!ilLIB.IsZero(msrmntAnalysisTreeV2[i2].WbsQnt))
-                dSum += msrmntAnalysisTreeV2[i2].WbsQnt;
-          if (!ilLIB.IsZero(Math.Round(dSum - msrmntAnalysisTreeV2[0].WbsQnt, msrmnt.DecimalsNo)))
+            if (checkSumsTree[i2].NodeType == Msrmnts2dAnalysisNodeTypeV2.MFI)
+              if (!ilLIB.IsZero(checkSumsTree[i2].WbsQnt))
+                dSum += checkSumsTree[i2].WbsQnt;
+          if (!ilLIB.IsZero(Math.Round(dSum - checkSumsTree[0].WbsQnt, msrmnt.DecimalsNo)))
             msrmntAnalysisTree[0].ChildrenSumDiffers = true;
         }
         m_AnalysisTree.AddRange(msrmntAnalysisTree);
@@ -194,7 +194,7 @@ namespace alsaNex
 
     double GetConvertToWPUnitCoef(Msrmnt2d msrmnt, string wpUnit)
     {
-      if (msrmnt.MSRMNTType > 1 && !string.IsNullOrEmpty(wpUnit))
+      if (msrmnt.MSRMNTType > (int)Msrmnt2dType.Count && !string.IsNullOrEmpty(wpUnit))
         if (msrmnt.MSRMNTType == UnitsLIB.UnitType(BririzoAppServices.Lib.UnitAliases, wpUnit))
         {
           double unit2wpCoef = UnitsLIB.UnitToUnitCoef(BririzoAppServices.Lib.UnitAliases, msrmnt.MSRMNTUnit, wpUnit);
@@ -216,9 +216,9 @@ namespace alsaNex
     }
     string AnalyseInstnc(Msrmnt2d msrmnt, Msrmnts2dAnalysisNodeV2 msrmntNode, string wbsFunc, vdEntities ents, DataRow instncRow, double convertToWPUnitCoef)
     {
-      int instncIdLng = ilLIB.s2i(instncRow["MIId"].ToString(), 0);
-      int sign = msrmnt.MISign(instncIdLng);
-      List<MsrmntFuncVar> msrmntFuncVars = msrmnt.GetMsrmntFuncParams(instncIdLng);
+      int instncId = ilLIB.s2i(instncRow["MIId"].ToString(), 0);
+      int sign = msrmnt.MISign(instncId);
+      List<MsrmntFuncVar> msrmntFuncVars = msrmnt.GetMsrmntFuncParams(instncId);
       Guid instanceId = Guid.NewGuid();
       Msrmnts2dAnalysisNodeV2 instanceNode = new Msrmnts2dAnalysisNodeV2() { Id = instanceId, ParentId = msrmntNode.Id, NodeType = Msrmnts2dAnalysisNodeTypeV2.ME, Sign = sign };
       CalcInstance(msrmnt, msrmntFuncVars, instanceNode, wbsFunc, instncRow, convertToWPUnitCoef);
@@ -226,7 +226,7 @@ namespace alsaNex
       m_MsrmntAnalysisTree.Add(instanceNode);
       string wbsExpr = string.Empty;
       foreach (vdFigure prim in ents)
-        if (Msrmnt2dUtils.CalcFig(prim, instncIdLng))
+        if (Msrmnt2dUtils.CalcFig(prim, instncId))
         {
           string figKey = string.Format("{0}_{1}_{2}", msrmnt.MSRMNTGID, msrmnt.DecimalsNo, prim.HandleId);
           Msrmnt2dAnalyzeFigV2 fig = null;
@@ -465,10 +465,10 @@ namespace alsaNex
 
   public class Msrmnt2dCalcResV2
   {
-    public double[] MsrmntResult { get; set; } // 0->3, 0 formula, 1 count value, 2 length, 3 area
-    public string[] MsrmntExpr { get; set; } // 0->3
-    public double[] MsrmntLength { get; set; } // 0->2, 0 msrnmtLength, 1 sum instanceLengths, 2 sum calcedLengt
-    public double[] MsrmntArea { get; set; } // 0->2, 0 msrnmtArea, 1 sum instanceAreas, 2 sum calcedAreas
+    public double[] MsrmntResult { get; set; } // 0 main, 1 left, 2 right line
+    public string[] MsrmntExpr { get; set; } // 0->2
+    public double[] MsrmntLength { get; set; } // 0 main, 1 left, 2 right line
+    public double[] MsrmntArea { get; set; } // 0 main, 1 left, 2 right line
     public int MsrmntCount { get; set; }
     public List<Msrmnt2dInstncCalcResV2> MsrmntInstncs { get; set; }
     public Msrmnt2dCalcResV2()

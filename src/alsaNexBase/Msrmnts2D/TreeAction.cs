@@ -67,7 +67,7 @@ namespace alsaNex
       foreach (IMsrmnt2dTreeNode msrMnt2dTreeNode in msrmnts2dEditTree.MsrmntsTreeNodes)
       {
         Msrmnt2dTreeNode msrmntTreeNode = (Msrmnt2dTreeNode)msrMnt2dTreeNode;
-        if (msrmntTreeNode.NodeType == 3 && msrmntTreeNode.IsModified)
+        if (msrmntTreeNode.NodeType == (int)PageTreeNodeType.MsrmntRecord && msrmntTreeNode.IsModified)
         {
           DataRow[] drsMsrmnts = tblMsrmnts.Select(string.Format("MSRMNTGID = '{0}'", msrmntTreeNode.Id));
           foreach (DataRow drMsrmnt in drsMsrmnts)
@@ -158,7 +158,7 @@ namespace alsaNex
     {
 
       foreach (MsrmntTreeNode nd in msrmnts2dEditTree.MsrmntsTreeNodes)
-        if (nd.NodeType == 3)
+        if (nd.NodeType == (int)PageTreeNodeType.MsrmntRecord)
         {
           SheetOperationRes sheetProps = sheetsOperations.GetEditableSheet(nd.SheetId);
           vdLayer msrmntLayer = sheetProps.Document.GetLayerOnXProp("MSRMNTGID", nd.Id.ToString());
@@ -179,7 +179,7 @@ namespace alsaNex
       List<vdLayer> msrmntLayers = new List<vdLayer>();
 
       foreach (Msrmnt2dTreeNode msrmntTreeNode in msrmnts2dEditTree.MsrmntsTreeNodes)
-        if (msrmntTreeNode.NodeType == 3 && msrmntTreeNode.IsModified)
+        if (msrmntTreeNode.NodeType == (int)PageTreeNodeType.MsrmntRecord && msrmntTreeNode.IsModified)
         {
           DataRow dr = tblMsrmnt.NewRow();
           dr["MSRMNTProjGID"] = m_Proj.ProjGID;

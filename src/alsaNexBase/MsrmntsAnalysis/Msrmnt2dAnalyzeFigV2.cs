@@ -38,9 +38,10 @@ namespace alsaNex
     {
       get
       {
-        return m_Msrmnt.MSRMNTType == 2 ||
+        return m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Length ||
           (
-            !(m_InstncJt != 3 && m_InstncJt != 4 && m_InstncJt != 9) || m_InstncJt == 12
+            m_InstncJt == (int)avMeasurementTypes.vdsSelectPoints || m_InstncJt == (int)avMeasurementTypes.vdsSelectObjectsVD ||
+            m_InstncJt == (int)avMeasurementTypes.vdsPolylineFromPointVD || m_InstncJt == (int)avMeasurementTypes.vdsPolylineFromRectangle
           );
       }
     }
@@ -53,7 +54,7 @@ namespace alsaNex
       m_InstncJt = msrmnt.MIJobType(miNo);
 
       Items = new List<Msrmnt2dFigAnalysisV2>();
-      m_R = msrmnt.MSRMNTType == 1 ? "1" : GetVal(MsrmntXPropsEnum.ResultExpr);
+      m_R = msrmnt.MSRMNTType == (int)Msrmnt2dType.Count ? "1" : GetVal(MsrmntXPropsEnum.ResultExpr);
       m_L = GetVal(MsrmntXPropsEnum.LengthExpr);
       m_A = GetVal(MsrmntXPropsEnum.AreaExpr);
 
@@ -140,7 +141,7 @@ namespace alsaNex
 
     private void GetSidesResultExprs()
     {
-      if (m_Msrmnt.MSRMNTType == 1) return; // area
+      if (m_Msrmnt.MSRMNTType == (int)Msrmnt2dType.Count) return;
       if (m_Fig is vdInsert) return;
 
       if (!m_InstncTypeIsLinear) return;
@@ -148,7 +149,6 @@ namespace alsaNex
       string figR = m_R;    // no need to check if MSRMNTs is area or volume, area and volume are handled as multiple Lineal m
       if (m_Fig is vdRect || (m_Fig is vdPolyline && (m_Fig as vdPolyline).IsRect()))
       {
-        int lpos = figR.IndexOf("2*(");
         string st1 = ilStandardLIB.StrUpToToken(ref figR, "2*(");
         string w = ilStandardLIB.StrUpToToken(ref figR, "+");
         string l = ilStandardLIB.StrUpToToken(ref figR, ")");
@@ -159,13 +159,13 @@ namespace alsaNex
       {
         switch (m_Msrmnt.MSRMNTType)
         {
-          case 2:  // Lineal
+          case (int)Msrmnt2dType.Length:  // Lineal
             GetSidesOfLengthR();
             break;
-          case 3: // linear area ... (3 για την ακρίβεια)
+          case (int)Msrmnt2dType.Area: // linear area ... (3 για την ακρίβεια)
             GetSidesOfLinearAreaR(figR);
             break;
-          case 4: // linear volume ...
+          case (int)Msrmnt2dType.Volume: // linear volume ...
             GetSidesOfLinearVolumdR();
             break;
         }
@@ -181,7 +181,7 @@ namespace alsaNex
     {
       string figR = m_R;
       string[] results = null;
-      if (m_InstncJt == 4)
+      if (m_InstncJt == (int)lenMeasuremenstTypes.lmtSelectPointsAndExtraLength)
         results = figR.Split(new string[] { "(", ")+", ")" }, StringSplitOptions.RemoveEmptyEntries);
       else
         results = figR.Split(new string[] { "+" }, StringSplitOptions.RemoveEmptyEntries);
