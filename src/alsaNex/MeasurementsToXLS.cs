@@ -129,8 +129,7 @@ namespace alsaNex
         {
             get
             {
-                Guid gid = Guid.Empty;
-                return GetDoc(gid.ToString());
+                return GetDoc(Guid.Empty.ToString());
             }
         }
 
@@ -337,7 +336,7 @@ namespace alsaNex
 
         string GetMeasurementWPs(string MSRMNTGID)
         {
-            string L = "";
+            string wpGIDs = "";
 
             DataRow[] rows = m_MsrmntWPs.Select(String.Format("MSRMNTGID = '{0}'", MSRMNTGID));
             foreach (DataRow row in rows)
@@ -345,9 +344,9 @@ namespace alsaNex
                 if (row.RowState == DataRowState.Deleted) continue;
                 string s = row["WPGID"].ToString();
                 if ((s != String.Empty) && (s != System.Guid.Empty.ToString()))
-                    L = (L == String.Empty) ? s : L + ";" + s;
+                    wpGIDs = (wpGIDs == String.Empty) ? s : wpGIDs + ";" + s;
             }
-            return L;
+            return wpGIDs;
         }
 
         private void FormatTableRow(vdAlcTable tbl, string flags, vdTextstyle txtStyle)
@@ -426,17 +425,17 @@ namespace alsaNex
 
         private void HandleHeaderFooterEx(vdAlcTable tbl, vdFigure fig)
         {
-            int prevInstanceType = 0;
-            string prevMsrmntGID = string.Empty;
+            int instanceType = 0;
+            string msrmntGID = string.Empty;
             if (fig != null)
             {
-                prevInstanceType = Convert.ToInt32(fig.GetXPropStr(XPROP_FIG_MSRMNT_INSTANCE_TYPE));
-                prevMsrmntGID = fig.GetXPropStr("MSRMNTGID");
+                instanceType = Convert.ToInt32(fig.GetXPropStr(XPROP_FIG_MSRMNT_INSTANCE_TYPE));
+                msrmntGID = fig.GetXPropStr("MSRMNTGID");
             }
-            bool mustResetTotals = ((ftbParams.prevGroup > 0) && (ftbParams.prevGroup != prevInstanceType));
-            if (prevMsrmntGID != ftbParams.prevMsrmntGID)
+            bool mustResetTotals = ((ftbParams.prevInstanceType > 0) && (ftbParams.prevInstanceType != instanceType));
+            if (msrmntGID != ftbParams.prevMsrmntGID)
             {
-                if (ftbParams.prevGroup > 0)
+                if (ftbParams.prevInstanceType > 0)
                 { //Emit Footer
                     DataRow rw = MeasurementRowByGID(ftbParams.prevMsrmntGID);
                     vdTextstyle txtStyle = tbl.Document.alcTextDimStyle();
@@ -462,9 +461,9 @@ namespace alsaNex
                             break;
                     }
                 }
-                if (prevMsrmntGID != string.Empty)
+                if (msrmntGID != string.Empty)
                 { //Emit Header
-                    ftbParams.prevMsrmntGID = prevMsrmntGID;
+                    ftbParams.prevMsrmntGID = msrmntGID;
                     DataRow rw = MeasurementRowByGID(ftbParams.prevMsrmntGID);
                     string title = string.Format("{0}   ({1})", rw["MSRMNTDescr"].ToString(), rw["MSRMNTUnit"].ToString());
                     switch (Convert.ToInt32(rw["MSRMNTType"].ToString()))
@@ -482,7 +481,7 @@ namespace alsaNex
             }
             if (mustResetTotals)
             {
-                ftbParams.prevGroup = prevInstanceType;
+                ftbParams.prevInstanceType = instanceType;
                 ftbParams.MeasurementTotCount = 0;
                 ftbParams.MeasurementTotLength = 0;
                 ftbParams.MeasurementTotArea = 0;
@@ -987,9 +986,8 @@ namespace alsaNex
                 List<int> pgs = fPages.Keys.ToList();
                 pgs.Sort();
                 MeasurementsImagesFrm imagesFrm = cbData as MeasurementsImagesFrm;
-                foreach (int p in pgs)
+                foreach (int pg in pgs)
                 {
-                    int pg = Convert.ToInt32(p);
                     if (GlobalDocPageToFormPage(imagesFrm, pg))
                     {
                         imagesFrm.MeasurementsDoc.ZoomExtents();
@@ -1044,9 +1042,8 @@ namespace alsaNex
                 double Width = 0;
                 List<int> pgs = fPages.Keys.ToList();
                 pgs.Sort();
-                foreach (int pg in pgs)
+                foreach (int pageNo in pgs)
                 {
-                    int pageNo = Convert.ToInt32(pg);
                     if (!ShowWaitMsg(string.Format(ilStandardLIB.RsrcMngr.GetStrRsrc("CreatingPage"), pageNo, pgs.Count)))
                         return false;
                     vdLayer lrSource = doc.Layers.FindName(LR_PAGE_PROTHEMA + pageNo.ToString());
@@ -1366,14 +1363,13 @@ namespace alsaNex
         {
             List<int> pgs = fPages.Keys.ToList();
             pgs.Sort();
-            foreach (int pg in pgs)
+            foreach (int pageNo in pgs)
             {
-                int pageNo = Convert.ToInt32(pg);
                 if (!ShowWaitMsg(string.Format(ilStandardLIB.RsrcMngr.GetStrRsrc("PreparingPage"), pageNo, pgs.Count)))
                     return false;
                 DataRow rw = MeasurementRowByGID(fPages[pageNo].ReadToken("MSRMNTGID", ";"));
                 int msrmntType = rw != null ? Convert.ToInt32(rw["MSRMNTType"].ToString()) : 0;
-                if (msrmntType == 1 && !TemplatePrinting) //Only page for count without template
+                if (msrmntType == (int)Msrmnt2dType.Count && !TemplatePrinting) //Only page for count without template
                     continue;
                 try
                 {
@@ -1752,7 +1748,7 @@ namespace alsaNex
             return null;
         }
 
-        public void XLSFlexCell(vdDocument dc, string FileName)
+        public void XLSFlexCel(vdDocument dc, string FileName)
         {
             if (dc == null) dc = GlobalDoc;
 
@@ -1770,9 +1766,8 @@ namespace alsaNex
                 int cRow = 1;
                 List<int> pgs = fPages.Keys.ToList();
                 pgs.Sort();
-                foreach (int pg in pgs)
+                foreach (int pageNo in pgs)
                 {
-                    int pageNo = Convert.ToInt32(pg);
                     if (MainPageLayer(dc, pageNo).IsFrozen()) //If layer is frozen page must be hidden
                         continue;
                     vdDocument doc = GetDoc(fPages[pageNo].ReadToken(SOURCE_DOC_GID, ";"));
@@ -1793,7 +1788,7 @@ namespace alsaNex
                         {
                             vdAlcCell cell = table.GetCell(r, c);
                             string tp = cell.GetXPropStr("CellType");
-                            CellType cellType = (CellType)(tp == string.Empty ? 1 : Convert.ToInt32(tp));
+                            CellType cellType = (CellType)(tp == string.Empty ? (int)CellType.Normal : Convert.ToInt32(tp));
                             string cellTypeInfo = cell.GetXPropStr("CellTypeInfo");
                             cRow = startRow + r;
                             string text = cell.TextString;
@@ -1821,8 +1816,8 @@ namespace alsaNex
                             }
                         }
 
-                    int rows = AddMeasurementImage(Xls, startRow, GetPageObject(dc, pageNo, string.Empty));
-                    cRow = Math.Max(cRow + 1, startRow + (int)(rows / rowHeight) + 1);
+                    int imageHeight = AddMeasurementImage(Xls, startRow, GetPageObject(dc, pageNo, string.Empty));
+                    cRow = Math.Max(cRow + 1, startRow + (int)(imageHeight / rowHeight) + 1);
                 } //end foreach
 
                 dc.ClearEraseItems();

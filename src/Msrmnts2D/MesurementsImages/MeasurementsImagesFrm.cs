@@ -234,7 +234,7 @@ namespace alsaNex
 
 			try
 			{
-				m_MeasurementsToXLS.XLSFlexCell(MeasurementsDoc, filename);
+				m_MeasurementsToXLS.XLSFlexCel(MeasurementsDoc, filename);
 			}
 			catch (System.Exception ex)
 			{
@@ -259,22 +259,20 @@ namespace alsaNex
 			if (print.PrinterSetup() != DialogResult.OK)
 				return;
 
-			System.Drawing.Printing.PrintDocument m_Printdoc = new System.Drawing.Printing.PrintDocument();
+			System.Drawing.Printing.PrintDocument printDoc = print.UpdatePrinterFromProperties();
 
-			m_Printdoc = print.UpdatePrinterFromProperties();
+			System.Drawing.Printing.PrintEventArgs printArgs = new System.Drawing.Printing.PrintEventArgs();
 
-			System.Drawing.Printing.PrintEventArgs m = new System.Drawing.Printing.PrintEventArgs();
-
-			m_Printdoc.DocumentName = "Measurements";
-			print.UpdatePropertiesFromPrinter(m_Printdoc);
-			if (!m_Printdoc.DefaultPageSettings.Color)
+			printDoc.DocumentName = "Measurements";
+			print.UpdatePropertiesFromPrinter(printDoc);
+			if (!printDoc.DefaultPageSettings.Color)
 			{
 				print.ColorPalette = VectorDraw.Render.vdRender.ColorDisplay.Gray;
 				print.Update();
 			}
 
-			m_Printdoc.PrintController = new System.Drawing.Printing.StandardPrintController();
-			m_Printdoc.PrintController.OnStartPrint(m_Printdoc, m);
+			printDoc.PrintController = new System.Drawing.Printing.StandardPrintController();
+			printDoc.PrintController.OnStartPrint(printDoc, printArgs);
 
 			print.SetLayout(MeasurementsDoc.ActiveLayOut);
 
@@ -286,9 +284,9 @@ namespace alsaNex
 			foreach (int pg in pageNos)
 			{
 				vdRect Rect = allPages[pg];
-				bool isPortrait = Rect.XPropValStr("IsPortrait") != "1";
+				bool isLandscape = Rect.XPropValStr("IsPortrait") != "1";
 				vdInsert Ins = null;
-				if (isPortrait && Rect.XPropValStr("InsId") != string.Empty)
+				if (isLandscape && Rect.XPropValStr("InsId") != string.Empty)
 				{
 					Rect.Rotation = Math.PI / 2;
 					Ins = MeasurementsDoc.ActiveLayOut.Entities.FindFromId(Convert.ToInt32(Rect.XPropValStr("InsId"))) as vdInsert;
@@ -305,7 +303,7 @@ namespace alsaNex
 					Ins.Rotation = 0;
 				}
 			}
-			m_Printdoc.PrintController.OnEndPrint(m_Printdoc, m);
+			printDoc.PrintController.OnEndPrint(printDoc, printArgs);
 		}
 
 

@@ -8,7 +8,7 @@ namespace alsaNex
         public short prc = 0;
         public double h = 0.0;
         public string prevMsrmntGID = string.Empty;
-        public int prevGroup = 0;
+        public int prevInstanceType = 0;
 
         public int MeasurementTotCount = 0;
         public double MeasurementTotLength = 0;
