@@ -23,9 +23,9 @@ namespace alsaNex
         {
             if (label == null)
                 return HostServices.FigDtlType.nothing;
-            int ilt = ilLIB.ToInt(
+            int labelType = ilLIB.ToInt(
                  MsrmntXProps.GetMsrmntXPropStr(label, MsrmntXPropsEnum.FigType));
-            return (HostServices.FigDtlType)ilt;
+            return (HostServices.FigDtlType)labelType;
         }
 
         public static vdFigure GetLabelFigure(vdInsert label, bool getLabelSide)
@@ -33,10 +33,10 @@ namespace alsaNex
             if (label == null)
                 return null;
             vdFigure fig = null;
-            ulong lrFrfId = MsrmntXProps.GetMsrmntXPropLong(label, MsrmntXPropsEnum.FigLrFigId);
-            if (lrFrfId != 0)
+            ulong lrFigId = MsrmntXProps.GetMsrmntXPropLong(label, MsrmntXPropsEnum.FigLrFigId);
+            if (lrFigId != 0)
             {
-                fig = label.Layer.GetFigByLrFigId(lrFrfId);
+                fig = label.Layer.GetFigByLrFigId(lrFigId);
                 vdPolyline plFig = fig as vdPolyline;
                 if (getLabelSide && plFig != null)
                 {
@@ -81,7 +81,7 @@ namespace alsaNex
         #endregion
 
         #region Variables
-        MlProperties m_MIProperties = MlProperties.Load();
+        MlProperties m_MlProperties = MlProperties.Load();
         bririzoProject.ProjectDomain m_Proj = null;
         ilWaitFrm m_WaitFrm = null;
         int m_FiguresNo = 0;
@@ -103,11 +103,11 @@ namespace alsaNex
                 "Images", "Labels") + System.IO.Path.DirectorySeparatorChar;
             string blkName = (
                     lt == HostServices.FigDtlType.area ?
-                        m_MIProperties.AreaLabel :
+                        m_MlProperties.AreaLabel :
                     lt == HostServices.FigDtlType.length ?
-                        m_MIProperties.LengthLabel :
+                        m_MlProperties.LengthLabel :
                     lt == HostServices.FigDtlType.count ?
-                        m_MIProperties.CountLabel :
+                        m_MlProperties.CountLabel :
                         "DimensionLabel");
             vdBlock blk = doc.Blocks.FindName(blkName);
             if (blk==null)
@@ -118,10 +118,10 @@ namespace alsaNex
             return blk;
         } // end function LabelBlock
 
-        private void LoadMIProperties()
+        private void LoadMlProperties()
         {
-            m_MIProperties = MlProperties.Load();
-        } // end function LoadMIProperties
+            m_MlProperties = MlProperties.Load();
+        } // end function LoadMlProperties
         #endregion
 
         #region Operational functions
@@ -217,13 +217,13 @@ namespace alsaNex
             m_WaitFrm = sender;
             m_FiguresNo = CountFigures(doc);
             Guid msrmntGuid = Guid.Empty;
-            int figCntr = m_MIProperties.LabelNoStart - 1;
+            int figCntr = m_MlProperties.LabelNoStart - 1;
             foreach (vdLayer lr in doc.Layers)
             {
                 if (lr.IsFrozen() || !lr.IsMeasurementLayer())
                     continue;
-                if (m_MIProperties.UseMsrmntLabel)
-                    figCntr = m_MIProperties.LabelNoStart - 1;
+                if (m_MlProperties.UseMsrmntLabel)
+                    figCntr = m_MlProperties.LabelNoStart - 1;
                 Msrmnt2d msrmnt = MsrmntBase.GetMeasurement(m_Proj, lr, m_Proj.OperationId)
                                     as Msrmnt2d;
                 msrmntGuid = msrmnt.MSRMNTDRNGGID;
@@ -256,7 +256,7 @@ namespace alsaNex
 
         public void SetDocLabels(vdDocument doc, vdSelection sel)
         {
-            LoadMIProperties();
+            LoadMlProperties();
             try
             {
                 m_FigureSelection = SetSelection(sel);
@@ -460,8 +460,8 @@ namespace alsaNex
                 HostServices.FigDtlType.area, rectPl.BoundingBox.MidPoint,
                 GetValue(msrmnt, rectPl, HostServices.FigDtlType.area, valArea), 
                 figCntr, 0);
-            if ((msrmnt.MSRMNTType == 3 || msrmnt.MSRMNTType == 4) &&
-                    !m_MIProperties.ShowAreaDimensions)
+            if ((msrmnt.MSRMNTType == (int)HostServices.Msrmnt2dType.Area || msrmnt.MSRMNTType == (int)HostServices.Msrmnt2dType.Volume) &&
+                    !m_MlProperties.ShowAreaDimensions)
                 return;
             int sideCntr = 0;
             for (int cntr = 0; cntr <=1; cntr++)
@@ -511,7 +511,7 @@ namespace alsaNex
                 HostServices.FigDtlType.area, pl.BoundingBox.MidPoint,
                 GetValue(msrmnt, pl, HostServices.FigDtlType.area, valArea), 
                 figCntr, 0);
-            if (m_MIProperties.ShowAreaDimensions)
+            if (m_MlProperties.ShowAreaDimensions)
                 UpdatePolylineSides(msrmnt, pl,
                     HostServices.FigDtlType.length, isModify, figCntr);
         } // end function UpdatePolylineArea
@@ -521,7 +521,7 @@ namespace alsaNex
         {
             if (mainPl == null)
                 return;
-            vdPolyline[] auxPl = (m_MIProperties.LabelsForExtraResults ?
+            vdPolyline[] auxPl = (m_MlProperties.LabelsForExtraResults ?
                     AlcMultiline.GetAuxPolylines(msrmnt.MSRMNTLinePosition, mainPl) : 
                     null);
             List<vdPolyline> pl = new List<vdPolyline>();
@@ -590,9 +590,9 @@ namespace alsaNex
         private string GetFigLabel(Msrmnt2d msrmnt, 
             vdFigure fig, int figCntr)
         {
-            return (m_MIProperties.UseMsrmntLabel ?
+            return (m_MlProperties.UseMsrmntLabel ?
                         msrmnt.MSRMNTLabel :
-                        m_MIProperties.LabelNoPrefix.Trim()) + figCntr.ToString();
+                        m_MlProperties.LabelNoPrefix.Trim()) + figCntr.ToString();
         } // end function GetFigLabel
 
         private string GetFigLabel(Msrmnt2d msrmnt, vdFigure fig,
@@ -613,31 +613,31 @@ namespace alsaNex
                 switch (lt)
                 {
                     case HostServices.FigDtlType.length:
-                        if (m_MIProperties.QuantitiesDisplayMode != 1)
+                        if (m_MlProperties.QuantitiesDisplayMode != (int)QuantityDisplayMode.qdmNoQuantity)
                         {
-                            if (!m_MIProperties.HideSideCntr)
+                            if (!m_MlProperties.HideSideCntr)
                                 figLab += " : " + val;
                             else
                                 figLab = val ?? "";
-                            if (m_MIProperties.QuantitiesDisplayMode == 3)    
+                            if (m_MlProperties.QuantitiesDisplayMode == (int)QuantityDisplayMode.qdmQuantityWithUnit)    
                                 figLab += ILStandardLIB.UnitsLIB.UnitOfType(
                                     bririzoLib.bririzoServices.BririzoAppServices.Lib.UnitAliases,
                                      msrmnt.MSRMNTUnit,
-                                    2);
+                                    (int)HostServices.Msrmnt2dType.Length);
                         } // end if
                         break;
                     case HostServices.FigDtlType.area:
                         lbl.AssignAttribute(LabelAttributte.Description.ToString(), 
                             msrmnt.MSRMNTDescr);
                         string lbVal=string.Empty;
-                        if (m_MIProperties.QuantitiesDisplayMode != 1)
+                        if (m_MlProperties.QuantitiesDisplayMode != (int)QuantityDisplayMode.qdmNoQuantity)
                         {
                                 lbVal = val ?? "";
-                                if (m_MIProperties.QuantitiesDisplayMode == 3)    
+                                if (m_MlProperties.QuantitiesDisplayMode == (int)QuantityDisplayMode.qdmQuantityWithUnit)    
                                     lbVal += ILStandardLIB.UnitsLIB.UnitOfType(
                                         bririzoLib.bririzoServices.BririzoAppServices.Lib.UnitAliases,
                                          msrmnt.MSRMNTUnit, 
-                                        3);
+                                        (int)HostServices.Msrmnt2dType.Area);
 
                         } // end if
                         lbl.AssignAttribute(LabelAttributte.Value.ToString(),lbVal);
@@ -678,9 +678,9 @@ namespace alsaNex
             lbl.setDocumentDefaults();
             lbl.Block = LabelBlock(mainFig.Document, lt);
             lbl.InsertionPoint = new gPoint(insertionPoint);
-            lbl.Xscale = m_MIProperties.LabelSize;
-            lbl.Yscale = m_MIProperties.LabelSize;
-            lbl.PenColor = new vdColor(m_MIProperties.LabelColor);
+            lbl.Xscale = m_MlProperties.LabelSize;
+            lbl.Yscale = m_MlProperties.LabelSize;
+            lbl.PenColor = new vdColor(m_MlProperties.LabelColor);
             lbl.Zscale = 1;
             lbl.Rotation = 0;
             lbl.Layer = mainFig.Layer;
