@@ -34,7 +34,7 @@ namespace alsaNex
     }
     #endregion
     #region Properties
-    private bool m_EnableFillDown 
+    private bool EnableFillDown 
     {
       get 
       {
@@ -106,14 +106,14 @@ namespace alsaNex
       if (e.KeyData == Keys.Return)
         if (CellIsReadOnly(tl.FocusedNode))
         {
-          int collsCounter = tl.FocusedColumn.VisibleIndex;
-          if (collsCounter == tl.VisibleColumns.Count - 1)
+          int colIndex = tl.FocusedColumn.VisibleIndex;
+          if (colIndex == tl.VisibleColumns.Count - 1)
           {
             tl.MoveNext();
             tl.FocusedColumn = tl.VisibleColumns[0];
           }
           else
-            tl.FocusedColumn = tl.VisibleColumns[collsCounter + 1];
+            tl.FocusedColumn = tl.VisibleColumns[colIndex + 1];
         }
     }
 
@@ -321,7 +321,7 @@ namespace alsaNex
 
     private void bbiFillDown_ItemClick(object sender, ItemClickEventArgs e)
     {
-      if (!m_EnableFillDown)
+      if (!EnableFillDown)
         return;
       tlMsrmntsEdit.PostEditor();
       tlMsrmntsEdit.CloseEditor();
@@ -344,7 +344,7 @@ namespace alsaNex
 
     private void SetButtons()
     {
-      bbiFillDown.Enabled = m_EnableFillDown;
+      bbiFillDown.Enabled = EnableFillDown;
     }
 
     private void bbiRenumber_ItemClick(object sender, ItemClickEventArgs e)

@@ -22,9 +22,9 @@ namespace alsaNex {
         public const string xpropRowType = "RowType";
 
         public const int TitleRow = 1;
-        public const int HeaderRow = (int)TitleRow + 1;
-        public const int DetailRow = (int)HeaderRow + 1;
-        public const int SumRow = (int)DetailRow + 1;
+        public const int HeaderRow = TitleRow + 1;
+        public const int DetailRow = HeaderRow + 1;
+        public const int SumRow = DetailRow + 1;
 
         // properties:
         public MsvLegends Legends { get; set; }
@@ -146,8 +146,8 @@ namespace alsaNex {
                         case Msrmnts2dTableColumns.Desc:
                             if(ml != null) {
                                 val = ml.Caption + " : " + ilLIB.Num2View(ml.LabelValue);
-                                c.SetXProp("M2dTblLabelId", ml.LabelId);
-                                c.SetXProp("M2dTblLabelMsrmntId", ml.Id);
+                                c.SetXProp(Msrmnts2dTables.Msrmnts2dTableLabelId, ml.LabelId);
+                                c.SetXProp(Msrmnts2dTables.Msrmnts2dTableLabelMsrmntId, ml.Id);
                             } else {
                                 val = ln.Description;
                             }
@@ -174,9 +174,9 @@ namespace alsaNex {
                         if(clmn.IsFloat) {
                             double v = Math.Round(ilLIB.o2d(val), clmn.DecimalsNo);
                             txt = v.ToString(String.Format("F{0}", clmn.DecimalsNo));
-                            c.SetXProp("CellType", 3);
+                            c.SetXProp("CellType", (int)CellType.Figure);
                         } else {
-                            c.SetXProp("CellType", 1);
+                            c.SetXProp("CellType", (int)CellType.Normal);
                         }
                         c.TextString = txt;
                     }
@@ -209,8 +209,7 @@ namespace alsaNex {
 
         private void BuildItem(vdDocument doc, Msrmnts2dTableSpec mts, vdAlcTable tbl, StringArray sr, MsvLegendNode node, ref int row) {
             tbl.AddRow(sr);
-            MsvLegendNode n = node;
-            SetValues(doc, tbl, row, mts, n);
+            SetValues(doc, tbl, row, mts, node);
             ++row;
 
             foreach(MsvLegendNode ln in node.Children) {

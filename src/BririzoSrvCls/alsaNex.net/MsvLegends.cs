@@ -74,10 +74,10 @@ namespace alsaNex {
                 DataRow[] rows = mDt.Select(String.Format("MSRMNTGID = '{0}'", msrmntId));
                 int msrmntTp = ilLIB.ToInt(rows[0]["MSRMNTType"], 0);
 
-                DataRow[] rows2 = iDt.Select(String.Format("MIMeasurementGID = '{0}'", msrmntId), "MIId");
-                foreach(DataRow row2 in rows2) {
-                    int tagId = ilLIB.ToInt(row2["MIId"], 0);
-                    int tagType = ilLIB.ToInt(row2["MIJobType"], 0);
+                DataRow[] instanceRows = iDt.Select(String.Format("MIMeasurementGID = '{0}'", msrmntId), "MIId");
+                foreach(DataRow instanceRow in instanceRows) {
+                    int tagId = ilLIB.ToInt(instanceRow["MIId"], 0);
+                    int tagType = ilLIB.ToInt(instanceRow["MIJobType"], 0);
                     bool isTagMsrmntTextOrValue = tagType == (int)MlItemTag.MeasurementText || tagType == (int)MlItemTag.MeasurementValueText ||
                                                   tagType == (int)MlItemTag.Measurement || tagType == (int)MlItemTag.MeasurementValue;
                     bool isTag2ForItm = tagType == (int)MlItemTag.ItemMeasurement2 || tagType == (int)MlItemTag.ItemMeasurementValue2 ||
@@ -98,18 +98,18 @@ namespace alsaNex {
                                 if(MlLabelSheet.FigLabelType(tagsSet[ii]) != FigDtlType.area)
                                     continue;
                                 if(ent is vdRect && ii + 1 < tagsSet.Count) {
-                                    MsvLabel msvLbl = new MsvLabel(Proj, doc, msrmntId, msrmt, ent, tagsSet[ii],
+                                    new MsvLabel(Proj, doc, msrmntId, msrmt, ent, tagsSet[ii],
                                         tagsSet[ii].GetMsrmntXPropStr(MsrmntXPropsEnum.FigValue) + "/" +
                                         tagsSet[ii + 1].GetMsrmntXPropStr(MsrmntXPropsEnum.FigValue));
                                     break;
                                 } else {
-                                    MsvLabel msvLbl = new MsvLabel(Proj, doc, msrmntId, msrmt, ent, tagsSet[ii]);
+                                    new MsvLabel(Proj, doc, msrmntId, msrmt, ent, tagsSet[ii]);
                                 }
                             }
                         } else if(msrmntTp == (int)Msrmnt2dType.Area || msrmntTp == (int)Msrmnt2dType.Volume) {
                             for(int ii = 0; ii < tagsSet.Count; ii++) {
                                 if(isTagMsrmntTextOrValue && MlLabelSheet.FigLabelType(tagsSet[ii]) == FigDtlType.length) {
-                                    MsvLabel msvLbl = new MsvLabel(Proj, doc, msrmntId, msrmt, ent, tagsSet[ii]);
+                                    new MsvLabel(Proj, doc, msrmntId, msrmt, ent, tagsSet[ii]);
                                 }
                             }
                         }

@@ -41,7 +41,7 @@ namespace alsaNex
             if (t.Rows.Count == 0) return;
             DataRow r = t.Rows[0];
             int type = Convert.ToInt32(r["MSRMNTType"]);
-            LegendType = type >= 1 && type <= 4 ? LegendType.ltCountMeasurement + type - 1 : LegendType.ltNone;
+            LegendType = type >= (int)Msrmnt2dType.Count && type <= (int)Msrmnt2dType.Volume ? LegendType.ltCountMeasurement + type - 1 : LegendType.ltNone;
             Description = r["MSRMNTDescr"].ToString();
             Unit = r["MSRMNTUnit"].ToString();
             MsrmntLabel = r["MSRMNTLabel"].ToString();
@@ -49,7 +49,7 @@ namespace alsaNex
             vdLayer lr = doc.GetLayerOnXProp("MSRMNTGID", id.ToString());
             Color = lr != null ? lr.PenColor.SystemColor : Color.FromArgb(255, Color.FromArgb(Convert.ToInt32(r["MSRMNTColor"])));
             vdInsert ins = lr == null ? null : lr.GetReferenceObjects().OfType<vdInsert>().FirstOrDefault(i => i.Block != null);
-            Block = type == 1 && ins != null ? ins.Block : LegendBlock(doc, type);
+            Block = type == (int)Msrmnt2dType.Count && ins != null ? ins.Block : LegendBlock(doc, type);
         }
 
         static vdBlock LegendBlock(vdDocument doc, int type)
@@ -59,8 +59,8 @@ namespace alsaNex
             if (blk != null) return blk;
             blk = doc.Blocks.Add(name);
             vdFigure f;
-            if (type == 1) f = new vdCircle(doc) { Center = new gPoint(0.5, 0.5), Radius = 0.25 };
-            else if (type == 2) f = new vdLine(doc, new gPoint(0, 0.5), new gPoint(1, 0.5));
+            if (type == (int)Msrmnt2dType.Count) f = new vdCircle(doc) { Center = new gPoint(0.5, 0.5), Radius = 0.25 };
+            else if (type == (int)Msrmnt2dType.Length) f = new vdLine(doc, new gPoint(0, 0.5), new gPoint(1, 0.5));
             else
             {
                 vdPolyline pl = new vdPolyline(doc) { VertexList = new Vertexes { new Vertex(0, 0.25), new Vertex(1, 0.25), new Vertex(1, 0.75), new Vertex(0, 0.75) } };
