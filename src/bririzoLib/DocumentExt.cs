@@ -269,6 +269,6 @@ namespace bririzoLib
    public static class bririzoLibUtils
    {
       /// <summary>True for a tree row of a measurement (node type PageTreeNodeType.MsrmntRecord = 3).</summary>
-      public static bool IsMeasurementRow(string nodeType) { return nodeType != null && nodeType.Trim() == "3"; }
+      public static bool IsMeasurementRow(string nodeType) { return nodeType != null && nodeType.Trim() == ((int)PageTreeNodeType.MsrmntRecord).ToString(); }
    }
 }

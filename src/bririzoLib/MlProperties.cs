@@ -16,7 +16,7 @@ namespace bririzoLib
       public string LabelNoPrefix { get; set; } = "F";
       public bool ShowAreaDimensions { get; set; }                 // side lengths on area figures too
       public bool LabelsForExtraResults { get; set; }              // labels on the left/right lines of a measurement drawn with a width
-      public int QuantitiesDisplayMode { get; set; } = 2;          // 1 no quantities, 2 quantities, 3 quantities with units
+      public int QuantitiesDisplayMode { get; set; } = (int)alsaNex.QuantityDisplayMode.qdmQuantity;
       public bool HideSideCntr { get; set; }
       public double LabelSize { get; set; } = 1;
       public Color LabelColor { get; set; } = Color.Blue;

@@ -57,7 +57,7 @@ namespace bririzoLib
          {
             double tx = HorAlignment == HorizontalAlignmentConstants.Left ? x + m : HorAlignment == HorizontalAlignmentConstants.Right ? x + w - m : x + w / 2;
             ents.Add(Table.Styled(new vdText(doc) { TextString = TextString, Height = Table.TextHeight, InsertionPoint = new gPoint(tx, bottom + (h - Table.TextHeight) / 2),
-               HorJustify = (VdConstHorJust)(int)HorAlignment, Style = TxtStyle ?? doc.TextStyles.FindName(Table.TxtStyleName) }, new vdColor(Table.TextColor)));
+               HorJustify = (VdConstHorJust)HorAlignment, Style = TxtStyle ?? doc.TextStyles.FindName(Table.TxtStyleName) }, new vdColor(Table.TextColor)));
          }
          Box b = CustomBlock == null ? null : CustomBlock.BoundingBox();
          if (b != null && !b.IsEmpty)

@@ -44,7 +44,7 @@ namespace alsaNex
         {
             if (doUpdate)
             {
-                if (m_MsrmntsEditFrm.NodeType(node) == 3/*NTPrm*/)
+                if (m_MsrmntsEditFrm.NodeType(node) == (int)HostServices.PageTreeNodeType.MsrmntRecord)
                     node.SetValue(m_UpdateClmn, m_ValueNode.GetValue(m_UpdateClmn));
             }
             else
@@ -67,11 +67,11 @@ namespace alsaNex
         /// <param name="node"></param>
         public override void Execute(TreeListNode node)
         {
-            if (m_MsrmntsEditFrm.NodeType(node) == 2/*NTMsrmnt*/)
+            if (m_MsrmntsEditFrm.NodeType(node) == (int)HostServices.PageTreeNodeType.PageDrawing)
             {
                 Guid sheetId = new Guid(node.GetValue(m_MsrmntsEditFrm.tlcId).ToString());
                 List<IMsrmnt2dTreeNode> editedMsrmnts = m_MsrmntsEditFrm.m_Msrmnts2dEditTree.MsrmntsTreeNodes.ToList().FindAll(
-                    msrmnt => msrmnt.NodeType == 3/*NTPrm*/ && msrmnt.ParentId == sheetId);
+                    msrmnt => msrmnt.NodeType == (int)HostServices.PageTreeNodeType.MsrmntRecord && msrmnt.ParentId == sheetId);
                 List<IMsrmnt2dTreeNode> listedMsrmnts = Msrmnts2dIntfc.Msrmnts2dTree(m_MsrmntsEditFrm.m_Proj).GetSheetMsrmntsTreeNodes(sheetId).FindAll(
                     msrmnt => editedMsrmnts.Find(mm => msrmnt.Id == mm.Id) == null);
                 foreach (Msrmnt2dTreeNode editedMsrmnt in editedMsrmnts)
