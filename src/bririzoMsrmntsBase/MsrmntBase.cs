@@ -45,7 +45,7 @@ namespace bririzoMsrmntsBase
       /// <summary>False: work the values out only, write nothing.</summary>
       public bool DoSave { get; set; } = true;
       /// <summary>The measurements ExecSave saves, each with its action.</summary>
-      public List<MsrmntActionSet> MsrmntsExx { get; } = new List<MsrmntActionSet>();
+      public List<MsrmntActionSet> MsrmntActionSets { get; } = new List<MsrmntActionSet>();
    }
 
    /// <summary>A measurement and the action it is saved with.</summary>
@@ -457,7 +457,7 @@ namespace bririzoMsrmntsBase
       }
 
       /// <summary>
-      /// Saves the measurements of prms.MsrmntsExx (a MsrmntSaveParams), each with its action, and writes their sheets back:
+      /// Saves the measurements of prms.MsrmntActionSets (a MsrmntSaveParams), each with its action, and writes their sheets back:
       /// the callback of Services.SaveData, so that all is written at once. UpdateAux of each measurement follows the save.
       /// </summary>
       public static void ExecSave(object prms)
@@ -467,7 +467,7 @@ namespace bririzoMsrmntsBase
          s_InExecSave = true;
          try
          {
-            foreach (MsrmntActionSet set in saveParams.MsrmntsExx)
+            foreach (MsrmntActionSet set in saveParams.MsrmntActionSets)
             {
                set.Msrmnt.Save(new MsrmntSaveParams()
                {
@@ -489,7 +489,7 @@ namespace bririzoMsrmntsBase
       }
 
       /// <summary>Numbers the measurements of a sheet 1, 2, … in their order (ObjPos), in the store and in the project's cached data.</summary>
-      public static void RenumberSheetMsmrnts(IProjectDomainExt proj, Guid sheetId)
+      public static void RenumberSheetMsrmnts(IProjectDomainExt proj, Guid sheetId)
       {
          DataSet ds = proj.Services.LoadData(proj.OperationId, null, new[] { DataItem.Measurements }, null,
             new object[] { new MsrmntsLoadParams() { FieldsToLoad = "MSRMNTGID,ObjPos" } }, ObjectUseMode.Update, string.Format("ObjParentGID = '{0}'", sheetId));

@@ -34,9 +34,9 @@ namespace alsaNex
             MsrmntSaveParams saveParams = new MsrmntSaveParams();
             Msrmnt2d sourceMsrmnt = MsrmntBase.LoadMeasurement(m_Proj.OperationId, m_Proj, m_MsrmntId, MsrmntClassType.Msrmnt2d, vdDoc) as Msrmnt2d;
             IAction deleteAction = ActionsList.CreateAction(typeof(MsrmntDeleteAction), new MsrmntActionParams { Info = sourceMsrmnt, ParentActionsList = al });
-            saveParams.MsrmntsExx.Add(new MsrmntActionSet(sourceMsrmnt, deleteAction));
+            saveParams.MsrmntActionSets.Add(new MsrmntActionSet(sourceMsrmnt, deleteAction));
 
-            Guid m_DrwngId = sourceMsrmnt.MSRMNTDRNGGID; // Данни за източника - измерване и др.
+            Guid sheetId = sourceMsrmnt.MSRMNTDRNGGID; // Данни за източника - измерване и др.
             vdEntities figs = null;
             vdEntities paramFigs = null;
             GetMsrmntFigures(sourceMsrmnt, out figs, out paramFigs);
@@ -53,7 +53,7 @@ namespace alsaNex
                 objPos++;
                 Msrmnt2d msrmnt = BuildMsrmnt(sourceMsrmnt, fig, objPos, paramFigs);
                 if (msrmnt != null)
-                    saveParams.MsrmntsExx.Add(new MsrmntActionSet(msrmnt,
+                    saveParams.MsrmntActionSets.Add(new MsrmntActionSet(msrmnt,
                             ActionsList.CreateAction(typeof(Msrmnt2dNewAction), new MsrmntActionParams { ParentActionsList = al })
                             ));
             }
@@ -67,7 +67,7 @@ namespace alsaNex
             try
             {
                 m_Proj.Services.SaveData(MsrmntBase.ExecSave, saveParams);
-                MsrmntBase.RenumberSheetMsmrnts(m_Proj, m_DrwngId);
+                MsrmntBase.RenumberSheetMsrmnts(m_Proj, sheetId);
             }
             catch
             {
@@ -84,9 +84,9 @@ namespace alsaNex
                 (m_Proj.ProjUI.ActiveModule as IProjectModuleMsrmnts2dUI).CurDocCtrl.SetLayerVisibility(sourceMsrmnt.MsrmntIdOriginal.ToString(), true);
                 throw;
             }
-            foreach (MsrmntActionSet msrmnt in saveParams.MsrmntsExx)
+            foreach (MsrmntActionSet msrmnt in saveParams.MsrmntActionSets)
                 msrmnt.Msrmnt.UpdateAux(Guid.Empty, null);
-            foreach (MsrmntActionSet msrmnt in saveParams.MsrmntsExx)
+            foreach (MsrmntActionSet msrmnt in saveParams.MsrmntActionSets)
                 if (msrmnt.Msrmnt.TblMsrmnt.Rows.Count > 0)
                     Notifications.NotificationsManager.SendNotification(new ProjectViewNotificationMessage(ProjectViewNotificationCode.ProjectViewSetLayerVisibility,
                         m_Proj.ProjGID, string.Format("MSRMNTGID={0};IsVisible=1", msrmnt.Msrmnt.MSRMNTGID)));
@@ -133,20 +133,20 @@ namespace alsaNex
             msrmnt.NewMeasurementInstance(instanceNo,
                 sourceMsrmnt.MIJobType(miNo), sourceMsrmnt.MISign(miNo), sourceMsrmnt.MIData(miNo), sourceMsrmnt.MIParams(miNo), msrmnt.MSRMNTDescr);
             fig.SetXProp("FigMINo", instanceNo.ToString());
-            foreach (vdFigure fig1 in paramFigs)
+            foreach (vdFigure paramFig in paramFigs)
             {
-                string pData = fig1.GetXPropStr("ParamFig");
-                string fNo = "_" + miNo.ToString();
-                if (pData.EndsWith(fNo, StringComparison.InvariantCultureIgnoreCase))
+                string pData = paramFig.GetXPropStr("ParamFig");
+                string instanceSuffix = "_" + miNo.ToString();
+                if (pData.EndsWith(instanceSuffix, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    vdFigure fig2 = fig1.Clone(fig1.Document) as vdFigure; // Клонираме линията параметър
-                    fig2.setDocumentDefaults();
-                    fig2.Layer = fig1.Layer;
-                    fig1.Document.ActiveLayOut.Entities.Add(fig2);
-                    pData = pData.Remove(pData.Length - fNo.Length, fNo.Length);
-                    fig2.SetXProp("ParamFig", pData + "_" + instanceNo.ToString());
-                    FigToLayer(fig2, msrmnt.MSRMNTLayer);
-                    fig2.LineWeight = fig1.LineWeight;
+                    vdFigure paramFigCopy = paramFig.Clone(paramFig.Document) as vdFigure; // Клонираме линията параметър
+                    paramFigCopy.setDocumentDefaults();
+                    paramFigCopy.Layer = paramFig.Layer;
+                    paramFig.Document.ActiveLayOut.Entities.Add(paramFigCopy);
+                    pData = pData.Remove(pData.Length - instanceSuffix.Length, instanceSuffix.Length);
+                    paramFigCopy.SetXProp("ParamFig", pData + "_" + instanceNo.ToString());
+                    FigToLayer(paramFigCopy, msrmnt.MSRMNTLayer);
+                    paramFigCopy.LineWeight = paramFig.LineWeight;
                 }
             }
         }

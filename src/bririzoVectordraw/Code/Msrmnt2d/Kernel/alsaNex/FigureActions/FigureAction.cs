@@ -63,11 +63,11 @@ namespace alsaNex
                     if (vdFigureExt.HasSides(figureActionInfo.SourceFig))
                     {
                         bool isRect = figureActionInfo.SourceFig is vdRect;
-                        bool isMultiline = figureActionInfo.SourceFig is vdPolyline && (figureActionInfo.SourceFig as vdPolyline).Flag == Constants.VdConstPlineFlag.PlFlagOPEN;
+                        bool isOpenPolyline = figureActionInfo.SourceFig is vdPolyline && (figureActionInfo.SourceFig as vdPolyline).Flag == Constants.VdConstPlineFlag.PlFlagOPEN;
 
-                        if (isMultiline | isRect)
+                        if (isOpenPolyline | isRect)
                         {
-                            if (isMultiline && !((figureActionInfo.SourceFig as vdPolyline).VertexList.Count > 2))
+                            if (isOpenPolyline && !((figureActionInfo.SourceFig as vdPolyline).VertexList.Count > 2))
                                 ilLIB.MsgBoxRsrc("CannotSplitOneSide");
                             else
                                 action = new MoveFigureSideAction(proj, figureActionInfo);
@@ -102,7 +102,7 @@ namespace alsaNex
                     {
                         action.DoSave(proj, figureActionInfo);
 
-                        ((proj.ProjUI as IProjectUI).ActiveModule as IProjectModuleMsrmnts2dUI).CurDocCtrl.DrngOperations.EditMeasurement(
+                        (proj.ProjUI.ActiveModule as IProjectModuleMsrmnts2dUI).CurDocCtrl.DrngOperations.EditMeasurement(
                             string.Format("MeasurementGid={0};InstanceNo={1}",
                                 figureActionInfo.DestinationMsrmnt.MSRMNTGID.ToString(),
                                 figureActionInfo.DestinationMsrmnt.MsrmntMaxInstncNo),
@@ -118,7 +118,7 @@ namespace alsaNex
                     {
                         Code = DrawingNotificationCode.drfFigureActionFailed,
                         ProjId = proj.ProjGID,
-                        SheetSpec = new SheetSpecNtfMsg() { SheetDoc = ((proj.ProjUI as IProjectUI).ActiveModule as IProjectModuleMsrmnts2dUI).CurDoc },
+                        SheetSpec = new SheetSpecNtfMsg() { SheetDoc = (proj.ProjUI.ActiveModule as IProjectModuleMsrmnts2dUI).CurDoc },
                         Data = null
                     };
 
@@ -174,7 +174,7 @@ namespace alsaNex
 
             else
             {
-                sql = string.Format("(MSRMNTType = {0})", 2);
+                sql = string.Format("(MSRMNTType = {0})", (int)Msrmnt2dType.Length);
             }
 
             List<Guid> compatibleMsrmnts = new List<Guid>();
@@ -360,7 +360,7 @@ namespace alsaNex
             else
                 m_FigureActionInfo.DestinationMsrmnt.NewMeasurementInstance(
                     instanceNo,
-                    1,
+                    (int)IncrementJobType.ijtTask,
                     (int)IncrementSign.isPlus,
                     string.Empty,
                     string.Empty, 
@@ -396,7 +396,7 @@ namespace alsaNex
                     "B003",null,vdDoc, (int)IncrementJobType.ijtTask,
                     vdDocumentExt.GetLayerName(vdDoc, null)) as Msrmnt2d;
 
-                m_FigureActionInfo.DestinationMsrmnt.InitNewMsrmnt(vdDoc, 2);                    
+                m_FigureActionInfo.DestinationMsrmnt.InitNewMsrmnt(vdDoc, (int)Msrmnt2dType.Length);                    
                 m_FigureActionInfo.DestinationMsrmnt.MSRMNTLayer.LineWeight = m_FigureActionInfo.Fig2Move.Layer.LineWeight;
                 vdPrimaryExt.DeleteXProp(m_FigureActionInfo.Fig2Move, MsrmntBase.FigMINoPropName);
             }
@@ -429,18 +429,18 @@ namespace alsaNex
             if (figureActionInfo.SourceMsrmntAction != null)
             {
                 figureActionInfo.SourceMsrmntAction.Actions = figureActionInfo.Actions;
-                prms.MsrmntsExx.Add(new MsrmntActionSet(figureActionInfo.SourceMsrmnt, figureActionInfo.SourceMsrmntAction));
+                prms.MsrmntActionSets.Add(new MsrmntActionSet(figureActionInfo.SourceMsrmnt, figureActionInfo.SourceMsrmntAction));
             }
 
             figureActionInfo.DestinationMsrmntAction.Actions = figureActionInfo.Actions;
-            prms.MsrmntsExx.Add(new MsrmntActionSet(figureActionInfo.DestinationMsrmnt, figureActionInfo.DestinationMsrmntAction));
+            prms.MsrmntActionSets.Add(new MsrmntActionSet(figureActionInfo.DestinationMsrmnt, figureActionInfo.DestinationMsrmntAction));
 
             try
             {
                 proj.Services.SaveData(new HostServices.Services.OnSaveData(MsrmntBase.ExecSave), prms);
 
                 if (needToRenumberSheet)
-                    MsrmntBase.RenumberSheetMsmrnts(proj, figureActionInfo.SheetId);
+                    MsrmntBase.RenumberSheetMsrmnts(proj, figureActionInfo.SheetId);
             }
             catch
             {
@@ -458,15 +458,15 @@ namespace alsaNex
                     string.Format("MSRMNTGID={0};IsVisible=1", figureActionInfo.SourceMsrmnt.MsrmntIdOriginal));
                 Notifications.NotificationsManager.SendNotification(viewNtfMsg);
 
-                ((proj.ProjUI as IProjectUI).ActiveModule as IProjectModuleMsrmnts2dUI).CurDocCtrl.SetLayerVisibility(figureActionInfo.SourceMsrmnt.MsrmntIdOriginal.ToString(), true);
+                (proj.ProjUI.ActiveModule as IProjectModuleMsrmnts2dUI).CurDocCtrl.SetLayerVisibility(figureActionInfo.SourceMsrmnt.MsrmntIdOriginal.ToString(), true);
 
                 throw;
             }
 
-            foreach (MsrmntActionSet ma in prms.MsrmntsExx)
+            foreach (MsrmntActionSet ma in prms.MsrmntActionSets)
                 ma.Msrmnt.UpdateAux(Guid.Empty, null);
 
-            foreach (MsrmntActionSet ma in prms.MsrmntsExx)
+            foreach (MsrmntActionSet ma in prms.MsrmntActionSets)
                 if (ma.Msrmnt.TblMsrmnt.Rows.Count > 0)
                 {
                     ProjectViewNotificationMessage viewNtfMsg = new ProjectViewNotificationMessage(ProjectViewNotificationCode.ProjectViewSetLayerVisibility,
