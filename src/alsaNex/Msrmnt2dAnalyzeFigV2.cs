@@ -12,7 +12,6 @@ using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.Utilities;
 using VectorDraw.Professional.vdCollections;
 using VectorDraw.Professional.vdFigures;
-using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdPrimaries;
 using VectorDraw.Serialize;
 

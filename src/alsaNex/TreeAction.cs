@@ -20,7 +20,6 @@ using VectorDraw.Professional.Constants;
 using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdCollections;
 using VectorDraw.Professional.vdFigures;
-using VectorDraw.Professional.vdObjects;
 using VectorDraw.Professional.vdPrimaries;
 
 namespace alsaNex
