@@ -439,7 +439,7 @@ namespace alsaNex
                 { //Emit Footer
                     DataRow rw = MeasurementRowByGID(ftbParams.prevMsrmntGID);
                     vdTextstyle txtStyle = tbl.Document.alcTextDimStyle();
-                    switch (Convert.ToInt32(rw["MSRMNTType"].ToString()))
+                    switch (ftbParams.prevInstanceType)
                     {
                         case (int)Msrmnt2dType.Count:
                             string flags = string.Format("Merge=1/1;{0}=3/{1}", CELLS_XTRA_INFO, (int)CellType.Figure);

@@ -141,9 +141,16 @@ namespace Measurements2d.Tests
       [Fact]
       public void MeasurementPagesWithTemplate()
       {
+         // an area measured as length by height: its lengths 3 and 4, and their total under them
+         TestProject.Msr plaster = m_Tp.Msrmnt(m_Sheet, "Plaster", 3, "m2");
+         m_Tp.Instance(plaster, 1, 3, 1, "Height=2.5");
+         m_Tp.Pl(plaster, 1, false, 60, 0, 0, 63, 0, 0);
+         m_Tp.Pl(plaster, 1, false, 60, 1, 0, 60, 5, 0);
+         m_Tp.Save();
          vdDocument doc = Open(true);
          List<string[]> pages = Calculations(doc);
-         Assert.Equal(4, pages.Count);
+         Assert.Equal(5, pages.Count);
+         Assert.Equal(new[] { "Figure 1 ||3", "Figure 2 ||4", "|Total|7.00" }, Page(pages, "Plaster   (m2)"));
          Assert.Equal(new[] { "Doors   (pcs) ||2" }, Page(pages, "Doors   (pcs)"));
          Assert.Equal(new[] { "Figure 1 ||3", "Figure 2 ||4", "|Total|7.00" }, Page(pages, "Skirting   (m)"));
          Assert.Equal(new[] { "Figure 1 ||", "R1|5*4|20.00", "Figure 2 (-)||", "R2|1*1|1.00", "|Total|19.00" }, Page(pages, "Floor   (m2)"));
